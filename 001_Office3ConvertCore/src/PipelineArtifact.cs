@@ -1,0 +1,4 @@
+namespace Office3Convert.Core;
+
+/// <summary>Záznam jednoho artefaktu vzniklého během operace.</summary>
+public sealed record PipelineArtifact(string Path, ConversionOutputFingerprint Fingerprint);
