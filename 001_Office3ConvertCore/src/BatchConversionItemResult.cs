@@ -118,6 +118,10 @@ public sealed class BatchConversionResult
 
     public int ConsecutiveFailureLimit { get; init; }
 
+    public Guid RequestId { get; init; }
+
+    public int MaxConcurrency { get; init; } = 1;
+
     public bool FailureLimitReached { get; init; }
 
     /// <summary>

@@ -35,7 +35,7 @@ public sealed class BatchConversionRunner
         var progressGate=new object();
         var progressClosed=false;
         var cancellationReported=false;
-        IReadOnlyList<BatchConversionInput> inputGroups = batchInputs ?? HotFolderRule.ResolveInputGroups(request);
+        IReadOnlyList<BatchConversionInput> inputGroups = batchInputs ?? BatchConversionInputMapper.Resolve(request);
         IReadOnlyList<ConversionRequest>? checkpointRequests = checkpoint is null
             ? null
             : inputGroups.Select((input, index) =>
@@ -224,20 +224,12 @@ public sealed class BatchConversionRunner
         checkpointSession?.Complete(status);
         // This is the closing report. Any progress from workers that arrives after it is ignored.
         Progress(0,Array.Empty<string>(),status,close:true);
-        return new BatchConversionResult
+        return new BatchConversionResult(batchId, request.Operation, startedAt, finishedAt, items, usedWorkerProcess, stopScheduling && skipped > 0)
         {
             RequestId=requestId,
-            BatchId = batchId,
-            StartedAt = startedAt,
-            FinishedAt = finishedAt,
-            TotalCount = inputGroups.Count,
-            SucceededCount = succeeded,
-            FailedCount = failed,
-            SkippedCount = skipped,
-            UsedWorkerProcess = usedWorkerProcess,
             MaxConcurrency = effectiveConcurrency,
-            Status = status,
-            Items = items
+            ConsecutiveFailureLimit = consecutiveFailureLimit,
+            FailureLimitReached = failureStop.Reached
         };
     }
 
@@ -338,7 +330,7 @@ public sealed class BatchConversionRunner
                     attempts.Add(new(attempt,attemptStarted,DateTimeOffset.Now,result.Succeeded?"Succeeded":"Failed",default,0));
                     break;
                 }
-                catch(SafeTransientIOException transient)when(attempt<=transientRetries&&!itemRequest.Operation.RequiresOffice()&&itemRequest.Operation != ConversionOperation.ImageToOneNoteNotebook&&!cancellationToken.IsCancellationRequested)
+                catch(SafeTransientIOException transient)when(attempt<=transientRetries&&!itemRequest.Operation.RequiresOffice()&&itemRequest.Operation != ConversionOperation.PdfToSwf&&!cancellationToken.IsCancellationRequested)
                 {
                     // The wait doubles with each attempt: 250 ms, then 500 ms, then 1000 ms for
                     // attempts 1, 2 and 3.

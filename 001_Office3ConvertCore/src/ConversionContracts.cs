@@ -44,7 +44,7 @@ internal static class ConversionRequestBoundaryValidator
         PdfPageLabelProcessor.ValidateRequest(request);
         // Visual diff caps DPI at 300; the lower bound of 36 is enforced by the general DPI check
         // further down.
-        if (request.Operation == ConversionOperation.PdfVisualDiff && request.PdfImageDpi > 300)
+        if (request.Operation == ConversionOperation.ComparePdf && request.PdfImageDpi > 300)
         {
             throw new ArgumentException(UiText.T("PDF比较DPI须为36～300。"));
         }
@@ -53,7 +53,7 @@ internal static class ConversionRequestBoundaryValidator
         {
             // Options for another operation are rejected rather than ignored, so a stray block
             // cannot silently change the fingerprint without affecting output.
-            if (request.Operation != ConversionOperation.PdfNUp)
+            if (request.Operation != ConversionOperation.NUpPdf)
             {
                 throw new ArgumentException(UiText.T("拼版配置只用于PDF拼版。"));
             }
@@ -64,7 +64,7 @@ internal static class ConversionRequestBoundaryValidator
         PdfCropOptions? crop = request.PdfCropOptions;
         if (crop != null)
         {
-            if (request.Operation != ConversionOperation.PdfCrop)
+            if (request.Operation != ConversionOperation.CropPdfMargins)
             {
                 throw new ArgumentException(UiText.T("裁切配置只用于PDF裁白边。"));
             }
@@ -79,7 +79,7 @@ internal static class ConversionRequestBoundaryValidator
         PdfBookmarkOptions? bookmarks = request.PdfBookmarkOptions;
         if (bookmarks != null)
         {
-            if (request.Operation != ConversionOperation.PdfBookmarks)
+            if (request.Operation != ConversionOperation.EditPdfBookmarks)
             {
                 throw new ArgumentException(UiText.T("书签配置只用于PDF书签操作。"));
             }
@@ -87,8 +87,8 @@ internal static class ConversionRequestBoundaryValidator
         }
         PdfWatermarkOptions? watermark = request.PdfWatermarkOptions;
         if (watermark != null &&
-            request.Operation is not (ConversionOperation.PdfWatermarkText or
-                                          ConversionOperation.PdfPageNumbers))
+            request.Operation is not (ConversionOperation.WatermarkPdf or
+                                          ConversionOperation.NumberPdfPages))
         {
             throw new ArgumentException(UiText.T("水印/页码样式配置只用于PDF水印或页码操作。"));
         }
@@ -97,7 +97,7 @@ internal static class ConversionRequestBoundaryValidator
             PdfWatermarkPolicy.Validate(watermark);
         }
         PdfMetadataOptions? metadata = request.PdfMetadataOptions;
-        if (metadata != null && request.Operation != ConversionOperation.PdfEditMetadata)
+        if (metadata != null && request.Operation != ConversionOperation.EditPdfMetadata)
         {
             throw new ArgumentException(UiText.T("元数据参数只用于PDF元数据编辑。"));
         }
@@ -107,7 +107,7 @@ internal static class ConversionRequestBoundaryValidator
         }
         // The metadata operation needs explicit fields; without them there would be nothing to
         // edit.
-        if (request.Operation == ConversionOperation.PdfEditMetadata &&
+        if (request.Operation == ConversionOperation.EditPdfMetadata &&
             request.PdfMetadataOptions == null)
         {
             throw new ArgumentException(UiText.T("请明确输入元数据编辑字段。"));
@@ -128,7 +128,7 @@ internal static class ConversionRequestBoundaryValidator
             throw new ArgumentOutOfRangeException(nameof(request.WorkerTimeoutSeconds), "Worker timeout must be between 0 and 86400 seconds.");
         }
         // Rotation is checked only for the rotate operation; other operations may carry any value.
-        if (request.Operation == ConversionOperation.PdfRotate &&
+        if (request.Operation == ConversionOperation.RotatePdfPages &&
             request.PdfRotationDegrees is not (90 or 180 or 270))
         {
             throw new ArgumentOutOfRangeException(

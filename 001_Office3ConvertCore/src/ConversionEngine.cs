@@ -79,7 +79,7 @@ namespace Office3Convert.Core
                     PdfImageDpi = request.PdfImageDpi,
                     PageRange = page.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     ImageFileNamePattern = "compare",
-                    OutputPolicy = OutputPathPolicy.CreateUniqueDirectory,
+                    OutputPolicy = OutputPathPolicy.UniqueName,
                 };
                 // The render request names exactly one input and one page, so exactly one image is
                 // expected. `Single` throws if the renderer yields zero or several files.
@@ -1119,7 +1119,7 @@ namespace Office3Convert.Core
                     LegacyOfficeFormatPolicy.PdfOperation(request.Operation),
                     input,
                     temporary.Path,
-                    OutputPathPolicy.CreateUniqueDirectory,
+                    OutputPathPolicy.UniqueName,
                     request.InputPassword);
                 var pdf = (await _officeComConverter.ConvertAsync(pdfRequest, log, token).ConfigureAwait(false)).Single();
                 var suffix = LegacyOfficeFormatPolicy.ImageSuffix(request.Operation);
@@ -1136,7 +1136,7 @@ namespace Office3Convert.Core
                 {
                     var rasterRequest = PipelineRequest(
                         request, rasterFormat == PdfImageFormat.Jpeg ? ConversionOperation.PdfToJpg : ConversionOperation.PdfToPng,
-                        pdf, raster, OutputPathPolicy.CreateUniqueDirectory);
+                        pdf, raster, OutputPathPolicy.UniqueName);
                     rendered = await new LegacyPdfRasterBackend(_toolRunner).RenderAsync(rasterRequest, pdf, raster, rasterFormat, log, token).ConfigureAwait(false);
                 }
                 else
@@ -1145,7 +1145,7 @@ namespace Office3Convert.Core
                         request.ImageGrayscale, request.ImageFileNamePattern, log, token);
                 outputs.AddRange(bitmap
                     ? _imageTranscoder.Transcode(rendered, target, ImageOutputFormat.Bmp, request.JpegQuality,
-                        OutputPathPolicy.CreateUniqueDirectory, log, token)
+                        OutputPathPolicy.UniqueName, log, token)
                     : rendered);
             }
             return outputs;

@@ -59,7 +59,7 @@ internal sealed class ConversionOutputTransaction : IDisposable
     {
         // Pre-allocate the "<stem>.html" entry shown by conversion results. Reserve both
         // "<name>.html" and "<name>_files" so the page and its companion folder stay one group.
-        if (request.Operation is ConversionOperation.ImportOfficePackage or ConversionOperation.OfficeImportPreview &&
+        if (request.Operation is ConversionOperation.DocToDocx or ConversionOperation.XlsToXlsx &&
             request.InputFiles.Count == 1)
         {
             PreallocateOfficeHtmlGroup(request.InputFiles[0], request);
@@ -79,7 +79,7 @@ internal sealed class ConversionOutputTransaction : IDisposable
         try
         {
             // A reservation can be released in the small window between resolving a final path
-            // and moving bytes into it, or by a stale-owner race. In AutoRename mode, retry with a
+            // and moving bytes into it, or by a stale-owner race. In UniqueName mode, retry with a
             // fresh response-level name rather than failing a non-interactive conversion.
             for (var attempt = 0; attempt < 10000; attempt++)
             {
@@ -94,7 +94,7 @@ internal sealed class ConversionOutputTransaction : IDisposable
                         ReserveFinalPath(mapping.FinalPath);
                     break;
                 }
-                catch (IOException) when (_outputPolicy == OutputPathPolicy.AutoRename && attempt < 9999)
+                catch (IOException) when (_outputPolicy == OutputPathPolicy.UniqueName && attempt < 9999)
                 {
                     ReleaseReservations();
                     mappings = null;
@@ -258,8 +258,8 @@ internal sealed class ConversionOutputTransaction : IDisposable
     private void EnsurePolicyAllows(string finalPath)
     {
         var exists = File.Exists(finalPath) || Directory.Exists(finalPath);
-        if (_outputPolicy == OutputPathPolicy.Skip && exists) throw new OutputAlreadyExistsException(finalPath);
-        if (_outputPolicy == OutputPathPolicy.AutoRename && exists) throw new IOException("A companion output already exists: " + finalPath);
+        if (_outputPolicy == OutputPathPolicy.SkipExisting && exists) throw new OutputAlreadyExistsException(finalPath);
+        if (_outputPolicy == OutputPathPolicy.UniqueName && exists) throw new IOException("A companion output already exists: " + finalPath);
     }
 
     private string? FindStagedRoot(string outputPath)
@@ -294,9 +294,9 @@ internal sealed class ConversionOutputTransaction : IDisposable
         if (_inputPaths.Contains(Path.GetFullPath(finalPath)))
             throw new IOException("Output path would overwrite an input file: " + finalPath);
         if (!File.Exists(finalPath) && !Directory.Exists(finalPath)) return;
-        // The final path was free when it was resolved; if it exists now, Skip and AutoRename fail
+        // The final path was free when it was resolved; if it exists now, SkipExisting and UniqueName fail
         // rather than replace it.
-        if (_outputPolicy is OutputPathPolicy.Skip or OutputPathPolicy.AutoRename)
+        if (_outputPolicy is OutputPathPolicy.SkipExisting or OutputPathPolicy.UniqueName)
             throw new OutputAlreadyExistsException(finalPath);
         Move(finalPath, backupPath);
         _backups.Add((finalPath, backupPath));
@@ -337,7 +337,7 @@ internal sealed class ConversionOutputTransaction : IDisposable
     private void PreallocateOfficeHtmlGroup(string inputPath, ConversionRequest request)
     {
         var sourceName = PathHelpers.SafeFileStem(inputPath) + ".html";
-        var expectedHtml = OutputNamingPolicy.Format(request, sourceName);
+        var expectedHtml = OutputNamingPolicy.Format(request, sourceName, false, 1);
         var expectedStem = Path.GetFileNameWithoutExtension(expectedHtml);
         for (var attempt = 0; attempt < 10000; attempt++)
         {
@@ -353,9 +353,9 @@ internal sealed class ConversionOutputTransaction : IDisposable
             // exists, so a clash on the folder alone still moves the whole group to a new stem.
             var allExisting = File.Exists(htmlPath) || Directory.Exists(htmlPath) || File.Exists(assetsPath) || Directory.Exists(assetsPath) ||
                 File.Exists(htmlPath + ".office3convert.lock") || File.Exists(assetsPath + ".office3convert.lock");
-            if (_outputPolicy == OutputPathPolicy.Skip && allExisting)
+            if (_outputPolicy == OutputPathPolicy.SkipExisting && allExisting)
                 throw new OutputAlreadyExistsException(htmlPath);
-            if (_outputPolicy == OutputPathPolicy.AutoRename && allExisting)
+            if (_outputPolicy == OutputPathPolicy.UniqueName && allExisting)
                 continue;
             try
             {
@@ -363,7 +363,7 @@ internal sealed class ConversionOutputTransaction : IDisposable
                 _preallocatedNames[expectedStem + ".html"] = html;
                 _ = _preallocatedFinalNames.Add(html); _ = _preallocatedFinalNames.Add(assets);
             }
-            catch (IOException) when (_outputPolicy == OutputPathPolicy.AutoRename)
+            catch (IOException) when (_outputPolicy == OutputPathPolicy.UniqueName)
             {
                 // A failed second reservation drops every marker held so far, including the
                 // page's, so a half-reserved group is never left behind.

@@ -73,7 +73,7 @@ public static class ConversionOutputValidator
         // other operation only needs at least one file somewhere beneath it.
         if (Directory.Exists(path))
         {
-            return request.Operation == ConversionOperation.ExtractAttachments
+            return request.Operation == ConversionOperation.ExtractPdfAttachments
                 ? PdfAttachmentProcessor.ValidateOutput(path)
                 : ValidateDirectory(path);
         }
@@ -101,18 +101,18 @@ public static class ConversionOutputValidator
             ".docx" => ValidateDocx(path, fileInfo.Length),
             ".doc" when !LegacyWordDocumentValidator.IsValid(
                     path,
-                    request.Operation == ConversionOperation.ConvertWord97ToWord2007,
+                    request.Operation == ConversionOperation.PdfToDoc,
                     false) =>
                 throw new InvalidDataException(
                     "Legacy Word output has an invalid document structure."),
             ".doc" => new ConversionOutputValidationResult(
                 path,
-                request.Operation == ConversionOperation.ConvertWord97ToWord2007
+                request.Operation == ConversionOperation.PdfToDoc
                     ? "BinaryWord"
                     : "LegacyWord",
                 fileInfo.Length,
                 null,
-                request.Operation == ConversionOperation.ConvertWord97ToWord2007
+                request.Operation == ConversionOperation.PdfToDoc
                     ? "Validated binary Word DOC compound-file structure."
                     : "Validated legacy Word-compatible document structure (old converter writes RTF under a DOC name).",
                 null),
@@ -202,7 +202,7 @@ public static class ConversionOutputValidator
     /// the owner password.
     /// </summary>
     private static string? GetOutputPdfPassword(ConversionRequest request) =>
-        request.Operation != ConversionOperation.PdfEncrypt
+        request.Operation != ConversionOperation.EncryptPdf
             ? null
             : string.IsNullOrWhiteSpace(request.UserPassword)
                 ? request.OwnerPassword

@@ -34,7 +34,7 @@ public static class ConversionPipeline
         public void Dispose() { foreach (var stream in _files.Values) stream.Dispose(); }
     }
 
-    private static async Task<Office3.Contracts.ConversionPipelineResult> RunConditionalCoreAsync(
+    private static async Task<ConversionPipelineResult> RunConditionalCoreAsync(
         ConversionPipelineSpec supplied, IProgress<string>? progress, CancellationToken token,
         Func<int, string?>? secrets, ConversionExecutor? executor, Action<ConversionRequest>? authorize,
         bool resume, ProductPermissionService? permissions)
@@ -72,7 +72,7 @@ public static class ConversionPipeline
         // readable partial report.
         static void Save(ConversionPipelineSpec s, string p, string i, string state,
             IReadOnlyList<PipelineStepResult> r)
-            => AtomicFile.WriteAllText(p, System.Text.Json.JsonSerializer.Serialize(new Office3.Contracts.ConversionPipelineResult(i, state, r, p),
+            => AtomicFile.WriteAllText(p, System.Text.Json.JsonSerializer.Serialize(new ConversionPipelineResult(i, state, r, p),
                 new System.Text.Json.JsonSerializerOptions(DesktopTaskImport.JsonOptions) { WriteIndented = true }));
         string state = "Running";
         for (var index = 0; index < spec.Steps.Count; index++)
@@ -125,8 +125,8 @@ public static class ConversionPipeline
                 continue;
             }
             // On resume, earlier partial outputs may already exist. Switching to unique names
-            // keeps FailIfExists from failing the retry.
-            if (resume && request.OutputPolicy == OutputPathPolicy.FailIfExists)
+            // keeps Reject from failing the retry.
+            if (resume && request.OutputPolicy == OutputPathPolicy.Reject)
                 request = step.ToRequest(inputs, StepDirectory(spec, index), OutputPathPolicy.UniqueName);
             var memory = secrets?.Invoke(index);
             if (memory is not null) request = BridgeJson.ApplySecrets(request, memory);
@@ -153,7 +153,7 @@ public static class ConversionPipeline
             };
             progress?.Report(UiText.F($"步骤{index + 1}命中来源{route.SourceStep}：{request.Operation}"));
             var batch = await new BatchConversionRunner().RunAsync(request, guarded, progress,
-                finalize: true, requiresEmbeddedWorker: useWorker, maxConcurrency: step.MaxConcurrency ?? 1,
+                usedWorkerProcess: useWorker, maxConcurrency: step.MaxConcurrency ?? 1,
                 cancellationToken: token,
                 transientRetries: step.TransientRetries ?? 0,
                 consecutiveFailureLimit: step.ConsecutiveFailureLimit ?? 0).ConfigureAwait(false);
@@ -208,7 +208,7 @@ public static class ConversionPipeline
             : final.Any(result => result.Status == "Failed") ? "Failed" : "Succeeded";
         Save(spec, report, id, state, final);
         safe.Finish(state, report);
-        return new Office3.Contracts.ConversionPipelineResult(id, state, final, report);
+        return new ConversionPipelineResult(id, state, final, report);
     }
 
     public static ConversionPipelineSpec Load(string path)
@@ -272,7 +272,7 @@ public static class ConversionPipeline
                 throw new InvalidDataException($"Step {index + 1} cannot accept the preceding output types.");
             // A merge needs at least two files, but only the first step's input count is known in
             // advance.
-            if (request.Operation is ConversionOperation.PdfMerge && inputs.Length < 2 && index == 0)
+            if (request.Operation is ConversionOperation.MergePdf && inputs.Length < 2 && index == 0)
                 throw new InvalidDataException("PDF merge needs at least two inputs.");
             authorize?.Invoke(request);
             var capability = new CapabilityDetector().Detect(@"C:\Users\Administrator\OneDrive\code\Office3 Convert", request.ToolsDirectory);
@@ -295,20 +295,20 @@ public static class ConversionPipeline
         return warnings;
     }
 
-    public static Task<Office3.Contracts.ConversionPipelineResult> RunAsync(ConversionPipelineSpec spec, IProgress<string>? progress = null,
+    public static Task<ConversionPipelineResult> RunAsync(ConversionPipelineSpec spec, IProgress<string>? progress = null,
         CancellationToken token = default, Func<int, string?>? inMemorySecrets = null,
         ConversionExecutor? executor = null, Action<ConversionRequest>? authorize = null,
         bool resume = false)
         => RunCoreAsync(spec, progress, token, inMemorySecrets, executor, authorize, resume, null);
 
-    public static Task<Office3.Contracts.ConversionPipelineResult> RunWithPermissionsAsync(
+    public static Task<ConversionPipelineResult> RunWithPermissionsAsync(
         ConversionPipelineSpec spec, ProductPermissionService permissions, IProgress<string>? progress = null,
         CancellationToken token = default, Func<int, string?>? inMemorySecrets = null,
         ConversionExecutor? executor = null, bool resume = false)
         => RunCoreAsync(spec, progress, token, inMemorySecrets, executor, null, resume,
             permissions ?? throw new ArgumentNullException(nameof(permissions)));
 
-    private static async Task<Office3.Contracts.ConversionPipelineResult> RunCoreAsync(
+    private static async Task<ConversionPipelineResult> RunCoreAsync(
         ConversionPipelineSpec spec, IProgress<string>? progress, CancellationToken token,
         Func<int, string?>? inMemorySecrets, ConversionExecutor? executor,
         Action<ConversionRequest>? authorize, bool resume, ProductPermissionService? permissions)
@@ -332,7 +332,7 @@ public static class ConversionPipeline
         var stepInputs = spec.InputFiles.ToArray();
         var terminal = "Succeeded";
         void Save() => AtomicFile.WriteAllText(reportPath, System.Text.Json.JsonSerializer.Serialize(
-            new Office3.Contracts.ConversionPipelineResult(id, terminal, results, reportPath),
+            new ConversionPipelineResult(id, terminal, results, reportPath),
             new System.Text.Json.JsonSerializerOptions(DesktopTaskImport.JsonOptions) { WriteIndented = true }));
         for (var index = 0; index < spec.Steps.Count; index++)
         {
@@ -362,7 +362,7 @@ public static class ConversionPipeline
                     continue;
                 }
                 var request = step.ToRequest(stepInputs, StepDirectory(spec, index));
-                if (resume && request.OutputPolicy == OutputPathPolicy.FailIfExists)
+                if (resume && request.OutputPolicy == OutputPathPolicy.Reject)
                 {
                     // The policy is changed on the step's JSON and the spec is rebuilt, because
                     // ToRequest here takes only inputs and a directory.
@@ -384,8 +384,8 @@ public static class ConversionPipeline
                         LegacyBridgeLocator.FindDefault() ?? throw new FileNotFoundException("Worker not found."), p, t))
                     : (r, p, t) => new ConversionEngine().ConvertAsync(r, p, t));
                 progress?.Report($"Pipeline step {index + 1}/{spec.Steps.Count}: {request.Operation}.");
-                var batch = await new BatchConversionRunner().RunAsync(request, stepExecutor, progress, finalize: true,
-                    requiresEmbeddedWorker: useWorker, maxConcurrency: step.MaxConcurrency ?? 1,
+                var batch = await new BatchConversionRunner().RunAsync(request, stepExecutor, progress,
+                    usedWorkerProcess: useWorker, maxConcurrency: step.MaxConcurrency ?? 1,
                     cancellationToken: token,
                     transientRetries: step.TransientRetries ?? 0,
                     consecutiveFailureLimit: step.ConsecutiveFailureLimit ?? 0).ConfigureAwait(false);
@@ -428,12 +428,12 @@ public static class ConversionPipeline
         }
         Save();
         safe.Finish(terminal, reportPath);
-        return new Office3.Contracts.ConversionPipelineResult(id, terminal, results, reportPath);
+        return new ConversionPipelineResult(id, terminal, results, reportPath);
     }
 
     private static string[] ExpandOutputs(IReadOnlyList<string> outputs, PerPageOcrOptions? perPage)
         => outputs.SelectMany(path => perPage is not null
-            ? new[] { Path.Combine(path, PdfPerPageOcrRunner.Load(path).Operation == ConversionOperation.PdfPerPageTextOcr ? "document.txt" : "document.pdf") }
+            ? new[] { Path.Combine(path, PdfPerPageOcrRunner.Load(path).Operation == ConversionOperation.PdfOcrText ? "document.txt" : "document.pdf") }
             : Directory.Exists(path) ? Directory.GetFiles(path, "*", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToArray()
             : new[] { path }).ToArray();
 
@@ -498,51 +498,51 @@ public static class ConversionPipeline
     /// </summary>
     internal static string[] OutputExtensions(ConversionOperation operation) => operation switch
     {
-        ConversionOperation.DocumentToJsonHtmlTextPng => [".json", ".html", ".txt", ".png"],
-        ConversionOperation.PdfMerge
-            or ConversionOperation.DocumentToPdf or ConversionOperation.ImageToPdf
-            or ConversionOperation.MultiImageToPdf or ConversionOperation.SwfToPdf
-            or ConversionOperation.WordToPdf or ConversionOperation.WordMhtHtmlToPdf
-            or ConversionOperation.ExcelToPdf or ConversionOperation.WordHtmlToPdf
+        ConversionOperation.ComparePdf => [".json", ".html", ".txt", ".png"],
+        ConversionOperation.MergePdf
+            or ConversionOperation.ImagesToPdf or ConversionOperation.BurstPdf
+            or ConversionOperation.ExtractPages or ConversionOperation.NUpPdf
+            or ConversionOperation.WordToPdf or ConversionOperation.CropPdfMargins
+            or ConversionOperation.ExcelToPdf or ConversionOperation.EditPdfBookmarks
             or ConversionOperation.PowerPointToPdf
-            or ConversionOperation.WordRtfToPdf or ConversionOperation.ExcelRtfToPdf
-            or ConversionOperation.PdfToWordDocumentPng
-            or ConversionOperation.OdtOdpToPdf or ConversionOperation.MarkdownHtmlToPdf
-            or ConversionOperation.VisioToPdf or ConversionOperation.MassTextToPdf
-            or ConversionOperation.PublisherToPdf or ConversionOperation.MobiChmToPdf
-            or ConversionOperation.HtmlDocumentToPdf or ConversionOperation.PdfDocxMergeToPdf
-            or ConversionOperation.PdfToWordDocumentPngV2 or ConversionOperation.TextDocumentMergeToPdf
-            or ConversionOperation.DocumentDocxMergeToDocx or ConversionOperation.HtmlDocxMergeToDocx
-            or ConversionOperation.ImageDocumentMergeToPdf or ConversionOperation.ImageToWord
-            or ConversionOperation.ImageToExcel or ConversionOperation.ImageToPowerPoint
-            or ConversionOperation.PdfCorrectionLayers or ConversionOperation.PdfToG4Tiff
-            or ConversionOperation.PdfBookletImpose => [".pdf"],
-        ConversionOperation.PdfToBmp or ConversionOperation.PdfToGif or
-            ConversionOperation.TiffToBmp or ConversionOperation.TiffToGif or
-            ConversionOperation.PptToBmp or ConversionOperation.PptToGif or
-            ConversionOperation.PdfToPsd or ConversionOperation.PdfToSwf
-            or ConversionOperation.WordLinesToPng or ConversionOperation.ExcelRowsToPng => [".png"],
-        ConversionOperation.PdfToJpg or ConversionOperation.TiffToJpeg or
-            ConversionOperation.PdfToWordDocumentJpg or ConversionOperation.PptToJpg
-            or ConversionOperation.SwfToJpg
-            or ConversionOperation.JpegXlAvifDecode or ConversionOperation.HtmlSnapshotJpg => [".jpg"],
-        ConversionOperation.PdfToWordDocumentBmp or ConversionOperation.ImageBmpResize or
-            ConversionOperation.DocumentImagesToBmp
-            or ConversionOperation.ImageWatermarkPngBmp => [".bmp"],
-        ConversionOperation.TiffToG3Tiff or ConversionOperation.TiffToG4Tiff
-            or ConversionOperation.JpegXlAvifEncode =>
+            or ConversionOperation.EditPdfMetadata or ConversionOperation.ImportPdfAttachments
+            or ConversionOperation.FlattenPdfForms
+            or ConversionOperation.AddPdfAnnotations or ConversionOperation.FillPdfForm
+            or ConversionOperation.RasterRedactPdf or ConversionOperation.NumberPdfPages
+            or ConversionOperation.ComposePdfPages or ConversionOperation.OrganizePdfPages
+            or ConversionOperation.EncryptPdf or ConversionOperation.DecryptPdf
+            or ConversionOperation.CompressPdf or ConversionOperation.OptimizePdf
+            or ConversionOperation.CleanPdfPages or ConversionOperation.CreatePdfTableOfContents
+            or ConversionOperation.EditPdfPageLabels or ConversionOperation.RotatePdfPages
+            or ConversionOperation.DeletePdfPages or ConversionOperation.WatermarkPdf
+            or ConversionOperation.PdfOcrSearchablePdf
+            or ConversionOperation.ImageOcrSearchablePdf => [".pdf"],
+        ConversionOperation.PdfToPng or ConversionOperation.PdfRegionToPng or
+            ConversionOperation.ImageToPng or ConversionOperation.ImageStitchHorizontal or
+            ConversionOperation.ImageContactSheetPng or ConversionOperation.DocToPng or
+            ConversionOperation.XlsToPng
+            or ConversionOperation.PptToPng => [".png"],
+        ConversionOperation.PdfToJpg or ConversionOperation.PdfRegionToJpg or
+            ConversionOperation.ImageToJpg or ConversionOperation.PptToJpg
+            or ConversionOperation.ImageStitchVertical
+            or ConversionOperation.ImageContactSheetPdf or ConversionOperation.DocToJpg or ConversionOperation.XlsToJpg => [".jpg"],
+        ConversionOperation.ImageToBmp or ConversionOperation.DocToBmp or
+            ConversionOperation.XlsToBmp
+            or ConversionOperation.PptToBmp => [".bmp"],
+        ConversionOperation.PdfToTiff or ConversionOperation.ImageToTiff
+            or ConversionOperation.ImageTiffAssembly =>
             [".tif"],
-        ConversionOperation.PdfToPowerPointEditableText or ConversionOperation.ImageToEditableText
-            or ConversionOperation.PdfImageOcr or ConversionOperation.PdfBoxOcr or ConversionOperation.PdfToTextOcr
-            or ConversionOperation.PdfBarcodeOcr or ConversionOperation.PdfPerPageTextOcr => [".txt"],
-        ConversionOperation.WordDocxMerge or ConversionOperation.WordDocxProperties =>
+        ConversionOperation.PdfToText or ConversionOperation.PdfOcrText
+            or ConversionOperation.ImageOcrText or ConversionOperation.WordToTxt or ConversionOperation.ExcelToCsv
+            or ConversionOperation.PptToPptx or ConversionOperation.DocxToDoc => [".txt"],
+        ConversionOperation.PdfToDocx or ConversionOperation.PdfOcrDocx =>
             [".docx"],
-        ConversionOperation.WordDocMerge or ConversionOperation.WordDocLegacyTransform => [".doc"],
-        ConversionOperation.ExcelXlsxMerge or ConversionOperation.ExcelXlsxClean => [".xlsx"],
-        ConversionOperation.ExcelXlsMerge => [".xls"],
-        ConversionOperation.ExcelToCsv => [".csv", ".xlsx"],
-        ConversionOperation.DocxRtfMerge or ConversionOperation.XlsxRtfMerge
-            or ConversionOperation.OfflineEpubToRtf => [".rtf"],
+        ConversionOperation.PdfToLegacyDoc or ConversionOperation.PdfToDoc => [".doc"],
+        ConversionOperation.PdfToXlsx => [".xlsx"],
+        ConversionOperation.PdfToXls => [".xls"],
+        ConversionOperation.ExtractPdfTables => [".csv", ".xlsx"],
+        ConversionOperation.WordToRtf or ConversionOperation.XlsxToXls
+            or ConversionOperation.PptxToPpt => [".rtf"],
         _ => throw new NotSupportedException($"{operation} can be a final step, but its output types cannot be preflighted for chaining.")
     };
 }

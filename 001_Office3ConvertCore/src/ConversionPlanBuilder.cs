@@ -29,7 +29,7 @@ public static class ConversionPlanBuilder
             var blockedOutput = outputs.FirstOrDefault(output => !output.IsCompatible);
             // Skip applies to the whole item: one existing output is enough to skip it, even when
             // its other outputs are new.
-            var wouldSkipExisting = itemRequest.OutputPolicy == OutputPathPolicy.Skip &&
+            var wouldSkipExisting = itemRequest.OutputPolicy == OutputPathPolicy.SkipExisting &&
                                     outputs.Any(output => output.Exists);
             // Item numbers are one-based, so the third resolved input is item 3. Blocked outranks
             // Skip, and the reason comes from the first incompatible output only.
@@ -104,28 +104,28 @@ public static class ConversionPlanBuilder
                 {
                     PredictFile(request, GetMergeOutputName(request), occupied)
                 };
-            case ConversionOperation.StitchImages:
-            case ConversionOperation.StitchPowerPointSlides:
+            case ConversionOperation.ImageStitchHorizontal:
+            case ConversionOperation.ImageStitchVertical:
                 return PredictStitch(request, occupied);
-            case ConversionOperation.ComposeImageContactSheetPdf:
-            case ConversionOperation.ComposeImageContactSheetImages:
+            case ConversionOperation.ImageContactSheetPdf:
+            case ConversionOperation.ImageContactSheetPng:
                 return PredictContactSheet(request, occupied);
-            case ConversionOperation.ComposeImagesPdf:
+            case ConversionOperation.ImagesToPdf:
                 return new[]
                 {
                     PredictFile(request, ImagePdfBuilder.GetOutputFileName(request), occupied)
                 };
-            case ConversionOperation.SplitPdf:
+            case ConversionOperation.BurstPdf:
                 return new[]
                 {
                     PredictDirectory(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_pages", occupied)
                 };
-            case ConversionOperation.ComparePdfPages:
+            case ConversionOperation.ComparePdf:
                 return new[]
                 {
                     PredictDirectory(request, "pdf-comparison", occupied)
                 };
-            case ConversionOperation.ComposePdfNUp:
+            case ConversionOperation.NUpPdf:
                 return new[]
                 {
                     PredictFile(
@@ -135,7 +135,7 @@ public static class ConversionPlanBuilder
                             : EnsureExtension(request.OutputFileName, ".pdf"),
                         occupied)
                 };
-            case ConversionOperation.CropPdf:
+            case ConversionOperation.CropPdfMargins:
                 return new[]
                 {
                     PredictFile(
@@ -143,8 +143,8 @@ public static class ConversionPlanBuilder
                         PathHelpers.SafeFileStem(request.InputFiles[0]) + "_cropped.pdf",
                         occupied)
                 };
-            case ConversionOperation.ExportPdfImageXObjects:
-            case ConversionOperation.ExportPdfImageOccurrences:
+            case ConversionOperation.PdfRegionToPng:
+            case ConversionOperation.PdfRegionToJpg:
                 return new[]
                 {
                     PredictDirectory(request, PdfRegionImageExporter.FolderName(request), occupied)
@@ -157,17 +157,17 @@ public static class ConversionPlanBuilder
                         PathHelpers.SafeFileStem(request.InputFiles[0]) + "_with_attachments.pdf",
                         occupied)
                 };
-            case ConversionOperation.ExportPdfToTiff:
+            case ConversionOperation.PdfToTiff:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".tif", occupied)
                 };
-            case ConversionOperation.FlattenPdf:
+            case ConversionOperation.FlattenPdfForms:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_flattened.pdf", occupied)
                 };
-            case ConversionOperation.AnnotatePdf:
+            case ConversionOperation.AddPdfAnnotations:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_annotated.pdf", occupied)
@@ -177,12 +177,12 @@ public static class ConversionPlanBuilder
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_filled.pdf", occupied)
                 };
-            case ConversionOperation.RedactPdfByRaster:
+            case ConversionOperation.RasterRedactPdf:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_redacted.pdf", occupied)
                 };
-            case ConversionOperation.UpdatePdfMetadata:
+            case ConversionOperation.EditPdfMetadata:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_metadata.pdf", occupied)
@@ -192,12 +192,12 @@ public static class ConversionPlanBuilder
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_bookmarks.pdf", occupied)
                 };
-            case ConversionOperation.AddPdfPageNumbers:
+            case ConversionOperation.NumberPdfPages:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_numbered.pdf", occupied)
                 };
-            case ConversionOperation.ComposePdfDocuments:
+            case ConversionOperation.ComposePdfPages:
                 return new[]
                 {
                     PredictFile(
@@ -207,12 +207,12 @@ public static class ConversionPlanBuilder
                             : EnsureExtension(request.OutputFileName, ".pdf"),
                         occupied)
                 };
-            case ConversionOperation.OrganizePdf:
+            case ConversionOperation.OrganizePdfPages:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_organized.pdf", occupied)
                 };
-            case ConversionOperation.ExtractPdfPages:
+            case ConversionOperation.ExtractPages:
                 return new[]
                 {
                     PredictFile(
@@ -221,12 +221,12 @@ public static class ConversionPlanBuilder
                         "_pages_" + NormalizePageRangeForName(request.PageRange) + ".pdf",
                         occupied)
                 };
-            case ConversionOperation.ProtectPdf:
+            case ConversionOperation.EncryptPdf:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_encrypted.pdf", occupied)
                 };
-            case ConversionOperation.UnlockPdf:
+            case ConversionOperation.DecryptPdf:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_decrypted.pdf", occupied)
@@ -241,12 +241,12 @@ public static class ConversionPlanBuilder
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_optimized.pdf", occupied)
                 };
-            case ConversionOperation.CleanPdf:
+            case ConversionOperation.CleanPdfPages:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_cleaned.pdf", occupied)
                 };
-            case ConversionOperation.GeneratePdfTableOfContents:
+            case ConversionOperation.CreatePdfTableOfContents:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_toc.pdf", occupied)
@@ -256,7 +256,7 @@ public static class ConversionPlanBuilder
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_labels.pdf", occupied)
                 };
-            case ConversionOperation.ExportPdfAttachments:
+            case ConversionOperation.ExtractPdfAttachments:
                 return new[]
                 {
                     PredictDirectory(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_attachments", occupied)
@@ -272,37 +272,37 @@ public static class ConversionPlanBuilder
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_tables.csv", occupied),
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_tables.xlsx", occupied)
                 };
-            case ConversionOperation.ExtractPdfText:
+            case ConversionOperation.PdfToText:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".txt", occupied)
                 };
-            case ConversionOperation.OcrPdfToText:
+            case ConversionOperation.PdfOcrText:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_ocr.txt", occupied)
                 };
-            case ConversionOperation.OcrPdfToPdfA:
+            case ConversionOperation.PdfOcrSearchablePdf:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_searchable.pdf", occupied)
                 };
-            case ConversionOperation.OcrPdfToDocx:
+            case ConversionOperation.PdfOcrDocx:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_ocr.docx", occupied)
                 };
-            case ConversionOperation.OcrImageToText:
+            case ConversionOperation.ImageOcrText:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_ocr.txt", occupied)
                 };
-            case ConversionOperation.OcrImageToPdf:
+            case ConversionOperation.ImageOcrSearchablePdf:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_searchable.pdf", occupied)
                 };
-            case ConversionOperation.RotatePdf:
+            case ConversionOperation.RotatePdfPages:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_rotated.pdf", occupied)
@@ -320,42 +320,42 @@ public static class ConversionPlanBuilder
                         PathHelpers.SafeFileStem(request.InputFiles[0]) + "_watermarked.pdf",
                         occupied)
                 };
-            case ConversionOperation.ExportPdfToPng:
+            case ConversionOperation.PdfToPng:
                 return new[]
                 {
                     PredictDirectory(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_png_pages", occupied)
                 };
-            case ConversionOperation.ExportPdfToJpeg:
+            case ConversionOperation.PdfToJpg:
                 return new[]
                 {
                     PredictDirectory(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + "_jpg_pages", occupied)
                 };
-            case ConversionOperation.ConvertPdfToWord:
+            case ConversionOperation.PdfToDocx:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".docx", occupied)
                 };
-            case ConversionOperation.ConvertWordToDoc:
+            case ConversionOperation.PdfToLegacyDoc:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".doc", occupied)
                 };
-            case ConversionOperation.ConvertPdfToExcel:
+            case ConversionOperation.PdfToXlsx:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".xlsx", occupied)
                 };
-            case ConversionOperation.ConvertRtfToDoc:
+            case ConversionOperation.PdfToDoc:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".doc", occupied)
                 };
-            case ConversionOperation.ConvertExcelToXls:
+            case ConversionOperation.PdfToXls:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".xls", occupied)
                 };
-            case ConversionOperation.ExtractMessageNoteToTxt:
+            case ConversionOperation.DocxToDoc:
                 return new[]
                 {
                     PredictFile(
@@ -363,16 +363,16 @@ public static class ConversionPlanBuilder
                         PathHelpers.SafeFileStem(request.InputFiles[0]) + "_notes.txt",
                         occupied)
                 };
-            case ConversionOperation.ConvertWordToTxt:
-            case ConversionOperation.ConvertPowerPointToTxt:
-            case ConversionOperation.ConvertOdtToTxt:
+            case ConversionOperation.WordToTxt:
+            case ConversionOperation.PptToPptx:
+            case ConversionOperation.ExcelToCsv:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".txt", occupied)
                 };
-            case ConversionOperation.ConvertWordToRtf:
-            case ConversionOperation.ConvertPowerPointToRtf:
-            case ConversionOperation.ConvertOdtToRtf:
+            case ConversionOperation.WordToRtf:
+            case ConversionOperation.PptxToPpt:
+            case ConversionOperation.XlsxToXls:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".rtf", occupied)
@@ -398,30 +398,30 @@ public static class ConversionPlanBuilder
 
         switch (request.Operation)
         {
-            case ConversionOperation.ConvertExcelToSwf:
+            case ConversionOperation.PdfToSwf:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".swf", occupied)
                 };
-            case ConversionOperation.ConvertImageToPng:
+            case ConversionOperation.ImageToPng:
                 return PredictImageOutputs(request, ImageOutputFormat.Png, ".png", occupied);
-            case ConversionOperation.ConvertImageToJpeg:
+            case ConversionOperation.ImageToJpg:
                 return PredictImageOutputs(request, ImageOutputFormat.Jpeg, ".jpg", occupied);
-            case ConversionOperation.ConvertImageToBmp:
+            case ConversionOperation.ImageToBmp:
                 return PredictImageOutputs(request, ImageOutputFormat.Bmp, ".bmp", occupied);
-            case ConversionOperation.ConvertImageToTiff:
+            case ConversionOperation.ImageToTiff:
                 return PredictImageOutputs(request, ImageOutputFormat.Tiff, ".tif", occupied);
-            case ConversionOperation.AssembleImageTiff:
+            case ConversionOperation.ImageTiffAssembly:
                 return PredictTiffAssembly(request, occupied);
-            case ConversionOperation.ConvertWordToPdf:
-            case ConversionOperation.ConvertExcelToPdf:
-            case ConversionOperation.ConvertPowerPointToPdf:
+            case ConversionOperation.WordToPdf:
+            case ConversionOperation.ExcelToPdf:
+            case ConversionOperation.PowerPointToPdf:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".pdf", occupied)
                 };
-            case ConversionOperation.ConvertWordToHtml:
-            case ConversionOperation.ConvertExcelToHtml:
+            case ConversionOperation.DocToDocx:
+            case ConversionOperation.XlsToXlsx:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".html", occupied)
@@ -503,7 +503,7 @@ public static class ConversionPlanBuilder
         var action = request.OutputPolicy switch
         {
             OutputPathPolicy.Overwrite when exists => "Overwrite",
-            OutputPathPolicy.Skip when exists => "Skip",
+            OutputPathPolicy.SkipExisting when exists => "Skip",
             _ => "Create"
         };
         var toolPath = ToolPathPolicy.Assess(request, path, kind);

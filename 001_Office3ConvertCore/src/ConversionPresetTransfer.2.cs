@@ -104,7 +104,7 @@ public static class ConversionPresetTransfer
         // reads the file.
         fixture["inputFiles"] = new JsonArray(JsonValue.Create(Path.Combine(Path.GetTempPath(), "office3-preset-parameter-check.pdf")));
         var task = JsonSerializer.Deserialize<ConversionTaskSpec>(fixture.ToJsonString(), Options)!;
-        ConversionRequestBoundaryValidator.Validate(task.ToRequest(outputDirectory: null, toolsDirectory: null));
+        ConversionRequestBoundaryValidator.Validate(task.ToRequest(outputDirectory: null));
     }
 
     public static string Export(

@@ -36,7 +36,7 @@ public static class DeliveryManifestSignature
             // Windows user.
             byte[] protectedBlob = System.Security.Cryptography.ProtectedData.Protect(privateBlob, KeyEntropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
             var secret = new ProtectedKey(1, Protection, fingerprint, Convert.ToBase64String(protectedBlob));
-            token.ThrowIfCancellationRequested(); using var tx = new ConversionOutputTransaction(directory, OutputPathPolicy.FailIfExists, []);
+            token.ThrowIfCancellationRequested(); using var tx = new ConversionOutputTransaction(directory, OutputPathPolicy.Reject, []);
             string privateTemp = Path.Combine(tx.StagingDirectory, Path.GetFileName(privatePath)), publicTemp = Path.Combine(tx.StagingDirectory, Path.GetFileName(publicPath));
             AtomicFile.WriteAllText(privateTemp, System.Text.Json.JsonSerializer.Serialize(secret, Json)); AtomicFile.WriteAllText(publicTemp, System.Text.Json.JsonSerializer.Serialize(key, Json));
             // Both files are committed together by one transaction, so a cancellation before
@@ -48,7 +48,7 @@ public static class DeliveryManifestSignature
     }
 
 
-    public static DeliverySignatureExport Sign(string manifestPath, string deliveryRoot, string privateKeyPath, string signaturePath, OutputPathPolicy policy = OutputPathPolicy.AutoRename, System.Threading.CancellationToken token = default)
+    public static DeliverySignatureExport Sign(string manifestPath, string deliveryRoot, string privateKeyPath, string signaturePath, OutputPathPolicy policy = OutputPathPolicy.UniqueName, System.Threading.CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested(); manifestPath = SafePath(manifestPath); deliveryRoot = SafePath(deliveryRoot); privateKeyPath = SafePath(privateKeyPath); signaturePath = SafePath(signaturePath);
         OutsideDelivery(privateKeyPath, deliveryRoot);
@@ -78,13 +78,13 @@ public static class DeliveryManifestSignature
             byte[] manifestBytes = ReadBytes(manifest, token);
             byte[] signature = rsa.SignHash(SigningHash(manifestBytes), System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
             var model = new DeliverySignature(1, Algorithm, fingerprint, manifestBytes.Length, Hash(manifestBytes), Convert.ToBase64String(signature));
-            // With FailIfExists, an existing signature is reported as skipped (true) instead of
+            // With SkipExisting, an existing signature is reported as skipped (true) instead of
             // throwing. A race at commit ends the same way.
-            token.ThrowIfCancellationRequested(); if (policy == OutputPathPolicy.FailIfExists && File.Exists(signaturePath)) return new DeliverySignatureExport(signaturePath, fingerprint, true);
+            token.ThrowIfCancellationRequested(); if (policy == OutputPathPolicy.SkipExisting && File.Exists(signaturePath)) return new DeliverySignatureExport(signaturePath, fingerprint, true);
             using var tx = new ConversionOutputTransaction(Path.GetDirectoryName(signaturePath)!, policy, forbidden); string temp = Path.Combine(tx.StagingDirectory, Path.GetFileName(signaturePath));
             AtomicFile.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(model, Json)); SafePath(signaturePath); token.ThrowIfCancellationRequested();
             try { return new DeliverySignatureExport(tx.Commit([temp]).Single(), fingerprint, false); }
-            catch (OutputAlreadyExistsException) when (policy == OutputPathPolicy.FailIfExists) { return new DeliverySignatureExport(signaturePath, fingerprint, true); }
+            catch (OutputAlreadyExistsException) when (policy == OutputPathPolicy.SkipExisting) { return new DeliverySignatureExport(signaturePath, fingerprint, true); }
         }
         finally { if (privateBlob != null) Array.Clear(privateBlob, 0, privateBlob.Length); }
     }

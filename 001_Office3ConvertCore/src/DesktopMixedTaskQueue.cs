@@ -166,11 +166,10 @@ public static class DesktopMixedTaskQueue
                     run.Request,
                     governed,
                     progress,
-                    resumeFromHistory: true,
-                    useWorkerProcess: run.UseWorker,
+                    usedWorkerProcess: run.UseWorker,
                     maxConcurrency: run.MaxConcurrency,
                     control: control,
-                    inputPasswords: files =>
+                    inputPasswordResolver: files =>
                     {
                         string? inputPassword;
                         // A password is only looked up for single-file requests; combined inputs
@@ -180,7 +179,7 @@ public static class DesktopMixedTaskQueue
                             ? inputPassword
                             : null;
                     },
-                    inputs: run.Inputs,
+                    batchInputs: run.Inputs,
                     transientRetries: run.TransientRetries,
                     consecutiveFailureLimit: run.ConsecutiveFailureLimit,
                     cancellationToken: cancellationToken)

@@ -177,7 +177,7 @@ public sealed class DesktopScheduler
         using var guard = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         // The limit is 10 × 1024 × 1024 = 10,485,760 bytes.
         if (guard.Length > 10 * 1024 * 1024) throw new InvalidDataException(UiText.T("定时任务文件最多10MiB。"));
-        var preview = DesktopTaskImport.Read(path, validate: request => { ValidateEligible(request); authorize?.Invoke(request); });
+        var preview = DesktopTaskImport.Read(path, authorize: request => { ValidateEligible(request); authorize?.Invoke(request); });
         return new(preview, ConversionInputFingerprint.Capture(path).Sha256);
     }
 
@@ -236,7 +236,7 @@ public sealed class DesktopScheduler
             item.RelativeInputPath is null ? null : [item.RelativeInputPath])).ToArray();
         // The licence is re-demanded for every item, so a registration lost mid-batch stops the
         // remaining conversions.
-        var result = await new BatchConversionRunner().RunAsync(request, new((item, progress, cancellation) => { new ProductPermissionService().DemandFeature(ProductFeature.DesktopSchedules); ProductPermissionService.DemandCurrent(item); return new LegacyBridgeClient().ConvertAsync(item, worker!, progress, cancellation); }), cancellationToken: token, crossFileConcurrency: true, maximumConcurrency: preview.Task.MaxConcurrency ?? 1, inputs: batchInputs, transientRetries: preview.Task.TransientRetries ?? 0, consecutiveFailureLimit: preview.Task.ConsecutiveFailureLimit ?? 0);
+        var result = await new BatchConversionRunner().RunAsync(request, new((item, progress, cancellation) => { new ProductPermissionService().DemandFeature(ProductFeature.DesktopSchedules); ProductPermissionService.DemandCurrent(item); return new LegacyBridgeClient().ConvertAsync(item, worker!, progress, cancellation); }), cancellationToken: token, maxConcurrency: preview.Task.MaxConcurrency ?? 1, batchInputs: batchInputs, transientRetries: preview.Task.TransientRetries ?? 0, consecutiveFailureLimit: preview.Task.ConsecutiveFailureLimit ?? 0);
         var reports = BatchReportWriter.Write(request.OutputDirectory, result); ConversionHistoryStore.Append(result, reports);
         // A partial batch throws with its report path, which makes the pump disable the plan while
         // still reporting.

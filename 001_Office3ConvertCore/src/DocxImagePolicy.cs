@@ -13,12 +13,12 @@ namespace Office3Convert.Core;
 /// </summary>
 public static class DocxImagePolicy
 {
-    public static bool Supports(ConversionOperation operation)=>operation is ConversionOperation.PdfToDocx or ConversionOperation.ImageToDocx;
+    public static bool Supports(ConversionOperation operation)=>operation is ConversionOperation.PdfToDocx or ConversionOperation.PdfOcrDocx;
     public static void Validate(ConversionRequest request)
     {
         var options=request.DocxImageOptions;
         if(options is null)return;
-        if(!Supports(request.Operation)||request.DocxLayoutMode!=DocxLayoutMode.EditableText)throw new ArgumentException(UiText.T("图片策略只用于Editable DOCX输出。"));
+        if(!Supports(request.Operation)||request.DocxLayoutMode!=DocxLayoutMode.TextPriority)throw new ArgumentException(UiText.T("图片策略只用于Editable DOCX输出。"));
         ValidateOptions(options);
     }
     public static void ValidateOptions(DocxImageOptions options)

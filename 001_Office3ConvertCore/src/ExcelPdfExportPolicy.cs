@@ -9,10 +9,10 @@ public static class ExcelPdfExportPolicy
     /// <summary>
     /// Image exports count too, since print settings shape the pages they render.
     /// </summary>
-    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.ConvertToPdf or
-        ConversionOperation.ExportSlidesToPng or
-        ConversionOperation.ExportSlidesToJpeg or
-        ConversionOperation.ExportPdfToPng;
+    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.ExcelToPdf or
+        ConversionOperation.XlsToPng or
+        ConversionOperation.XlsToJpg or
+        ConversionOperation.XlsToBmp;
 
     public static void Validate(ConversionRequest request)
     {

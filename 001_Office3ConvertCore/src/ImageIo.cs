@@ -21,7 +21,7 @@ internal sealed class GifFrameComposer {
   private byte[] _restore;
   private GifFrameInfo _pending;
   private int _nextFrame;
-  internal static bool AppliesTo(ConversionOperation operation) => ImageTransform.Supports(operation) || ImageContactSheetBuilder.Supports(operation) || ImageStitchBuilder.Supports(operation) || operation is ConversionOperation.ExtractImage or ConversionOperation.ExtractGifFrame or ConversionOperation.AssessAccessibility;
+  internal static bool AppliesTo(ConversionOperation operation) => ImageTransform.Supports(operation) || ImageContactSheetBuilder.Supports(operation) || ImageStitchBuilder.Supports(operation) || operation is ConversionOperation.ImagesToPdf or ConversionOperation.ImageOcrText or ConversionOperation.ImageOcrSearchablePdf;
   internal static bool IsGifInput(string path) {
     // A .gif extension is accepted without reading the file; otherwise the first six bytes must be
     // a GIF signature, and a short file counts as not GIF.

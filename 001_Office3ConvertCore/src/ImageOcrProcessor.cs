@@ -36,8 +36,8 @@ public sealed class ImageOcrProcessor
             request.OcrLanguage,
             request.OcrEnginePreference,
             _toolRunner);
-        bool pdf = request.Operation == ConversionOperation.ImagesToSearchablePdf;
-        if (!pdf && request.Operation != ConversionOperation.ImagesToText)
+        bool pdf = request.Operation == ConversionOperation.ImageOcrSearchablePdf;
+        if (!pdf && request.Operation != ConversionOperation.ImageOcrText)
             throw new InvalidOperationException("This processor requires an image OCR operation.");
         // The frame count is read once up front so the page range is resolved against it and each
         // later reopen can be checked for a changed file.
@@ -87,7 +87,7 @@ public sealed class ImageOcrProcessor
             double mean = engine.ProvidesConfidenceScores && words.Length > 0 ? words.Average(word => word.Confidence) : 0;
             // A page is dropped only for PDF output, under the remove policy, when preprocessing
             // flagged it blank and recognition also found no words.
-            bool removed = pdf && request.OcrBlankPagePolicy == OcrBlankPagePolicy.RemoveBlankPages &&
+            bool removed = pdf && request.OcrBlankPagePolicy == OcrBlankPagePolicy.RemoveConfirmed &&
                 preprocessed.BlankCandidate && words.Length == 0;
             var metrics = new OcrPageQualityMetrics(frame.PageNumber, false, true,
                 words.Length, mean, engine.ProvidesConfidenceScores

@@ -93,7 +93,7 @@ namespace Office3Convert.Core
                         // Transparency is composited onto white, so two images that differ only in
                         // fully transparent pixels produce the same thumbnail.
                         var thumb = ImageJpegBackground.Composite(ImageTransform.Apply(normalized,
-                            new ImageTransformOptions { Mode = ImageResizeMode.Fill, Width = ThumbnailSize, Height = ThumbnailSize }, token),
+                            new ImageTransformOptions { Mode = ImageResizeMode.Exact, Width = ThumbnailSize, Height = ThumbnailSize }, token),
                             "#FFFFFF", token);
                         var bytes = new byte[ThumbnailSize * ThumbnailSize * 4];
                         thumb.CopyPixels(bytes, ThumbnailSize * 4, 0);

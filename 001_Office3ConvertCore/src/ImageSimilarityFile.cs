@@ -8,4 +8,4 @@ public sealed record ImageSimilarityFile(
     int Width,
     int Height,
     int FrameCount,
-    string? Issue);
+    string? Issue = null);

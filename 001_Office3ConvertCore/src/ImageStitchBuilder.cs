@@ -14,7 +14,7 @@ public sealed record ImageStitchLayout(int Width, int Height, IReadOnlyList<Imag
 public static class ImageStitchBuilder
 {
     public const long MaximumCanvasPixels = 16_000_000;
-    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.ImageStitchPng or ConversionOperation.ImageStitchJpeg;
+    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.ImageStitchHorizontal or ConversionOperation.ImageStitchVertical;
 
     public static void ValidateOptions(ImageStitchOptions options)
     {
@@ -42,7 +42,7 @@ public static class ImageStitchBuilder
 
     public static string OutputFileName(ConversionRequest request)
     {
-        string expected = request.Operation == ConversionOperation.ImageStitchJpeg ? ".jpg" : ".png", name = string.IsNullOrWhiteSpace(request.OutputFileName) ? "stitched" : request.OutputFileName!;
+        string expected = request.Operation == ConversionOperation.ImageStitchVertical ? ".jpg" : ".png", name = string.IsNullOrWhiteSpace(request.OutputFileName) ? "stitched" : request.OutputFileName!;
         OutputNameValidator.ValidateOptionalLeaf(name, "output file name");
         string extension = Path.GetExtension(name);
         if (extension.Length != 0 && !extension.Equals(expected, StringComparison.OrdinalIgnoreCase)) throw new ArgumentException(UiText.T("拼接输出名称后缀须与所选PNG/JPEG操作一致。"));
@@ -107,7 +107,7 @@ public static class ImageStitchBuilder
             {
                 token.ThrowIfCancellationRequested();
                 // Frame numbers in cells are 1-based, while the reader takes 0-based indexes.
-                BitmapSource resized = ImageTransform.Apply(ImageMetadataPolicy.PreviewDisplay(reader.ReadFrame(cell.FrameNumber - 1, token, MaximumCanvasPixels).Bitmap, reader.ColorContextsForPreview(cell.FrameNumber - 1)), new() { Mode = ImageResizeMode.ExactStretch, Width = cell.Width, Height = cell.Height }, token);
+                BitmapSource resized = ImageTransform.Apply(ImageMetadataPolicy.PreviewDisplay(reader.ReadFrame(cell.FrameNumber - 1, token, MaximumCanvasPixels).Bitmap, reader.ColorContextsForPreview(cell.FrameNumber - 1)), new() { Mode = ImageResizeMode.Exact, Width = cell.Width, Height = cell.Height }, token);
                 byte[] pixels = new byte[checked(cell.Width * cell.Height * 4)]; resized.CopyPixels(pixels, cell.Width * 4, 0);
                 // Rows are copied one at a time because the cell stride differs from the canvas
                 // stride; the layout keeps every cell inside the canvas.
@@ -117,7 +117,7 @@ public static class ImageStitchBuilder
         }
         BitmapSource stitched = BitmapSource.Create(layout.Width, layout.Height, 96, 96, PixelFormats.Bgra32, null, canvas, stride); stitched.Freeze();
         BitmapEncoder encoder;
-        if (request.Operation == ConversionOperation.ImageStitchJpeg)
+        if (request.Operation == ConversionOperation.ImageStitchVertical)
         {
             // JPEG has no alpha, so transparent areas are composited onto the chosen background
             // color before encoding.

@@ -30,7 +30,7 @@ public static class ImageTiffAssemblyBuilder
         // Multi-frame TIFF is a derived artifact, not a reversible document
         // conversion. Reject incompatible UI state instead of laundering it
         // into a low-fidelity re-encoding.
-        if (request.Operation != ConversionOperation.MultiFrameTiff)
+        if (request.Operation != ConversionOperation.ImageTiffAssembly)
             return;
         if (!string.IsNullOrWhiteSpace(request.PageRange))
             throw new ArgumentException(UiText.T("多图TIFF使用图片全局帧顺序，不接受PDF页范围。"));
@@ -59,7 +59,7 @@ public static class ImageTiffAssemblyBuilder
     /// </summary>
     public static ImageTiffAssemblyLayout Layout(ConversionRequest request, CancellationToken token = default)
     {
-        if (request.Operation != ConversionOperation.MultiFrameTiff)
+        if (request.Operation != ConversionOperation.ImageTiffAssembly)
             throw new ArgumentException(UiText.T("请选择多张图片合成多页TIFF操作。"));
         ValidateRequest(request);
         var sources = new List<ImageTiffAssemblySource>();
@@ -75,13 +75,13 @@ public static class ImageTiffAssemblyBuilder
                 if (!string.Equals(currentPath, source.Path, StringComparison.OrdinalIgnoreCase))
                 {
                     current?.Dispose(); current = null;
-                    current = ImageFrameReader.Open(source.Path, allowAncillaryMetadata: true);
+                    current = ImageFrameReader.Open(source.Path, true);
                     currentPath = source.Path;
                 }
                 // Source frame numbers are one-based; the reader takes zero-based indexes.
                 var frame = current.FrameDpi(source.Frame - 1);
                 // Sequence numbers start at 1 and follow read order, before any reordering.
-                sources.Add(new(sources.Count + 1, source.Path, source.Frame, source.Count, source.Width, source.Height, frame.DpiX, frame.DpiY));
+                sources.Add(new(sources.Count + 1, source.Path, source.Frame, source.Count, source.Width, source.Height, frame.X, frame.Y));
             }
         }
         finally { current?.Dispose(); }
@@ -153,7 +153,7 @@ public static class ImageTiffAssemblyBuilder
                 if (!string.Equals(currentPath, assembly.SourcePath, StringComparison.OrdinalIgnoreCase))
                 {
                     current?.Dispose(); current = null;
-                    current = ImageFrameReader.Open(assembly.SourcePath, allowAncillaryMetadata: metadata is not null);
+                    current = ImageFrameReader.Open(assembly.SourcePath, metadata is not null);
                     currentPath = assembly.SourcePath;
                 }
                 // The 16,000,000 cap matches the per-frame pixel limit in OutputDimensions.
@@ -221,11 +221,11 @@ public static class ImageTiffAssemblyBuilder
     /// </summary>
     internal static void ValidateOutput(ConversionRequest request, IReadOnlyList<string> paths)
     {
-        if (request.Operation != ConversionOperation.MultiFrameTiff)
+        if (request.Operation != ConversionOperation.ImageTiffAssembly)
             return;
         if (paths.Count != 1) throw new InvalidDataException(UiText.T("多图TIFF必须交付一份文件。"));
         var layout = Layout(request);
-        using var tiff = ImageFrameReader.Open(paths[0], allowAncillaryMetadata: true);
+        using var tiff = ImageFrameReader.Open(paths[0], true);
         if (tiff.FrameCount != layout.Frames.Count) throw new InvalidDataException(UiText.T("多图TIFF实际帧数与全局帧计划不符。"));
         for (int i = 0; i < layout.Frames.Count; i++)
         {

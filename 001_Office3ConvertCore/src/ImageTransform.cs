@@ -19,11 +19,11 @@ namespace Office3Convert.Core
 
         public static bool Supports(ConversionOperation operation)
         {
-            return operation == ConversionOperation.ConvertImageToPng ||
-                operation == ConversionOperation.ConvertImageToJpeg ||
-                operation == ConversionOperation.ConvertImageToBmp ||
-                operation == ConversionOperation.ConvertImageToTiff ||
-                operation == ConversionOperation.MergeImagesToTiff;
+            return operation == ConversionOperation.ImageToPng ||
+                operation == ConversionOperation.ImageToJpg ||
+                operation == ConversionOperation.ImageToBmp ||
+                operation == ConversionOperation.ImageToTiff ||
+                operation == ConversionOperation.ImageTiffAssembly;
         }
 
         /// <summary>
@@ -41,12 +41,12 @@ namespace Office3Convert.Core
             {
                 throw new ArgumentException(UiText.T("图片尺寸与裁切只用于图片格式转换。"));
             }
-            if (options.Tiff != null && request.Operation != ConversionOperation.ConvertImageToTiff &&
-                request.Operation != ConversionOperation.MergeImagesToTiff)
+            if (options.Tiff != null && request.Operation != ConversionOperation.ImageToTiff &&
+                request.Operation != ConversionOperation.ImageTiffAssembly)
             {
                 throw new ArgumentException(UiText.T("TIFF压缩及DPI只用于图片转TIFF或多图合成TIFF。"));
             }
-            if (options.JpegBackgroundColor != null && request.Operation != ConversionOperation.ConvertImageToJpeg)
+            if (options.JpegBackgroundColor != null && request.Operation != ConversionOperation.ImageToJpg)
             {
                 throw new ArgumentException(UiText.T("透明合成背景仅用于图片转JPEG。"));
             }
@@ -109,7 +109,7 @@ namespace Office3Convert.Core
             {
                 throw new ArgumentException(UiText.T("裁切起点须为0～16384像素。"));
             }
-            if (options.Mode == ImageResizeMode.SpecifyDimensions && (!options.Width.HasValue || !options.Height.HasValue))
+            if (options.Mode == ImageResizeMode.Exact && (!options.Width.HasValue || !options.Height.HasValue))
             {
                 throw new ArgumentException(UiText.T("指定尺寸模式须同时填写宽和高。"));
             }
@@ -173,7 +173,7 @@ namespace Office3Convert.Core
 
             var targetWidth = cropWidth;
             var targetHeight = cropHeight;
-            if (options.Mode == ImageResizeMode.SpecifyDimensions)
+            if (options.Mode == ImageResizeMode.Exact)
             {
                 targetWidth = options.Width.Value;
                 targetHeight = options.Height.Value;

@@ -36,9 +36,9 @@ internal static class LegacyOfficeFormatPolicy
     // Legacy Office image operation -> matching image-based PDF operation.
     internal static ConversionOperation PdfOperation(ConversionOperation operation) => operation switch
     {
-        ConversionOperation.DocToPng or ConversionOperation.DocToJpg or ConversionOperation.DocToBmp => ConversionOperation.DocToPdfImages,
-        ConversionOperation.XlsToPng or ConversionOperation.XlsToJpg or ConversionOperation.XlsToBmp => ConversionOperation.XlsToPdfImages,
-        ConversionOperation.PptToPng or ConversionOperation.PptToJpg or ConversionOperation.PptToBmp => ConversionOperation.PptToPdfImages,
+        ConversionOperation.DocToPng or ConversionOperation.DocToJpg or ConversionOperation.DocToBmp => ConversionOperation.WordToPdf,
+        ConversionOperation.XlsToPng or ConversionOperation.XlsToJpg or ConversionOperation.XlsToBmp => ConversionOperation.ExcelToPdf,
+        ConversionOperation.PptToPng or ConversionOperation.PptToJpg or ConversionOperation.PptToBmp => ConversionOperation.PowerPointToPdf,
         _ => throw new NotSupportedException("Not an Office image operation."),
     };
 }

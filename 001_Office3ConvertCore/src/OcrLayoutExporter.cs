@@ -7,7 +7,7 @@ public static class OcrLayoutExporter
  const string HocrNs="http://www.w3.org/1999/xhtml", AltoNs="http://www.loc.gov/standards/alto/ns-v4#";
  public static OcrLayoutPreview Preview(string workspace,IReadOnlyList<int>? pages=null,IReadOnlyDictionary<int,string>?expectedAttempts=null,CancellationToken token=default)
  {using var src=Open(workspace,pages,expectedAttempts,token);return new(src.Pages.Count,src.Pages.Sum(page=>page.Words.Count),src.Document.SourceSha256);}
- public static OcrLayoutExportResult Export(string workspace,string output,OcrLayoutFormat format,OutputPathPolicy policy=OutputPathPolicy.Rename,IReadOnlyList<int>? pages=null,IReadOnlyDictionary<int,string>?expectedAttempts=null,CancellationToken token=default)
+ public static OcrLayoutExportResult Export(string workspace,string output,OcrLayoutFormat format,OutputPathPolicy policy=OutputPathPolicy.UniqueName,IReadOnlyList<int>? pages=null,IReadOnlyDictionary<int,string>?expectedAttempts=null,CancellationToken token=default)
  {
   token.ThrowIfCancellationRequested();
   if (!Enum.IsDefined(typeof(OcrLayoutFormat),format)||!Enum.IsDefined(typeof(OutputPathPolicy),policy))throw new ArgumentException(UiText.T("布局格式或输出策略无效。"));
@@ -17,9 +17,9 @@ public static class OcrLayoutExporter
   if (output.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException(UiText.T("布局结果必须保存在OCR工作区之外。"));
   var ext=Path.GetExtension(output);if(format==OcrLayoutFormat.Alto?!ext.Equals(".xml",StringComparison.OrdinalIgnoreCase):!ext.Equals(".hocr",StringComparison.OrdinalIgnoreCase)&&!ext.Equals(".html",StringComparison.OrdinalIgnoreCase))throw new ArgumentException(UiText.T("ALTO使用.xml，hOCR使用.hocr或.html。"));OutputNameValidator.ValidateLeaf(Path.GetFileName(output),"output");
   using var source=Open(workspace,pages,expectedAttempts,token);if(output.Equals(Path.GetFullPath(source.Document.InputFile),StringComparison.OrdinalIgnoreCase))throw new IOException(UiText.T("布局导出不能覆盖源文件。"));var words=source.Pages.Sum(page=>page.Words.Count);
-  // SkipIfExists returns before any staging, reporting the existing file as skipped without
+  // SkipExisting returns before any staging, reporting the existing file as skipped without
   // opening a transaction.
-  if(policy==OutputPathPolicy.SkipIfExists&&File.Exists(output))return Result(output,true);
+  if(policy==OutputPathPolicy.SkipExisting&&File.Exists(output))return Result(output,true);
   using var tx=new ConversionOutputTransaction(Path.GetDirectoryName(output)!,policy,source.Paths);var staged=Path.Combine(tx.StagingDirectory,Path.GetFileName(output));Directory.CreateDirectory(tx.StagingDirectory);
   using(var stream=new FileStream(staged,FileMode.CreateNew,FileAccess.Write,FileShare.None))using(var bounded=new BoundedOutput(stream,token))using(var w=XmlWriter.Create(bounded,new XmlWriterSettings{Encoding=new UTF8Encoding(false),Indent=true,NewLineHandling=NewLineHandling.Entitize}))
    if(format==OcrLayoutFormat.Hocr)WriteHocr(w,source,token);else WriteAlto(w,source,token);
@@ -28,8 +28,8 @@ public static class OcrLayoutExporter
   // destination.
   using(XmlReader r=XmlReader.Create(staged,new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=MaxOutputBytes})){while(r.Read())token.ThrowIfCancellationRequested();}
   // A file that appears between the existence check and the commit still counts as skipped under
-  // SkipIfExists; under other policies the exception propagates.
-  token.ThrowIfCancellationRequested();try{return Result(tx.Commit([staged],null).Single(),false);}catch(OutputAlreadyExistsException)when(policy==OutputPathPolicy.SkipIfExists){return Result(output,true);}
+  // SkipExisting; under other policies the exception propagates.
+  token.ThrowIfCancellationRequested();try{return Result(tx.Commit([staged],null).Single(),false);}catch(OutputAlreadyExistsException)when(policy==OutputPathPolicy.SkipExisting){return Result(output,true);}
   OcrLayoutExportResult Result(string path,bool skipped)=>new(path,format,source.Pages.Count,words,skipped,source.Document.SourceSha256);
  }
  /// <summary>
@@ -49,7 +49,7 @@ public static class OcrLayoutExporter
  {
   token.ThrowIfCancellationRequested();var guards=new Source();
   try{
-   guards.Guard(Path.Combine(workspace,"pages.json"),32L*1024*1024);var document=PdfPerPageOcrRunner.Load(workspace);guards.Guard(document.InputFile,256L*1024*1024);guards.Guard(Path.Combine(workspace,document.Operation==ConversionOperation.ExtractText?"document.txt":"document.pdf"),256L*1024*1024);
+   guards.Guard(Path.Combine(workspace,"pages.json"),32L*1024*1024);var document=PdfPerPageOcrRunner.Load(workspace);guards.Guard(document.InputFile,256L*1024*1024);guards.Guard(Path.Combine(workspace,document.Operation==ConversionOperation.PdfOcrText?"document.txt":"document.pdf"),256L*1024*1024);
    // The document is loaded a second time after the guard streams are open, so the hash check and
    // page data describe files that can no longer be replaced while the export runs.
    document=PdfPerPageOcrRunner.Load(workspace);if(document.SourceSha256.Length!=64||document.SourceSha256.Any(c=>!Uri.IsHexDigit(c))||ConversionInputFingerprint.Capture(document.InputFile).Sha256!=document.SourceSha256)throw new IOException(UiText.T("源PDF已变化，不能导出旧OCR布局。"));

@@ -68,11 +68,11 @@ public sealed class OcrReviewStore
                         "OCR region history does not match its source, page or DPI.");
             }
             // Segmentation mode is only valid on a page with a region, with a defined enum value,
-            // and for the PaddleLocal engine.
+            // and for the Tesseract engine, the only one that takes a segmentation mode.
             if (a.Metrics.Pages.Any(page => page.SegmentationMode.HasValue
                 && (page.RecognitionRegion is null
                     || !Enum.IsDefined(typeof(OcrRegionSegmentationMode), page.SegmentationMode.Value)
-                    || a.Metrics.Engine != OcrEngineKind.PaddleLocal)))
+                    || a.Metrics.Engine != OcrEngineKind.Tesseract)))
                 throw new InvalidDataException(
                     "OCR segmentation history does not match its region or engine.");
         }

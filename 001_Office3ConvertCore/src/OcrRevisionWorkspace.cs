@@ -13,7 +13,7 @@ namespace Office3Convert.Core;
 
 public static class OcrCorrectedPdfExporter
 {
-    public static async Task<string> ExportAsync(OcrTextCorrectionDocument correction, string path, string toolsDirectory, string? inputPassword = null, OutputPathPolicy policy = OutputPathPolicy.RenumberIfExists, CancellationToken token = default, IProgress<string>? progress = null)
+    public static async Task<string> ExportAsync(OcrTextCorrectionDocument correction, string path, string toolsDirectory, string? inputPassword = null, OutputPathPolicy policy = OutputPathPolicy.UniqueName, CancellationToken token = default, IProgress<string>? progress = null)
     {
         token.ThrowIfCancellationRequested();
         path = Path.GetFullPath(path);
@@ -22,7 +22,7 @@ public static class OcrCorrectedPdfExporter
         // The trailing separator stops a sibling folder that shares the workspace name as a prefix
         // from counting as inside the workspace.
         if (path.StartsWith(Path.GetFullPath(correction.WorkspaceDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException(UiText.T("新PDF须放在原自动识别工作区之外。"));
-        ToolPathPolicy.DemandCompatible(new ConversionRequest { Operation = ConversionOperation.CorrectedSearchablePdf, InputFiles = new[] { correction.InputFile }, OutputDirectory = Path.GetDirectoryName(path)!, ToolsDirectory = toolsDirectory, OutputFileName = Path.GetFileName(path), InputPassword = inputPassword });
+        ToolPathPolicy.DemandCompatible(new ConversionRequest { Operation = ConversionOperation.PdfOcrSearchablePdf, InputFiles = new[] { correction.InputFile }, OutputDirectory = Path.GetDirectoryName(path)!, ToolsDirectory = toolsDirectory, OutputFileName = Path.GetFileName(path), InputPassword = inputPassword });
         string[] sources = new[] { correction.InputFile }.Concat(PerPageOcrPolicy.AuxiliaryInputs(new PerPageOcrOptions { PreviousWorkspaceDirectory = correction.WorkspaceDirectory })).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         List<FileStream> streams = new();
         try
@@ -57,7 +57,7 @@ public static class OcrCorrectedPdfExporter
                 // the 16 million limit.
                 if (source.WidthPoints * dpi / 72d * source.HeightPoints * dpi / 72d > 16_000_000d) throw new InvalidDataException(UiText.T("修订PDF单页渲染超过1600万像素，请降低逐页工作区DPI后重新生成。"));
                 ConversionEngine engine = new();
-                ConversionResult rendered = await engine.ConvertAsync(new ConversionRequest { Operation = ConversionOperation.PdfToPng, InputFiles = new[] { correction.InputFile }, OutputDirectory = working.Path, ToolsDirectory = toolsDirectory, InputPassword = inputPassword, PageRange = page.Page.ToString(CultureInfo.InvariantCulture), PdfImageDpi = dpi, OutputPolicy = OutputPathPolicy.RenumberIfExists }, null, token).ConfigureAwait(false);
+                ConversionResult rendered = await engine.ConvertAsync(new ConversionRequest { Operation = ConversionOperation.PdfToPng, InputFiles = new[] { correction.InputFile }, OutputDirectory = working.Path, ToolsDirectory = toolsDirectory, InputPassword = inputPassword, PageRange = page.Page.ToString(CultureInfo.InvariantCulture), PdfImageDpi = dpi, OutputPolicy = OutputPathPolicy.UniqueName }, null, token).ConfigureAwait(false);
                 using var image = XImage.FromFile(rendered.OutputFiles.Single());
                 PdfPage target = output.AddPage();
                 target.Width = XUnit.FromPoint(source.WidthPoints);
@@ -81,7 +81,7 @@ public static class OcrCorrectedPdfExporter
                     // unchanged.
                     if (ByValue(check.GetPage(page.Page).Text) != ByValue(expected)) throw new InvalidDataException(UiText.T("修订文字层抽取核验失败，未发布PDF；请检查不支持字符或改用TXT。"));
                 }
-            ConversionOutputValidator.Validate(new ConversionRequest { Operation = ConversionOperation.CorrectedSearchablePdf, InputFiles = new[] { correction.InputFile }, OutputDirectory = transaction.StagingDirectory, ToolsDirectory = toolsDirectory }, new[] { staged });
+            ConversionOutputValidator.Validate(new ConversionRequest { Operation = ConversionOperation.PdfOcrSearchablePdf, InputFiles = new[] { correction.InputFile }, OutputDirectory = transaction.StagingDirectory, ToolsDirectory = toolsDirectory }, new[] { staged });
             // The result is discarded. The workspace original is read again after the output is
             // built, so a failure there stops the publish.
             _ = OcrTextCorrectionStore.ReadOriginal(correction);
@@ -141,13 +141,13 @@ public static class OcrEngineSelector
     /// <summary>
     /// Tesseract is preferred whenever it is available. Windows OCR is chosen only as the fallback.
     /// </summary>
-    public static OcrEngineKind? SelectPreferredEngine(bool windowsAvailable, bool tesseractAvailable) => tesseractAvailable ? OcrEngineKind.Tesseract : windowsAvailable ? OcrEngineKind.WindowsOcr : null;
+    public static OcrEngineKind? SelectPreferredEngine(bool windowsAvailable, bool tesseractAvailable) => tesseractAvailable ? OcrEngineKind.Tesseract : windowsAvailable ? OcrEngineKind.Windows : null;
 
     public static bool IsAvailable(string toolsDirectory, string languageTag)
         => TesseractOcrEngineAdapter.GetAvailability(toolsDirectory, languageTag).Available;
 
     public static IOcrEngineAdapter Create(string toolsDirectory, string languageTag, IToolRunner toolRunner)
-        => Create(toolsDirectory, languageTag, OcrEnginePreference.Automatic, toolRunner);
+        => Create(toolsDirectory, languageTag, OcrEnginePreference.Auto, toolRunner);
 
     public static IOcrEngineAdapter Create(string toolsDirectory, string languageTag, OcrEnginePreference preference, IToolRunner toolRunner)
     {
@@ -156,10 +156,10 @@ public static class OcrEngineSelector
         TesseractOcrEngineAdapter? tesseract = TesseractOcrEngineAdapter.TryCreate(toolsDirectory, languageTag, toolRunner);
         // Region segmentation is only served by Tesseract. This check runs before any preference
         // is honoured, so there is no silent fallback.
-        if (OcrRegionSegmentationContext.Mode.HasValue && (preference == OcrEnginePreference.WindowsOcr || tesseract is null))
+        if (OcrRegionSegmentationContext.Mode.HasValue && (preference == OcrEnginePreference.Windows || tesseract is null))
             throw new NotSupportedException(UiText.T("区域分段只支持可用的Tesseract，不能使用或回退到Windows OCR。"));
         // An explicit Windows OCR request always fails in this method.
-        if (preference == OcrEnginePreference.WindowsOcr)
+        if (preference == OcrEnginePreference.Windows)
             throw new InvalidOperationException("The explicitly requested Windows OCR engine is unavailable on this runtime.");
         if (preference == OcrEnginePreference.Tesseract)
             return tesseract ?? throw new InvalidOperationException("The explicitly requested Tesseract OCR engine is unavailable: " + TesseractOcrEngineAdapter.GetAvailability(toolsDirectory, languageTag).Details);

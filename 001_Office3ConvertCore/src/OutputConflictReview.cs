@@ -21,7 +21,7 @@ IReadOnlyList<OutputConflictDecision>? decisions=null,CancellationToken token=de
  {
   var groups=BatchConversionInputMapper.Resolve(request,inputs);
   if(groups.Count>1000)throw new InvalidDataException(UiText.T("逐项冲突复核最多1000项，请分批处理。"));
-  if(request.Operation is ConversionOperation.PrepareHtmlSecurityEvidenceCapture or ConversionOperation.VerifyHtmlSecurityEvidenceCapture)
+  if(request.Operation is ConversionOperation.DocToDocx or ConversionOperation.XlsToXlsx)
    throw new NotSupportedException(UiText.T("HTML附属文件的完整清单无法提前确定，请使用原批处理输出策略。"));
   // Decisions must cover every group exactly once. Sequences must be unique, run from 1 to the
   // group count, and use one of the four actions.
@@ -49,7 +49,7 @@ IReadOnlyList<OutputConflictDecision>? decisions=null,CancellationToken token=de
    if(decision.Action=="改名")copy=Copy(copy,input.InputFiles,input.OutputDirectory,decision.RenameTemplate);
    // When no name is given, the PDF output name is pinned to the planned file name. The rebuilt
    // plan and the later staged run then resolve to the same output the user saw.
-   if(copy.Operation==ConversionOperation.PdfToOtherFormats&&string.IsNullOrWhiteSpace(copy.OutputFileName)&&string.IsNullOrWhiteSpace(copy.OutputNamingTemplate))
+   if(copy.Operation==ConversionOperation.MergePdf&&string.IsNullOrWhiteSpace(copy.OutputFileName)&&string.IsNullOrWhiteSpace(copy.OutputNamingTemplate))
    {
     var specNode=JsonSerializer.SerializeToNode(ConversionTaskSpec.FromRequest(copy),DesktopTaskImport.JsonOptions)!;
     specNode["outputFileName"]=Path.GetFileName(plan.Outputs.Single().Path);

@@ -31,8 +31,8 @@ public static class PdfAttachmentImporter
     }
     public static void ValidateRequest(ConversionRequest request)
     {
-        if(request.PdfAttachmentImportOptions is not null&&request.Operation!=ConversionOperation.PdfImportAttachments)throw new ArgumentException(UiText.T("附件导入参数只用于PdfImportAttachments。"));
-        if(request.Operation!=ConversionOperation.PdfImportAttachments)return;
+        if(request.PdfAttachmentImportOptions is not null&&request.Operation!=ConversionOperation.ImportPdfAttachments)throw new ArgumentException(UiText.T("附件导入参数只用于PdfImportAttachments。"));
+        if(request.Operation!=ConversionOperation.ImportPdfAttachments)return;
         ValidateOptions(request.PdfAttachmentImportOptions??throw new ArgumentException(UiText.T("请先明确选择并确认附件。")));
         if(request.InputFiles.Count>1||!string.IsNullOrWhiteSpace(request.PageRange))throw new ArgumentException(UiText.T("源绑定附件导入只接受一份完整PDF。"));
     }

@@ -57,7 +57,7 @@ public static class PdfAttachmentProcessor
     {
         var options = request.PdfAttachmentOptions;
         if (options is null) return;
-        if (request.Operation != ConversionOperation.PdfAttachments || request.InputFiles.Count > 1)
+        if (request.Operation != ConversionOperation.ExtractPdfAttachments || request.InputFiles.Count > 1)
             throw new ArgumentException(UiText.T("附件选择只用于单份PDF附件导出。"));
         ValidateSelection(options);
     }

@@ -29,7 +29,7 @@ public static class PdfAutoCropDetector
     }
     private static async Task<PdfAutoCropReview> DetectCoreAsync(ConversionRequest request, double safeMarginMillimeters, CancellationToken token)
     {
-        if (request.Operation != ConversionOperation.PdfCrop || request.InputFiles.Count != 1) throw new ArgumentException(UiText.T("白边建议接受一份PDF裁切任务。"));
+        if (request.Operation != ConversionOperation.CropPdfMargins || request.InputFiles.Count != 1) throw new ArgumentException(UiText.T("白边建议接受一份PDF裁切任务。"));
         if (double.IsNaN(safeMarginMillimeters) || double.IsInfinity(safeMarginMillimeters) || safeMarginMillimeters is < 0 or > 50) throw new ArgumentException(UiText.T("安全留边须为0～50毫米。"));
         // The stream stays open with read-only sharing for the whole analysis, so the file cannot
         // be rewritten while it is read.
@@ -38,7 +38,7 @@ public static class PdfAutoCropDetector
         if (pdf.PageCount > 10000) throw new InvalidDataException(UiText.T("白边建议文档最多10000页。"));
         var selected = string.IsNullOrWhiteSpace(request.PageRange) ? Enumerable.Range(0, pdf.PageCount).ToArray() : PdfPageRangeParser.ParsePageIndexes(request.PageRange, pdf.PageCount).ToArray();
         if (selected.Length > MaxPages) throw new InvalidDataException(UiText.T("每次白边建议最多50个选定页，请缩小页范围。"));
-        var unavailable = await Task.Run(() => new CapabilityDetector().Detect(AppContext.BaseDirectory, request.ToolsDirectory).GetUnavailableReason(ConversionOperation.PdfToImages), token);
+        var unavailable = await Task.Run(() => new CapabilityDetector().Detect(AppContext.BaseDirectory, request.ToolsDirectory).GetUnavailableReason(ConversionOperation.PdfToPng), token);
         // Millimeters become PDF points at 72 per 25.4 mm. The default 3 mm is about 8.5 pt, and
         // the 50 mm limit is about 141.7 pt, which matches the 142 bound in Validate.
         var candidates = new List<PdfAutoCropCandidate>(); double margin = safeMarginMillimeters * 72 / 25.4;
@@ -61,7 +61,7 @@ public static class PdfAutoCropDetector
             // Below 36 DPI the page is too large to render within the budget, so it is flagged for
             // review with zero margins instead.
             if (dpi < 36) { candidates.Add(Review(index + 1, geometry, "PageGeometryLimit")); continue; }
-            var image = new ConversionRequest { Operation = ConversionOperation.PdfToImages, InputFiles = [input], InputPassword = request.InputPassword, ToolsDirectory = request.ToolsDirectory, OutputDirectory = scratch.GetPath("page" + (index + 1)), PageRange = (index + 1).ToString(), PdfImageDpi = dpi, OutputPolicy = OutputPathPolicy.RejectExisting, WorkerTimeoutSeconds = 30 };
+            var image = new ConversionRequest { Operation = ConversionOperation.PdfToPng, InputFiles = [input], InputPassword = request.InputPassword, ToolsDirectory = request.ToolsDirectory, OutputDirectory = scratch.GetPath("page" + (index + 1)), PageRange = (index + 1).ToString(), PdfImageDpi = dpi, OutputPolicy = OutputPathPolicy.Reject, WorkerTimeoutSeconds = 30 };
             var result = await new LegacyBridgeClient().ConvertAsync(image, LegacyBridgeLocator.FindDefault() ?? throw new FileNotFoundException(UiText.T("Worker不可用。")), token: token);
             var renderedBounds = await Task.Run(() => ReadBounds(result.OutputFiles.Single(), geometry, token), token); if (renderedBounds == null) { candidates.Add(Review(index + 1, geometry, "BlankOrNoVisibleInk")); continue; }
             // The rendered ink box is the starting point. Text and annotation boxes can only widen

@@ -148,7 +148,7 @@ public static class PdfBookletPlanner
         var booklet = nUp.Booklet ?? throw new ArgumentException(
             UiText.T("请启用小册子模式。"));
         var layout = PdfNUpPolicy.Layout(nUp);
-        if (request.Operation != ConversionOperation.ExportBooklet
+        if (request.Operation != ConversionOperation.NUpPdf
             || request.InputFiles.Count is < 1 or > 128)
             throw new ArgumentException(UiText.T("小册子接受1～128份明确PDF来源。"));
         var sources = new List<(int Input, int Page, string Name)>();

@@ -68,7 +68,7 @@ public static class PdfComparisonAlignment
             RejectReparse(outputRoot);
             // Output is staged and committed to a new unique folder. The input paths are passed in
             // so the transaction knows them.
-            using var transaction=new ConversionOutputTransaction(outputRoot,OutputPathPolicy.CreateUniqueIncludingTerminal,fingerprints.Select(value=>value.Path));
+            using var transaction=new ConversionOutputTransaction(outputRoot,OutputPathPolicy.UniqueName,fingerprints.Select(value=>value.Path));
             string directory=Path.Combine(transaction.StagingDirectory,"pdf-alignment");Directory.CreateDirectory(directory);var aligned=new List<PdfAlignedPair>();
             foreach(var pair in pairs){Check();var previous=pair.Before is int oldValue?before[oldValue]:null;var current=pair.After is int newValue?after[newValue]:null;int sequence=aligned.Count+1;
                 double original=previous is not null&&current is not null?score[pair.Before!.Value,pair.After!.Value]:0;

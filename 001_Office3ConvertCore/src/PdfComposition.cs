@@ -201,7 +201,7 @@ public static class PdfPageComposition
                     .ToArray();
                 PdfPageLabelProcessor.Apply(composed, new PdfPageLabelOptions {
                     Ranges = pages.Select((page, index) => new PdfPageLabelRange(
-                        index + 1, PdfPageLabelStyle.NoNumber,
+                        index + 1, PdfPageLabelStyle.None,
                         page.IsBlank ? "空白-" + (index + 1)
                             : labels[page.InputIndex - 1][page.SourcePage - 1].LogicalLabel,
                         1)).ToArray()

@@ -26,8 +26,8 @@ public static class PdfFormFiller{
     }
     public static void ValidateRequest(ConversionRequest request)
     {
-        if(request.PdfFormFillOptions is not null&&request.Operation!=ConversionOperation.PdfFillForm)throw new ArgumentException(UiText.T("表单填写参数只用于PdfFillForm。"));
-        if(request.Operation!=ConversionOperation.PdfFillForm)return;
+        if(request.PdfFormFillOptions is not null&&request.Operation!=ConversionOperation.FillPdfForm)throw new ArgumentException(UiText.T("表单填写参数只用于PdfFillForm。"));
+        if(request.Operation!=ConversionOperation.FillPdfForm)return;
         ValidateOptions(request.PdfFormFillOptions??throw new ArgumentException(UiText.T("请先载入字段并确认填写计划。")));
         // The fill is bound to one source hash, so only a single whole file is accepted, with no
         // page range.

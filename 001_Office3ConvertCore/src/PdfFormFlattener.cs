@@ -30,12 +30,12 @@ public static class PdfFormFlattener
 
     public static void ValidateRequest(ConversionRequest request)
     {
-        if (request.PdfFormFlattenOptions is not null && request.Operation != ConversionOperation.PdfFlattenForms)
+        if (request.PdfFormFlattenOptions is not null && request.Operation != ConversionOperation.FlattenPdfForms)
         {
             throw new ArgumentException(UiText.T("扁平化参数只用于PdfFlattenForms。"));
         }
 
-        if (request.Operation != ConversionOperation.PdfFlattenForms)
+        if (request.Operation != ConversionOperation.FlattenPdfForms)
         {
             return;
         }

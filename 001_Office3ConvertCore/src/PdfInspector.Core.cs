@@ -85,14 +85,14 @@ public static class PdfInspector
         }
         var pages = new List<PdfPageInspection>();
         int characters = 0, words = 0, images = 0;
-        // Builds a result from the pages finished so far; totals are reported only for Text mode
+        // Builds a result from the pages finished so far; totals are reported only for Full mode
         // on a readable document, otherwise they are null.
         PdfInspectionResult Stop(bool partial, string? reason) => result with
         {
             Pages = pages.ToArray(), InspectedPageCount = pages.Count, Partial = partial, StopReason = reason,
-            TextCharacters = result.Readable && options.Mode == PdfInspectionMode.Text ? characters : null,
-            WordCount = result.Readable && options.Mode == PdfInspectionMode.Text ? words : null,
-            ImageCount = result.Readable && options.Mode == PdfInspectionMode.Text ? images : null,
+            TextCharacters = result.Readable && options.Mode == PdfInspectionMode.Full ? characters : null,
+            WordCount = result.Readable && options.Mode == PdfInspectionMode.Full ? words : null,
+            ImageCount = result.Readable && options.Mode == PdfInspectionMode.Full ? images : null,
             ElapsedMilliseconds = clock.ElapsedMilliseconds
         };
         string? Limit()
@@ -138,12 +138,12 @@ public static class PdfInspector
                 if (limit is not null) return Stop(true, limit);
                 BeforePageForTests?.Invoke(pageNumber);
                 Page page = document.GetPage(pageNumber);
-                int text = options.Mode == PdfInspectionMode.Text ? (page.Text?.Trim().Length ?? 0) : 0;
+                int text = options.Mode == PdfInspectionMode.Full ? (page.Text?.Trim().Length ?? 0) : 0;
                 // The text limit is checked before this page's counts are added, so a page that
                 // would cross the limit is left out entirely.
                 if ((long)characters + text > options.MaxTextCharacters) return Stop(true, "TextLimit");
                 int pageWords = 0, pageImages = 0;
-                if (options.Mode == PdfInspectionMode.Text)
+                if (options.Mode == PdfInspectionMode.Full)
                 {
                     foreach (var _ in page.GetWords())
                     {

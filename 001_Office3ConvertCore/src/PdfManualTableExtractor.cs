@@ -17,7 +17,7 @@ public static class PdfManualTableExtractor
     }
     public static PdfManualTableOptions ToVisibleCoordinates(string input, PdfManualTableOptions options, string? password = null, CancellationToken token = default)
     {
-        Validate(new ConversionRequest { Operation = ConversionOperation.PdfToExcel, InputFiles = new[] { input }, OutputDirectory = "", ToolsDirectory = "", PdfManualTableOptions = options });
+        Validate(new ConversionRequest { Operation = ConversionOperation.PdfToXlsx, InputFiles = new[] { input }, OutputDirectory = "", ToolsDirectory = "", PdfManualTableOptions = options });
         // Regions already in visible space come back unchanged. Only legacy regions are mapped
         // page by page.
         if (options.CoordinateSpace == PdfManualTableCoordinateSpace.VisiblePdfPig) return options;
@@ -33,7 +33,7 @@ public static class PdfManualTableExtractor
         }).ToArray();
         return new PdfManualTableOptions { CoordinateSpace = PdfManualTableCoordinateSpace.VisiblePdfPig, SourceSha256 = options.SourceSha256, Regions = regions, Review = options.Review };
     }
-    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.PdfToExcel or ConversionOperation.PdfToCsv;
+    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.PdfToXlsx or ConversionOperation.ExtractPdfTables;
     /// <summary>
     /// Does nothing when there are no manual options. Otherwise it checks counts, coordinate ranges
     /// of 0 to 100000 points, fingerprints and grid size before any file is opened.

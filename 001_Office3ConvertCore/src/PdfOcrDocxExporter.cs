@@ -111,13 +111,13 @@ public sealed class PdfOcrDocxExporter
             double confidence = words.Length == 0 ? 0 : words.Average(word => word.Confidence);
             // A page is dropped only when all three hold: the policy asks for it, preprocessing
             // flagged the page as blank, and no words were found. It still gets a metrics entry.
-            bool isBlank = blankPagePolicy == OcrBlankPagePolicy.RemoveDetectedBlankPages && prepared.BlankCandidate && words.Length == 0;
+            bool isBlank = blankPagePolicy == OcrBlankPagePolicy.RemoveConfirmed && prepared.BlankCandidate && words.Length == 0;
             if (!isBlank)
             {
                 IReadOnlyList<PdfDocxTextLine> lines = BuildLayoutLines(result, prepared, page);
                 // Only fixed layout keeps the full page render as a background image under the OCR
                 // text.
-                PdfDocxImage[] images = layoutMode == DocxLayoutMode.FixedLayout
+                PdfDocxImage[] images = layoutMode == DocxLayoutMode.Visual
                     ? new[] { BuildPageImage(rendered, page) }
                     : Array.Empty<PdfDocxImage>();
                 pages.Add(page with { Lines = lines, Images = images, VectorPathCount = 0 });
@@ -141,7 +141,7 @@ public sealed class PdfOcrDocxExporter
         {
             // Formatting overrides are accepted only for Editable layout. They are checked before
             // the file is written.
-            if (layoutMode != DocxLayoutMode.Editable)
+            if (layoutMode != DocxLayoutMode.TextPriority)
                 throw new ArgumentException(UiText.T("字体/段落覆盖只用于Editable OCR DOCX。"));
             DocxFormattingPolicy.ValidateOptions(formatting);
         }

@@ -65,16 +65,16 @@ public static class PdfOcrEngineComparison
             OcrEnginePreference.Tesseract}
         .Select(engine=>new ConversionRequest
         {
-            Operation=ConversionOperation.PdfOcr,
+            Operation=ConversionOperation.PdfOcrText,
             InputFiles=[input],OutputDirectory=output,ToolsDirectory=tools,
             InputPassword=password,
             OcrEnginePreference=engine,
             OcrLanguage=language,
             OcrPreprocessingMode=OcrPreprocessingMode.None,
-            OcrBlankPagePolicy=OcrBlankPagePolicy.Include,
-            OcrQualityPolicy=OcrQualityPolicy.Save,
+            OcrBlankPagePolicy=OcrBlankPagePolicy.Keep,
+            OcrQualityPolicy=OcrQualityPolicy.ReportOnly,
             PdfImageDpi=dpi,PageRange=page.ToString(CultureInfo.InvariantCulture),
-            OutputPolicy=OutputPathPolicy.Suffix,
+            OutputPolicy=OutputPathPolicy.UniqueName,
             PerPageOcrOptions=new PerPageOcrOptions{ Pages=[new OcrPageParameters {
                 // Per-page options repeat the request's language and DPI with no preprocessing, so
                 // both engines read an identical raster.
@@ -175,7 +175,7 @@ public static class PdfOcrEngineComparison
             foreach(var attempt in attempts)
                 ReadPage(result,attempt);
             using var transaction=new ConversionOutputTransaction(
-                Path.GetDirectoryName(path), OutputPathPolicy.Suffix,
+                Path.GetDirectoryName(path), OutputPathPolicy.UniqueName,
                 protectedInputs);
             var staged=Path.Combine(transaction.StagingDirectory,Path.GetFileName(path));
             Directory.CreateDirectory(transaction.StagingDirectory);

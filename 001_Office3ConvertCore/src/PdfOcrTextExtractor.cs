@@ -50,7 +50,7 @@ public sealed class PdfOcrTextExtractor
     }
 
     /// <summary>
-    /// Uses Auto engine, Balanced preprocessing, ReportOnly policy and a 0.6 threshold, so low
+    /// Uses Auto engine, Archive preprocessing, ReportOnly policy and a 0.6 threshold, so low
     /// confidence is reported but never fails the call.
     /// </summary>
     public async Task<string> ExtractToTextFileAsync(
@@ -73,7 +73,7 @@ public sealed class PdfOcrTextExtractor
                 toolsDirectory,
                 dpi,
                 OcrEnginePreference.Auto,
-                OcrPreprocessingMode.Balanced,
+                OcrPreprocessingMode.Archive,
                 OcrQualityPolicy.ReportOnly,
                 0.6,
                 log,

@@ -59,7 +59,7 @@ public static class PdfPageDuplicateDetector
         using var text = PdfPig.Open(parsing.Path, new ParsingOptions { Password = request.InputPassword ?? "" });
         string? unavailable = await Task.Run(
             () => new CapabilityDetector().Detect("C:\\Users\\Administrator\\OneDrive\\code\\Office3 Convert", request.ToolsDirectory)
-                .GetUnavailableReason(ConversionOperation.PdfPageDuplicateDetect), token);
+                .GetUnavailableReason(ConversionOperation.PdfToPng), token);
         using var scratch = SecureTemporaryDirectory.Create("page-duplicate-analysis");
         var records = new List<PdfPageDuplicateInfo>(); var pixels = new Dictionary<int, Pixels>();
         long pixelBytes = 0;
@@ -93,11 +93,11 @@ public static class PdfPageDuplicateDetector
             {
                 var request2 = new ConversionRequest
                 {
-                    Operation = ConversionOperation.PdfPageDuplicateDetect,
+                    Operation = ConversionOperation.PdfToPng,
                     InputFiles = new[] { input }, InputPassword = request.InputPassword,
                     OutputDirectory = scratch.GetPath($"p{index + 1}"), ToolsDirectory = request.ToolsDirectory,
                     PageRange = (index + 1).ToString(), PdfImageDpi = 36,
-                    OutputPolicy = OutputPathPolicy.PreserveOriginalAndCreateSuffixedOutput,
+                    OutputPolicy = OutputPathPolicy.UniqueName,
                     WorkerTimeoutSeconds = 30
                 };
                 var result = await new LegacyBridgeClient().ConvertAsync(

@@ -25,7 +25,7 @@ public static class PdfPageLabelProcessor {
   if(r.PhysicalPage<=previous||r.PhysicalPage>(pageCount??10000)||(previous==0&&r.PhysicalPage!=1)||r.StartNumber is<1 or>10000||!Enum.IsDefined(typeof(PdfPageLabelStyle),r.Style)||r.Prefix is null||r.Prefix.Length>(r.Style==PdfPageLabelStyle.None?1024:80)||r.Prefix.Any(char.IsControl))throw new ArgumentException(UiText.T("页标签区段须从物理第1页起递增，起始编号1～10000，前缀最多80字符且无控制字符。"));
   previous=r.PhysicalPage;}
  }
- public static void ValidateRequest(ConversionRequest request) { if(request.PdfPageLabelOptions is not {} o)return; if(request.Operation!=ConversionOperation.PdfPageLabelEdit)throw new ArgumentException(UiText.T("页标签参数只用于页标签编辑。"));Validate(o); }
+ public static void ValidateRequest(ConversionRequest request) { if(request.PdfPageLabelOptions is not {} o)return; if(request.Operation!=ConversionOperation.EditPdfPageLabels)throw new ArgumentException(UiText.T("页标签参数只用于页标签编辑。"));Validate(o); }
  public static IReadOnlyList<PdfLogicalPage> Preview(PdfPageLabelOptions options,int pageCount) {
   if(pageCount is<1 or>10000)throw new ArgumentOutOfRangeException(nameof(pageCount));Validate(options,pageCount);
   // With no ranges, pages fall back to plain decimal numbering from 1, the same default that

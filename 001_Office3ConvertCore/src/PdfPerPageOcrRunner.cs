@@ -31,7 +31,7 @@ public static class PdfPerPageOcrRunner
             document.Pages.Sum(p => (long)p.Text!.Length) > 8_000_000)
             throw new InvalidDataException(UiText.T("逐页OCR文档结构无效。"));
         var inputPath = Path.Combine(directory,
-            document.Operation == ConversionOperation.PdfToText ? "document.txt" : "document.pdf");
+            document.Operation == ConversionOperation.PdfOcrText ? "document.txt" : "document.pdf");
         // The stored output must still hash to the recorded value; otherwise retained pages would
         // no longer match the file.
         if (ConversionInputFingerprint.Capture(inputPath).Sha256 !=
@@ -142,7 +142,7 @@ public static class PdfPerPageOcrRunner
                         StringComparison.OrdinalIgnoreCase))
                     throw new IOException(UiText.T("重跑不能覆盖作为输入的旧结果目录，请使用唯一名称或其他输出目录。"));
             }
-            using PdfDocument? previousPdf = previous != null && request.Operation == ConversionOperation.SearchablePdf
+            using PdfDocument? previousPdf = previous != null && request.Operation == ConversionOperation.PdfOcrSearchablePdf
                 ? PdfReader.Open(Path.Combine(previousPath!, "document.pdf"), PdfDocumentOpenMode.Import) : null;
             if (previousPdf != null && previousPdf.PageCount != count)
                 throw new InvalidDataException(UiText.T("旧OCR PDF页数与文档不一致。"));
@@ -166,7 +166,7 @@ public static class PdfPerPageOcrRunner
                         Text = extractor.GetPage(page).Text,
                         Parameters = PerPageOcrPolicy.Effective(request, page),
                     };
-                    if (request.Operation == ConversionOperation.SearchablePdf)
+                    if (request.Operation == ConversionOperation.PdfOcrSearchablePdf)
                     {
                         // For searchable PDFs the kept page comes from the earlier output PDF when
                         // there is one, so its invisible text layer survives; otherwise the
@@ -242,7 +242,7 @@ public static class PdfPerPageOcrRunner
                     };
                 var outputPath = outputFiles.Single();
                 string text;
-                if (request.Operation == ConversionOperation.PdfToText)
+                if (request.Operation == ConversionOperation.PdfOcrText)
                 {
                     text = File.ReadAllText(outputPath);
                     var first = text.IndexOf('\n');
@@ -289,8 +289,8 @@ public static class PdfPerPageOcrRunner
             if (!sourceFingerprint.MatchesCurrent()) throw new IOException(UiText.T("OCR期间源文件已变化。"));
             Directory.CreateDirectory(directory);
             var destination = Path.Combine(directory,
-                request.Operation == ConversionOperation.PdfToText ? "document.txt" : "document.pdf");
-            if (request.Operation == ConversionOperation.PdfToText)
+                request.Operation == ConversionOperation.PdfOcrText ? "document.txt" : "document.pdf");
+            if (request.Operation == ConversionOperation.PdfOcrText)
                 await PlatformCompatibility.WriteAllTextAsync(destination, aggregate.ToString(),
                     Encoding.UTF8, token).ConfigureAwait(false);
             else

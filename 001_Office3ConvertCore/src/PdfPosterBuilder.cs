@@ -82,7 +82,7 @@ namespace Office3Convert.Core
                 // Slot order follows the reading order: left-to-right maps slot to row-major,
                 // otherwise to column-major.
                 for(int slot=0;slot<options.Rows*options.Columns;slot++)
-                {int column=options.ReadingOrder==PdfNUpReadingOrder.LeftToRightTopToBottom?slot%options.Columns:slot/options.Rows,row=options.ReadingOrder==PdfNUpReadingOrder.LeftToRightTopToBottom?slot/options.Columns:slot%options.Rows;double left=Math.Max(0,column*cellW-xOverlap/2),right=Math.Min(geometry.Width,(column+1)*cellW+xOverlap/2),top=Math.Min(geometry.Height,geometry.Height-row*cellH+yOverlap/2),bottom=Math.Max(0,geometry.Height-(row+1)*cellH-yOverlap/2);
+                {int column=options.ReadingOrder==PdfNUpReadingOrder.RowMajor?slot%options.Columns:slot/options.Rows,row=options.ReadingOrder==PdfNUpReadingOrder.RowMajor?slot/options.Columns:slot%options.Rows;double left=Math.Max(0,column*cellW-xOverlap/2),right=Math.Min(geometry.Width,(column+1)*cellW+xOverlap/2),top=Math.Min(geometry.Height,geometry.Height-row*cellH+yOverlap/2),bottom=Math.Max(0,geometry.Height-(row+1)*cellH-yOverlap/2);
                  // The 0.001-point tolerance absorbs rounding; a larger excess means the plan does
                  // not fit the sheet.
                  double width=(right-left)*scale,height=(top-bottom)*scale;if(width>layout.CellWidthPoints+.001||height>layout.CellHeightPoints+.001)throw new InvalidDataException(UiText.T("海报分块超出可打印区域。"));

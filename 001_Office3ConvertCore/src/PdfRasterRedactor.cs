@@ -44,9 +44,9 @@ public static partial class PdfRasterRedactor
     /// </summary>
     public static void ValidateRequest(ConversionRequest request)
     {
-        if (request.PdfRasterRedactionOptions is not null && request.Operation != ConversionOperation.PdfRasterRedact)
+        if (request.PdfRasterRedactionOptions is not null && request.Operation != ConversionOperation.RasterRedactPdf)
             throw new ArgumentException(UiText.T("栅格遮盖参数只用于PdfRasterRedact。"));
-        if (request.Operation != ConversionOperation.PdfRasterRedact) return;
+        if (request.Operation != ConversionOperation.RasterRedactPdf) return;
         ValidateOptions(request.PdfRasterRedactionOptions ?? throw new ArgumentException(UiText.T("请先框选并确认遮盖计划。")));
         if (request.InputFiles.Count > 1 || !string.IsNullOrWhiteSpace(request.PageRange))
             throw new ArgumentException(UiText.T("源绑定遮盖只接受一份PDF，重建全部物理页，不接受页范围。"));

@@ -18,12 +18,12 @@ public static class PdfRegionImageExporter
     /// PreviewOperation.
     /// </summary>
     public static bool Supports(ConversionOperation operation) =>
-        operation is ConversionOperation.PdfRegionPng or ConversionOperation.PdfRegionJpeg;
+        operation is ConversionOperation.PdfRegionToPng or ConversionOperation.PdfRegionToJpg;
 
     public static ConversionOperation PreviewOperation(ConversionOperation operation) => operation switch
     {
-        ConversionOperation.PdfRegionPng => ConversionOperation.PdfRegionPngPreview,
-        ConversionOperation.PdfRegionJpeg => ConversionOperation.PdfRegionJpegPreview,
+        ConversionOperation.PdfRegionToPng => ConversionOperation.PdfToPng,
+        ConversionOperation.PdfRegionToJpg => ConversionOperation.PdfToJpg,
         _ => throw new ArgumentException(UiText.T("不支持的区域图片操作。"))
     };
 
@@ -64,7 +64,7 @@ public static class PdfRegionImageExporter
 
     public static string FolderName(ConversionRequest request) =>
         PathHelpers.SafeFileStem(request.InputFiles[0]) +
-        (request.Operation == ConversionOperation.PdfRegionPng ? "_png_regions" : "_jpg_regions");
+        (request.Operation == ConversionOperation.PdfRegionToPng ? "_png_regions" : "_jpg_regions");
 
     /// <summary>Writes encoded regions to the given directory, then decodes every output as final evidence.</summary>
     public static IReadOnlyList<string> Write(
@@ -136,7 +136,7 @@ public static class PdfRegionImageExporter
         // files.
         Directory.CreateDirectory(directory);
         var outputs = new List<string>();
-        bool png = request.Operation == ConversionOperation.PdfRegionPng;
+        bool png = request.Operation == ConversionOperation.PdfRegionToPng;
         for (int i = 0; i < options.Regions.Count; i++)
         {
             token.ThrowIfCancellationRequested();

@@ -43,8 +43,8 @@ namespace Office3Convert.Core
             // over the original page, blank pages kept, report-only quality policy, and a 0.6
             // confidence threshold.
             return (await BuildWithQualityAsync(inputFile, outputPath, pageRange, inputPassword, languageTag, toolsDirectory, dpi, jpegQuality,
-                OcrEnginePreference.WindowsOcr, OcrPreprocessingMode.Adaptive, OcrPdfMode.VisualPreservingTextLayer,
-                OcrBlankPagePolicy.Retain, OcrQualityPolicy.Report, 0.6, log, cancellationToken).ConfigureAwait(false)).OutputPath;
+                OcrEnginePreference.Windows, OcrPreprocessingMode.Archive, OcrPdfMode.PreserveOriginal,
+                OcrBlankPagePolicy.Keep, OcrQualityPolicy.ReportOnly, 0.6, log, cancellationToken).ConfigureAwait(false)).OutputPath;
         }
 
         public async Task<OcrConversionOutput> BuildWithQualityAsync(
@@ -104,7 +104,7 @@ namespace Office3Convert.Core
                     // visual-preserving mode is on, and the page already holds reliable text. In
                     // image mode every page is rasterised and recognised.
                     if (OcrRecognitionRegionContext.Region is null &&
-                        pdfMode == OcrPdfMode.VisualPreservingTextLayer &&
+                        pdfMode == OcrPdfMode.PreserveOriginal &&
                         HasReliableText(analysisPage.Text, extractableWordCount))
                     {
                         outputDocument.AddPage(sourceDocument.Pages[pageIndex]);
@@ -133,10 +133,10 @@ namespace Office3Convert.Core
                     // A page is dropped only when the policy asks for it, preprocessing flagged it
                     // blank, and OCR found no words. A blank-looking page that still has text is
                     // kept.
-                    var removed = blankPagePolicy == OcrBlankPagePolicy.RemoveDetectedBlank && prepared.BlankCandidate && words.Length == 0;
+                    var removed = blankPagePolicy == OcrBlankPagePolicy.RemoveConfirmed && prepared.BlankCandidate && words.Length == 0;
                     if (!removed)
                     {
-                        if (pdfMode == OcrPdfMode.VisualPreservingTextLayer)
+                        if (pdfMode == OcrPdfMode.PreserveOriginal)
                         {
                             var page = outputDocument.AddPage(sourceDocument.Pages[pageIndex]);
                             // Append draws over the imported page content rather than replacing

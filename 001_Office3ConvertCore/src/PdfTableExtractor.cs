@@ -139,8 +139,8 @@ public sealed class PdfTableExtractor
                 // deskew data.
                 ocrPageMetrics.Add(new OcrPageQualityMetrics(
                     pageNumber,
-                    NativeTextAvailable: true,
-                    UsedOcr: false,
+                    PreservedExistingText: true,
+                    OcrPerformed: false,
                     words.Length,
                     0,
                     0,
@@ -189,16 +189,16 @@ public sealed class PdfTableExtractor
                     : ocrWords.Average(word => word.Confidence);
                 ocrPageMetrics.Add(new OcrPageQualityMetrics(
                     pageNumber,
-                    NativeTextAvailable: false,
-                    UsedOcr: true,
+                    PreservedExistingText: false,
+                    OcrPerformed: true,
                     ocrWords.Length,
                     meanConfidence,
-                    LowConfidenceWords: ocrWords.Count(word => word.Confidence < lowConfidenceThreshold),
+                    LowConfidenceWordCount: ocrWords.Count(word => word.Confidence < lowConfidenceThreshold),
                     prepared.OrientationDegrees,
                     prepared.DeskewDegrees,
                     prepared.BlankCandidate,
-                    LowQuality: false,
-                    NativeTextWordCount: ocrWords.Length));
+                    Removed: false,
+                    ExtractableWordCount: ocrWords.Length));
                 log($"Native text was absent on page {pageNumber}; OCR supplied {ocrWords.Length} word(s) for table inference.");
             }
 

@@ -68,9 +68,9 @@ public static class PdfTargetSizeCompressor
                     JpegQuality = quality,
                     ImageGrayscale = request.ImageGrayscale,
                     WorkerTimeoutSeconds = request.WorkerTimeoutSeconds,
-                    OutputPolicy = OutputPathPolicy.ReplaceExisting
+                    OutputPolicy = OutputPathPolicy.Overwrite
                 };
-                // Every candidate converts into the same scratch folder with ReplaceExisting, so
+                // Every candidate converts into the same scratch folder with Overwrite, so
                 // each attempt overwrites the previous one.
                 ConversionResult result = await convert(candidate, token).ConfigureAwait(false);
                 string sourceResult = result.OutputFiles.Single();

@@ -40,7 +40,7 @@ public static class PdfTocProcessor
 
     public static void ValidateRequest(ConversionRequest request)
     {
-        if (request.Operation != ConversionOperation.PdfToc)
+        if (request.Operation != ConversionOperation.CreatePdfTableOfContents)
         {
             if (request.PdfTocOptions is not null)
             {
@@ -151,8 +151,8 @@ public static class PdfTocProcessor
         }
         // Contents pages get their own labels starting at 1. Each source label range moves by the
         // number of inserted pages.
-        var ranges = Enumerable.Range(1, inserted).Select(page => new PdfPageLabelRange(page, PdfPageLabelStyle.DecimalArabic, "目录-" + page, 1))
-            .Concat(sourceLabels.Select(label => new PdfPageLabelRange(label.PhysicalPage + inserted, PdfPageLabelStyle.DecimalArabic, label.LogicalLabel, 1))).ToArray();
+        var ranges = Enumerable.Range(1, inserted).Select(page => new PdfPageLabelRange(page, PdfPageLabelStyle.None, "目录-" + page, 1))
+            .Concat(sourceLabels.Select(label => new PdfPageLabelRange(label.PhysicalPage + inserted, PdfPageLabelStyle.None, label.LogicalLabel, 1))).ToArray();
         PdfPageLabelProcessor.Apply(source, new PdfPageLabelOptions { Ranges = ranges });
         token.ThrowIfCancellationRequested();
         using (var saved = File.Create(output)) source.Save(saved);

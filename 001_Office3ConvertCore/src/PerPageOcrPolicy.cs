@@ -11,7 +11,7 @@ namespace Office3Convert.Core;
 public static class PerPageOcrPolicy
 {
     public static bool Supports(ConversionOperation operation) =>
-        operation is ConversionOperation.PdfOcrText or ConversionOperation.PdfMakeSearchable;
+        operation is ConversionOperation.PdfOcrText or ConversionOperation.PdfOcrSearchablePdf;
 
     /// <summary>Rejects invalid per-page OCR request shapes.</summary>
     public static void Validate(ConversionRequest request)
@@ -21,7 +21,7 @@ public static class PerPageOcrPolicy
         if (!Supports(request.Operation)) throw new ArgumentException(UiText.T("逐页OCR只用于PDF OCR文本或可搜索PDF。"));
         // Blank pages must keep a placeholder so each output page still lines up with its physical
         // page number.
-        if (request.OcrBlankPagePolicy != OcrBlankPagePolicy.KeepPlaceholder)
+        if (request.OcrBlankPagePolicy != OcrBlankPagePolicy.Keep)
             throw new ArgumentException(UiText.T("逐页OCR需保留空白页，确保页码绑定。"));
         // Each page override must name a page from 1 to 500 and a DPI from 36 to 1200, with at
         // most 500 entries; a null Pages list is rejected here, not treated as empty.
@@ -43,7 +43,7 @@ public static class PerPageOcrPolicy
             if (page.RecognitionRegion == null ||
                 !Enum.IsDefined(typeof(OcrRegionSegmentationMode), page.SegmentationMode!.Value))
                 throw new ArgumentException(UiText.T("分段参数须用于明确确认的OCR区域，模式须为支持的枚举值。"));
-            if (request.OcrEnginePreference == OcrEnginePreference.WindowsOcr)
+            if (request.OcrEnginePreference == OcrEnginePreference.Windows)
                 throw new NotSupportedException(UiText.T("Windows OCR不支持区域分段参数。"));
         }
         foreach (var page in options.Pages.Where(page => page.RecognitionRegion != null))

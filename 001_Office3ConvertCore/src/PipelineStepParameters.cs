@@ -68,7 +68,7 @@ public static class PipelineStepParameters
         values["ExcelOrientation"] = (source.ExcelPdfOptions?.Orientation ?? ExcelPrintOrientation.Preserve).ToString();
         values["ExcelFitToOnePageWide"] = (source.ExcelPdfOptions?.FitToOnePageWide ?? false).ToString();
         values["SplitEnabled"] = (source.PdfSplitOptions is not null).ToString();
-        values["SplitMode"] = (source.PdfSplitOptions?.Mode ?? PdfSplitMode.EachNPages).ToString();
+        values["SplitMode"] = (source.PdfSplitOptions?.Mode ?? PdfSplitMode.PerPage).ToString();
         values["SplitPagesPerPart"] = (source.PdfSplitOptions?.PagesPerPart ?? 1)
             .ToString(System.Globalization.CultureInfo.InvariantCulture);
         // Default target size is 1024 * 1024 = 1048576 bytes, the same literal Apply falls back
@@ -131,7 +131,7 @@ public static class PipelineStepParameters
         {
             var split = bool.Parse(values["SplitEnabled"] ?? "False") ? new PdfSplitOptions
             {
-                Mode = (PdfSplitMode)Parse(values["SplitMode"] ?? "EachNPages", typeof(PdfSplitMode))!,
+                Mode = (PdfSplitMode)Parse(values["SplitMode"] ?? "PerPage", typeof(PdfSplitMode))!,
                 PagesPerPart = int.Parse(values["SplitPagesPerPart"] ?? "1",
                     System.Globalization.CultureInfo.InvariantCulture),
                 TargetBytes = long.Parse(values["SplitTargetBytes"] ?? "1048576",

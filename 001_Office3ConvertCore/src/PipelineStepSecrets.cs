@@ -25,11 +25,42 @@ public sealed class PipelineStepSecrets(
     /// </summary>
     public string Serialize() => BridgeJson.SerializeSecrets(new()
     {
-        Operation = ConversionOperation.SplitPdf,
+        Operation = ConversionOperation.BurstPdf,
         ToolsDirectory = string.Empty,
         InputFiles = Array.Empty<string>(), OutputDirectory = string.Empty,
         InputPassword = InputPassword, OwnerPassword = OwnerPassword, UserPassword = UserPassword
     });
+
+    /// <summary>
+    /// Reads {"steps":[{"inputPassword":…,"ownerPassword":…,"userPassword":…}, …]} from the
+    /// reader: entry n holds step n+1's passwords, and there are no more entries than steps.
+    /// </summary>
+    public static IReadOnlyList<PipelineStepSecrets> Read(TextReader reader, int stepCount)
+    {
+        var text = reader.ReadToEnd();
+        if (text.Length > 1024 * 1024) throw new InvalidDataException("Pipeline secrets exceed 1 MiB.");
+        using var document = System.Text.Json.JsonDocument.Parse(text);
+        CheckFields(document.RootElement, "steps");
+        if (!document.RootElement.TryGetProperty("steps", out var steps) ||
+            steps.ValueKind != System.Text.Json.JsonValueKind.Array || steps.GetArrayLength() > stepCount)
+            throw new InvalidDataException("Pipeline secrets need a steps array with at most one entry per step.");
+        var result = new List<PipelineStepSecrets>();
+        try
+        {
+            foreach (var step in steps.EnumerateArray())
+            {
+                CheckFields(step, "inputPassword", "ownerPassword", "userPassword");
+                result.Add(new(ReadPassword(step, "inputPassword"), ReadPassword(step, "ownerPassword"),
+                    ReadPassword(step, "userPassword")));
+            }
+        }
+        catch
+        {
+            foreach (var secret in result) secret.Dispose();
+            throw;
+        }
+        return result;
+    }
 
     public void Dispose()
     {

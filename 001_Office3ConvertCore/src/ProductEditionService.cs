@@ -22,13 +22,15 @@ public sealed record ProductPermissionDecision(ConversionOperation Operation, bo
 
 public sealed class ProductPermissionService
 {
+    public const string PaidPermissionRequired = "PaidPermissionRequired";
+
     public const string PaidUnlockInstructions =
         "Import your BatchFolio license file in the desktop License window or use --import-batchfolio-license. Legacy Converter 3000 codes do not unlock BatchFolio. A license does not install missing Office applications or conversion tools.";
 
     private static readonly IReadOnlyList<ConversionOperation> PublicFreeOperations =
         Array.AsReadOnly(new[]
         {
-            ConversionOperation.OfficeToPdf,
+            ConversionOperation.WordToPdf,
             ConversionOperation.ImagesToPdf,
             ConversionOperation.VideoFramesToZip,
             ConversionOperation.FolderInventory,

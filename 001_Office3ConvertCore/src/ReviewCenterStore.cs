@@ -59,10 +59,10 @@ public static class ReviewCenterStore
            (original.Presence.HasOwnerPassword&&string.IsNullOrEmpty(ownerPassword))||
            (original.Presence.HasUserPassword&&string.IsNullOrEmpty(userPassword)))
             throw new InvalidOperationException(UiText.T("原任务需要密码，请重新输入；密码仅保存在本窗口内存中。"));
-        // Each retry writes into a fresh uniquely named subfolder under CreateNewOnly, so earlier
+        // Each retry writes into a fresh uniquely named subfolder under Reject, so earlier
         // outputs are never overwritten.
         var output=System.IO.Path.Combine(item.OutputDirectory,"review-retry-"+Guid.NewGuid().ToString("N"));
-        var request=BridgeJson.ApplySecrets(original.TaskSpec.ToRequest(item.InputFiles.ToArray(),output,OutputPathPolicy.CreateNewOnly),JsonSerializer.Serialize(new{inputPassword,ownerPassword,userPassword}));
+        var request=BridgeJson.ApplySecrets(original.TaskSpec.ToRequest(item.InputFiles.ToArray(),output,OutputPathPolicy.Reject),JsonSerializer.Serialize(new{inputPassword,ownerPassword,userPassword}));
         ConversionRequestBoundaryValidator.Validate(request);
         (authorize??ProductPermissionService.DemandCurrent)(request);
         var reason=new CapabilityDetector().Detect("C:\\Users\\Administrator\\OneDrive\\code\\Office3 Convert",request.ToolsDirectory).GetUnavailableReason(request.Operation);
@@ -77,7 +77,7 @@ public static class ReviewCenterStore
         {
             (authorize??ProductPermissionService.DemandCurrent)(r);
             return actual(r,p,t);
-        }),token:token,profile:useWorker).ConfigureAwait(false);
+        }),usedWorkerProcess:useWorker,cancellationToken:token).ConfigureAwait(false);
         var paths=BatchReportWriter.Write(output,result);ConversionHistoryStore.Append(result,paths,historyPath);
         return new DesktopMixedTaskResult(item.Sequence,result,paths);
     }

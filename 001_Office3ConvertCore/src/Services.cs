@@ -61,12 +61,12 @@ public static class ToolPathPolicy
         {
             // The page index is int.MaxValue, so the projected name is as long as any real page
             // file name can get.
-            var imageName = request.Operation is ConversionOperation.ImagesToPdf or ConversionOperation.PdfPagesToImages || LegacyOfficeFormatPolicy.IsImage(request.Operation)
-                ? PdfImageRenderer.BuildPageFileName(request.ImageFileNamePattern, PathHelpers.SafeFileStem(request.InputFiles[0]), int.MaxValue, request.Operation == ConversionOperation.PdfPagesToImages ? ".jpg" : ".png")
+            var imageName = request.Operation is ConversionOperation.PdfToPng or ConversionOperation.PdfToJpg || LegacyOfficeFormatPolicy.IsImage(request.Operation)
+                ? PdfImageRenderer.BuildPageFileName(request.ImageFileNamePattern, PathHelpers.SafeFileStem(request.InputFiles[0]), int.MaxValue, request.Operation == ConversionOperation.PdfToJpg ? ".jpg" : ".png")
                 : new string('x', 64);
             length += imageName.Length + 1;
         }
-        else if (request.Operation is ConversionOperation.PdfToExcel or ConversionOperation.PdfToExcelTypedData) length += 66;
+        else if (request.Operation is ConversionOperation.PdfToXlsx or ConversionOperation.PdfToExcelTypedData) length += 66;
         // Only the first issue found is kept. Later checks run, but they report only while issue
         // is still null.
         if (length > LegacySafePathLimit) issue = Issue(length, request.Operation.ToString() + " staged output", full);
@@ -77,9 +77,9 @@ public static class ToolPathPolicy
         }
         // The private temporary path is projected from the first input's stem or a fixed file
         // name. This uses InputFiles[0], so at least one input is required.
-        var privatePath = SecureTemporaryDirectory.ProjectPath(request.Operation is ConversionOperation.DocumentToFlash or ConversionOperation.FlashToDocument || LegacyOfficeFormatPolicy.IsImage(request.Operation) ? PathHelpers.SafeFileStem(request.InputFiles[0]) + ".docx" : "office-process.json");
+        var privatePath = SecureTemporaryDirectory.ProjectPath(request.Operation is ConversionOperation.PdfToDoc or ConversionOperation.PdfToXls || LegacyOfficeFormatPolicy.IsImage(request.Operation) ? PathHelpers.SafeFileStem(request.InputFiles[0]) + ".docx" : "office-process.json");
         if (privatePath.Length > LegacySafePathLimit && issue is null) issue = Issue(privatePath.Length, request.Operation.ToString() + " private temporary file", privatePath);
-        if (request.Operation == ConversionOperation.FlashToSwf)
+        if (request.Operation == ConversionOperation.PdfToSwf)
         {
             var p2s = Path.GetFullPath(Path.Combine(request.ToolsDirectory, "p2s.exe"));
             if (p2s.Length > LegacySafePathLimit && issue is null) issue = Issue(p2s.Length, "SWF executable", p2s);
@@ -133,13 +133,13 @@ public static class ToolPathPolicy
 
     private static bool RequiresLegacySafePath(ConversionOperation operation)
         => operation.RequiresOffice()
-           || operation is ConversionOperation.DocumentToFlash or ConversionOperation.FlashToDocument
-               or ConversionOperation.DocumentToRtf or ConversionOperation.PptToSwf or ConversionOperation.FlashToSwf or ConversionOperation.RarPackages or ConversionOperation.RarUnpackage
+           || operation is ConversionOperation.PdfToDoc or ConversionOperation.PdfToXls
+               or ConversionOperation.PdfToLegacyDoc or ConversionOperation.PptToSwf or ConversionOperation.PdfToSwf or ConversionOperation.RarPackages or ConversionOperation.RarUnpackage
                or ConversionOperation.InstallMerge or ConversionOperation.InstallSplit
                or ConversionOperation.CopyPdfPages or ConversionOperation.MovePdfPages
                or ConversionOperation.PdfToDocxFinal or ConversionOperation.PdfToDocxEditable
-               or ConversionOperation.PdfToWordEmbeddedImages or ConversionOperation.PdfToExcel or ConversionOperation.PdfToExcelTypedData or ConversionOperation.PdfToHtml
-               or ConversionOperation.MergePdfs or ConversionOperation.SplitPdf
-               or ConversionOperation.ImagesToPdf or ConversionOperation.PdfPagesToImages or ConversionOperation.OfficeFileToOneImage
+               or ConversionOperation.PdfToWordEmbeddedImages or ConversionOperation.PdfToXlsx or ConversionOperation.PdfToExcelTypedData or ConversionOperation.PdfToHtml
+               or ConversionOperation.MergePdf or ConversionOperation.BurstPdf
+               or ConversionOperation.PdfToPng or ConversionOperation.PdfToJpg or ConversionOperation.OfficeFileToOneImage
                or ConversionOperation.PdfToImagesRawOneToOne or ConversionOperation.PdfToTextRawOneToOne;
 }

@@ -278,7 +278,7 @@ public static class SupportPackageWriter
                 new SupportCapability(
                     "capability-detection",
                     "Capability detection",
-                    CapabilityState.Suspicious,
+                    CapabilityState.Degraded,
                     ex.GetBaseException().GetType().Name)
             ];
         }

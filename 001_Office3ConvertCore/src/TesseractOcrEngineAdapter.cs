@@ -30,7 +30,7 @@ internal sealed class TesseractOcrEngineAdapter : IOcrEngineAdapter
         _toolRunner = toolRunner;
     }
 
-    public OcrEngineKind Kind => OcrEngineKind.TesseractLocal;
+    public OcrEngineKind Kind => OcrEngineKind.Tesseract;
     public string DisplayName => "Tesseract OCR";
     public string Version => FileVersionInfo.GetVersionInfo(_executablePath).FileVersion ?? "unknown";
     public string Language { get; }
@@ -55,7 +55,7 @@ internal sealed class TesseractOcrEngineAdapter : IOcrEngineAdapter
         {
             // The model manifest is checked up front, so a bad manifest reports the engine as
             // unavailable rather than failing later during recognition.
-            requiredModels = new OcrLocalModelManager().ResolvePaths(executable, language);
+            requiredModels = new OcrLocalModelManager().ResolvePaths(executable, language, false);
             missingModel = requiredModels.FirstOrDefault(path => !File.Exists(path));
         }
         catch (Exception exception) when (
@@ -160,7 +160,7 @@ internal sealed class TesseractOcrEngineAdapter : IOcrEngineAdapter
             throw new InvalidOperationException(UiText.F(
                 $"Tesseract识别失败（退出码{result.ExitCode}）；自定义词表内容不写入错误日志。"));
         }
-        ExternalToolLogHelper.EnsureToolSucceeded(result, "tesseract.exe");
+        ExternalToolLogHelper.EnsureToolSucceeded(result, "tesseract.exe", Array.Empty<string>());
         var tsvPath = outputBase + ".tsv";
         if (!File.Exists(tsvPath))
         {

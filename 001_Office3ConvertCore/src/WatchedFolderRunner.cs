@@ -422,7 +422,7 @@ public sealed class WatchedFolderRunner
                         (authorize ?? ProductPermissionService.DemandCurrent)(item);
                         MarkBacklogState(input.InputFile, "Processing");
                         return executor(item, progress, cancellation);
-                    }, useWorker: worker, cancellationToken: token).ConfigureAwait(false);
+                    }, usedWorkerProcess: worker, cancellationToken: token).ConfigureAwait(false);
                     _authorizeControl();
                     var reports = BatchReportWriter.Write(request.OutputDirectory, item);
                     try { ConversionHistoryStore.Append(item, reports); }

@@ -9,7 +9,7 @@ public sealed class WatchedFolderSpec
     /// <summary>
     /// Omitted from JSON when null, so files written without filters keep that shape.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] public WatchedFolderFilters? Filters { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] public WatchedFolderFilters? Filters { get; set; }
     /// <summary>
     /// Defaults to 1 when the property is absent from the JSON.
     /// </summary>

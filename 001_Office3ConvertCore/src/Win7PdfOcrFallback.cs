@@ -15,7 +15,7 @@ namespace Office3Convert.Core;
 internal sealed class Win7PdfOcrFallback(IToolRunner runner)
 {
     internal static bool SupportsOperation(ConversionOperation operation) =>
-        operation is ConversionOperation.PdfOcrTextExtract or ConversionOperation.PdfOcrCreateSearchablePdf;
+        operation is ConversionOperation.PdfOcrText or ConversionOperation.PdfOcrSearchablePdf;
 
     internal static bool IsAvailable(ConversionRequest request) =>
         LegacyPdfRasterSupport.GetStatus(request.ToolsDirectory).IsAvailable &&
@@ -28,7 +28,7 @@ internal sealed class Win7PdfOcrFallback(IToolRunner runner)
         if (OcrManualRotationContext.Degrees.HasValue)
             throw new NotSupportedException(UiText.T("Win7 OCR不支持手动方向覆盖；现有None/Keep路径未解禁此预处理。"));
 
-        if (request.OcrEnginePreference == OcrEnginePreference.WindowsOcr)
+        if (request.OcrEnginePreference == OcrEnginePreference.Windows)
             throw new InvalidOperationException("Windows OCR is unavailable on Win7; select Tesseract or Auto.");
         if (request.OcrPreprocessingMode != OcrPreprocessingMode.None)
             throw new InvalidOperationException("Win7 OCR supports preprocessing=None only; automatic orientation/deskew requires the modern image engine.");
@@ -50,7 +50,7 @@ internal sealed class Win7PdfOcrFallback(IToolRunner runner)
         // A dpi of zero or less means 144. Any other value is clamped to the range 36–1200.
         var dpi = request.PdfImageDpi <= 0 ? 144 : PlatformCompatibility.Clamp(request.PdfImageDpi, 36, 1200);
         var threshold = PlatformCompatibility.Clamp(request.OcrMinimumMeanConfidence, 0.0, 1.0);
-        var createsSearchablePdf = request.Operation == ConversionOperation.PdfOcrCreateSearchablePdf;
+        var createsSearchablePdf = request.Operation == ConversionOperation.PdfOcrSearchablePdf;
         using var tempDirectory = SecureTemporaryDirectory.Create("win7-ocr");
         // Import mode is required so that pages can be copied into sourceForOutput.
         using var sourcePdf = string.IsNullOrWhiteSpace(request.InputPassword)
@@ -86,7 +86,7 @@ internal sealed class Win7PdfOcrFallback(IToolRunner runner)
             // PdfPig finds reliable text on is kept only when building a FaithfulOriginal
             // searchable PDF, because there the original page is copied as it is.
             var preserveNativePage = nativePage?.HasText == true || (createsSearchablePdf &&
-                request.OcrPdfMode == OcrPdfMode.FaithfulOriginal &&
+                request.OcrPdfMode == OcrPdfMode.PreserveOriginal &&
                 PdfSearchableOcrBuilder.HasReliableText(pigPage.Text, nativeWordCount));
             text.AppendLine($"--- Page {sourcePageIndex + 1} ---");
             if (preserveNativePage)
@@ -96,11 +96,11 @@ internal sealed class Win7PdfOcrFallback(IToolRunner runner)
                 else
                     text.AppendLine(nativePage!.Text);
                 pageMetrics.Add(new OcrPageQualityMetrics(
-                    sourcePageIndex + 1, PreservedNativeText: true, OcrAttempted: false,
-                    RecognizedWordCount: 0, MeanOcrConfidence: 0, LowConfidenceWordCount: 0,
-                    MaximumConcurrentOcrPages: 0,
-                    PeakWorkingSetMegabytes: 0, MemoryBudgetExceeded: false,
-                    DocumentRiskPageContinued: false,
+                    sourcePageIndex + 1, PreservedExistingText: true, OcrPerformed: false,
+                    WordCount: 0, MeanConfidence: 0, LowConfidenceWordCount: 0,
+                    AppliedRotationDegrees: 0,
+                    AppliedDeskewDegrees: 0, BlankCandidate: false,
+                    Removed: false,
                     ExtractableWordCount: nativePage?.WordCount ?? nativeWordCount));
                 log($"Win7 OCR page {sourcePageIndex + 1}: preserved native text.");
                 text.AppendLine();
@@ -114,7 +114,7 @@ internal sealed class Win7PdfOcrFallback(IToolRunner runner)
             var pageRange = (sourcePageIndex + 1).ToString(CultureInfo.InvariantCulture);
             var pageRequest = new ConversionRequest
             {
-                Operation = ConversionOperation.PdfToPngImages,
+                Operation = ConversionOperation.PdfToPng,
                 InputFiles = new[] { input },
                 OutputDirectory = tempDirectory.Path,
                 ToolsDirectory = request.ToolsDirectory,
@@ -158,18 +158,18 @@ internal sealed class Win7PdfOcrFallback(IToolRunner runner)
                 var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(
                     pageStream, System.Windows.Media.Imaging.BitmapCreateOptions.DelayCreation,
                     System.Windows.Media.Imaging.BitmapCacheOption.None).Frames[0];
-                OcrWordCapture.Report(sourcePageIndex + 1, page, ocr, frame.PixelWidth, frame.PixelHeight, dpi);
+                OcrWordCapture.Report(sourcePageIndex + 1, page, ocr, frame.PixelWidth, frame.PixelHeight, dpi, 0, 0);
             }
             foreach (var line in page.Lines) text.AppendLine(line.Text);
             if (createsSearchablePdf)
             {
                 using var image = PdfSharp.Drawing.XImage.FromFile(pageImage);
-                // FaithfulOriginal draws the invisible text over a copy of the source page. The
+                // PreserveOriginal draws the invisible text over a copy of the source page. The
                 // other modes start from a blank page.
-                var pdfPage = request.OcrPdfMode == OcrPdfMode.FaithfulOriginal
+                var pdfPage = request.OcrPdfMode == OcrPdfMode.PreserveOriginal
                     ? sourceForOutput.AddPage(sourcePdf.Pages[sourcePageIndex])
                     : sourceForOutput.AddPage();
-                if (request.OcrPdfMode == OcrPdfMode.RasterizedReflow)
+                if (request.OcrPdfMode == OcrPdfMode.RasterizeAll)
                 {
                     // The page size in points comes from the pixel size at the render dpi. For
                     // example, 1224 px at 144 dpi gives 1224 × 72 / 144 = 612 pt.
@@ -177,7 +177,7 @@ internal sealed class Win7PdfOcrFallback(IToolRunner runner)
                     pdfPage.Height = PdfSharp.Drawing.XUnit.FromPoint(image.PixelHeight * 72.0 / dpi);
                 }
                 using var graphics = PdfSharp.Drawing.XGraphics.FromPdfPage(pdfPage);
-                if (request.OcrPdfMode == OcrPdfMode.RasterizedReflow)
+                if (request.OcrPdfMode == OcrPdfMode.RasterizeAll)
                     graphics.DrawImage(image, 0, 0, pdfPage.Width.Point, pdfPage.Height.Point);
                 // The text layer is scaled from image pixels to the page's point size, so it lines
                 // up with the drawn raster or the original page.
@@ -186,12 +186,12 @@ internal sealed class Win7PdfOcrFallback(IToolRunner runner)
                     pdfPage.Height.Point);
             }
             // This is recognition visibility, not a promise that every page clears the gate.
-            pageMetrics.Add(new OcrPageQualityMetrics(sourcePageIndex + 1, PreservedNativeText: false,
-                OcrAttempted: true, pageWords.Length,
+            pageMetrics.Add(new OcrPageQualityMetrics(sourcePageIndex + 1, PreservedExistingText: false,
+                OcrPerformed: true, pageWords.Length,
                 pageWords.Length == 0 ? 0 : pageWords.Average(word => word.Confidence),
-                pageWords.Count(word => word.Confidence < threshold), MaximumConcurrentOcrPages: 0,
-                PeakWorkingSetMegabytes: 0, MemoryBudgetExceeded: false,
-                DocumentRiskPageContinued: false, ExtractableWordCount: pageWords.Length));
+                pageWords.Count(word => word.Confidence < threshold), AppliedRotationDegrees: 0,
+                AppliedDeskewDegrees: 0, BlankCandidate: false,
+                Removed: false, ExtractableWordCount: pageWords.Length));
             log($"Win7 OCR page {sourcePageIndex + 1}: words={pageWords.Length}, lowConfidenceWords={pageMetrics.Last().LowConfidenceWordCount}.");
 
             text.AppendLine();

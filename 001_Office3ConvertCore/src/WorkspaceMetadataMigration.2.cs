@@ -30,7 +30,7 @@ public static class WorkspaceMetadataMigration
         string? settingsPath,
         IReadOnlyList<string> reports,
         string packagePath,
-        OutputPathPolicy policy = OutputPathPolicy.CreateNewSet,
+        OutputPathPolicy policy = OutputPathPolicy.UniqueName,
         CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested();

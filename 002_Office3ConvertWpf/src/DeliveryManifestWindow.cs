@@ -15,7 +15,7 @@ public sealed class DeliveryManifestWindow:Window
     public TextBox ReportText { get; }=new TextBox { Margin=new Thickness(4) };
     public TextBox RootText { get; }=new TextBox { Margin=new Thickness(4) };
     public TextBox ManifestText { get; }=new TextBox { Margin=new Thickness(4) };
-    public ComboBox PolicyCombo { get; }=new ComboBox { ItemsSource=Enum.GetValues(typeof(OutputPathPolicy)), SelectedItem=OutputPathPolicy.OverwriteCompanions, Margin=new Thickness(4) };
+    public ComboBox PolicyCombo { get; }=new ComboBox { ItemsSource=Enum.GetValues(typeof(OutputPathPolicy)), SelectedItem=OutputPathPolicy.Overwrite, Margin=new Thickness(4) };
     public Button ExportButton { get; }=new Button { Content=UiText.T("从批次报告导出清单"), Margin=new Thickness(4) };
     public Button VerifyButton { get; }=new Button { Content=UiText.T("只读文件校验（不验签）"), Margin=new Thickness(4) };
     public Button SignatureButton { get; }=new Button { Content=UiText.T("可选签名／验签…"), Margin=new Thickness(4) };

@@ -21,7 +21,7 @@ public sealed class DeliverySignatureWindow : Window {
     public TextBox PublicKeyText { get; } = new() { Margin = new Thickness(4) };
     public TextBox FingerprintText { get; } = new() { Margin = new Thickness(4) };
     public TextBox KeyDirectoryText { get; } = new() { Margin = new Thickness(4) };
-    public ComboBox PolicyCombo { get; } = new() { ItemsSource = Enum.GetValues(typeof(OutputPathPolicy)), SelectedItem = OutputPathPolicy.NoClobber, Margin = new Thickness(4) };
+    public ComboBox PolicyCombo { get; } = new() { ItemsSource = Enum.GetValues(typeof(OutputPathPolicy)), SelectedItem = OutputPathPolicy.Reject, Margin = new Thickness(4) };
     public Button CreateKeyButton { get; } = new() { Content = UiText.T("在指定目录创建新密钥"), Margin = new Thickness(4) };
     public Button SignButton { get; } = new() { Content = UiText.T("签署清单"), Margin = new Thickness(4) };
     public Button VerifyButton { get; } = new() { Content = UiText.T("验签并校验交付文件"), Margin = new Thickness(4) };

@@ -42,7 +42,7 @@ public sealed class ImageTransformOptionsEditor : StackPanel
  public TextBox LeftText { get; } = new TextBox(); public TextBox TopText { get; } = new TextBox(); public TextBox CropWidthText { get; } = new TextBox(); public TextBox CropHeightText { get; } = new TextBox();
  public TextBox JpegBackgroundText { get; } = new TextBox();
  public CheckBox MetadataCheck { get; } = new CheckBox { Content = UiText.T("明确设置EXIF / ICC策略"), Margin = new Thickness(4) };
- public ComboBox ExifCombo { get; } = new ComboBox { ItemsSource = Enum.GetValues(typeof(ImageExifPolicy)), SelectedItem = ImageExifPolicy.Preserve, Margin = new Thickness(4) };
+ public ComboBox ExifCombo { get; } = new ComboBox { ItemsSource = Enum.GetValues(typeof(ImageExifPolicy)), SelectedItem = ImageExifPolicy.PreserveSupported, Margin = new Thickness(4) };
  public ComboBox IccCombo { get; } = new ComboBox { ItemsSource = Enum.GetValues(typeof(ImageIccPolicy)), SelectedItem = ImageIccPolicy.Preserve, Margin = new Thickness(4) };
  private readonly StackPanel _fields = new StackPanel();
  public ImageTransformOptionsEditor()
@@ -105,7 +105,7 @@ public sealed class ImageTransformOptionsEditor : StackPanel
   // reject.
   var watermark = value.Watermark ?? new ImageWatermarkOptions(); WatermarkText.Text = watermark.Text ?? ""; WatermarkImageText.Text = watermark.ImagePath ?? "";
   WatermarkFontText.Text = watermark.FontFamily; WatermarkSizeText.Text = watermark.FontSizePixels.ToString(System.Globalization.CultureInfo.InvariantCulture); WatermarkColorText.Text = watermark.Color; WatermarkOpacityText.Text = watermark.Opacity.ToString(System.Globalization.CultureInfo.InvariantCulture); WatermarkMarginText.Text = Format(watermark.MarginPixels); WatermarkWidthText.Text = Format(watermark.ImageWidthPixels); WatermarkPositionCombo.SelectedItem = watermark.Position;
-  MetadataCheck.IsChecked = value.Metadata is not null; ExifCombo.SelectedItem = value.Metadata?.Exif ?? ImageExifPolicy.Preserve; IccCombo.SelectedItem = value.Metadata?.Icc ?? ImageIccPolicy.Preserve;
+  MetadataCheck.IsChecked = value.Metadata is not null; ExifCombo.SelectedItem = value.Metadata?.Exif ?? ImageExifPolicy.PreserveSupported; IccCombo.SelectedItem = value.Metadata?.Icc ?? ImageIccPolicy.Preserve;
   WidthText.Text = Format(value.Width); HeightText.Text = Format(value.Height); LeftText.Text = Format(value.CropLeft); TopText.Text = Format(value.CropTop); CropWidthText.Text = Format(value.CropWidth); CropHeightText.Text = Format(value.CropHeight);
  }
  public ImageTransformOptions? Read()

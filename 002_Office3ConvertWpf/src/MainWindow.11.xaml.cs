@@ -376,7 +376,7 @@ public partial class MainWindow : Window
                             file => file.Path,
                             file => file.InputPassword,
                             StringComparer.OrdinalIgnoreCase);
-                var executor = new ConversionExecutor(
+                Func<(string? InputPassword, string[] SourceFiles), bool> acceptsPassword =
                     secret =>
                     {
                         // The executor accepts a supplied password only when every source file of
@@ -396,7 +396,16 @@ public partial class MainWindow : Window
                                     assignedPassword,
                                     secret.InputPassword,
                                     StringComparison.Ordinal));
-                    });
+                    };
+                // A supplied password is used only if acceptsPassword allows it; the item then
+                // converts in the worker or in this process.
+                var executor = new ConversionExecutor((itemRequest, itemProgress, token) =>
+                    !string.IsNullOrEmpty(itemRequest.InputPassword)
+                    && !acceptsPassword((itemRequest.InputPassword, itemRequest.InputFiles.ToArray()))
+                        ? throw new UnauthorizedAccessException(UiText.T("密码未分配给该项目的全部源文件。"))
+                        : useWorkerProcess
+                            ? _bridgeClient.ConvertAsync(itemRequest, LegacyBridgeLocator.FindDefault() ?? throw new FileNotFoundException(UiText.T("Worker不可用。")), itemProgress, token)
+                            : _engine.ConvertAsync(itemRequest, itemProgress, token));
                 BatchConversionResult batchResult =
                     await _batchRunner.RunAsync(
                         currentRequest,
@@ -404,17 +413,17 @@ public partial class MainWindow : Window
                         progress,
                         item => UiDispatcher(() =>
                             _files.FirstOrDefault(file =>
-                                item.Input.InputFiles.Contains(
+                                item.InputFiles.Contains(
                                     file.Path,
                                     StringComparer.OrdinalIgnoreCase))
                                     ?.MarkReviewRerunWaiting()),
-                        continueAfterOperationFailure:
+                        continueOnError:
                             !parsedStopOnError,
-                        useWorkerProcess: useWorkerProcess,
+                        usedWorkerProcess: useWorkerProcess,
                         maxConcurrency: parsedMaxConcurrency,
                         control: _runControl,
-                        eventLogger: _programLog,
-                        eventCorrelationId:
+                        logger: _programLog,
+                        resumeDecisionReason:
                             mode == UiBatchMode.LowQualityOcr
                                 ? "Low-quality OCR retry from WPF queue"
                                 : mode == UiBatchMode.OcrReviewSelection
@@ -425,12 +434,12 @@ public partial class MainWindow : Window
                                     ? "Failed-only trusted checkpoint recovery from WPF task center"
                             : null,
                         cancellationToken: _cancellation.Token,
-                        authorizeRetry: messages => _workerSecrets[
+                        inputPasswordResolver: messages => _workerSecrets[
                             Math.Min(
                                 messages.Count > 1 ? 1 : 0,
                                 _workerSecrets.Count - 1)],
-                        items: batchInputs,
-                        checkpointProgress: batchProgress,
+                        batchInputs: batchInputs,
+                        structuredProgress: batchProgress,
                         checkpoint: checkpoint,
                         transientRetries: ParseTransientRetries(),
                         consecutiveFailureLimit: parsedFailureLimit,

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
             var inspection = await PdfInspectionWorker.InspectAsync(item.Path,
                 item.InputPassword ?? NormalizeSecret(InputPasswordBox.Password), new PdfInspectionOptions
                 {
-                    Mode = PdfInspectionMode.ExistingAnnotations,
+                    Mode = PdfInspectionMode.Annotations,
                     MaxPages = 10000,
                     MaxTextCharacters = 200000
                 }, cancellation.Token);
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         finally { lease.Dispose(); SetBusy(false); }
         // This runs after the gate is released, and only when the dialog was confirmed, so the
         // selection it reads is always set.
-        SelectOperation(ConversionOperation.PdfExtractAttachments);
+        SelectOperation(ConversionOperation.ExtractPdfAttachments);
         AppendLog(UiText.F(
             $"已明确选择{_attachmentOptions.Indices.Count}个PDF附件，点击开始执行导出。"));
     }
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
 
     private PdfBookmarkOptions? BuildPdfBookmarkOptions(ConversionOperation operation)
     {
-        if (operation != ConversionOperation.PdfApplyBookmarks) return null;
+        if (operation != ConversionOperation.EditPdfBookmarks) return null;
         var source = _loadedBookmarkSource;
         // There is a source to check only after bookmarks were loaded from a PDF. An applied or
         // imported plan skips this check.
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
                 capabilities.Add(new CapabilityViewItem(new CapabilityStatus(
                     "Office3Convert.LegacyBridge.exe",
                     "Worker process",
-                    CapabilityState.Ready,
+                    CapabilityState.Available,
                     bridgePath + " | " + health.ProcessArchitecture + " | "
                         + health.FrameworkDescription)));
             }
@@ -578,7 +578,7 @@ public partial class MainWindow : Window
 
     private PdfCropOptions? BuildPdfCropOptions(ConversionOperation operation)
     {
-        if (operation != ConversionOperation.PdfCrop) return null;
+        if (operation != ConversionOperation.CropPdfMargins) return null;
         return CropEditor.Read();
     }
 

@@ -564,18 +564,18 @@ public partial class MainWindow
         OcrUserWordsGroup.IsEnabled = OcrUserWordsPolicy.Supports(capability.Operation);
         OcrEngineCombo.IsEnabled = capability.SupportsOcrLanguage;
         OcrPreprocessingCombo.IsEnabled = capability.SupportsOcrLanguage;
-        OcrPdfModeCombo.IsEnabled = option.Operation == ConversionOperation.PdfToDocx;
-        OcrBlankPageCombo.IsEnabled = option.Operation is ConversionOperation.PdfToDocx or ConversionOperation.ImagesToDocx or ConversionOperation.PdfPerPageOcrToDocx;
+        OcrPdfModeCombo.IsEnabled = option.Operation == ConversionOperation.PdfOcrSearchablePdf;
+        OcrBlankPageCombo.IsEnabled = option.Operation is ConversionOperation.PdfOcrSearchablePdf or ConversionOperation.ImageOcrSearchablePdf or ConversionOperation.PdfOcrDocx;
         OcrQualityPolicyCombo.IsEnabled = capability.SupportsOcrLanguage;
         OcrMinimumConfidenceText.IsEnabled = capability.SupportsOcrLanguage;
         DocxLayoutCombo.IsEnabled = capability.SupportsDocxLayout;
         RotationDegreesText.IsEnabled = capability.SupportsRotation;
-        ImageJpegTargetGroup.IsEnabled = capability.Operation == ConversionOperation.CompressImagesToBudget;
+        ImageJpegTargetGroup.IsEnabled = capability.Operation == ConversionOperation.ImageToJpg;
         ImageFramesGroup.IsEnabled = ImageFrameSelectionPolicy.Supports(capability.Operation);
         ImageStitchGroup.IsEnabled = ImageStitchBuilder.Supports(capability.Operation);
         ImageContactSheetGroup.IsEnabled = ImageContactSheetBuilder.Supports(capability.Operation);
         ImageTransformOptionsGroup.IsEnabled = ImageTransform.Supports(capability.Operation);
-        ImageTransformPreviewButton.Content = capability.Operation == ConversionOperation.BuildImageTiffAnimationCandidate
+        ImageTransformPreviewButton.Content = capability.Operation == ConversionOperation.ImageTiffAssembly
             ? UiText.T("预览合成TIFF帧清单…")
             : UiText.T("预览所选图片并生成…");
         PerPageOcrOptionsGroup.IsEnabled = PerPageOcrPolicy.Supports(capability.Operation);
@@ -584,20 +584,20 @@ public partial class MainWindow
         DocxFormattingOptionsGroup.IsEnabled = DocxFormattingPolicy.Supports(capability.Operation);
         DocxImageOptionsGroup.IsEnabled = DocxImagePolicy.Supports(capability.Operation);
         NUpOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.NUpPdf;
-        CropOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.CropPdfPages;
-        TocOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.InsertPdfOutlineToc;
-        PageLabelOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.SetPdfPageLabels;
-        BookmarkOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.SetPdfBookmarks;
+        CropOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.CropPdfMargins;
+        TocOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.CreatePdfTableOfContents;
+        PageLabelOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.EditPdfPageLabels;
+        BookmarkOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.EditPdfBookmarks;
         AttachmentImportOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.ImportPdfAttachments;
         RegionImageOptionsGroup.IsEnabled = PdfRegionImageExporter.Supports(capability.Operation);
         PdfTiffOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.PdfToTiff;
         FormFlattenOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.FlattenPdfForms;
-        AnnotationOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.FlattenPdfAnnotations;
-        FormFillOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.FillPdfFormFields;
-        RedactionOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.RedactPdfTextAndImages;
-        MetadataOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.SetPdfMetadata;
+        AnnotationOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.AddPdfAnnotations;
+        FormFillOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.FillPdfForm;
+        RedactionOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.RasterRedactPdf;
+        MetadataOptionsGroup.IsEnabled = capability.Operation == ConversionOperation.EditPdfMetadata;
         WatermarkTextBox.IsEnabled = capability.SupportsWatermark;
-        var pageNumberMode = capability.Operation == ConversionOperation.AddPageNumbers;
+        var pageNumberMode = capability.Operation == ConversionOperation.NumberPdfPages;
         WatermarkLabel.Text = pageNumberMode ? UiText.T("页码前缀") : UiText.T("水印文字");
         WatermarkOptionsGroup.Header = pageNumberMode ? UiText.T("页码样式与起始编号") : UiText.T("水印图片与样式");
         WatermarkEditor.SetNumberingMode(pageNumberMode);
@@ -613,7 +613,7 @@ public partial class MainWindow
         FilesGrid.CanUserSortColumns = false;
         FilesGrid.Items.SortDescriptions.Clear();
         if (capability.Operation == ConversionOperation.ImagesToPdf ||
-            capability.Operation == ConversionOperation.BuildImageTiffAnimationCandidate ||
+            capability.Operation == ConversionOperation.ImageTiffAssembly ||
             ImageContactSheetBuilder.Supports(capability.Operation) ||
             ImageStitchBuilder.Supports(capability.Operation))
         {

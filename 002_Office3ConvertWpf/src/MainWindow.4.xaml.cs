@@ -406,7 +406,7 @@ public partial class MainWindow
     }
 
     private PdfNUpOptions? BuildPdfNUpOptions(ConversionOperation operation) =>
-        operation == ConversionOperation.PdfNUp ? NUpEditor.Read() : null;
+        operation == ConversionOperation.NUpPdf ? NUpEditor.Read() : null;
 
     private void OpenOcrBenchmarkClick(object sender, RoutedEventArgs args)
     {

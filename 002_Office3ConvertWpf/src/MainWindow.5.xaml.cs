@@ -117,7 +117,7 @@ public partial class MainWindow : Window
                 password,
                 new PdfInspectionOptions
                 {
-                    Mode = PdfInspectionMode.ContentStatistics,
+                    Mode = PdfInspectionMode.PageLabels,
                     MaxPages = 10000
                 },
                 cancellation.Token);
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
 
     private PdfSplitOptions? BuildPdfSplitOptions(ConversionOperation operation)
     {
-        if (operation != ConversionOperation.SplitPdf)
+        if (operation != ConversionOperation.BurstPdf)
         {
             return null;
         }
@@ -256,12 +256,12 @@ public partial class MainWindow : Window
         var mode = (PdfSplitMode)PdfSplitModeCombo.SelectedIndex;
         // int.Parse and decimal.Parse throw on empty or non-numeric text. Callers get that
         // exception instead of a default value.
-        var count = mode == PdfSplitMode.FixedPageGroups
+        var count = mode == PdfSplitMode.PerPage
             ? int.Parse(PdfSplitCountText.Text, System.Globalization.CultureInfo.InvariantCulture)
             : 1;
         // The size box is read in KB and converted to bytes, for example 2.5 becomes 2560. The
         // value is truncated by the long cast. For other modes the target is 1 MiB.
-        var targetBytes = mode == PdfSplitMode.FileSize
+        var targetBytes = mode == PdfSplitMode.Size
             ? (long)(decimal.Parse(PdfSplitSizeText.Text, System.Globalization.CultureInfo.InvariantCulture) * 1024m)
             : 1024L * 1024L;
         var splitOptions = new PdfSplitOptions
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         PdfSplitPolicy.Validate(splitOptions);
         // Fixed groups of one page each return null. Callers therefore see this case the same way
         // as having no split options.
-        return splitOptions.Mode == PdfSplitMode.FixedPageGroups && splitOptions.PagesPerPart == 1
+        return splitOptions.Mode == PdfSplitMode.PerPage && splitOptions.PagesPerPart == 1
             ? null
             : splitOptions;
     }
@@ -433,7 +433,7 @@ public partial class MainWindow : Window
 
     private PowerPointPdfExportOptions? BuildPowerPointExportOptions(ConversionOperation operation)
     {
-        if (operation is not (ConversionOperation.PowerPointToPdf or ConversionOperation.ExportPowerPointHandouts)
+        if (operation is not (ConversionOperation.PowerPointToPdf or ConversionOperation.DocxToDoc)
             || PowerPointExportEnabledCheck.IsChecked != true)
         {
             return null;
@@ -444,16 +444,16 @@ public partial class MainWindow : Window
                 ? null
                 : PowerPointSlidesText.Text.Trim(),
             IncludeHiddenSlides = PowerPointHiddenCheck.IsChecked == true,
-            Layout = operation == ConversionOperation.ExportPowerPointHandouts
-                ? PowerPointPdfLayout.SlidesWithNotes
+            Layout = operation == ConversionOperation.DocxToDoc
+                ? PowerPointPdfLayout.SlidePerPage
                 : PowerPointLayoutCombo.SelectedItem is PowerPointPdfLayout layout
                     ? layout
-                    : PowerPointPdfLayout.SlidesWithNotes,
-            HandoutOrder = operation == ConversionOperation.ExportPowerPointHandouts
-                ? PowerPointHandoutOrder.RightThenDown
+                    : PowerPointPdfLayout.SlidePerPage,
+            HandoutOrder = operation == ConversionOperation.DocxToDoc
+                ? PowerPointHandoutOrder.Horizontal
                 : PowerPointHandoutOrderCombo.SelectedItem is PowerPointHandoutOrder order
                     ? order
-                    : PowerPointHandoutOrder.RightThenDown
+                    : PowerPointHandoutOrder.Horizontal
         };
         // Only Operation and the PowerPoint options carry real values. The empty input list and
         // the "." directories just fill required members so Validate can run on the options alone.
@@ -475,8 +475,8 @@ public partial class MainWindow : Window
         // same defaults BuildPowerPointExportOptions uses.
         PowerPointSlidesText.Text = options?.Slides ?? "";
         PowerPointHiddenCheck.IsChecked = options?.IncludeHiddenSlides ?? false;
-        PowerPointLayoutCombo.SelectedItem = options?.Layout ?? PowerPointPdfLayout.SlidesWithNotes;
-        PowerPointHandoutOrderCombo.SelectedItem = options?.HandoutOrder ?? PowerPointHandoutOrder.RightThenDown;
+        PowerPointLayoutCombo.SelectedItem = options?.Layout ?? PowerPointPdfLayout.SlidePerPage;
+        PowerPointHandoutOrderCombo.SelectedItem = options?.HandoutOrder ?? PowerPointHandoutOrder.Horizontal;
     }
 
     private bool PreviewAndApplyPreset(ConversionPreset preset)

@@ -467,12 +467,12 @@ public partial class MainWindow : Window
     }
 
     private PdfWatermarkOptions? BuildPdfWatermarkOptions(ConversionOperation operation) =>
-        operation is ConversionOperation.AddWatermark or ConversionOperation.UpdateExistingTextWatermark
+        operation is ConversionOperation.WatermarkPdf or ConversionOperation.NumberPdfPages
             ? WatermarkEditor.Read() : null;
 
     private WordPdfExportOptions? BuildWordExportOptions(ConversionOperation operation)
     {
-        if (operation != ConversionOperation.OfficeToPdf || WordExportEnabledCheck.IsChecked != true) return null;
+        if (operation != ConversionOperation.WordToPdf || WordExportEnabledCheck.IsChecked != true) return null;
         var options = new WordPdfExportOptions
         {
             Pages = string.IsNullOrWhiteSpace(WordExportPagesText.Text) ? null : WordExportPagesText.Text.Trim(),

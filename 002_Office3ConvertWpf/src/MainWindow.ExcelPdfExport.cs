@@ -15,11 +15,11 @@ public partial class MainWindow
         if (!ExcelPdfExportPolicy.Supports(operation)) return null;
         var worksheets = ExcelWorksheetsText.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
         var printArea = string.IsNullOrWhiteSpace(ExcelPrintAreaText.Text) ? null : ExcelPrintAreaText.Text.Trim();
-        var orientation = ExcelOrientationCombo.SelectedItem is ExcelPrintOrientation value ? value : ExcelPrintOrientation.Automatic;
+        var orientation = ExcelOrientationCombo.SelectedItem is ExcelPrintOrientation value ? value : ExcelPrintOrientation.Preserve;
         var fitWide = ExcelFitWideCheck.IsChecked == true;
         // All four controls at their defaults counts as "no options", not as an explicit automatic
         // setting.
-        if (worksheets.Length == 0 && printArea is null && orientation == ExcelPrintOrientation.Automatic && !fitWide) return null;
+        if (worksheets.Length == 0 && printArea is null && orientation == ExcelPrintOrientation.Preserve && !fitWide) return null;
         var options = new ExcelPdfExportOptions
         {
             Worksheets = worksheets,
@@ -47,7 +47,7 @@ public partial class MainWindow
     {
         ExcelWorksheetsText.Text = string.Join(Environment.NewLine, options?.Worksheets ?? Array.Empty<string>());
         ExcelPrintAreaText.Text = options?.PrintArea ?? "";
-        ExcelOrientationCombo.SelectedItem = options?.Orientation ?? ExcelPrintOrientation.Automatic;
+        ExcelOrientationCombo.SelectedItem = options?.Orientation ?? ExcelPrintOrientation.Preserve;
         ExcelFitWideCheck.IsChecked = options?.FitToOnePageWide == true;
     }
 }

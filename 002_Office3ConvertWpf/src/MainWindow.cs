@@ -334,7 +334,7 @@ public partial class MainWindow : Window
         {
             ConversionRequest request = new()
             {
-                Operation = (OperationCombo.SelectedItem as OperationOption)?.Operation ?? ConversionOperation.PdfRegionImages,
+                Operation = (OperationCombo.SelectedItem as OperationOption)?.Operation ?? ConversionOperation.PdfRegionToPng,
                 InputFiles = [selected.Path],
                 OutputDirectory = OutputFolderText.Text.Trim(),
                 ToolsDirectory = ToolsFolderText.Text.Trim(),
@@ -391,7 +391,7 @@ public partial class MainWindow : Window
         {
             ConversionRequest request = new()
             {
-                Operation = ConversionOperation.PdfRasterRedaction,
+                Operation = ConversionOperation.RasterRedactPdf,
                 InputFiles = [selected.Path],
                 OutputDirectory = OutputFolderText.Text.Trim(),
                 ToolsDirectory = ToolsFolderText.Text.Trim(),

@@ -117,11 +117,11 @@ namespace Office3Convert.Wpf
             InitializeQueueFilter();
             CapabilitiesList.ItemsSource = _capabilities;
             PresetCombo.ItemsSource = _presets;
-            // Only these three output path policies are offered. Sibling is the default until
+            // Only these three output path policies are offered. UniqueName is the default until
             // settings or a preset change it.
-            OutputPolicyCombo.ItemsSource = new[] { OutputPathPolicy.Sibling, OutputPathPolicy.OutputFolder, OutputPathPolicy.Overwrite };
-            OutputPolicyCombo.SelectedItem = OutputPathPolicy.Sibling;
-            DocxLayoutCombo.ItemsSource = new[] { DocxLayoutMode.Flow, DocxLayoutMode.PageMapped };
+            OutputPolicyCombo.ItemsSource = new[] { OutputPathPolicy.UniqueName, OutputPathPolicy.SkipExisting, OutputPathPolicy.Overwrite };
+            OutputPolicyCombo.SelectedItem = OutputPathPolicy.UniqueName;
+            DocxLayoutCombo.ItemsSource = new[] { DocxLayoutMode.TextPriority, DocxLayoutMode.Visual };
             DocxLayoutCombo.SelectedItem = _initialSettings.DocxLayoutMode;
             OcrEngineCombo.ItemsSource = Enum.GetValues(typeof(OcrEnginePreference));
             OcrEngineCombo.SelectedItem = _initialSettings.OcrEnginePreference;

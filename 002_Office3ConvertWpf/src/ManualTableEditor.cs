@@ -166,7 +166,7 @@ public sealed class ManualTableOptionsEditor : StackPanel
         };
         // Validation goes through the extractor's own checks with placeholder request fields, so
         // invalid regions throw here instead of at extraction time.
-        PdfManualTableExtractor.Validate(new() { Operation = ConversionOperation.ExtractPdfTablesToExcel, InputFiles = [], OutputDirectory = "", ToolsDirectory = "", PdfManualTableOptions = options });
+        PdfManualTableExtractor.Validate(new() { Operation = ConversionOperation.ExtractPdfTables, InputFiles = [], OutputDirectory = "", ToolsDirectory = "", PdfManualTableOptions = options });
         return options;
     }
 

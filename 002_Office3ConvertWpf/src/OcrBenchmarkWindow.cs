@@ -119,7 +119,7 @@ namespace Office3Convert.Wpf
                 bool confirmed = ConfirmCheck.IsChecked == true;
                 // Index 0 matches the first KindCombo entry; any other index, including -1, counts
                 // as the user-declared real corpus.
-                var kind = KindCombo.SelectedIndex == 0 ? OcrBenchmarkCorpusKind.SyntheticSelfGenerated : OcrBenchmarkCorpusKind.UserDeclaredRealAuthorizedUnsigned;
+                var kind = KindCombo.SelectedIndex == 0 ? OcrBenchmarkCorpusKind.SyntheticSelfGenerated : OcrBenchmarkCorpusKind.UserDeclaredAuthorizedReal;
                 // int.TryParse rejects empty or non-numeric text here; range checks on the value
                 // are left to the runner.
                 int dpi; if (!int.TryParse(DpiBox.Text, out dpi)) { throw new ArgumentException(UiText.T("DPI须为整数。")); }

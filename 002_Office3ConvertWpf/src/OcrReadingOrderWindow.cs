@@ -169,7 +169,7 @@ public sealed class OcrReadingOrderWindow : Window
             if (save) LastSavedPath = written; else LastExportPath = written;
             Status.Text = (save ? UiText.T("已另存顺序复核：") : UiText.T("已导出独立顺序TXT：")) + written;
         }
-        catch(OutputAlreadyExistsException x) when (!save && policy == OutputPathPolicy.Skip && File.Exists(x.OutputPath)) { Status.Text = UiText.T("已有结果已跳过：") + x.OutputPath; }
+        catch(OutputAlreadyExistsException x) when (!save && policy == OutputPathPolicy.SkipExisting && File.Exists(x.OutputPath)) { Status.Text = UiText.T("已有结果已跳过：") + x.OutputPath; }
         catch (OperationCanceledException) { Status.Text = UiText.T("已取消，原结果保持。"); }
         catch (Exception ex) { Status.Text = ex.Message; }
         finally { _working = false; SetControls(); if (_closing) Close(); }

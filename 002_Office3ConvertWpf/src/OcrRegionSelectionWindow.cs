@@ -118,7 +118,7 @@ public sealed class OcrRegionSelectionWindow : Window
             using var source=new FileStream(_input,FileMode.Open,FileAccess.Read,FileShare.Read);
             if(source.Length>256L*1024*1024) throw new NotSupportedException(UiText.T("区域OCR源PDF安全上限256MiB。"));
             _source=ConversionInputFingerprint.Capture(_input);
-            var inspection=await PdfInspectionWorker.InspectAsync(_input,_password,new() { Mode=PdfInspectionMode.Forensic,FirstPage=_page,MaxPages=1},token,null,null);
+            var inspection=await PdfInspectionWorker.InspectAsync(_input,_password,new() { Mode=PdfInspectionMode.Full,FirstPage=_page,MaxPages=1},token,null,null);
             if(!inspection.Readable || inspection.Pages.Count!=1) throw new InvalidDataException(UiText.T("无法取得所选页尺寸。"));
             var page=inspection.Pages[0];
             PreviewImageBudget.DemandGeometry(page.Width,page.Height,_dpi);
@@ -129,7 +129,7 @@ public sealed class OcrRegionSelectionWindow : Window
             // rendering starts.
             if(width>16384 || height>16384 || width*height>16_000_000) throw new NotSupportedException(UiText.T("OCR选区预览单页限1600万像素。"));
             using var temp=SecureTemporaryDirectory.Create("ocr-region-preview");
-            var request=new ConversionRequest { Operation=ConversionOperation.RenderPreviewImage,InputFiles=[_input],OutputDirectory=temp.Path,ToolsDirectory=_tools,PageRange=_page.ToString(CultureInfo.InvariantCulture),PdfImageDpi=_dpi,InputPassword=_password,WorkerTimeoutSeconds=30 };
+            var request=new ConversionRequest { Operation=ConversionOperation.PdfToPng,InputFiles=[_input],OutputDirectory=temp.Path,ToolsDirectory=_tools,PageRange=_page.ToString(CultureInfo.InvariantCulture),PdfImageDpi=_dpi,InputPassword=_password,WorkerTimeoutSeconds=30 };
             if(LegacyBridgeLocator.FindDefault() is not {} bridge) throw new FileNotFoundException(UiText.T("Worker不可用。"));
             var result=await new LegacyBridgeClient().ConvertAsync(request,bridge,null,token);
             // Cancellation is checked again after the worker returns, in case the window closed

@@ -34,12 +34,12 @@ public sealed class OcrRotationPreviewWindow : Window {
             // and rendered; the temporary directory and rendered image are removed when the block
             // ends.
             using(File.OpenRead(_path)){ using(var temporary=SecureTemporaryDirectory.Create("manual-rotation-preview")){
-                var inspection=await PdfInspectionWorker.InspectAsync(_path,_password,new PdfInspectionOptions{Mode=PdfInspectionMode.Layout,FirstPage=_page,MaxPages=1},token);
+                var inspection=await PdfInspectionWorker.InspectAsync(_path,_password,new PdfInspectionOptions{Mode=PdfInspectionMode.Dimensions,FirstPage=_page,MaxPages=1},token);
                 if(!inspection.Readable||inspection.Pages.Count!=1)throw new InvalidDataException(UiText.T("无法取得所选物理页尺寸。"));
                 // Page size is checked against the image budget at 144 DPI before rendering, so an
                 // oversized page fails early instead of being decoded.
                 var page=inspection.Pages[0]; PreviewImageBudget.DemandGeometry(page.Width,page.Height,144);
-                var request=new ConversionRequest{Operation=ConversionOperation.Pdf2Images,InputFiles=new[]{_path},OutputDirectory=temporary.Path,ToolsDirectory=_tools,PageRange=_page.ToString(System.Globalization.CultureInfo.InvariantCulture),PdfImageDpi=144,InputPassword=_password,WorkerTimeoutSeconds=30};
+                var request=new ConversionRequest{Operation=ConversionOperation.PdfToPng,InputFiles=new[]{_path},OutputDirectory=temporary.Path,ToolsDirectory=_tools,PageRange=_page.ToString(System.Globalization.CultureInfo.InvariantCulture),PdfImageDpi=144,InputPassword=_password,WorkerTimeoutSeconds=30};
                 var worker=LegacyBridgeLocator.FindDefault()??throw new FileNotFoundException(UiText.T("Worker不可用。"));
                 // Cancellation is checked again after the worker returns, so a window closed
                 // mid-render never receives an image.

@@ -64,9 +64,9 @@ public sealed class PdfAnnotationWindow:Window{
         using FileStream source=new(_result.Path,FileMode.Open,FileAccess.Read,FileShare.Read);var first=await Task.Run(()=>ConversionInputFingerprint.Capture(_result.Path),token);
         if(!first.Sha256.Equals(_result.Annotations.SourceSha256,StringComparison.OrdinalIgnoreCase))throw new IOException(UiText.T("源PDF已变化，请重新探测注释。"));
         PreviewImageBudget.DemandGeometry(item.PageWidth,item.PageHeight,72);
-        ConversionRequest request=new(){Operation=ConversionOperation.RenderPdfImages,InputFiles=[_result.Path],ToolsDirectory=Path.Combine(AppContext.BaseDirectory,"Tools"),
+        ConversionRequest request=new(){Operation=ConversionOperation.PdfToPng,InputFiles=[_result.Path],ToolsDirectory=Path.Combine(AppContext.BaseDirectory,"Tools"),
             OutputDirectory=_scratch.GetPath("page"+item.Page),PageRange=item.Page.ToString(),PdfImageDpi=72,InputPassword=_password,
-            OutputPolicy=OutputPathPolicy.FailIfExists,WorkerTimeoutSeconds=30};
+            OutputPolicy=OutputPathPolicy.Reject,WorkerTimeoutSeconds=30};
         var result=await new LegacyBridgeClient().ConvertAsync(request,LegacyBridgeLocator.FindDefault()??throw new FileNotFoundException(UiText.T("Worker不可用。")),null,token);
         BitmapSource image=PreviewImageBudget.Decode(result.OutputFiles.Single());
         token.ThrowIfCancellationRequested();

@@ -158,9 +158,9 @@ public sealed class PdfAutoCropWindow : Window
         PreviewImageBudget.DemandGeometry(row.PageWidth, row.PageHeight, 72);
         var request = new ConversionRequest
         {
-            Operation = ConversionOperation.RenderPreview, InputFiles = _request.InputFiles, InputPassword = _request.InputPassword, ToolsDirectory = _request.ToolsDirectory,
+            Operation = ConversionOperation.PdfToPng, InputFiles = _request.InputFiles, InputPassword = _request.InputPassword, ToolsDirectory = _request.ToolsDirectory,
             OutputDirectory = _scratch.GetPath("p" + row.Page), PageRange = row.Page.ToString(CultureInfo.InvariantCulture), PdfImageDpi = 72,
-            OutputPolicy = OutputPathPolicy.OpenAsNewPdf, WorkerTimeoutSeconds = 30
+            OutputPolicy = OutputPathPolicy.UniqueName, WorkerTimeoutSeconds = 30
         };
         var result = await new LegacyBridgeClient().ConvertAsync(request, LegacyBridgeLocator.FindDefault() ?? throw new FileNotFoundException(UiText.T("Worker不可用。")), null, token);
         var image = PreviewImageBudget.Decode(result.OutputFiles.Single());

@@ -44,7 +44,7 @@ public sealed class PdfCropPreviewWindow : Window {
     public PdfCropOptions? AppliedAutoCropOptions { get; private set; }
 
     public PdfCropPreviewWindow(ConversionRequest request, bool worker) {
-        if (request.Operation != ConversionOperation.PdfCrop || request.InputFiles.Count != 1)
+        if (request.Operation != ConversionOperation.CropPdfMargins || request.InputFiles.Count != 1)
             throw new ArgumentException(UiText.T("裁切预览接受一份PDF。"));
         _request = request;
         _worker = worker;
@@ -95,7 +95,7 @@ public sealed class PdfCropPreviewWindow : Window {
             var candidateRequest = ConversionTaskSpec.FromRequest(next,
                 _worker, 1, false, false, true).ToRequest(
                 outputDirectory: _scratch.GetPath("auto-candidate"),
-                policy: OutputPathPolicy.Suffix);
+                policy: OutputPathPolicy.UniqueName);
             var result = await ConvertAsync(candidateRequest, token);
             // A crop of one input is expected to produce exactly one output file, and Single()
             // throws otherwise.
@@ -124,7 +124,7 @@ public sealed class PdfCropPreviewWindow : Window {
             _source = await Task.Run(() => ConversionInputFingerprint.Capture(_request.InputFiles[0]), token);
             _before = await Task.Run(() => PdfCropProcessor.PageSizes(_request.InputFiles[0], _request.InputPassword), token);
             var wholeRequest = ConversionTaskSpec.FromRequest(_request, _worker, 1, false, false, true)
-                .ToRequest(outputDirectory: _scratch.GetPath("candidate"), policy: OutputPathPolicy.Suffix);
+                .ToRequest(outputDirectory: _scratch.GetPath("candidate"), policy: OutputPathPolicy.UniqueName);
             new ProductPermissionService().Demand(wholeRequest);
             var result = await ConvertAsync(wholeRequest, token);
             _candidate = result.OutputFiles.Single();
@@ -194,7 +194,7 @@ public sealed class PdfCropPreviewWindow : Window {
         var dimensions = UiText.F($"第{page}页（旋转{beforeSize.RotationDegrees}°）：{beforeSize.WidthPoints:0.##}×{beforeSize.HeightPoints:0.##} → {afterSize.WidthPoints:0.##}×{afterSize.HeightPoints:0.##} 点。");
         var unavailable = (await Task.Run(() => new CapabilityDetector().Detect(
             "C:\\Users\\Administrator\\OneDrive\\code\\Office3 Convert", _request.ToolsDirectory), token))
-            .GetUnavailableReason(ConversionOperation.PdfToImages);
+            .GetUnavailableReason(ConversionOperation.PdfToPng);
         if (unavailable is not null) {
             Dimensions.Text = dimensions;
             OriginalImage.Source = CroppedImage.Source = null;
@@ -219,10 +219,10 @@ public sealed class PdfCropPreviewWindow : Window {
 
     private async Task<BitmapSource> RenderAsync(string path, string? password, string role, int page, CancellationToken token) {
         var request = new ConversionRequest {
-            Operation = ConversionOperation.PdfToImages, InputFiles = [path],
+            Operation = ConversionOperation.PdfToPng, InputFiles = [path],
             OutputDirectory = _scratch.GetPath(role), ToolsDirectory = _request.ToolsDirectory,
             InputPassword = password, PageRange = page.ToString(CultureInfo.InvariantCulture), PdfImageDpi = 72,
-            OutputPolicy = OutputPathPolicy.Suffix
+            OutputPolicy = OutputPathPolicy.UniqueName
         };
         ProductPermissionService.DemandCurrent(request);
         var result = await Task.Run(() => new ConversionEngine().ConvertAsync(request, cancellationToken: token), token);

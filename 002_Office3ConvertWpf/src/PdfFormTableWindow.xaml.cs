@@ -169,7 +169,7 @@ public sealed class PdfFormTableWindow : Window
         var data = await Task.Run(() => PdfFormTableData.Read(path, sheet, token), token);
         // Form fields must be read completely; an unreadable, partial or missing field listing is
         // rejected below rather than mapped from.
-        var inspection = await PdfInspectionWorker.InspectAsync(template, password, new PdfInspectionOptions { Mode = PdfInspectionMode.FormFields, MaxPages = 10000, MaxTextCharacters = 200_000 }, token, null, null);
+        var inspection = await PdfInspectionWorker.InspectAsync(template, password, new PdfInspectionOptions { Mode = PdfInspectionMode.Forms, MaxPages = 10000, MaxTextCharacters = 200_000 }, token, null, null);
         token.ThrowIfCancellationRequested();
         if (!inspection.Readable || inspection.Partial || inspection.Forms is null) throw new InvalidDataException(UiText.T("表单字段未完整读取。"));
         // The leading empty choice means "keep the field's original value"; Prepare skips mappings

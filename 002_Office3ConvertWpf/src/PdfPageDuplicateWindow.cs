@@ -68,7 +68,7 @@ public sealed class PdfPageDuplicateWindow : Window
             DeleteRows.Clear();
             FirstImage.Source = null;
             SecondImage.Source = null;
-            var review = await PdfPageDuplicateDetector.ScanAsync(new() { Operation = ConversionOperation.PdfDuplicatePages, InputFiles = _request.InputFiles, InputPassword = _request.InputPassword, OutputDirectory = _request.OutputDirectory, ToolsDirectory = _request.ToolsDirectory, PageRange = PageRangeText.Text }, token);
+            var review = await PdfPageDuplicateDetector.ScanAsync(new() { Operation = ConversionOperation.DeletePdfPages, InputFiles = _request.InputFiles, InputPassword = _request.InputPassword, OutputDirectory = _request.OutputDirectory, ToolsDirectory = _request.ToolsDirectory, PageRange = PageRangeText.Text }, token);
             Load(review);
             Status.Text = UiText.F($"已检查{_review.Pages.Count}页；严格相同{_review.Pairs.Count(pair => pair.Kind == "ExactContent")}对，疑似{_review.Pairs.Count(pair => pair.Kind == "SuspectedVisual")}对，文本不同{_review.Pairs.Count(pair => pair.Kind == "DifferentText")}对。默认未选择删除。");
         });
@@ -145,7 +145,7 @@ public sealed class PdfPageDuplicateWindow : Window
             // Each page renders into its own subfolder with a fresh unique output and a 30-second
             // worker limit. The PageRange is a single page, so exactly one output file is
             // expected.
-            var request = new ConversionRequest { Operation = ConversionOperation.PdfPageImages, InputFiles = _request.InputFiles, InputPassword = _request.InputPassword, OutputDirectory = _scratch.GetPath("p" + page), ToolsDirectory = _request.ToolsDirectory, PageRange = page.ToString(), PdfImageDpi = 72, OutputPolicy = OutputPathPolicy.UniqueFresh, WorkerTimeoutSeconds = 30 };
+            var request = new ConversionRequest { Operation = ConversionOperation.PdfToPng, InputFiles = _request.InputFiles, InputPassword = _request.InputPassword, OutputDirectory = _scratch.GetPath("p" + page), ToolsDirectory = _request.ToolsDirectory, PageRange = page.ToString(), PdfImageDpi = 72, OutputPolicy = OutputPathPolicy.UniqueName, WorkerTimeoutSeconds = 30 };
             return PreviewImageBudget.Decode((await new LegacyBridgeClient().ConvertAsync(request, LegacyBridgeLocator.FindDefault() ?? throw new FileNotFoundException(UiText.T("Worker不可用。")), null, token)).OutputFiles.Single());
         }
         // The pages render one after another, not in parallel, so both decoded images are never

@@ -119,7 +119,7 @@ public partial class PdfPageOrganizerWindow : Window
         foreach (string input in _inputs)
         {
             token.ThrowIfCancellationRequested();
-            PdfInspectionResult inspection = await PdfInspectionWorker.InspectAsync(input, _password, new PdfInspectionOptions { Mode = PdfInspectionMode.Complete, MaxPages = 10000 }, token);
+            PdfInspectionResult inspection = await PdfInspectionWorker.InspectAsync(input, _password, new PdfInspectionOptions { Mode = PdfInspectionMode.Full, MaxPages = 10000 }, token);
             token.ThrowIfCancellationRequested();
             // A partial inspection is rejected, because every page needs its size for thumbnail
             // geometry and blank placement.
@@ -146,7 +146,7 @@ public partial class PdfPageOrganizerWindow : Window
         // population can never be undone.
         _lastState = CaptureState();
         _history.Clear();
-        string? unavailable = (await Task.Run(() => new CapabilityDetector().Detect(AppDomain.CurrentDomain.BaseDirectory, _tools), token)).GetUnavailableReason(ConversionOperation.PdfImagesFromPages);
+        string? unavailable = (await Task.Run(() => new CapabilityDetector().Detect(AppDomain.CurrentDomain.BaseDirectory, _tools), token)).GetUnavailableReason(ConversionOperation.PdfToPng);
         if (unavailable != null) { OrganizerStatus.Text = UiText.T("缩略图不可用：") + unavailable + UiText.T("。仍可按编号整理。"); return; }
         // Only the first five thumbnails load eagerly; the rest load when a page is selected.
         foreach (OrganizerPage page in Pages.Take(5)) await LoadThumbnailAsync(page, token);
@@ -161,7 +161,7 @@ public partial class PdfPageOrganizerWindow : Window
         PreviewImageBudget.DemandGeometry(dimensions.Width, dimensions.Height, 72);
         ConversionRequest request = new()
         {
-            Operation = ConversionOperation.PdfImagesFromPages,
+            Operation = ConversionOperation.PdfToPng,
             InputFiles = [_inputs[page.InputIndex - 1]],
             OutputDirectory = _scratch.GetPath("page-" + page.Id),
             ToolsDirectory = _tools,
@@ -230,7 +230,7 @@ public partial class PdfPageOrganizerWindow : Window
             // The highest page number per input is taken from _knownPages rather than Pages.
             // Deleted pages are still counted, so the interleave always covers every page of both
             // sources.
-            IReadOnlyList<PdfComposedPage> ordered = PdfDuplexInterleave.Build(Enumerable.Range(1, 2).Select(input => _knownPages.Values.Where(page => page.InputIndex == input).Max(page => page.SourcePage)).ToArray(), OrganizerReverseBackCheck.IsChecked == true, OrganizerAppendTailCheck.IsChecked == true ? PdfDuplexTailPolicy.AppendBack : PdfDuplexTailPolicy.AppendFront);
+            IReadOnlyList<PdfComposedPage> ordered = PdfDuplexInterleave.Build(Enumerable.Range(1, 2).Select(input => _knownPages.Values.Where(page => page.InputIndex == input).Max(page => page.SourcePage)).ToArray(), OrganizerReverseBackCheck.IsChecked == true, OrganizerAppendTailCheck.IsChecked == true ? PdfDuplexTailPolicy.Append : PdfDuplexTailPolicy.Reject);
             // Single relies on every (input, page) pair from the interleave matching exactly one
             // loaded page. Blank pages have input 0, so they never match.
             OrganizerPage[] map = ordered.Select(item => _knownPages.Values.Single(page => page.InputIndex == item.InputIndex && page.SourcePage == item.SourcePage)).ToArray();
@@ -319,7 +319,7 @@ public partial class PdfPageOrganizerWindow : Window
     private void DuplicatesClick(object sender, RoutedEventArgs args) => RunWork(token =>
     {
         if (_inputs.Length != 1 || !SourcesUnchanged()) throw new IOException(UiText.T("请单独选择未变化的一份源PDF。"));
-        PdfPageDuplicateWindow page = new(new ConversionRequest { Operation = ConversionOperation.PdfOrderPages, InputFiles = _inputs, OutputDirectory = _output, ToolsDirectory = _tools, InputPassword = _password }, Pages.Where(page => !page.IsBlank).Select(page => page.SourcePage).DefaultIfEmpty(0).Max()) { Owner = this };
+        PdfPageDuplicateWindow page = new(new ConversionRequest { Operation = ConversionOperation.OrganizePdfPages, InputFiles = _inputs, OutputDirectory = _output, ToolsDirectory = _tools, InputPassword = _password }, Pages.Where(page => !page.IsBlank).Select(page => page.SourcePage).DefaultIfEmpty(0).Max()) { Owner = this };
         if (page.ShowDialog() != true) return Task.CompletedTask;
         token.ThrowIfCancellationRequested();
         if (!SourcesUnchanged()) throw new IOException(UiText.T("源已变化，请重新检查。"));
@@ -339,7 +339,7 @@ public partial class PdfPageOrganizerWindow : Window
     {
         if (!SourcesUnchanged()) throw new IOException(UiText.T("源PDF在载入后已变化，请重新打开页面整理。"));
         string plan = BuildPagePlan();
-        ConversionRequest request = new() { Operation = _inputs.Length > 1 ? ConversionOperation.PdfComposeWithPageOrder : ConversionOperation.PdfOrderPages, InputFiles = _inputs, OutputDirectory = _output, ToolsDirectory = _tools, PageRange = plan, InputPassword = _password, OutputPolicy = _policy };
+        ConversionRequest request = new() { Operation = _inputs.Length > 1 ? ConversionOperation.ComposePdfPages : ConversionOperation.OrganizePdfPages, InputFiles = _inputs, OutputDirectory = _output, ToolsDirectory = _tools, PageRange = plan, InputPassword = _password, OutputPolicy = _policy };
         new ProductPermissionService().Demand(request);
         ConversionResult result = _worker ? await new LegacyBridgeClient().ConvertAsync(request, LegacyBridgeLocator.FindDefault() ?? throw new FileNotFoundException(UiText.T("Worker不可用，请先配置Worker或改用进程内路径。")), null, token) : await Task.Run(() => new ConversionEngine().ConvertAsync(request, null, token), token);
         OutputPaths = result.OutputFiles;

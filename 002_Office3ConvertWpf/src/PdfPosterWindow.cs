@@ -30,8 +30,8 @@ public sealed class PdfPosterWindow : Window
     public TextBox MarginText { get; } = new() { Text="0", Margin=new(0,4,0,4), Width=90 };
     public TextBox PageRangeText { get; } = new() { Text="all", Margin=new(0,4,0,4), Width=240 };
     public ComboBox PaperCombo { get; } = new() { ItemsSource=Enum.GetValues(typeof(ImagePdfPaperSize)), SelectedItem=ImagePdfPaperSize.A4, Margin=new(0,4,0,4), Width=120 };
-    public ComboBox OrientationCombo { get; } = new() { ItemsSource=Enum.GetValues(typeof(ImagePdfOrientation)), SelectedItem=ImagePdfOrientation.Auto, Margin=new(0,4,0,4), Width=120 };
-    public ComboBox OrderCombo { get; } = new() { ItemsSource=Enum.GetValues(typeof(PdfNUpReadingOrder)), SelectedItem=PdfNUpReadingOrder.RowsRightTopDown, Margin=new(0,4,0,4), Width=190 };
+    public ComboBox OrientationCombo { get; } = new() { ItemsSource=Enum.GetValues(typeof(ImagePdfOrientation)), SelectedItem=ImagePdfOrientation.Automatic, Margin=new(0,4,0,4), Width=120 };
+    public ComboBox OrderCombo { get; } = new() { ItemsSource=Enum.GetValues(typeof(PdfNUpReadingOrder)), SelectedItem=PdfNUpReadingOrder.RowMajor, Margin=new(0,4,0,4), Width=190 };
     public CheckBox MarksCheck { get; } = new() { IsChecked=true, Content=UiText.T("生成拼接裁切标记"), Margin=new(0,4,0,4) };
     public CheckBox Confirm { get; } = new() { Content=UiText.T("已核对范围、纸张、方向、重叠与标记。必须预览后确认。"), Margin=new(0,4,0,4) };
     public Button PreviewButton { get; } = new() { Content=UiText.T("预览计划与源/拼接页图像"), Margin=new(0,4,0,4), Width=230 };
@@ -65,7 +65,7 @@ public sealed class PdfPosterWindow : Window
         foreach(var candidate in new[]{72,36}){ try{PreviewImageBudget.DemandGeometry(first.SourceWidth,first.SourceHeight,candidate);requestedDpi=candidate;dpiAccepted=true;break;}catch(InvalidOperationException){} }
         // Renders only the first tile's source page into scratch space with a short timeout; this
         // image is for preview only.
-        var preview=new ConversionRequest{Operation=ConversionOperation.PdfPageToPng,InputFiles=[_input],OutputDirectory=_scratch.GetPath("source"),ToolsDirectory=_tools,InputPassword=_password,PageRange=first.SourcePage.ToString(System.Globalization.CultureInfo.InvariantCulture),PdfImageDpi=requestedDpi,OutputPolicy=OutputPathPolicy.CanonicalReuse,WorkerTimeoutSeconds=30}; bool sourceImageShown=false;
+        var preview=new ConversionRequest{Operation=ConversionOperation.PdfToPng,InputFiles=[_input],OutputDirectory=_scratch.GetPath("source"),ToolsDirectory=_tools,InputPassword=_password,PageRange=first.SourcePage.ToString(System.Globalization.CultureInfo.InvariantCulture),PdfImageDpi=requestedDpi,OutputPolicy=OutputPathPolicy.Overwrite,WorkerTimeoutSeconds=30}; bool sourceImageShown=false;
         // Outline math maps PDF points (bottom-left origin) to bitmap pixels (top-left origin), so
         // the top edge is flipped as SourceHeight-Top. Example: width 612, 1224 px bitmap, tile
         // Left 306 gives a canvas X of 612 px.
@@ -77,7 +77,7 @@ public sealed class PdfPosterWindow : Window
     /// Generation uses the stored snapshot and range, never the live fields, so the output matches
     /// what was previewed; Confirmed is set only on this copy.
     /// </summary>
-    public Task GenerateAsync() => Work(async token => { if(Plan==null||_snapshot==null||Confirm.IsChecked!=true)throw new ArgumentException(UiText.T("请先预览并明确确认。"));var request=new ConversionRequest{Operation=ConversionOperation.PdfPosterNUp,InputFiles=[_input],OutputDirectory=_output,ToolsDirectory=_tools,InputPassword=_password,PageRange=_range,PdfCropOptions=new PdfCropOptions{Poster=_snapshot with{Confirmed=true}},WorkerTimeoutSeconds=120}; ProductPermissionService.DemandCurrent(request); var result=await new LegacyBridgeClient().ConvertAsync(request,LegacyBridgeLocator.FindDefault()??throw new FileNotFoundException(UiText.T("Worker不可用。")),cancellationToken:token); OutputPaths=result.OutputFiles;Status.Text=UiText.T("已按计划生成海报PDF：")+string.Join("；",OutputPaths); });
+    public Task GenerateAsync() => Work(async token => { if(Plan==null||_snapshot==null||Confirm.IsChecked!=true)throw new ArgumentException(UiText.T("请先预览并明确确认。"));var request=new ConversionRequest{Operation=ConversionOperation.CropPdfMargins,InputFiles=[_input],OutputDirectory=_output,ToolsDirectory=_tools,InputPassword=_password,PageRange=_range,PdfCropOptions=new PdfCropOptions{Poster=_snapshot with{Confirmed=true}},WorkerTimeoutSeconds=120}; ProductPermissionService.DemandCurrent(request); var result=await new LegacyBridgeClient().ConvertAsync(request,LegacyBridgeLocator.FindDefault()??throw new FileNotFoundException(UiText.T("Worker不可用。")),cancellationToken:token); OutputPaths=result.OutputFiles;Status.Text=UiText.T("已按计划生成海报PDF：")+string.Join("；",OutputPaths); });
 
     private void Invalidate_TextChanged(object s,TextChangedEventArgs e)=>Invalidate(); private void Invalidate_SelectionChanged(object s,SelectionChangedEventArgs e)=>Invalidate(); private void Invalidate_Checked(object s,RoutedEventArgs e)=>Invalidate(); private void InvalidateConfirmation_Checked(object s,RoutedEventArgs e)=>Invalidate(); private void ConfirmChanged(object s,RoutedEventArgs e)=>Controls();private void MarksChanged(object s,RoutedEventArgs e)=>Controls();
     // Async event callbacks expose one awaited operation before the next user action; snapshots are single-flight.

@@ -199,12 +199,12 @@ public sealed class PdfRasterRedactionWindow : Window
         var request=new ConversionRequest{
             Operation=_regionExport
                 ? PdfRegionImageExporter.PreviewOperation(_request.Operation)
-                : ConversionOperation.PdfToImage,
+                : ConversionOperation.PdfToPng,
             InputFiles=_request.InputFiles,
             OutputDirectory=_scratch.GetPath($"page{page}"),
             ToolsDirectory=_request.ToolsDirectory,InputPassword=_request.InputPassword,
             PageRange=page.ToString(CultureInfo.InvariantCulture),PdfImageDpi=72,
-            OutputPolicy=OutputPathPolicy.RevisionDirectory,WorkerTimeoutSeconds=30 };
+            OutputPolicy=OutputPathPolicy.UniqueName,WorkerTimeoutSeconds=30 };
         var result=await new LegacyBridgeClient().ConvertAsync(request,LegacyBridgeLocator.FindDefault()
             ?? throw new FileNotFoundException(UiText.T("Worker不可用。")),null,token);
         var image=PreviewImageBudget.Decode(result.OutputFiles.Single());

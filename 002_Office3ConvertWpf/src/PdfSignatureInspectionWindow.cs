@@ -18,7 +18,7 @@ public sealed class PdfSignatureInspectionWindow : Window
     {
         // Only results from a signature-field inspection carry Signatures. Other modes are refused
         // before any UI is built.
-        if (result.Mode!=PdfInspectionMode.InspectSignatureFields || result.Signatures is null)
+        if (result.Mode!=PdfInspectionMode.Signatures || result.Signatures is null)
             throw new ArgumentException(UiText.T("请先探测签名字段基本信息。"));
         _result=result;
         WindowUsability.Attach(this);

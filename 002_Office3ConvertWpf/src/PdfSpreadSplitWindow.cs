@@ -70,7 +70,7 @@ public sealed class PdfSpreadSplitWindow : Window
         // Only one source page is rendered, the first one that is actually split (not "Whole").
         // First throws if the range produces no split page. 72 DPI keeps one pixel per PDF point,
         // so the preview size follows the page geometry.
-        var first=plan.Pages.First(page=>page.Side!="Whole");var request=new ConversionRequest{Operation=ConversionOperation.PdfRenderToImage,InputFiles=new[]{_input},OutputDirectory=_scratch.GetPath("source"),ToolsDirectory=_tools,InputPassword=_password,PageRange=first.SourcePage.ToString(CultureInfo.InvariantCulture),PdfImageDpi=72,WorkerTimeoutSeconds=30,OutputPolicy=OutputPathPolicy.RequireUserSelection};
+        var first=plan.Pages.First(page=>page.Side!="Whole");var request=new ConversionRequest{Operation=ConversionOperation.PdfToPng,InputFiles=new[]{_input},OutputDirectory=_scratch.GetPath("source"),ToolsDirectory=_tools,InputPassword=_password,PageRange=first.SourcePage.ToString(CultureInfo.InvariantCulture),PdfImageDpi=72,WorkerTimeoutSeconds=30,OutputPolicy=OutputPathPolicy.Reject};
         // The image preview is optional. Without render permission the plan and grid are still
         // shown. The geometry budget is checked before the worker renders, using the summed width
         // of both halves of that source page. The split line sits at width × fraction, e.g. 1190
@@ -85,6 +85,6 @@ public sealed class PdfSpreadSplitWindow : Window
     /// boxes. Any edit to those boxes clears the plan through Invalidate, so the output always
     /// matches what was previewed. The permission demand runs before the worker is started.
     /// </summary>
-    public Task GenerateAsync()=>Work(async token=>{if(Plan is null||_snapshot is null||Confirm.IsChecked!=true)throw new ArgumentException(UiText.T("请先预览并明确确认。"));var request=new ConversionRequest{Operation=ConversionOperation.PdfSpreadSplit,InputFiles=new[]{_input},OutputDirectory=_output,ToolsDirectory=_tools,InputPassword=_password,PageRange=_range,PdfCropOptions=new PdfCropOptions{SpreadSplit=new PdfSpreadSplitOptions{SourceSha256=_snapshot.SourceSha256,Confirmed=true,SplitFraction=_snapshot.SplitFraction,RightToLeft=_snapshot.RightToLeft}},WorkerTimeoutSeconds=120};ProductPermissionService.DemandCurrent(request);
+    public Task GenerateAsync()=>Work(async token=>{if(Plan is null||_snapshot is null||Confirm.IsChecked!=true)throw new ArgumentException(UiText.T("请先预览并明确确认。"));var request=new ConversionRequest{Operation=ConversionOperation.CropPdfMargins,InputFiles=new[]{_input},OutputDirectory=_output,ToolsDirectory=_tools,InputPassword=_password,PageRange=_range,PdfCropOptions=new PdfCropOptions{SpreadSplit=new PdfSpreadSplitOptions{SourceSha256=_snapshot.SourceSha256,Confirmed=true,SplitFraction=_snapshot.SplitFraction,RightToLeft=_snapshot.RightToLeft}},WorkerTimeoutSeconds=120};ProductPermissionService.DemandCurrent(request);
         var result=await new LegacyBridgeClient().ConvertAsync(request,LegacyBridgeLocator.FindDefault()??throw new FileNotFoundException(UiText.T("Worker不可用。")),cancellationToken:token);OutputPaths=result.OutputFiles;Status.Text=UiText.T("已按预览生成拆分PDF：")+string.Join("；",OutputPaths);});
 }

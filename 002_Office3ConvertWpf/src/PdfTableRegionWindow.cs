@@ -352,10 +352,10 @@ public sealed class PdfTableRegionWindow : Window
         PreviewImageBudget.DemandGeometry(width, height, 72);
         // Each page renders into its own scratch folder at 72 DPI. At that resolution one pixel
         // equals one PDF point, which is what the canvas coordinates rely on.
-        ConversionRequest render = new() { Operation = ConversionOperation.PdfToImage, InputFiles = _request.InputFiles,
+        ConversionRequest render = new() { Operation = ConversionOperation.PdfToPng, InputFiles = _request.InputFiles,
             OutputDirectory = _scratch.GetPath("p" + page.ToString(CultureInfo.InvariantCulture)),
             ToolsDirectory = _request.ToolsDirectory, InputPassword = _request.InputPassword,
-            PageRange = page.ToString(CultureInfo.InvariantCulture), PdfImageDpi = 72, OutputPolicy = OutputPathPolicy.PreserveExistingUntilSuccess,
+            PageRange = page.ToString(CultureInfo.InvariantCulture), PdfImageDpi = 72, OutputPolicy = OutputPathPolicy.Overwrite,
             WorkerTimeoutSeconds = 30 };
         ConversionResult result = await new LegacyBridgeClient().ConvertAsync(render,
             LegacyBridgeLocator.FindDefault() ?? throw new FileNotFoundException(UiText.T("Worker不可用。")), null, token);

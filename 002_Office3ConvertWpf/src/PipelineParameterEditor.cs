@@ -192,18 +192,18 @@ public sealed class PipelineParameterEditor : StackPanel
         // If the operation text does not parse, TryParse leaves the enum's default value, and the
         // groups are enabled or disabled for that value.
         Enum.TryParse<ConversionOperation>(spec.Operation, out var operation);
-        _excelGroup.IsEnabled = operation is ConversionOperation.ExcelToPdf or ConversionOperation.ExcelToImages or ConversionOperation.ExcelToPdfFitToPageWidth or ConversionOperation.ExcelToBookmarkedPdf;
-        _splitGroup.IsEnabled = operation == ConversionOperation.PdfToDocxSplit;
-        _watermarkGroup.IsEnabled = operation is ConversionOperation.PdfToDocxWatermark or ConversionOperation.PdfToDocxPageNumbers;
+        _excelGroup.IsEnabled = operation is ConversionOperation.ExcelToPdf or ConversionOperation.XlsToPng or ConversionOperation.XlsToJpg or ConversionOperation.XlsToBmp;
+        _splitGroup.IsEnabled = operation == ConversionOperation.BurstPdf;
+        _watermarkGroup.IsEnabled = operation is ConversionOperation.WatermarkPdf or ConversionOperation.NumberPdfPages;
         // The watermark group is reused for page numbering: the header and the editor mode both
         // switch with the operation, and the mode is set before Load so the options are loaded in
         // the right mode.
-        _watermarkGroup.Header = operation == ConversionOperation.PdfToDocxPageNumbers ? UiText.T("页码样式与起始编号") : UiText.T("文字与图片水印");
-        _watermark.SetNumberingMode(operation == ConversionOperation.PdfToDocxPageNumbers);
+        _watermarkGroup.Header = operation == ConversionOperation.NumberPdfPages ? UiText.T("页码样式与起始编号") : UiText.T("文字与图片水印");
+        _watermark.SetNumberingMode(operation == ConversionOperation.NumberPdfPages);
         _watermark.Load(spec.PdfWatermarkOptions);
-        _bookmarkGroup.IsEnabled = operation == ConversionOperation.PdfToDocxBookmarks;
+        _bookmarkGroup.IsEnabled = operation == ConversionOperation.EditPdfBookmarks;
         _bookmarks.Load(spec.PdfBookmarkOptions);
-        _cropGroup.IsEnabled = operation == ConversionOperation.PdfToDocxCrop;
+        _cropGroup.IsEnabled = operation == ConversionOperation.CropPdfMargins;
         _crop.Load(spec.PdfCropOptions);
         _imageTransformGroup.IsEnabled = ImageTransform.Supports(operation);
         _imageTransform.Load(spec.ImageTransformOptions);
@@ -217,29 +217,29 @@ public sealed class PipelineParameterEditor : StackPanel
         _docxFormatting.Load(spec.DocxFormattingOptions);
         _docxImageGroup.IsEnabled = DocxImagePolicy.Supports(operation);
         _docxImages.Load(spec.DocxImageOptions);
-        _nupGroup.IsEnabled = operation == ConversionOperation.PdfNUp;
+        _nupGroup.IsEnabled = operation == ConversionOperation.NUpPdf;
         _nup.Load(spec.PdfNUpOptions);
-        _jpegTargetGroup.IsEnabled = operation == ConversionOperation.ImageToJpegTargetSize;
+        _jpegTargetGroup.IsEnabled = operation == ConversionOperation.ImageToJpg;
         _jpegTarget.Load(spec.ImageJpegTargetOptions);
         _stitchGroup.IsEnabled = ImageStitchBuilder.Supports(operation);
         _stitch.Load(spec.ImageStitchOptions);
         _contactSheetGroup.IsEnabled = ImageContactSheetBuilder.Supports(operation);
         _contactSheet.Load(spec.ImageContactSheetOptions);
-        _attachmentImportGroup.IsEnabled = operation == ConversionOperation.PdfAttachmentImport;
+        _attachmentImportGroup.IsEnabled = operation == ConversionOperation.ImportPdfAttachments;
         _attachmentImport.Load(spec.PdfAttachmentImportOptions);
         _regionImageGroup.IsEnabled = PdfRegionImageExporter.Supports(operation);
         _regionImage.Load(spec.PdfRegionImageOptions);
-        _pdfTiffGroup.IsEnabled = operation == ConversionOperation.PdfToTiffOcr;
+        _pdfTiffGroup.IsEnabled = operation == ConversionOperation.PdfToTiff;
         _pdfTiff.Load(spec.PdfTiffOptions);
-        _formFlattenGroup.IsEnabled = operation == ConversionOperation.PdfFormFlatten;
+        _formFlattenGroup.IsEnabled = operation == ConversionOperation.FlattenPdfForms;
         _formFlatten.Load(spec.PdfFormFlattenOptions);
-        _formFillGroup.IsEnabled = operation == ConversionOperation.PdfFormFill;
+        _formFillGroup.IsEnabled = operation == ConversionOperation.FillPdfForm;
         _formFill.Load(spec.PdfFormFillOptions);
-        _annotationsGroup.IsEnabled = operation == ConversionOperation.PdfAnnotations;
+        _annotationsGroup.IsEnabled = operation == ConversionOperation.AddPdfAnnotations;
         _annotations.Load(spec.PdfAnnotationOptions);
-        _redactionGroup.IsEnabled = operation == ConversionOperation.PdfRasterRedaction;
+        _redactionGroup.IsEnabled = operation == ConversionOperation.RasterRedactPdf;
         _redaction.Load(spec.PdfRasterRedactionOptions);
-        _metadataGroup.IsEnabled = operation == ConversionOperation.PdfMetadataWrite;
+        _metadataGroup.IsEnabled = operation == ConversionOperation.EditPdfMetadata;
         _metadata.Load(spec.PdfMetadataOptions);
         // Recomputed after every option group has loaded, because Set assigns IsChecked directly
         // and that does not raise Click, so the handlers wired in the constructor never ran for
@@ -344,12 +344,12 @@ public sealed class PipelineParameterEditor : StackPanel
     /// </summary>
     private static string Label(object value) => value switch
     {
-        ExcelPrintOrientation.Unchanged => UiText.T("保留原方向"),
+        ExcelPrintOrientation.Preserve => UiText.T("保留原方向"),
         ExcelPrintOrientation.Portrait => UiText.T("纵向"),
         ExcelPrintOrientation.Landscape => UiText.T("横向"),
-        PdfSplitMode.EveryNPages => UiText.T("每N页"),
-        PdfSplitMode.TopLevelBookmarks => UiText.T("顶层书签"),
-        PdfSplitMode.ApproximateBytes => UiText.T("目标文件大小"),
+        PdfSplitMode.PerPage => UiText.T("每N页"),
+        PdfSplitMode.Bookmark => UiText.T("顶层书签"),
+        PdfSplitMode.Size => UiText.T("目标文件大小"),
         _ => UiLabels.EnumValue(value)
     };
     private sealed record Choice(string? Value, string Label);

@@ -189,8 +189,8 @@ public sealed class PresetImportWindow : Window
             { Header = UiText.T("状态"), Binding = new Binding("Conflict"), IsReadOnly = true, Width = 150 });
         var actions = new[]
         {
-            new { Value = PresetConflictAction.Keep, Label = UiText.T("保留已有") },
-            new { Value = PresetConflictAction.Replace, Label = UiText.T("替换已有") },
+            new { Value = PresetConflictAction.KeepExisting, Label = UiText.T("保留已有") },
+            new { Value = PresetConflictAction.ReplaceExisting, Label = UiText.T("替换已有") },
             new { Value = PresetConflictAction.Rename, Label = UiText.T("改名新增") }
         };
         var comboStyle = new Style(typeof(ComboBox));

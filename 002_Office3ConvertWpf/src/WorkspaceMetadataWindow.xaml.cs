@@ -228,7 +228,7 @@ public sealed class WorkspaceMetadataWindow : Window
         // Inputs are read first; Invalidate clears results, not the text fields.
         Invalidate(); LastExport = null;
         return RunAsync(token => WorkspaceMetadataMigration.Export(
-            settings, reports, package, OutputPathPolicy.ManualOnly, token), result =>
+            settings, reports, package, OutputPathPolicy.Reject, token), result =>
         {
             // Setting PackageText fires TextChanged and so Invalidate again, which has nothing new
             // to clear.
@@ -249,9 +249,9 @@ public sealed class WorkspaceMetadataWindow : Window
         {
             Preview = result; SettingsGrid.ItemsSource = result.Settings; PathsGrid.ItemsSource = result.Paths;
             ShowSources(result.Reports);
-            // Missing paths count alone; Unavailable and Changed together count as not checked.
+            // Missing paths count alone; UnsafeOrUnavailable and RemoteNotChecked together count as not checked.
             Status.Text = UiText.F(
-                $"只读预览：{result.ReportCount}份历史报告，{result.Paths.Count(path => path.State is WorkspacePathState.Missing)}个路径缺失，{result.Paths.Count(path => path.State is WorkspacePathState.Unavailable or WorkspacePathState.Changed)}个路径未核对。确认前不写入。");
+                $"只读预览：{result.ReportCount}份历史报告，{result.Paths.Count(path => path.State is WorkspacePathState.Missing)}个路径缺失，{result.Paths.Count(path => path.State is WorkspacePathState.UnsafeOrUnavailable or WorkspacePathState.RemoteNotChecked)}个路径未核对。确认前不写入。");
         });
     }
     public Task<WorkspaceMetadataApplied> ApplyAsync()

@@ -563,7 +563,7 @@ internal static partial class Program {
 
         private static OcrQualityPolicy ParseOcrQualityPolicy(string value, string optionName) => value.Trim().ToLowerInvariant() switch {
             "report" or "reportonly" or "report-only" => OcrQualityPolicy.ReportOnly,
-            "fail" or "failbelowthreshold" or "fail-below-threshold" => OcrQualityPolicy.FailBelowThreshold,
+            "fail" or "failbelowthreshold" or "fail-below-threshold" => OcrQualityPolicy.RequireConfidence,
             _ => throw new InvalidOperationException($"{optionName} must be report-only or fail-below-threshold.")
         };
 
@@ -591,8 +591,8 @@ internal static partial class Program {
         }
 
         private static DocxLayoutMode ParseDocxLayoutMode(string value, string optionName) => value.Trim().ToLowerInvariant() switch {
-            "editable" => DocxLayoutMode.Editable,
-            "fixed" or "fixedlayout" or "fixed-layout" => DocxLayoutMode.FixedLayout,
+            "editable" => DocxLayoutMode.TextPriority,
+            "fixed" or "fixedlayout" or "fixed-layout" => DocxLayoutMode.Visual,
             _ => throw new InvalidOperationException($"{optionName} must be editable or fixed.")
         };
 

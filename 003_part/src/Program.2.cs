@@ -390,15 +390,15 @@ internal static partial class Program
                     else
                         Console.WriteLine(item.Status + ": " + item.InputName);
                 },
-                stopOnError: !options.StopOnError,
-                useWorker: options.UseWorker,
+                continueOnError: !options.StopOnError,
+                usedWorkerProcess: options.UseWorker,
                 maxConcurrency: options.MaxConcurrency,
                 logger: logger,
-                resumeReason: resumeSelection?.DecisionReason
+                resumeDecisionReason: resumeSelection?.DecisionReason
                     ?? (lowQualitySelection is null
                         ? null
                         : "Low-quality OCR retry from " + lowQualitySelection.SourceReportPath),
-                inputFiles: options.BatchInputs,
+                batchInputs: options.BatchInputs,
                 transientRetries: options.TransientRetries,
                 consecutiveFailureLimit: options.ConsecutiveFailureLimit);
             var reports = BatchReportWriter.Write(

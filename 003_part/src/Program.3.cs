@@ -411,9 +411,9 @@ internal static partial class Program
         {
             launch = new WorkerLaunchHealth(false, null, "Worker executable was not found.");
         }
-        // A health response only counts when its "succeeded" property is JSON true. A missing
+        // A health response only counts when its "capabilitiesCheckSucceeded" property is JSON true. A missing
         // property, false, or any other kind gives Missing.
-        bool responded = health is { } item && item.TryGetProperty("succeeded", out JsonElement success) && success.ValueKind == JsonValueKind.True;
+        bool responded = health is { } item && item.TryGetProperty("capabilitiesCheckSucceeded", out JsonElement success) && success.ValueKind == JsonValueKind.True;
         // Available needs all three: the executable exists, the probe returned, and the worker
         // reported success.
         string status = workerExists && launch.Started && responded ? "Available" : "Missing";

@@ -19,7 +19,7 @@ internal static partial class Program
             throw new ArgumentException("Choose page-duplicate creation or application with --request-json.");
         }
         ConversionRequest source = LoadTaskSpec(options.RequestJsonPath).ToRequest(null, null, null);
-        if (source.InputFiles.Count != 1 || source.Operation != ConversionOperation.PdfOrganizePages) throw new ArgumentException("Select one PdfOrganizePages source task.");
+        if (source.InputFiles.Count != 1 || source.Operation != ConversionOperation.OrganizePdfPages) throw new ArgumentException("Select one PdfOrganizePages source task.");
         // The command-line input password wins over any password saved in the task; the source
         // keeps its own when none is given.
         source = BridgeJson.ApplySecrets(source, JsonSerializer.Serialize(new { inputPassword = options.InputPassword ?? source.InputPassword }));
@@ -211,7 +211,7 @@ internal static partial class Program
         // Only the search mode, the query and match case are overridden; the other inspection
         // options come from the command line unchanged.
         PdfInspectionResult result; try { result = await PdfInspectionWorker.InspectAsync(options.SearchPdfPath!, options.InputPassword,
-            options.InspectionOptions with { Mode = PdfInspectionMode.NativeTextSearch, SearchQuery = text, SearchMatchCase = options.SearchMatchCase },
+            options.InspectionOptions with { Mode = PdfInspectionMode.Search, SearchQuery = text, SearchMatchCase = options.SearchMatchCase },
             cancellation.Token).ConfigureAwait(false); }
         finally { Console.CancelKeyPress -= handler; text = null; }
         if (options.JsonOutput) WriteJson(new { schemaVersion = 1, event_ = "pdfTextSearch", result });
@@ -359,7 +359,7 @@ internal static partial class Program
             spreadSplit = request.PdfCropOptions?.SpreadSplit is { } split ? PdfSpreadSplitter.Preview(request.InputFiles.Single(), split, request.PageRange, request.InputPassword) : null,
             booklet = request.PdfNUpOptions?.Booklet is not null ? PdfBookletPlanner.Preview(request) : null,
             poster = request.PdfCropOptions?.Poster is { } poster ? PdfPosterBuilder.Preview(request.InputFiles.Single(), poster, request.PageRange, request.InputPassword) : null,
-            tiffAssembly = request.Operation == ConversionOperation.ImageAssembleTiff ? ImageTiffAssemblyBuilder.Layout(request) : null,
+            tiffAssembly = request.Operation == ConversionOperation.ImageTiffAssembly ? ImageTiffAssemblyBuilder.Layout(request) : null,
             usesWorker = options.UseWorker,
             stopOnError = options.StopOnError,
             consecutiveFailureLimit = options.ConsecutiveFailureLimit,

@@ -388,7 +388,7 @@ internal static partial class Program
 
         public string? OcrLayoutOutput { get; private set; }
 
-        public OcrLayoutFormat OcrLayoutFormat { get; private set; } = OcrLayoutFormat.Json;
+        public OcrLayoutFormat OcrLayoutFormat { get; private set; } = OcrLayoutFormat.Hocr;
 
         public string? OcrLayoutPages { get; private set; }
 
@@ -510,7 +510,7 @@ internal static partial class Program
 
         public string? ImageFrameOrder { get; private set; }
 
-        public ImagePdfPaperSize ImagePdfPaperSize { get; private set; } = ImagePdfPaperSize.OriginalSize;
+        public ImagePdfPaperSize ImagePdfPaperSize { get; private set; } = ImagePdfPaperSize.FitImage;
 
         public ImagePdfOrientation ImagePdfOrientation { get; private set; } = ImagePdfOrientation.Portrait;
 
@@ -522,13 +522,13 @@ internal static partial class Program
 
         public OcrEnginePreference OcrEnginePreference { get; private set; } = OcrEnginePreference.Auto;
 
-        public OcrPdfMode OcrPdfMode { get; private set; } = OcrPdfMode.VectorGlyph;
+        public OcrPdfMode OcrPdfMode { get; private set; } = OcrPdfMode.PreserveOriginal;
 
-        public OcrBlankPagePolicy OcrBlankPagePolicy { get; private set; } = OcrBlankPagePolicy.PrimaryMissing;
+        public OcrBlankPagePolicy OcrBlankPagePolicy { get; private set; } = OcrBlankPagePolicy.Keep;
 
-        public OcrQualityPolicy OcrQualityPolicy { get; private set; } = OcrQualityPolicy.Off;
+        public OcrQualityPolicy OcrQualityPolicy { get; private set; } = OcrQualityPolicy.ReportOnly;
 
-        public DocxLayoutMode DocxLayoutMode { get; private set; } = DocxLayoutMode.ReadingOrder;
+        public DocxLayoutMode DocxLayoutMode { get; private set; } = DocxLayoutMode.TextPriority;
 
         public int TransientRetries { get; private set; }
 

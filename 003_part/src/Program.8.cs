@@ -540,7 +540,7 @@ internal static partial class Program
                         }
                         options.PdfSplitOptions = new PdfSplitOptions
                         {
-                            Mode = PdfSplitMode.FixedPageCount,
+                            Mode = PdfSplitMode.PerPage,
                             PagesPerPart = int.Parse(
                                 RequireValue(args, ref i, arg),
                                 CultureInfo.InvariantCulture)
@@ -555,7 +555,7 @@ internal static partial class Program
                         }
                         options.PdfSplitOptions = new PdfSplitOptions
                         {
-                            Mode = PdfSplitMode.Bookmarks
+                            Mode = PdfSplitMode.Bookmark
                         };
                         options.MarkSpecified(nameof(PdfSplitOptions));
                         break;
@@ -567,7 +567,7 @@ internal static partial class Program
                         }
                         options.PdfSplitOptions = new PdfSplitOptions
                         {
-                            Mode = PdfSplitMode.MaximumBytes,
+                            Mode = PdfSplitMode.Size,
                             TargetBytes = long.Parse(
                                 RequireValue(args, ref i, arg),
                                 CultureInfo.InvariantCulture)
@@ -638,7 +638,7 @@ internal static partial class Program
                             !Enum.IsDefined(typeof(PowerPointPdfLayout), pptLayout))
                         {
                             throw new ArgumentException(
-                                "PowerPoint layout must be Slides, Handout1/2/3/4/6/9.");
+                                "PowerPoint layout must be SlidePerPage, Handout1/2/3/4/6/9.");
                         }
 
                         options.PowerPointPdfOptions = new PowerPointPdfExportOptions
@@ -656,7 +656,7 @@ internal static partial class Program
                             !Enum.IsDefined(typeof(PowerPointHandoutOrder), pptOrder))
                         {
                             throw new ArgumentException(
-                                "PowerPoint handout order must be HorizontalFirst or VerticalFirst.");
+                                "PowerPoint handout order must be Horizontal or Vertical.");
                         }
 
                         options.PowerPointPdfOptions = new PowerPointPdfExportOptions

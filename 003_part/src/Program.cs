@@ -16,7 +16,7 @@ internal static partial class Program
         // be given; the equality test rejects both-null and both-set alike.
         if ((options.RequestJsonPath is null) || (options.AutoCropReviewPath is null == (options.ApplyAutoCropReviewPath is null)))
             throw new ArgumentException("Choose creation or application with one --request-json crop task.");
-        var request = LoadTaskSpec(options.RequestJsonPath).ToRequest(); if (request.Operation != ConversionOperation.CropPdf || request.InputFiles.Count != 1) throw new ArgumentException("Select one PDF crop task.");
+        var request = LoadTaskSpec(options.RequestJsonPath).ToRequest(); if (request.Operation != ConversionOperation.CropPdfMargins || request.InputFiles.Count != 1) throw new ArgumentException("Select one PDF crop task.");
         // The command-line input password takes precedence over one stored in the task JSON.
         // Ctrl+C is turned into cancellation of the token instead of terminating the process, so
         // the finally block can detach the handler.

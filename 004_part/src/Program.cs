@@ -32,8 +32,8 @@ internal static class Program
     {
         TryConfigureUtf8Console();
         UiText.Configure(
-            localeDirectory: null,
-            locale: null);
+            requested: null,
+            preferencePath: null);
         // This mode needs exactly three arguments and is checked before the worker marking. Any
         // other argument count falls through to the normal flags.
         if (args.Length == 3 && args[0] == "--inspect-pdf-worker")

@@ -95,8 +95,8 @@ public sealed class ConversionRequest
     /// <summary>Image-to-PDF multi-frame ordering.</summary>
     public string? ImageFrameOrder { get; init; }
 
-    /// <summary>Paper size for image-to-PDF. Defaults to <see cref="ImagePdfPaperSize.Auto"/>.</summary>
-    public ImagePdfPaperSize ImagePdfPaperSize { get; init; } = ImagePdfPaperSize.Auto;
+    /// <summary>Paper size for image-to-PDF. Defaults to <see cref="ImagePdfPaperSize.FitImage"/>.</summary>
+    public ImagePdfPaperSize ImagePdfPaperSize { get; init; } = ImagePdfPaperSize.FitImage;
 
     /// <summary>Image-to-PDF orientation policy.</summary>
     public ImagePdfOrientation ImagePdfOrientation { get; init; } = ImagePdfOrientation.Portrait;
@@ -114,13 +114,13 @@ public sealed class ConversionRequest
     public OcrEnginePreference OcrEnginePreference { get; init; } = OcrEnginePreference.Auto;
 
     /// <summary>Selects which text-layer shape to emit.</summary>
-    public OcrPdfMode OcrPdfMode { get; init; } = OcrPdfMode.Auto;
+    public OcrPdfMode OcrPdfMode { get; init; } = OcrPdfMode.PreserveOriginal;
 
     /// <summary>Decides how blank input pages are handled when the selected output mode emits a text layer.</summary>
-    public OcrBlankPagePolicy OcrBlankPagePolicy { get; init; } = OcrBlankPagePolicy.PreserveOriginalPage;
+    public OcrBlankPagePolicy OcrBlankPagePolicy { get; init; } = OcrBlankPagePolicy.Keep;
 
     /// <summary>Decides how visual quality is maintained when a smaller profile is selected. Defaults to preserving quality first.</summary>
-    public OcrQualityPolicy OcrQualityPolicy { get; init; } = OcrQualityPolicy.PreserveQualityFirst;
+    public OcrQualityPolicy OcrQualityPolicy { get; init; } = OcrQualityPolicy.ReportOnly;
 
     /// <summary>Selects whether high-risk Word and LibreOffice PDF objects are preserved. Defaults to verified visual output.</summary>
     public DocxLayoutMode DocxLayoutMode { get; init; } = DocxLayoutMode.Visual;

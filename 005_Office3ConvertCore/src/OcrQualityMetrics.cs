@@ -21,7 +21,7 @@ public sealed record OcrQualityMetrics
     /// <summary>The animated-GIF page policy applied (<c>FirstFrame</c> / <c>Frame</c> / <c>LastFrame</c>).</summary>
     public required string? GifPagePolicy { get; init; }
 
-    /// <summary>Pages that were skipped under <see cref="OcrBlankPagePolicy.PreserveOriginalPage"/>.</summary>
+    /// <summary>Pages that were skipped under <see cref="OcrBlankPagePolicy.Keep"/>.</summary>
     public required int SkippedBlankPageCount { get; init; }
 
     /// <summary>
