@@ -15,6 +15,8 @@ namespace Office3Convert.Core;
 public sealed class AppJsonlLogger : IDisposable
 {
     private static readonly AsyncLocal<RunScope?> CurrentRun = new();
+    // Chinese text and "<redacted>" stay readable in the file.
+    private static readonly JsonSerializerOptions LineFormat = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly object _gate = new();
     private readonly string _directory;
     private readonly string _source;
@@ -85,7 +87,7 @@ public sealed class AppJsonlLogger : IDisposable
                 ["runId"] = run?.RunId.ToString("D"),
                 ["data"] = Clean(JsonSerializer.SerializeToNode(fields), run?.Secrets ?? []),
             };
-            Append(entry.ToJsonString() + "\n");
+            Append(entry.ToJsonString(LineFormat) + "\n");
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException or JsonException or ArgumentException or InvalidOperationException)
         {

@@ -104,9 +104,12 @@ public sealed class BatchRunControl
         Resume();
     }
 
+    /// <summary>
+    /// Completes at once unless paused; while paused, completes on resume, on a stop request or,
+    /// by throwing, on cancellation.
+    /// </summary>
     public Task WaitIfPausedAsync(CancellationToken cancellationToken)
     {
-        cancellationToken.ThrowIfCancellationRequested();
         Task? wait;
         lock (_gate) wait = _resumed?.Task;
         return wait is null ? Task.CompletedTask : wait.WaitAsync(cancellationToken);

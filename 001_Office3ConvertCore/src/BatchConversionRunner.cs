@@ -10,6 +10,11 @@ namespace Office3Convert.Core;
 
 public sealed class BatchConversionRunner
 {
+    /// <summary>
+    /// 0 means the batch never stops for consecutive failures unless a limit is given.
+    /// </summary>
+    public const int DefaultConsecutiveFailureLimit = 0;
+
     public async Task<BatchConversionResult> RunAsync(
         ConversionRequest request,
         ConversionExecutor executor,

@@ -331,8 +331,8 @@ public static class ConversionRequestFingerprint
         }
         // Marks that only the visible GIF frame is used, so a GIF input yields a different
         // fingerprint from the same request without one.
-        if (GifFrameComposer.AppliesTo(request.Operation) &&
-            request.InputFiles.Any(GifFrameComposer.IsGifInput))
+        if (GifInputPolicy.AppliesTo(request.Operation) &&
+            request.InputFiles.Any(GifInputPolicy.IsGifInput))
         {
             payload += "\nGifVisibleFrames:1";
         }

@@ -275,7 +275,7 @@ namespace Office3Convert.Core
                 {
                     // The operation does not change inside the loop, so for operations without GIF
                     // frame handling this breaks on the first input and no image is opened.
-                    if (!GifFrameComposer.AppliesTo(request.Operation)) break;
+                    if (!GifInputPolicy.AppliesTo(request.Operation)) break;
                     cancellationToken.ThrowIfCancellationRequested();
                     using var reader = ImageFrameReader.Open(input);
                     var animation = reader.AnimationInfo;

@@ -33,14 +33,3 @@ public sealed class ConversionHistoryRecord
     public string ErrorSummary { get; init; } = string.Empty;
 }
 
-/// <summary>
-/// Pending is the state of a job that has not been marked running yet.
-/// </summary>
-public enum ConversionJobStatus
-{
-    Pending,
-    Running,
-    Succeeded,
-    Failed,
-    Canceled
-}

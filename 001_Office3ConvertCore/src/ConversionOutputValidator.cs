@@ -118,8 +118,8 @@ public static class ConversionOutputValidator
                 null),
             ".xls" when !LegacyWordDocumentValidator.IsValid(
                 path,
-                excel: true,
-                xlsWorkbook: true) => throw new InvalidDataException(
+                binaryOnly: true,
+                spreadsheet: true) => throw new InvalidDataException(
                     "Binary Excel output has an invalid workbook structure."),
             ".xls" => new ConversionOutputValidationResult(
                 path,
@@ -148,7 +148,7 @@ public static class ConversionOutputValidator
         // prefix fails before the deeper structural check runs.
         if (stream.Read(header, 0, header.Length) != header.Length ||
             Encoding.ASCII.GetString(header) != "{\\rtf" ||
-            !LegacyWordDocumentValidator.IsValid(path, excel: false, xlsWorkbook: false))
+            !LegacyWordDocumentValidator.IsValid(path, binaryOnly: false, spreadsheet: false))
             throw new InvalidDataException("RTF output has an invalid document structure.");
         return new ConversionOutputValidationResult(
             path,

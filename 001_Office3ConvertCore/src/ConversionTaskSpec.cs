@@ -289,8 +289,8 @@ public sealed class ConversionTaskSpec
     /// </summary>
     public static ConversionTaskSpec FromRequest(
         ConversionRequest request,
-        bool useWorker,
-        int maxConcurrency,
+        bool useWorker = false,
+        int maxConcurrency = 1,
         bool stopOnError = false,
         bool dryRun = false,
         bool includeSecrets = false,

@@ -28,10 +28,10 @@ public sealed record SignedDeliveryVerification(
     DeliveryVerification Delivery)
 {
     /// <summary>
-    /// Succeeds only when the signature status is Trusted and the delivery check passed; a null
+    /// Succeeds only when the signature status is Valid and the delivery check passed; a null
     /// Delivery compares as not true, so it counts as a failure.
     /// </summary>
     public bool Succeeded =>
-        SignatureStatus == DeliverySignatureStatus.Trusted &&
+        SignatureStatus == DeliverySignatureStatus.Valid &&
         Delivery?.Succeeded == true;
 }

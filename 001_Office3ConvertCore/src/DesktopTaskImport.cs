@@ -154,12 +154,12 @@ public static class DesktopTaskImport
                 var mixedGroups = parsed.Select(t => new DesktopTaskImportGroup(
                     ConversionTaskSpec.FromRequest(t.Request, useWorker: t.Task.UseWorker ?? false,
                         maxConcurrency: t.Task.MaxConcurrency ?? 1,
-                        deterministicRenderOrder: false,
-                        explicitMixedPdfGroup: false,
-                        withPreviewCache: false,
-                        previewCachePath: null,
-                        onError: true,
-                        applyTransientRetries: true,
+                        stopOnError: false,
+                        dryRun: false,
+                        includeSecrets: false,
+                        inputFolder: null,
+                        recursive: true,
+                        preserveDirectoryStructure: true,
                         transientRetries: t.Task.TransientRetries ?? 0,
                         consecutiveFailureLimit: t.Task.ConsecutiveFailureLimit ?? 0),
                     t.Inputs.Select(i => new QueueSnapshotItem(i.InputFile, i.SourceRoot, i.RelativeInputPath, i.OutputRelativeDirectory, false)).ToArray())).ToArray();
@@ -206,9 +206,9 @@ public static class DesktopTaskImport
         // Preserve task's worker options after reconstruction.
         var task2 = ConversionTaskSpec.FromRequest(request2, useWorker: first.Task.UseWorker ?? false,
             maxConcurrency: first.Task.MaxConcurrency ?? 1,
-            deterministicRenderOrder: false, explicitMixedPdfGroup: false,
-            withPreviewCache: false, previewCachePath: null, onError: true,
-            applyTransientRetries: true,
+            stopOnError: false, dryRun: false,
+            includeSecrets: false, inputFolder: null, recursive: true,
+            preserveDirectoryStructure: true,
             transientRetries: first.Task.TransientRetries ?? 0,
             consecutiveFailureLimit: first.Task.ConsecutiveFailureLimit ?? 0);
         return new(task2, items,

@@ -22,7 +22,7 @@ public static class DocxFormattingPolicy
         if(options is null)return;
         // Overrides are only accepted for PDF or image to DOCX in EditableText layout mode. Any
         // other request that carries options is rejected rather than having them silently ignored.
-        if(!Supports(request.Operation)||request.DocxLayoutMode!=DocxLayoutMode.TextPriority)
+        if(!Supports(request.Operation)||request.DocxLayoutMode!=DocxLayoutMode.Compatibility)
             throw new ArgumentException(UiText.T("字体/段落覆盖只用于Editable DOCX输出。"));
         ValidateOptions(options);
     }

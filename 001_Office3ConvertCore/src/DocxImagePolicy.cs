@@ -18,7 +18,7 @@ public static class DocxImagePolicy
     {
         var options=request.DocxImageOptions;
         if(options is null)return;
-        if(!Supports(request.Operation)||request.DocxLayoutMode!=DocxLayoutMode.TextPriority)throw new ArgumentException(UiText.T("图片策略只用于Editable DOCX输出。"));
+        if(!Supports(request.Operation)||request.DocxLayoutMode!=DocxLayoutMode.Compatibility)throw new ArgumentException(UiText.T("图片策略只用于Editable DOCX输出。"));
         ValidateOptions(options);
     }
     public static void ValidateOptions(DocxImageOptions options)

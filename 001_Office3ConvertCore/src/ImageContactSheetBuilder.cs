@@ -254,6 +254,12 @@ public static class ImageContactSheetBuilder
             return;
         }
 
+        ValidateContactSheetImage(request, paths);
+    }
+
+    // Apart from the check above, so that other operations never load WPF imaging.
+    private static void ValidateContactSheetImage(ConversionRequest request, IReadOnlyList<string> paths)
+    {
         if (paths.Count is not 1 || !File.Exists(paths[0]))
         {
             throw new InvalidDataException(UiText.T("联系表必须交付一张独立图片。"));

@@ -14,13 +14,9 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 namespace Office3Convert.Core;
-internal sealed class GifFrameComposer {
-  private readonly BitmapDecoder _decoder;
-  private readonly Color _background;
-  private byte[] _canvas;
-  private byte[] _restore;
-  private GifFrameInfo _pending;
-  private int _nextFrame;
+// Kept apart from GifFrameComposer, whose Color field makes loading that class load the WPF
+// imaging assembly: these checks run for every conversion, also where WPF is absent.
+internal static class GifInputPolicy {
   internal static bool AppliesTo(ConversionOperation operation) => ImageTransform.Supports(operation) || ImageContactSheetBuilder.Supports(operation) || ImageStitchBuilder.Supports(operation) || operation is ConversionOperation.ImagesToPdf or ConversionOperation.ImageOcrText or ConversionOperation.ImageOcrSearchablePdf;
   internal static bool IsGifInput(string path) {
     // A .gif extension is accepted without reading the file; otherwise the first six bytes must be
@@ -31,6 +27,14 @@ internal sealed class GifFrameComposer {
     while (total < header.Length) { int read = stream.Read(header, total, header.Length - total); if (read == 0) return false; total += read; }
     string value = Encoding.ASCII.GetString(header); return value is "GIF87a" or "GIF89a";
   }
+}
+internal sealed class GifFrameComposer {
+  private readonly BitmapDecoder _decoder;
+  private readonly Color _background;
+  private byte[] _canvas;
+  private byte[] _restore;
+  private GifFrameInfo _pending;
+  private int _nextFrame;
   public GifFrameComposer(BitmapDecoder decoder, string input) { _decoder = decoder;
     var metadata = decoder.Metadata; int width = Number(metadata, "/logscrdesc/Width", decoder.Frames.Max(frame => frame.PixelWidth));
     // Canvas size comes from the logical screen descriptor, falling back to the largest frame. The

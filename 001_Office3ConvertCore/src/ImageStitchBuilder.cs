@@ -139,6 +139,12 @@ public static class ImageStitchBuilder
     internal static void ValidateOutput(ConversionRequest request, IReadOnlyList<string> paths)
     {
         if (!Supports(request.Operation)) return;
+        ValidateStitchedImage(request, paths);
+    }
+
+    // Apart from the check above, so that other operations never load WPF imaging.
+    private static void ValidateStitchedImage(ConversionRequest request, IReadOnlyList<string> paths)
+    {
         if (paths.Count != 1 || !File.Exists(paths[0])) throw new InvalidDataException(UiText.T("图片拼接必须交付一张独立图片。"));
         // The layout is rebuilt from the sources, and the saved image must be one frame of exactly
         // that size.

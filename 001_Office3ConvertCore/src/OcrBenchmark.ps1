@@ -47,13 +47,14 @@ function Normalize([string]$text) {
     return (($lines -join ' ') -replace '\s+', ' ').Trim()
 }
 
-function Codes([string]$text) { return [int[]]@($text.ToCharArray() | ForEach-Object { [int]$_ }) }
+# The leading comma keeps a one-element or empty array from being unrolled on return.
+function Codes([string]$text) { return , ([int[]][char[]]$text) }
 
-function WordCodes([string[]]$words, [hashtable]$ids) {
-    return [int[]]@($words | ForEach-Object {
+function WordCodes([string[]]$words, [System.Collections.Generic.Dictionary[string, int]]$ids) {
+    return , ([int[]]@($words | ForEach-Object {
         if (-not $ids.ContainsKey($_)) { $ids[$_] = $ids.Count }
         $ids[$_]
-    })
+    }))
 }
 
 $manifest = Get-Content -LiteralPath $ManifestPath -Raw -Encoding utf8 | ConvertFrom-Json
@@ -74,13 +75,13 @@ foreach ($case in $manifest.cases) {
         if ($case.pageRange) { $arguments += @('--page-range', $case.pageRange) }
         & $CliPath @arguments *> (Join-Path $caseDirectory 'cli-output.log')
         if ($LASTEXITCODE -ne 0) { throw "CLI exit code $LASTEXITCODE" }
-        $outputs = @(Get-ChildItem -LiteralPath $caseDirectory -Filter '*.txt' -File)
+        $outputs = @(Get-ChildItem -LiteralPath $caseDirectory -Filter '*_ocr.txt' -File)
         if ($outputs.Count -ne 1) { throw "expected one recognised text file, found $($outputs.Count)" }
         $hypothesis = Normalize (Get-Content -LiteralPath $outputs[0].FullName -Raw -Encoding utf8)
         $reference = Normalize (Get-Content -LiteralPath $case.referenceTextPath -Raw -Encoding utf8)
         if ($reference.Length -eq 0) { throw 'reference text is empty' }
         $chars = [OcrBenchmarkDistance]::Edits((Codes $reference), (Codes $hypothesis))
-        $ids = @{}
+        $ids = [System.Collections.Generic.Dictionary[string, int]]::new()
         $referenceWords = @($reference -split ' ')
         $hypothesisWords = @(if ($hypothesis.Length -gt 0) { $hypothesis -split ' ' })
         $words = [OcrBenchmarkDistance]::Edits((WordCodes $referenceWords $ids), (WordCodes $hypothesisWords $ids))

@@ -81,17 +81,17 @@ internal sealed class OcrRecognitionRegionContext : IDisposable
     public void Dispose() => Current.Value = _previous;
 
     /// <summary>
-    /// Renders the page; with an active region only the region's rectangle is returned, after the
-    /// render is checked to have the raster size the region was drawn on.
+    /// Renders the page; with an active region the page is rendered at the region's raster size
+    /// (the size its preview had) and only the region's rectangle is returned.
     /// </summary>
     internal static SKBitmap Render(byte[] pdf, int pageIndex, int dpi, string? password)
     {
-        var page = Conversion.ToImage(pdf, pageIndex, password, new RenderOptions { Dpi = dpi });
-        if (Region is not { } region) return page;
-        using (page)
+        if (Region is not { } region) return Conversion.ToImage(pdf, pageIndex, password, new RenderOptions { Dpi = dpi });
+        if (region.Page != pageIndex + 1 || region.Dpi != dpi)
+            throw new IOException(UiText.T("选区与当前页几何或DPI不一致，请重新选择区域。"));
+        using (var page = PdfImageRenderer.RenderBoundPage(pdf, pageIndex, dpi, region.RasterWidth, region.RasterHeight, password, false))
         {
-            if (region.Page != pageIndex + 1 || region.Dpi != dpi ||
-                page.Width != region.RasterWidth || page.Height != region.RasterHeight)
+            if (page.Width != region.RasterWidth || page.Height != region.RasterHeight)
                 throw new IOException(UiText.T("选区与当前页几何或DPI不一致，请重新选择区域。"));
             var crop = new SKBitmap(region.Width, region.Height, page.ColorType, page.AlphaType);
             using var canvas = new SKCanvas(crop);

@@ -1,5 +1,6 @@
-// Namespaces that files import. The shared contracts were folded into Office3Convert.Core, so
-// these hold only a marker that makes the namespace exist for the Core, CLI and desktop builds.
+// Namespaces that files import but that hold no type: the shared contracts were folded into
+// Office3Convert.Core. A marker makes each namespace exist for the Core, CLI and desktop builds.
+// (Office3Convert.Core.OfficeAutomation is declared by OfficeComConverter.)
 namespace Office3Convert.Contracts
 {
     internal static class ContractsNamespace { }
@@ -8,9 +9,4 @@ namespace Office3Convert.Contracts
 namespace Office3Convert.Core.Localization
 {
     internal static class LocalizationNamespace { }
-}
-
-namespace Office3Convert.Core.OfficeAutomation
-{
-    internal static class OfficeAutomationNamespace { }
 }

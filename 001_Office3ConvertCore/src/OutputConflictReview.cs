@@ -112,7 +112,7 @@ ConversionExecutor executor,bool useWorker=false,CancellationToken token=default
     if(row.Decision.Action=="跳过")
     {
      // Skipped rows get a result but never reach the converter or the history store.
-     Report(new OutputConflictRowResult(row.Sequence,"Skipped",Array.Empty<string>()));
+     Report(new OutputConflictRowResult(row.Sequence,"Skipped",Array.Empty<string>(),string.Empty));
      continue;
     }
     demand(row.Request);Validate(row.Stamps,token);

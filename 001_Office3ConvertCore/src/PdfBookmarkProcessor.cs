@@ -63,7 +63,8 @@ public static class PdfBookmarkProcessor
         using var document = string.IsNullOrWhiteSpace(password)
             ? PdfReader.Open(input, PdfDocumentOpenMode.Modify)
             : PdfReader.Open(input, password!, PdfDocumentOpenMode.Modify);
-        PdfBookmarkPolicy.Validate(options, document.PageCount);
+        var pageCount = document.PageCount;
+        PdfBookmarkPolicy.Validate(options, pageCount);
         document.Internals.Catalog.Elements.Remove("/Outlines");
         Apply(document, options, token);
         token.ThrowIfCancellationRequested();
@@ -73,7 +74,7 @@ public static class PdfBookmarkProcessor
         if (written.Count != options.Entries.Count || written.Zip(options.Entries, (target, entry) =>
                 target.Title == entry.Title && target.PhysicalPage == entry.Page && target.Depth == entry.Depth).Any(same => !same))
             throw new InvalidDataException(UiText.T("保存后书签与计划不一致，未交付输出。"));
-        log($"Wrote {options.Entries.Count} bookmark(s) on {document.PageCount} page(s).");
+        log($"Wrote {options.Entries.Count} bookmark(s) on {pageCount} page(s).");
     }
 
     private static IReadOnlyList<PdfBookmarkTarget> Targets(PdfDocument document, CancellationToken token)

@@ -74,7 +74,7 @@ public static class PdfDocxReadingPolicy
         var options = request.PdfDocxReadingOptions;
         if (options is null) return;
         // Regions are only read by the editable DOCX writer, and they refer to pages of one PDF.
-        if (!Supports(request.Operation) || request.DocxLayoutMode != DocxLayoutMode.TextPriority)
+        if (!Supports(request.Operation) || request.DocxLayoutMode != DocxLayoutMode.Compatibility)
             throw new ArgumentException(UiText.T("人工阅读区域只用于Editable DOCX输出。"));
         if (request.InputFiles.Count != 1) throw new ArgumentException(UiText.T("人工阅读区域须单独选择对应的一份PDF。"));
         ValidateOptions(options);

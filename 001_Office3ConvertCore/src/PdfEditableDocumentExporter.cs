@@ -29,7 +29,7 @@ public sealed class PdfEditableDocumentExporter
         DocxFormattingOptions? formatting = null, DocxImageOptions? images = null)
     {
         // Reading regions, formatting overrides and image rules only have meaning for flowing text.
-        if ((reading is not null || formatting is not null || images is not null) && layout != DocxLayoutMode.TextPriority)
+        if ((reading is not null || formatting is not null || images is not null) && layout != DocxLayoutMode.Compatibility)
             throw new ArgumentException(UiText.T("阅读区域、字体段落覆盖和图片策略只用于Editable DOCX输出。"));
         if (reading is not null) PdfDocxReadingPolicy.ValidateOptions(reading);
         if (formatting is not null) DocxFormattingPolicy.ValidateOptions(formatting);
@@ -120,8 +120,8 @@ public sealed class PdfEditableDocumentExporter
                     Width = Twips(width).ToString(CultureInfo.InvariantCulture),
                     HorizontalPosition = HorizontalAnchorValues.Page,
                     VerticalPosition = VerticalAnchorValues.Page,
-                    X = (int)Twips(line.Left),
-                    Y = (int)Twips(pageHeight - line.Top),
+                    X = Twips(line.Left).ToString(CultureInfo.InvariantCulture),
+                    Y = Twips(pageHeight - line.Top).ToString(CultureInfo.InvariantCulture),
                     Wrap = TextWrappingValues.Around
                 });
                 yield return new Paragraph(properties, TextRun(line, line.Text));
@@ -198,9 +198,10 @@ public sealed class PdfEditableDocumentExporter
         {
             var table = new Table(new TableProperties(new TableWidth { Type = TableWidthUnitValues.Auto, Width = "0" }));
             table.Append(new TableGrid(columns.Select(column => new GridColumn { Width = Twips(column.Right - column.Left + 8).ToString(CultureInfo.InvariantCulture) }).ToArray()));
-            table.Append(new TableRow(new TableRowProperties(new TableRowHeight { Val = Twips(columns.Max(column => column.Top - column.Bottom) + 8), HeightType = HeightRuleValues.AtLeast }),
-                columns.Select(column => new TableCell(new TableCellProperties(new TextDirection { Val = TextDirectionValues.TopToBottomRightToLeft }),
-                    new Paragraph(TextRun(column, column.Text)))).ToArray()));
+            var row = new TableRow(new TableRowProperties(new TableRowHeight { Val = Twips(columns.Max(column => column.Top - column.Bottom) + 8), HeightType = HeightRuleValues.AtLeast }));
+            row.Append(columns.Select(column => new TableCell(new TableCellProperties(new TextDirection { Val = TextDirectionValues.TopToBottomRightToLeft }),
+                new Paragraph(TextRun(column, column.Text)))));
+            table.Append(row);
             return table;
         }
 

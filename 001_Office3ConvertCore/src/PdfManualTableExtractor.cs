@@ -140,7 +140,7 @@ public static class PdfManualTableExtractor
             var wordBoxes = new List<ManualTableWordBox>(); var ocrWords = new List<ManualTableOcrWordSource>();
             // Automatic rows are re-sorted by mean Y, highest first, because grouping by first
             // match does not guarantee order. Explicit rows are already top-down and may be empty.
-            foreach (List<PdfManualTableWord> row in explicitRows == null ? rows.OrderByDescending(group => group.Average(word => word.Y)) : rows)
+            foreach (List<PdfManualTableWord> row in explicitRows == null ? rows.OrderByDescending(group => group.Average(word => word.Y)) : rows.AsEnumerable())
             {
                 token.ThrowIfCancellationRequested();
                 string[] values = Enumerable.Range(0, edges.Length - 1).Select(column => string.Join(" ", row.Where(word => word.X >= edges[column] && (column == edges.Length - 2 ? word.X <= edges[column + 1] : word.X < edges[column + 1])).OrderBy(word => word.Left).Select(word => word.Text))).ToArray();

@@ -21,6 +21,15 @@ public sealed record PdfMultiSearchResult(int SchemaVersion,IReadOnlyList<PdfMul
 /// excluded from JSON output.
 /// </summary>
 public sealed class PdfMultiSearchRequest{[JsonIgnore]public string Query{get;private set;}="";public IReadOnlyList<PdfMultiSearchInput> Inputs{get;private set;}=Array.Empty<PdfMultiSearchInput>();public bool MatchCase{get;private set;}public PdfMultiSearchOptions Options{get;private set;}=new();public void ClearSecrets(){Query="";foreach(var input in Inputs)input.Password=null;}
+/// <summary>
+/// Reads {schemaVersion:1,query,inputs:[{path,password?}],matchCase?,limits?}; limits may set
+/// timeLimitMilliseconds (whole search), fileTimeoutMilliseconds, maxPages and maxFileBytes.
+/// </summary>
+public static PdfMultiSearchRequest ReadStdinJson(string json){using var document=JsonDocument.Parse(json);var root=document.RootElement;CheckFields(root,"schemaVersion","query","inputs","matchCase","limits");
+if(Number(root,"schemaVersion",0)!=1||!root.TryGetProperty("query",out var query)||query.ValueKind!=JsonValueKind.String||!root.TryGetProperty("inputs",out var inputs)||inputs.ValueKind!=JsonValueKind.Array)throw new InvalidDataException();
+var list=new List<PdfMultiSearchInput>();foreach(var item in inputs.EnumerateArray()){CheckFields(item,"path","password");if(!item.TryGetProperty("path",out var path)||path.ValueKind!=JsonValueKind.String)throw new InvalidDataException();list.Add(new PdfMultiSearchInput{Path=path.GetString()!,Password=item.TryGetProperty("password",out var password)?password.GetString():null});}
+var options=new PdfMultiSearchOptions();if(root.TryGetProperty("limits",out var limits)){CheckFields(limits,"timeLimitMilliseconds","fileTimeoutMilliseconds","maxPages","maxFileBytes");options=new PdfMultiSearchOptions{TimeLimitMilliseconds=Number(limits,"timeLimitMilliseconds",(int)options.TimeLimitMilliseconds),PerFile=options.PerFile with{TimeoutMilliseconds=Number(limits,"fileTimeoutMilliseconds",options.PerFile.TimeoutMilliseconds),MaxPages=Number(limits,"maxPages",options.PerFile.MaxPages),MaxFileBytes=limits.TryGetProperty("maxFileBytes",out var bytes)?bytes.GetInt64():options.PerFile.MaxFileBytes}};options.PerFile.Validate();if(options.TimeLimitMilliseconds<1)throw new InvalidDataException();}
+var request=new PdfMultiSearchRequest{Query=query.GetString()!,Inputs=list,MatchCase=root.TryGetProperty("matchCase",out var matchCase)&&matchCase.GetBoolean(),Options=options};PdfTextSearchInspector.ValidateQuery(request.Query);return request;}
 private static int Number(JsonElement value,string name,int fallback){return value.TryGetProperty(name,out var item)?item.GetInt32():fallback;}
 /// <summary>
 /// Rejects non-objects, unknown property names and repeated names, compared ordinally, so duplicate

@@ -20,15 +20,16 @@ public sealed class PdfMultiSearchService
     public async Task<PdfMultiSearchResult> SearchAsync(IReadOnlyList<PdfMultiSearchInput> inputs,string query,bool matchCase=false,PdfMultiSearchOptions? options=null,CancellationToken cancellationToken=default,IProgress<PdfMultiSearchResult>? progress=null,string? workerPath=null)
     {
         options??=new();
-        // At most 128 files; an empty query or a non-positive iteration limit is rejected before
-        // any file is touched.
-        if(inputs.Count==0||inputs.Count>MaximumFiles||string.IsNullOrEmpty(query)||query.Length>PdfSearchEngine.MaximumQueryCharacters||options.MaximumIterationsPerPage<=0)throw new InvalidDataException();
+        // At most 128 files; an empty query or one over 512 characters is rejected before any file
+        // is touched.
+        if(inputs.Count==0||inputs.Count>MaximumFiles||string.IsNullOrEmpty(query)||query.Length>512)throw new InvalidDataException();
         // Paths must be non-blank and unique ignoring case, so the same file cannot be listed
         // twice with different casing.
         if(inputs.Any(file=>string.IsNullOrWhiteSpace(file.Path))||inputs.Select(file=>file.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=inputs.Count)throw new InvalidDataException();
         var results=new List<PdfMultiSearchFileResult>();var clock=new Stopwatch();clock.Start();var stop="Completed";
-        // Copies the list so a reported snapshot is not changed by later files.
-        PdfMultiSearchResult Snapshot()=>new(1,results.ToArray(),clock.ElapsedMilliseconds,stop);
+        // Copies the list so a reported snapshot is not changed by later files; no stop reason
+        // is reported while nothing has stopped the batch.
+        PdfMultiSearchResult Snapshot()=>new(1,results.ToArray(),clock.ElapsedMilliseconds,stop=="Completed"?null!:stop);
         foreach(var file in inputs)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -40,23 +41,19 @@ public sealed class PdfMultiSearchService
             }
             try
             {
-                long size=new FileInfo(file.Path).Length;if(size>options.PerFile.MaximumFileBytes)throw new InvalidDataException();
+                long size=new FileInfo(file.Path).Length;if(size>options.PerFile.MaxFileBytes)throw new InvalidDataException();
                 var hashing=options.TimeLimitMilliseconds-clock.ElapsedMilliseconds;if(hashing<=0){stop="TimeLimit";results.Add(new(file.Path,"NotStarted",stop,null,"",0,[],[]));progress?.Report(Snapshot());break;}
                 // Hashing reads the whole file and is not bounded by the remaining budget, hence
                 // the checks before and after it.
                 string digest;using var stream=System.IO.File.OpenRead(file.Path);using(var sha=SHA256.Create())digest=BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","");
-                // Each per-file timeout is capped by the time still left overall; polling and
-                // random-access limits stay at least 1 ms, while the document timeout may reach 0.
+                // Each per-file timeout is capped by the time still left overall; the search itself
+                // runs in the inspection (Search mode), which needs at least 100 ms.
                 // With 10000 ms total and 9400 ms used, a 30000 ms document timeout becomes 600
                 // ms.
-                var perFile=options.PerFile with{DocumentTimeoutMilliseconds=Math.Min(options.PerFile.DocumentTimeoutMilliseconds,(int)Math.Max(0,options.TimeLimitMilliseconds-clock.ElapsedMilliseconds)),CancellationPollMilliseconds=Math.Min(options.PerFile.CancellationPollMilliseconds,(int)Math.Max(1,options.TimeLimitMilliseconds-clock.ElapsedMilliseconds)),RandomAccessTimeoutMilliseconds=Math.Min(options.PerFile.RandomAccessTimeoutMilliseconds,(int)Math.Max(1,options.TimeLimitMilliseconds-clock.ElapsedMilliseconds))};
-                if(perFile.DocumentTimeoutMilliseconds<=0){stop="TimeLimit";results.Add(new(file.Path,"NotStarted",stop,size,digest,0,[],[]));progress?.Report(Snapshot());break;}
+                var perFile=options.PerFile with{Mode=PdfInspectionMode.Search,SearchQuery=query,SearchMatchCase=matchCase,SearchIncludeContext=true,TimeoutMilliseconds=(int)Math.Min(options.PerFile.TimeoutMilliseconds,Math.Max(0,options.TimeLimitMilliseconds-clock.ElapsedMilliseconds))};
+                if(perFile.TimeoutMilliseconds<100){stop="TimeLimit";results.Add(new(file.Path,"NotStarted",stop,size,digest,0,[],[]));progress?.Report(Snapshot());break;}
                 var inspection=await _inspect(file.Path,file.Password,perFile,cancellationToken,workerPath).ConfigureAwait(false);
-                var document=inspection.Document;var remainingSearchTime=options.TimeLimitMilliseconds-clock.ElapsedMilliseconds;if(remainingSearchTime<=0){stop="TimeLimit";results.Add(new(file.Path,"NotStarted",stop,document.Bytes,document.Sha256,0,[],[]));progress?.Report(Snapshot());break;}
-                // Page and poll limits come from the per-file options before capping; only the
-                // search time uses the remaining budget, clamped to int.
-                var search=new PdfSearchOptions{MatchCase=matchCase,MaximumPages=options.PerFile.MaxPages,MaximumIterationsPerPage=options.MaximumIterationsPerPage,CancellationCheckInterval=options.PerFile.CancellationPollMilliseconds,TimeLimitMilliseconds=(int)Math.Min(int.MaxValue,remainingSearchTime)};
-                var report=await inspection.SearchAsync(query,search,cancellationToken).ConfigureAwait(false);
+                var report=new{Completed=inspection.Readable&&!inspection.Partial,StopReason=inspection.StopReason,Hits=inspection.Search?.Hits??[],InspectedPages=inspection.InspectedPageCount,NoNativeTextPages=inspection.Search?.NoNativeTextPages??[]};
                 string status=report.Completed?"Completed":report.StopReason.StartsWith("Resource limit:",StringComparison.Ordinal)?"ResourceLimited":"Partial";
                 // These reasons count as a resource limit even when reported without the "Resource
                 // limit:" prefix.
@@ -65,7 +62,7 @@ public sealed class PdfMultiSearchService
                 // Any hit with missing or over-long context or a page outside 1..MaxPages fails
                 // the whole file, though its hits are still returned.
                 var hits=report.Hits.Where(hit=>hit.Context==null||hit.Context.Length>577||hit.Page<1||hit.Page>perFile.MaxPages).ToArray();if(hits.Length!=0){status="Failed";report=report with{StopReason="Resource limit:TextTooLarge"};}
-                results.Add(new(file.Path,status,report.StopReason,document.Bytes,document.Sha256,report.InspectedPages,report.Hits,report.NoNativeTextPages));
+                results.Add(new(file.Path,status,report.StopReason,size,digest,report.InspectedPages,report.Hits,report.NoNativeTextPages));
                 // Only a resource-limited file stops the batch; Failed or Partial files let the
                 // next file run.
                 if(resourceLimited)stop="FileLimit";

@@ -141,7 +141,7 @@ public sealed class PdfOcrDocxExporter
         {
             // Formatting overrides are accepted only for Editable layout. They are checked before
             // the file is written.
-            if (layoutMode != DocxLayoutMode.TextPriority)
+            if (layoutMode != DocxLayoutMode.Compatibility)
                 throw new ArgumentException(UiText.T("字体/段落覆盖只用于Editable OCR DOCX。"));
             DocxFormattingPolicy.ValidateOptions(formatting);
         }

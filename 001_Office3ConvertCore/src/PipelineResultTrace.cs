@@ -248,7 +248,7 @@ public static class PipelineResultTrace
                     rows.Add(new PipelineArtifactRow(
                         step.Sequence, null, step.Operation, step.Status,
                         step.Reused, "Output (legacy mapping unavailable)",
-                        output, null));
+                        output, null, null, null));
                 }
                 continue;
             }
@@ -269,7 +269,7 @@ public static class PipelineResultTrace
                     rows.Add(new PipelineArtifactRow(
                         step.Sequence, item.Sequence, step.Operation,
                         item.Status, step.Reused, "Input", input,
-                        source?.SourceStep, source?.ParentOutput));
+                        source?.SourceStep, source?.ParentOutput, null));
                 }
                 foreach (var output in item.Outputs)
                 {

@@ -49,8 +49,8 @@ public static class ReviewCenterStore
         var matches=checkpoint.Items.Where(entry=>entry.Input.InputFiles.SequenceEqual(item.InputFiles,StringComparer.OrdinalIgnoreCase)
             &&entry.InputFingerprints.SequenceEqual(item.InputFingerprints)
             &&BatchCheckpointStore.PathsEqual(entry.Input.OutputDirectory,item.OutputDirectory)
-            &&entry.TaskSpec.ToRequest(presets:null,outputDirectory:null,outputPolicy:null).Operation==item.Operation
-            &&ConversionRequestFingerprint.Compute(entry.TaskSpec.ToRequest(presets:null,outputDirectory:null,outputPolicy:null),entry.Presence)==item.RequestFingerprint).ToArray();
+            &&entry.TaskSpec.ToRequest(resolvedInputs:null,outputDirectory:null,outputPolicy:null).Operation==item.Operation
+            &&ConversionRequestFingerprint.Compute(entry.TaskSpec.ToRequest(resolvedInputs:null,outputDirectory:null,outputPolicy:null),entry.Presence)==item.RequestFingerprint).ToArray();
         if(matches.Length!=1)throw new InvalidDataException(UiText.T("原项目参数或指纹不唯一或已变化，请通过普通队列重建。"));
         var original=matches[0];
         // Passwords are never read from the checkpoint; each one the original run used must be

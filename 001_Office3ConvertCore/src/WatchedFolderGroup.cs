@@ -144,8 +144,9 @@ public static class WatchedFolderGroupStore
         }
         var longPath = new System.Text.StringBuilder(32_768);
         // Expands 8.3 short names so that comparisons see one spelling per folder. A return of 0
-        // is failure, and a value not below capacity means the buffer was too small.
-        uint length = GetLongPathName(existing, longPath, longPath.Capacity);
+        // is failure, and a value not below capacity means the buffer was too small. Other systems
+        // have no short names, so the path is already the long one there.
+        uint length = OperatingSystem.IsWindows() ? GetLongPathName(existing, longPath, longPath.Capacity) : (uint)longPath.Append(existing).Length;
         if (length == 0 || length >= (uint)longPath.Capacity) throw new IOException(UiText.T("无法解析监视目录的真实长路径。"));
         string result = longPath.ToString();
         foreach (string part in missing) result = Path.Combine(result, part);

@@ -83,7 +83,7 @@ internal sealed class Win7PdfOcrFallback(IToolRunner runner)
             var nativeWordCount = pigPage.GetWords().Count();
             var nativePage = nativePages?[pageNumberInSelection];
             // A page that native extraction already found text on is always kept. A page that only
-            // PdfPig finds reliable text on is kept only when building a FaithfulOriginal
+            // PdfPig finds reliable text on is kept only when building a PreserveOriginal
             // searchable PDF, because there the original page is copied as it is.
             var preserveNativePage = nativePage?.HasText == true || (createsSearchablePdf &&
                 request.OcrPdfMode == OcrPdfMode.PreserveOriginal &&

@@ -26,7 +26,7 @@ public sealed class DocxFormattingOptionsEditor : StackPanel
         {
             _fields.Children.Add(new TextBlock{Text=Name});Box.Margin=new(4);_fields.Children.Add(Box);
         }
-        AlignmentCombo.ItemsSource=new[]{new Choice(null,UiText.T("沿原对齐")),new Choice(DocxParagraphAlignment.Left,UiText.T("左对齐")),new Choice(DocxParagraphAlignment.Center,UiText.T("居中")),new Choice(DocxParagraphAlignment.Right,UiText.T("右对齐")),new Choice(DocxParagraphAlignment.Justify,UiText.T("两端对齐"))};
+        AlignmentCombo.ItemsSource=new[]{new Choice(null,UiText.T("沿原对齐")),new Choice(DocxParagraphAlignment.Left,UiText.T("左对齐")),new Choice(DocxParagraphAlignment.Center,UiText.T("居中")),new Choice(DocxParagraphAlignment.Right,UiText.T("右对齐")),new Choice(DocxParagraphAlignment.Justified,UiText.T("两端对齐"))};
         AlignmentCombo.DisplayMemberPath="Label";AlignmentCombo.SelectedValuePath="Value";
         _fields.Children.Add(new TextBlock{Text=UiText.T("段落对齐")});_fields.Children.Add(AlignmentCombo);
         // Load(null) runs last, so the editor always starts unchecked with its fields disabled.

@@ -121,7 +121,7 @@ public sealed class DeliveryManifestWindow:Window
             _active=task;var result=await task;LastVerification=result;Results.ItemsSource=result.Files;
             // Succeeded is the overall verdict; the count shown on failure is every file whose
             // status is not Match.
-            Status.Text=result.Succeeded?UiText.F($"{result.Files.Count}文件全部匹配。"):UiText.F($"校验未全部通过：{result.Files.Count(file=>file.Status!=DeliveryFileStatus.Match)}文件需要检查。");
+            Status.Text=result.Succeeded?UiText.F($"{result.Files.Count}文件全部匹配。"):UiText.F($"校验未全部通过：{result.Files.Count(file=>file.Status!=DeliveryFileStatus.Matched)}文件需要检查。");
             return result;
         }catch(Exception ex){Status.Text=ex is OperationCanceledException?UiText.T("校验已取消。"):ex.Message;throw;}finally{_cancellation=null;Busy(false);}
     }

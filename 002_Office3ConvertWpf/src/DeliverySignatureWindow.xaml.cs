@@ -92,7 +92,7 @@ public sealed class DeliverySignatureWindow : Window {
     /// mismatch. Success means both the signature and every manifest file checked out, and a
     /// verified signature alone is reported separately.
     /// </summary>
-    public Task<SignedDeliveryVerification> VerifyAsync() { var manifest=ManifestText.Text; var root=RootText.Text; var signature=SignatureText.Text; var key=PublicKeyText.Text; var fingerprint=FingerprintText.Text.Trim(); return RunAsync(token => DeliveryManifestSignature.Verify(manifest, root, signature, key, fingerprint, token), result => { LastVerification=result; Status.Text=result.Succeeded ? UiText.F($"签名有效，{result.Delivery.Files.Count}个交付文件全部匹配。") : result.SignatureStatus==DeliverySignatureStatus.Verified ? UiText.T("签名有效，但交付文件未全部匹配。") : UiText.F($"验签未通过：{result.SignatureStatus}。"); }); }
+    public Task<SignedDeliveryVerification> VerifyAsync() { var manifest=ManifestText.Text; var root=RootText.Text; var signature=SignatureText.Text; var key=PublicKeyText.Text; var fingerprint=FingerprintText.Text.Trim(); return RunAsync(token => DeliveryManifestSignature.Verify(manifest, root, signature, key, fingerprint, token), result => { LastVerification=result; Status.Text=result.Succeeded ? UiText.F($"签名有效，{result.Delivery.Files.Count}个交付文件全部匹配。") : result.SignatureStatus==DeliverySignatureStatus.Valid ? UiText.T("签名有效，但交付文件未全部匹配。") : UiText.F($"验签未通过：{result.SignatureStatus}。"); }); }
     /// <summary>
     /// Browsing is ignored while busy or closing, so a path cannot change under a running
     /// operation.

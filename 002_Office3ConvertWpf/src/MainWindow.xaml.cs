@@ -121,7 +121,7 @@ namespace Office3Convert.Wpf
             // settings or a preset change it.
             OutputPolicyCombo.ItemsSource = new[] { OutputPathPolicy.UniqueName, OutputPathPolicy.SkipExisting, OutputPathPolicy.Overwrite };
             OutputPolicyCombo.SelectedItem = OutputPathPolicy.UniqueName;
-            DocxLayoutCombo.ItemsSource = new[] { DocxLayoutMode.TextPriority, DocxLayoutMode.Visual };
+            DocxLayoutCombo.ItemsSource = new[] { DocxLayoutMode.Compatibility, DocxLayoutMode.Visual };
             DocxLayoutCombo.SelectedItem = _initialSettings.DocxLayoutMode;
             OcrEngineCombo.ItemsSource = Enum.GetValues(typeof(OcrEnginePreference));
             OcrEngineCombo.SelectedItem = _initialSettings.OcrEnginePreference;

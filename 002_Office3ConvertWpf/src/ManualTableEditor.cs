@@ -133,7 +133,7 @@ public sealed class ManualTableOptionsEditor : StackPanel
         OcrSource = new(Path.GetFullPath(directory), PerPageOcrPolicy.WorkspaceFingerprint(new() { PreviousWorkspaceDirectory = directory }));
         // Binding an OCR workspace switches the coordinate space to the image-decoded 72 DPI space
         // that the OCR results use.
-        CoordinateSpace = PdfManualTableCoordinateSpace.ImageDecoded72Dpi;
+        CoordinateSpace = PdfManualTableCoordinateSpace.VisiblePdfPig;
         SourceHashText.Text = document.SourceSha256;
         OcrDirectoryText.Text = OcrSource.Directory;
         OcrDirectoryText.ToolTip = UiText.T("已绑定原识别工作区，原结果不修改。");

@@ -185,7 +185,7 @@ public sealed class PdfTableRegionWindow : Window
                 token.ThrowIfCancellationRequested();
                 Editor.Load(visible);
             }
-            Editor.CoordinateSpace = PdfManualTableCoordinateSpace.VisiblePdfPoints;
+            Editor.CoordinateSpace = PdfManualTableCoordinateSpace.VisiblePdfPig;
             Editor.SourceHashText.Text = _source.Sha256;
             await PreviewAsync(token);
         });
@@ -251,7 +251,7 @@ public sealed class PdfTableRegionWindow : Window
         PdfManualTableOptions options = Editor.Read() ?? throw new ArgumentException(UiText.T("请框选区域并启用人工参数。"));
         return new PdfManualTableOptions
         {
-            CoordinateSpace = PdfManualTableCoordinateSpace.VisiblePdfPoints,
+            CoordinateSpace = PdfManualTableCoordinateSpace.VisiblePdfPig,
             Regions = options.Regions,
             SourceSha256 = _source!.Sha256,
             Review = options.Review,

@@ -107,7 +107,7 @@ public static class UiLabels
         Core.OutputPathPolicy.UniqueName => Core.UiText.T("自动使用不重名文件名"),
         Core.OutputPathPolicy.Overwrite => Core.UiText.T("覆盖同名输出"),
         Core.OutputPathPolicy.SkipExisting => Core.UiText.T("跳过已有输出"),
-        Core.DocxLayoutMode.TextPriority => Core.UiText.T("可编辑段落"),
+        Core.DocxLayoutMode.Compatibility => Core.UiText.T("可编辑段落"),
         Core.DocxLayoutMode.Visual => Core.UiText.T("固定版面"),
         Core.OcrEnginePreference.Auto => Core.UiText.T("自动选择"),
         Core.OcrEnginePreference.Tesseract => "Tesseract OCR",

@@ -8,7 +8,8 @@ using Office3Convert.Core;
 
 internal static partial class Program {
     private sealed partial class CliOptions {
-        public void ApplyTaskSpec(ConversionTaskSpec spec, bool overrideSpecified) {
+        public void ApplyTaskSpec(ConversionTaskSpec spec, bool overrideSpecified = false, bool jsonOutput = false) {
+            JsonOutput |= jsonOutput;
             // The range is checked before the override test, so an out-of-range value fails the
             // load even when the command line has already set this option.
             if (spec.ConsecutiveFailureLimit is < 0 or > 10000) {
@@ -429,7 +430,7 @@ internal static partial class Program {
             }
             // A category or sequence filter without a failure report has nothing to filter, so it
             // is rejected rather than ignored.
-            if ((RetryCategories is not null || RetrySequences is not null) && string.IsNullOrWhiteSpace(RetryFailedSource)) {
+            if ((RetryCategories.Count > 0 || RetrySequences.Count > 0) && string.IsNullOrWhiteSpace(RetryFailedSource)) {
                 throw new ArgumentException("Failure filters require --retry-failed.");
             }
             // Count only the report sources that are actually set; blank strings are treated as
@@ -591,7 +592,7 @@ internal static partial class Program {
         }
 
         private static DocxLayoutMode ParseDocxLayoutMode(string value, string optionName) => value.Trim().ToLowerInvariant() switch {
-            "editable" => DocxLayoutMode.TextPriority,
+            "editable" => DocxLayoutMode.Compatibility,
             "fixed" or "fixedlayout" or "fixed-layout" => DocxLayoutMode.Visual,
             _ => throw new InvalidOperationException($"{optionName} must be editable or fixed.")
         };

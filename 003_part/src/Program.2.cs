@@ -244,7 +244,7 @@ internal static partial class Program
             {
                 var requestJsonPath = options.RequestJsonPath!;
                 var taskSpec = LoadTaskSpec(requestJsonPath);
-                options.ApplyTaskSpec(taskSpec, allowCliOverrides: false);
+                options.ApplyTaskSpec(taskSpec, overrideSpecified: true);
             }
             if (!string.IsNullOrWhiteSpace(options.BatchJsonPath))
             {
@@ -603,6 +603,7 @@ internal static partial class Program
                 }
                 var pair = await Task.Run(() => DeliveryManifestSignature.CreateKeyPair(
                     options.CreateDeliveryKey,
+                    options.DeliveryRoot,
                     cancellation.Token)).ConfigureAwait(false);
                 if (options.JsonOutput)
                     WriteJson(new { type = "deliveryKeyCreated", data = pair });
@@ -628,7 +629,7 @@ internal static partial class Program
                     options.DeliveryRoot,
                     options.DeliveryPrivateKey,
                     options.DeliverySignature,
-                    cancellation.Token)).ConfigureAwait(false);
+                    token: cancellation.Token)).ConfigureAwait(false);
                 if (options.JsonOutput)
                     WriteJson(new { type = "deliveryManifestSigned", data = signed });
                 else
@@ -646,7 +647,7 @@ internal static partial class Program
                 throw new ArgumentException(
                     "Signed verification requires --delivery-signature, --delivery-public-key and an independently trusted --delivery-key-fingerprint; no private key is needed.");
             }
-            var result = await Task.Run(() => DeliveryManifestSignature.VerifySigned(
+            var result = await Task.Run(() => DeliveryManifestSignature.Verify(
                 options.VerifySignedDeliveryManifest!,
                 options.DeliveryRoot,
                 options.DeliverySignature,

@@ -141,7 +141,7 @@ internal static partial class Program
 
                 // Confirmation is passed as true only after the hash check above has succeeded.
                 var applied = await Task.Run(
-                    () => WorkspaceMetadataMigration.Apply(preview, confirm: true, cancellation.Token),
+                    () => WorkspaceMetadataMigration.Apply(preview, confirmed: true, cancellation.Token),
                     CancellationToken.None).ConfigureAwait(false);
                 if (options.JsonOutput)
                 {
@@ -430,7 +430,7 @@ internal static partial class Program
 
         public string? InputFolder { get; private set; }
 
-        public IReadOnlyList<BatchConversionInput> BatchInputs { get; private set; } = [];
+        public IReadOnlyList<BatchConversionInput>? BatchInputs { get; private set; }
 
         public FolderInputDiscoveryResult? FolderDiscovery { get; private set; }
 
@@ -528,14 +528,14 @@ internal static partial class Program
 
         public OcrQualityPolicy OcrQualityPolicy { get; private set; } = OcrQualityPolicy.ReportOnly;
 
-        public DocxLayoutMode DocxLayoutMode { get; private set; } = DocxLayoutMode.TextPriority;
+        public DocxLayoutMode DocxLayoutMode { get; private set; } = DocxLayoutMode.Compatibility;
 
         public int TransientRetries { get; private set; }
 
         /// <summary>
         /// Starts at the batch controller's default and is replaced only when the option is given.
         /// </summary>
-        public int ConsecutiveFailureLimit { get; private set; } = BatchConversionController.DefaultConsecutiveFailureLimit;
+        public int ConsecutiveFailureLimit { get; private set; } = BatchConversionRunner.DefaultConsecutiveFailureLimit;
 
         public bool UseWorker { get; private set; }
 

@@ -579,21 +579,20 @@ internal static partial class Program
                         options.MarkSpecified(nameof(PageRange));
                         break;
                     case "--input-password":
-                    // Both spellings fill the same field. The secret flag is passed so
-                    // RequireValue can treat the value as sensitive.
+                    // Both spellings fill the same field.
                     case "--password":
                         options.InputPassword = RequireValue(
-                            args, ref i, arg, secret: true);
+                            args, ref i, arg);
                         options.MarkSpecified(nameof(InputPassword));
                         break;
                     case "--owner-password":
                         options.OwnerPassword = RequireValue(
-                            args, ref i, arg, secret: true);
+                            args, ref i, arg);
                         options.MarkSpecified(nameof(OwnerPassword));
                         break;
                     case "--user-password":
                         options.UserPassword = RequireValue(
-                            args, ref i, arg, secret: true);
+                            args, ref i, arg);
                         options.MarkSpecified(nameof(UserPassword));
                         break;
                     case "--jpeg-quality":

@@ -98,7 +98,9 @@ public sealed class GifFrameInfo
 public enum DocxImageEncoding
 {
     Png = 0,
-    Jpeg = 1
+    Jpeg = 1,
+    /// <summary>Keep each image's own bytes unless it has to be downsampled.</summary>
+    Preserve = 2
 }
 
 /// <summary>

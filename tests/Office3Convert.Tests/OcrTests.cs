@@ -30,10 +30,11 @@ public class OcrTests
     [Fact]
     public async Task TesseractRecognisesAGeneratedPageWithBoxesAndConfidence()
     {
-        if (OperatingSystem.IsWindows() || StubTools() is not { } tools) return; // needs the stand-in and Debian's tesseract
+        const string dejaVu = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"; // Skia here has no font manager
+        if (OperatingSystem.IsWindows() || StubTools() is not { } tools || !File.Exists(dejaVu)) return; // needs the stand-in and Debian's tesseract
         using var page = new SKBitmap(900, 220);
         using (var canvas = new SKCanvas(page))
-        using (var font = new SKFont(SKTypeface.FromFamilyName("DejaVu Sans"), 64))
+        using (var font = new SKFont(SKTypeface.FromFile(dejaVu), 64))
         using (var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true })
         {
             canvas.Clear(SKColors.White);

@@ -87,7 +87,8 @@ public class PresetTests : IDisposable
             {
                 Sequence = sequence, Status = "Succeeded", Inputs = [],
                 Result = new PipelineStepResult(sequence, operation, "Succeeded", [file], null, null, null),
-                Outputs = [new PipelineStoredOutput(file, ConversionOutputFingerprintFactory.Create(file))]
+                Outputs = [new PipelineStoredOutput(file, new ConversionOutputFingerprint("SHA256",
+                    Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file))), new FileInfo(file).Length, 1))]
             };
         }
         var checkpoint = new PipelineCheckpoint
