@@ -238,13 +238,13 @@ internal static partial class Program
                     options.JsonOutput,
                     options.InspectionOptions).ConfigureAwait(false);
             }
-            // The task spec is applied with CLI overrides disabled, so values from the request
-            // JSON win over flags given on the command line.
+            // The task spec fills only the options not typed on the command line, so flags such as
+            // --dry-run or --output given with the request JSON still apply.
             if (!string.IsNullOrWhiteSpace(options.RequestJsonPath))
             {
                 var requestJsonPath = options.RequestJsonPath!;
                 var taskSpec = LoadTaskSpec(requestJsonPath);
-                options.ApplyTaskSpec(taskSpec, overrideSpecified: true);
+                options.ApplyTaskSpec(taskSpec, overrideSpecified: false);
             }
             if (!string.IsNullOrWhiteSpace(options.BatchJsonPath))
             {

@@ -387,8 +387,8 @@ internal static partial class Program
         string resolvedTools = string.IsNullOrWhiteSpace(toolsDirectory) ? LegacyProjectLocator.DefaultToolsDirectory : toolsDirectory;
         string? worker = LegacyBridgeLocator.FindDefault();
         // The worker's payload is expected next to the executable, with the same name and a .dll
-        // extension.
-        string? payload = string.IsNullOrWhiteSpace(worker) ? null : Path.ChangeExtension(worker, ".dll");
+        // extension (off Windows the executable has none, so it is appended).
+        string? payload = string.IsNullOrWhiteSpace(worker) ? null : OperatingSystem.IsWindows() ? Path.ChangeExtension(worker, ".dll") : worker + ".dll";
         bool workerExists = !string.IsNullOrWhiteSpace(worker) && File.Exists(worker);
         bool payloadExists = !string.IsNullOrWhiteSpace(payload) && File.Exists(payload);
         string p2s = Path.Combine(resolvedTools, "p2s.exe");

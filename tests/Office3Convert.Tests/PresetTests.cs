@@ -3,7 +3,7 @@ using Office3Convert.Core;
 
 namespace Office3Convert.Tests;
 
-/// <summary>Presets, watched-folder filters, schedules and pipeline cleanup: the parts that run without a licence.</summary>
+/// <summary>Presets, watched-folder filters, schedules, pipeline resume and cleanup.</summary>
 public class PresetTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("o3c-preset-").FullName;
@@ -68,6 +68,39 @@ public class PresetTests : IDisposable
         Assert.Equal(due, DesktopScheduleCalendar.Next(definition, due.AddDays(-3)));
         Assert.Equal(due.AddDays(7), DesktopScheduleCalendar.Next(definition, due));
         Assert.Throws<InvalidDataException>(() => DesktopScheduleCalendar.Next(definition with { Recurrence = new("Hourly", "UTC") }, due));
+    }
+
+    [Fact]
+    public async Task PipelineResumeReusesTheFinishedStep()
+    {
+        // Starts behind the licence gate: ConversionPipeline's host authorization callback takes its
+        // place, and the executor writes placeholder outputs instead of converting.
+        var spec = new ConversionPipelineSpec
+        {
+            InputFiles = [Write("source.pdf", "%PDF")], OutputDirectory = Path.Combine(_folder, "run"),
+            Steps = [new ConversionTaskSpec { Operation = "BurstPdf" }, new ConversionTaskSpec { Operation = "MergePdf" }]
+        };
+        var calls = new List<string>();
+        var failMerge = true;
+        ConversionExecutor executor = (request, _, _) =>
+        {
+            calls.Add(request.Operation.ToString());
+            if (request.Operation == ConversionOperation.MergePdf && failMerge) throw new InvalidDataException("merge failed");
+            string[] outputs = request.Operation == ConversionOperation.BurstPdf ? ["p1.pdf", "p2.pdf"] : ["merged.pdf"];
+            Directory.CreateDirectory(request.OutputDirectory);
+            foreach (var name in outputs) File.WriteAllText(Path.Combine(request.OutputDirectory, name), "%PDF " + name);
+            return Task.FromResult(new ConversionResult(true, outputs.Select(name => Path.Combine(request.OutputDirectory, name)).ToArray(), []));
+        };
+
+        var first = await ConversionPipeline.RunAsync(spec, executor: executor, authorize: _ => { });
+        failMerge = false;
+        calls.Clear();
+        var resumed = await ConversionPipeline.RunAsync(spec, executor: executor, authorize: _ => { }, resume: true);
+
+        Assert.Equal("Failed", first.Status);
+        Assert.Equal("Succeeded", resumed.Status);
+        Assert.True(resumed.Steps[0].Reused);
+        Assert.Equal(new[] { "MergePdf" }, calls);
     }
 
     [Fact]
