@@ -250,7 +250,7 @@ public partial class MainWindow
             var retryDirectory = Path.Combine(Path.GetTempPath(), "Office3Convert", "password-retry-" + Guid.NewGuid().ToString("N"));
             // The password scope is disposed when this loop iteration ends.
             using var retrySecret = code.TransferToScope();
-            var retryRequest = CopyRequestForInputs(request, retryInputs, retryDirectory, retrySecret);
+            var retryRequest = CopyRequestForInputs(request, retryInputs, retryDirectory, retrySecret.ApplyTo(request));
             var outputDirectory = Path.GetFullPath(request.OutputDirectory);
             var retryBatch = await executor.ExecuteBatchAsync(retryRequest,
                 outputDirectory,

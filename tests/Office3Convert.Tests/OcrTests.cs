@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Office3Convert.Core;
@@ -14,10 +15,10 @@ public class OcrTests
         return path;
     }
 
-    /// <summary>stubs/tools: the tesseract.exe stand-in with its real tessdata copy, found above the test binaries.</summary>
-    private static string? StubTools()
+    /// <summary>stubs/tools: the tesseract.exe stand-in with its real tessdata copy, found above this source file.</summary>
+    private static string? StubTools([CallerFilePath] string source = "")
     {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        for (var dir = new DirectoryInfo(Path.GetDirectoryName(source)!); dir != null; dir = dir.Parent)
         {
             var tools = Path.Combine(dir.FullName, "stubs", "tools");
             if (File.Exists(Path.Combine(tools, "tesseract.exe")) && File.Exists(Path.Combine(tools, "tessdata", "eng.traineddata"))) return tools;
@@ -50,6 +51,44 @@ public class OcrTests
         Assert.InRange(word.Y + word.Height, 100, 180);
         Assert.InRange(word.Confidence, 0.5, 1.0);
         Assert.Contains("2024", result.Lines[0].Text);
+    }
+
+    private sealed class NoEngine : IOcrEngineAdapter
+    {
+        public OcrEngineKind Kind => OcrEngineKind.Tesseract;
+        public string DisplayName => "none";
+        public string Version => "0";
+        public string Language => "eng";
+        public bool ProvidesConfidenceScores => true;
+        public Task<OcrPageResult> RecognizeAsync(SKBitmap bitmap, int dpi, CancellationToken token) => throw new InvalidOperationException("not expected");
+    }
+
+    [Fact]
+    public async Task ArchivePreprocessingMeasuresSkewAndFindsBlankPages()
+    {
+        const string dejaVu = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+        if (!File.Exists(dejaVu)) return;
+        using var skewed = new SKBitmap(1000, 700);
+        using (var canvas = new SKCanvas(skewed))
+        using (var font = new SKFont(SKTypeface.FromFile(dejaVu), 36))
+        using (var paint = new SKPaint { Color = SKColors.Black })
+        {
+            canvas.Clear(SKColors.White);
+            canvas.RotateDegrees(2, 500, 350); // clockwise, so the correction is -2
+            for (var line = 0; line < 8; line++) canvas.DrawText("The quick brown fox jumps over the dog", 40, 100 + line * 70, font, paint);
+        }
+        using var blank = new SKBitmap(500, 700);
+        blank.Erase(SKColors.White);
+
+        using var manual = new OcrManualRotationContext(0); // a manual orientation leaves the engine out
+        using var text = await OcrPagePreprocessor.PrepareAsync(skewed, OcrPreprocessingMode.Archive, new NoEngine(), default);
+        using var empty = await OcrPagePreprocessor.PrepareAsync(blank, OcrPreprocessingMode.Archive, new NoEngine(), default);
+
+        Assert.Equal(-2, text.DeskewDegrees);
+        Assert.False(text.BlankCandidate);
+        Assert.True(empty.BlankCandidate);
+        var back = text.MapWordToSource(new OcrWordResult("x", text.PreparedWidth / 2.0, text.PreparedHeight / 2.0, 10, 10, 1));
+        Assert.InRange(back.X, 495, 505);
     }
 
     [Fact]
