@@ -11,10 +11,10 @@ public static class Office3ConvertPaths
     /// OFFICE3_PORTABLE_DATA_DIRECTORY, else the user's local application data.
     /// </summary>
     public static string AppDataDirectory => Override("OFFICE3_PORTABLE_DATA_DIRECTORY") ??
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Office3Convert");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Office3Convert");
 
     public static string AccountDataDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Office3Convert");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Office3Convert");
 
     public static string LogsDirectory => Path.Combine(AppDataDirectory, "logs");
 

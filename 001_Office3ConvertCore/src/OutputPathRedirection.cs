@@ -27,6 +27,8 @@ public static class OutputPathRedirection
         if (state is null) return directory;
         var full = Normalize(directory);
         if (string.Equals(full, state.OutputDirectory, StringComparison.OrdinalIgnoreCase)) return state.StagingDirectory;
+        // A folder already in staging (staging lies below the output) stays where it is.
+        if ((full + Path.DirectorySeparatorChar).StartsWith(state.StagingDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return directory;
         // A subfolder of the output keeps its place below staging.
         return full.StartsWith(state.OutputDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
             ? Path.Combine(state.StagingDirectory, full.Substring(state.OutputDirectory.Length + 1))

@@ -144,6 +144,11 @@ public static class UiText
         // the final text.
         return RememberTemplate(string.Format(CultureInfo.CurrentCulture, T(source.Format), source.GetArguments()), source.Format);
     }
+    /// <summary>
+    /// A warning named by a fixed technical code (e.g. QUEUE_RECOVERY_FAILED): the translated
+    /// label with the code kept verbatim, so support can match it whatever the language.
+    /// </summary>
+    public static string TechnicalWarning(string code) => F($"技术提示 {code}");
     public static string ComputeKey(string source)
     {
         using var sha = SHA256.Create();

@@ -15,6 +15,18 @@ public partial class App : Application
     /// </summary>
     public static AppJsonlLogger ProgramLog { get; private set; } = null!;
 
+    /// <summary>
+    /// The entry point: App.xaml sits beside the other views in src, so the build compiles it as a
+    /// page and generates no Main of its own.
+    /// </summary>
+    [STAThread]
+    public static void Main()
+    {
+        var app = new App();
+        app.InitializeComponent();
+        app.Run();
+    }
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);

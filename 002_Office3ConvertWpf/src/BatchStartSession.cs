@@ -75,9 +75,11 @@ internal static class BatchQueueStateStore
     /// its output subfolder; passwords are never written, only whether a file needs one.
     /// </summary>
     public static void Save(string path, IReadOnlyList<FileQueueItem> files) =>
-        QueueSnapshotStore.Save(new QueueSnapshot(null, files.Select(file => new QueueSnapshotItem(
-            file.Path, file.SourceRoot, file.RelativeInputPath, file.OutputRelativeDirectory,
-            file.RequiresInputPassword || file.HasInputPassword)).ToArray()), path);
+        QueueSnapshotStore.Save(new QueueSnapshot(null, files.Select(ToSnapshotItem).ToArray()), path);
+
+    public static QueueSnapshotItem ToSnapshotItem(FileQueueItem file) => new(
+        file.Path, file.SourceRoot, file.RelativeInputPath, file.OutputRelativeDirectory,
+        file.RequiresInputPassword || file.HasInputPassword);
 }
 
 /// <summary>Names of the files a batch keeps in its recovery folder.</summary>
@@ -85,6 +87,14 @@ internal static class BatchRunLock
 {
     /// <summary>The queue state of the run that holds the folder.</summary>
     public const string FileName = "queue-state.json";
+}
+
+/// <summary>Batch states the desktop compares with or shows: BatchConversionResult.Status values, and Failed for a run that ended in an error.</summary>
+internal static class BatchConversionStatus
+{
+    public const string Canceled = "Canceled";
+    public const string Stopped = "Stopped";
+    public const string Failed = "Failed";
 }
 
 internal static class QueueItemStatus

@@ -20,7 +20,8 @@ public sealed class FileQueueItem : INotifyPropertyChanged
     private string _status = "Queued";
     private string _output = string.Empty;
     private string _progressText = string.Empty;
-    private int _progressPercent;
+    private double _progressPercent;
+    private bool _progressIndeterminate;
     private string? _inputPassword;
     private bool _requiresInputPassword;
     private bool _reviewRerunWaiting;
@@ -97,13 +98,16 @@ public sealed class FileQueueItem : INotifyPropertyChanged
     }
 
     public string ProgressText => _progressText;
-    public int ProgressPercent => _progressPercent;
+    public double ProgressPercent => _progressPercent;
+    /// <summary>True while the running conversion reports no total to measure progress against.</summary>
+    public bool IsProgressIndeterminate => _progressIndeterminate;
 
-    public void SetProgress(string text, int percent)
+    public void SetProgress(string text, double percent, bool indeterminate = false)
     {
         _progressText = text;
         _progressPercent = Math.Max(0, Math.Min(100, percent));
-        Changed(nameof(ProgressText), nameof(ProgressPercent));
+        _progressIndeterminate = indeterminate;
+        Changed(nameof(ProgressText), nameof(ProgressPercent), nameof(IsProgressIndeterminate));
     }
 
     public IReadOnlyList<string> OutputFiles => _outputFiles;

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
             }
 
             var inputPath = failed.InputFiles[0];
-            var current = _files.FirstOrDefault(file => PathInputPolicy.ArePathsEqual(file.InputFullPath, inputPath));
+            var current = _files.FirstOrDefault(file => BatchCheckpointStore.PathsEqual(file.InputFullPath, inputPath));
             if (current == null)
             {
                 continue;
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
 
                 var selectedInput = selected.PendingItems.SingleOrDefault(item =>
                     item.Input.InputFiles.Count == 1
-                    && PathInputPolicy.ArePathsEqual(item.Input.InputFiles[0], inputPath));
+                    && BatchCheckpointStore.PathsEqual(item.Input.InputFiles[0], inputPath));
                 if (selectedInput == null)
                 {
                     break;

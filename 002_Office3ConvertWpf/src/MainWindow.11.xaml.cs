@@ -22,7 +22,12 @@ public partial class MainWindow : Window
         LowQualityOcr,
         OcrReviewSelection,
         Recovery,
-        RecoveryFailed
+        RecoveryFailed,
+        IncompleteOrFailed,
+        Searched,
+        Selected,
+        ReturnQueue,
+        FixedQueue
     }
 
     /// <summary>
@@ -42,7 +47,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        using BatchRunGuard? runGuard = _batchRunGate.TryEnter();
+        using IDisposable? runGuard = _batchRunGate.TryEnter();
         // A null guard means another run holds the gate. Return before touching _cancellation,
         // because the finally block would otherwise dispose the token source the other run is
         // still using.
@@ -216,7 +221,7 @@ public partial class MainWindow : Window
                     UiBatchMode.Recovery or UiBatchMode.RecoveryFailed =>
                         recoveryItems!.SelectMany(item => item.Input.InputFiles)
                             .ToArray(),
-                    _ => _files.Select(file => file.Path).ToArray()
+                    _ => _files.Select(file => file.Path).Where(path => selectedInputFiles?.Contains(path, StringComparer.OrdinalIgnoreCase) != false).ToArray()
                 };
                 // An empty set is treated as an error, not a quiet return. The catch block then
                 // marks the queue failed and shows the message in a dialog.
@@ -233,15 +238,13 @@ public partial class MainWindow : Window
                 }
                 activePaths = batchInputFiles.ToHashSet(StringComparer.OrdinalIgnoreCase);
                 // Recovery keeps the request that was saved with the checkpoint and only swaps in
-                // the current inputs. The current UI options are passed in as well. Secrets are
-                // left null here and resolved separately.
+                // the current inputs. Passwords, which are never saved, come from the current UI.
                 ConversionRequest currentRequest = recovery is null
                     ? BuildRequest(batchInputFiles)
                     : CopyRequestForInputs(
                         recovery.PendingRequest,
                         batchInputFiles,
-                        secrets: null,
-                        uiOptions: BuildRequest(batchInputFiles));
+                        secretSource: BuildRequest(batchInputFiles));
                 request = currentRequest;
                 // On recovery, the checkpoint's own inputs are used so each keeps its original
                 // grouping and sequence. BuildBatchInputs runs only for new batches.
@@ -434,10 +437,8 @@ public partial class MainWindow : Window
                                     ? "Failed-only trusted checkpoint recovery from WPF task center"
                             : null,
                         cancellationToken: _cancellation.Token,
-                        inputPasswordResolver: messages => _workerSecrets[
-                            Math.Min(
-                                messages.Count > 1 ? 1 : 0,
-                                _workerSecrets.Count - 1)],
+                        inputPasswordResolver: inputs => inputs.Count == 1
+                            && assignedPasswords.TryGetValue(inputs[0], out string? assigned) ? assigned : null,
                         batchInputs: batchInputs,
                         structuredProgress: batchProgress,
                         checkpoint: checkpoint,
@@ -472,9 +473,9 @@ public partial class MainWindow : Window
                     && !_cancellation.IsCancellationRequested
                     && !_runControl.StopAfterCurrentRequested)
                 {
-                    await RetryPasswordFailuresInteractivelyAsync(
-                        currentRequest,
+                    await RetryRetryablePasswordItemsAsync(
                         batchResult,
+                        currentRequest,
                         executor,
                         progress,
                         useWorkerProcess,

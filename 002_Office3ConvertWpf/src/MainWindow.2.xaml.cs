@@ -679,7 +679,7 @@ public partial class MainWindow : Window
         ConversionOperation operation)
     {
         if (!PdfDocxReadingPolicy.Supports(operation)) return null;
-        return DocxReadingEditor.Read(allowLandscape: true);
+        return DocxReadingEditor.Read(requireConfirmation: true);
     }
 
     private void DocxReadingPreviewClick(object sender, RoutedEventArgs args)
@@ -696,9 +696,9 @@ public partial class MainWindow : Window
         }
         try
         {
-            // The preview reads the options without landscape. Building the real options allows
-            // it.
-            var options = DocxReadingEditor.Read(allowLandscape: false);
+            // The preview reads the options without requiring confirmation, which is given in the
+            // preview itself. Building the real options requires it.
+            var options = DocxReadingEditor.Read(requireConfirmation: false);
             var request = new ConversionRequest
             {
                 Operation = ConversionOperation.PdfToDocx,

@@ -18,7 +18,7 @@ namespace Office3Convert.Wpf;
 
 public partial class MainWindow
 {
-    private async void StartClick(object sender, RoutedEventArgs e) => await RunBatchFromUiAsync(UiBatchMode.All);
+    private async void StartClick(object sender, RoutedEventArgs e) => await RunBatchFromUiAsync(UiBatchMode.Full);
     /// <summary>
     /// Retry also picks up cancelled and skipped files only when both a return-queue snapshot and a
     /// queue checkpoint path are known; otherwise it retries failed files only.
@@ -78,7 +78,7 @@ public partial class MainWindow
         session.OutputDirectory = Path.GetFullPath(OutputFolderText.Text.Trim());
         session.UpdatedUtc = DateTimeOffset.UtcNow;
         _batchStartSession = session;
-        if (startMode == BatchStartMode.Searched) session.SearchKeyword = SearchFilesText.Text;
+        if (startMode == BatchStartMode.Searched) session.SearchKeyword = QueueFilterText.Text;
         // A failed session save is logged and the run still starts.
         try { session.Save(); } catch (Exception exception) { AppendLog(UiText.TechnicalWarning("TASK_PREPARATION_LOG_FAILED") + ": " + exception.Message); }
         try
@@ -105,7 +105,7 @@ public partial class MainWindow
                 var retry = startMode is BatchStartMode.Retry
                     ? _files.Where(item => !previousIdentity.Contains(item.InputIdentity) && (mode is UiBatchMode.LowQualityOcr
                         ? item.LastStatus == "Succeeded" && RetryStrategyResolver.HasLowOcrQuality(item.LastFailureCategory)
-                        : item.LastStatus == "Failed" || (mode is UiBatchMode.IncompleteOrFailed && item.LastStatus is "Cancelled" or "Skipped")))
+                        : item.LastStatus == "Failed" || (mode is UiBatchMode.IncompleteOrFailed && item.LastStatus is "Canceled" or "Skipped")))
                     : Enumerable.Empty<FileQueueItem>();
                 // The files already submitted come first and keep their order; new files are
                 // deduplicated by InputIdentity, so a file queued twice is submitted once.
@@ -133,7 +133,8 @@ public partial class MainWindow
                 {
                     try
                     {
-                        BatchCheckpoint.Save(Path.Combine(queueRecoveryDirectory, BatchRunLock.FileName), queueRecoveryDirectory, "dynamic-queue");
+                        // The per-file output map is the queue state written above; it must read back.
+                        _ = QueueSnapshotStore.Load(Path.Combine(queueRecoveryDirectory, BatchRunLock.FileName)) ?? throw new FileNotFoundException(UiText.T("队列映射未写入。"));
                     }
                     catch (Exception exception)
                     {
@@ -153,7 +154,7 @@ public partial class MainWindow
                 {
                     UiBatchMode.Searched => GetVisibleFiles(),
                     UiBatchMode.Failed => _files.Where(item => item.LastStatus == "Failed").ToArray(),
-                    UiBatchMode.IncompleteOrFailed => _files.Where(item => item.LastStatus is "Failed" or "Cancelled" or "Skipped").ToArray(),
+                    UiBatchMode.IncompleteOrFailed => _files.Where(item => item.LastStatus is "Failed" or "Canceled" or "Skipped").ToArray(),
                     UiBatchMode.LowQualityOcr => _files.Where(item => item.LastStatus == "Succeeded" && RetryStrategyResolver.HasLowOcrQuality(item.LastFailureCategory)).ToArray(),
                     _ => _files.ToArray()
                 };
@@ -181,7 +182,8 @@ public partial class MainWindow
                 {
                     try
                     {
-                        BatchCheckpoint.Save(Path.Combine(queueRecoveryDirectory, BatchRunLock.FileName), queueRecoveryDirectory, "dynamic-queue");
+                        // The per-file output map is the queue state written above; it must read back.
+                        _ = QueueSnapshotStore.Load(Path.Combine(queueRecoveryDirectory, BatchRunLock.FileName)) ?? throw new FileNotFoundException(UiText.T("队列映射未写入。"));
                     }
                     catch (Exception exception)
                     {
@@ -200,7 +202,10 @@ public partial class MainWindow
             // Runs without being awaited, so the conversion starts without waiting for the
             // checkpoint sync.
             _ = SyncQueueCheckpointAsync();
-            await RunConversionAsync(request: request, useBridge: bridge, maxConcurrency: maxConcurrency, executor: executor, clearQueueOnSuccess: startMode is BatchStartMode.ReturnQueue or BatchStartMode.FixedQueue);
+            // Every start, retry and resume runs through StartBatchAsync: its permission and
+            // capability checks, the paid-feature notice, the checkpoint and the reports. A caller's
+            // own selection (OCR review) is kept; otherwise the files chosen above are run.
+            await StartBatchAsync(mode, selectedInputFiles ?? request.InputFiles.ToArray());
         }
         catch (Exception exception)
         {
@@ -216,71 +221,6 @@ public partial class MainWindow
         }
     }
 
-    private async Task RetryPasswordFailuresInteractivelyAsync(
-        ConversionRequest request,
-        BatchConversionResult batch,
-        ConversionExecutor executor,
-        IProgress<string> progress,
-        bool useWorkerProcess,
-        CancellationToken cancellationToken)
-    {
-        // At most 200 rounds; a round ends early when nothing is retryable, when the run is
-        // cancelled, or when the password dialog returns null.
-        for (var round = 0; round < 200; round++)
-        {
-            var retryable = batch.Results.Select((item, index) => new { item, index }).Where(value => IsRetryablePasswordFailure(value.item)).ToArray();
-            if (retryable.Length == 0 || cancellationToken.IsCancellationRequested) break;
-            // Result positions are taken to match request.InputFiles positions one to one.
-            var inputs = retryable.Select(value => request.InputFiles[value.index]).ToArray();
-            // The password dialog must be shown on the UI thread, so it goes through the
-            // Dispatcher.
-            var code = await Dispatcher.InvokeAsync(() =>
-            {
-                var dialog = FilePasswordWindow.ForFiles(inputs, reapply: true);
-                dialog.Owner = this;
-                _ = dialog.ShowDialog();
-                return dialog.Result;
-            });
-            if (code is null) break;
-            // Each retryable input is repeated code.Count times, once for each entered password.
-            // For example, 2 files and 3 passwords give 6 retry inputs.
-            var retryInputs = retryable.SelectMany(value => Enumerable.Repeat(inputs[Array.IndexOf(inputs, request.InputFiles[value.index])], code.Count)).ToArray();
-            // Retries write to a new temporary directory; the results are then finalized into the
-            // real output directory.
-            var retryDirectory = Path.Combine(Path.GetTempPath(), "Office3Convert", "password-retry-" + Guid.NewGuid().ToString("N"));
-            // The password scope is disposed when this loop iteration ends.
-            using var retrySecret = code.TransferToScope();
-            var retryRequest = CopyRequestForInputs(request, retryInputs, retryDirectory, retrySecret.ApplyTo(request));
-            var outputDirectory = Path.GetFullPath(request.OutputDirectory);
-            var retryBatch = await executor.ExecuteBatchAsync(retryRequest,
-                outputDirectory,
-                progress,
-                useWorkerProcess: useWorkerProcess,
-                maxConcurrency: _currentMaxConcurrency,
-                cancellationToken: cancellationToken,
-                allowFallbackInOutputOnOutputPolicyConflict: true);
-            var retryByIndex = retryBatch.Results.GroupBy(item => item.InputIndex).ToDictionary(group => group.Key, group => group.ToArray());
-            var localOutputIndex = 0;
-            for (var retryInput = 0; retryInput < retryBatch.Results.Count; retryInput++)
-            {
-                // Integer division maps each retry result back to its original file. With 3
-                // passwords, retry results 0–2 all belong to retryable[0].
-                var originalPosition = retryable[retryInput / code.Count].index;
-                var result = batch.Results[originalPosition];
-                // The original attempt's output files are deleted before the retry result replaces
-                // that entry in the batch.
-                DeleteConvertedOutputFiles(result);
-                var localItem = retryByIndex[localOutputIndex];
-                localOutputIndex += localItem.Length;
-                foreach (var item in localItem) CommitRetryResult(item);
-                var original = request.InputFiles[originalPosition];
-                var replacement = FinalizePasswordRetryResult(result, retryBatch.Results[retryInput], outputDirectory, Path.GetFileName(original), original);
-                // The replaced entry gets renumbered image outputs and a frame count based on the
-                // PDF page count of the original input.
-                batch.Results[originalPosition] = ReportedPdfImageFrameCount(INeededToRepairThisPageOperations.RenumberImageOutputs(replacement), request.Operation, ImagePdfPageCount(request.InputFiles[originalPosition], request.OutputDirectory, request.Operation));
-            }
-        }
-    }
     private static bool IsRetryablePasswordFailure(BatchConversionItemResult item)
     {
         // Only failures are checked; the category comes from classifying the status and the error

@@ -117,7 +117,7 @@ public partial class MainWindow : Window
     private void TryWriteProgramEvent(string eventName, IReadOnlyDictionary<string, object?> data)
     {
         // Logging failures are swallowed so diagnostics can never abort a conversion.
-        try { _programLog.Info(eventName, data); }
+        try { _programLog.Info(eventName, new Dictionary<string, object?>(data)); }
         catch { }
     }
     private void ExportPresetsClick(object sender, RoutedEventArgs e)
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
     {
         StopBatchProgressDisplay();
         _batchProgressTracker = null;
-        ResetBatchResources(resumeSampling: false);
+        ResetBatchResources(begin: false);
         BatchProgressText.Text = UiText.T("正在检查运行条件");
         BatchTimingText.Text = UiText.T("已用时 — · 剩余时间估算中");
         BatchProgressBar.Value = 0;
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
     {
         StopBatchProgressDisplay();
         _batchProgressTracker = new BatchProgressTracker(totalCount);
-        ResetBatchResources(resumeSampling: true);
+        ResetBatchResources(begin: true);
         // The new tracker inherits pause and stop-after-current requests made before the batch
         // produced its first report.
         _batchProgressTracker.SetSchedulingPaused(_runControl?.IsPaused == true);

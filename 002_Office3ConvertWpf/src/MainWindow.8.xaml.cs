@@ -203,7 +203,7 @@ public partial class MainWindow : Window
             SameQueuePath(_queueCheckpointPath, checkpointPath))
         {
             _historyRetryFailedOnly = failedOnly;
-            return startAfterLoad ? RunBatchFromUiAsync(failedOnly ? UiBatchMode.RetryFailed : UiBatchMode.ContinueIncomplete)
+            return startAfterLoad ? RunBatchFromUiAsync(failedOnly ? UiBatchMode.RecoveryFailed : UiBatchMode.Recovery)
                 : Task.CompletedTask;
         }
         // The current queue must be saved before switching. Otherwise it would be replaced with no
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
             AppendLog(UiText.T("已切换到历史工作区，原队列保存在：") + originalPath);
             Activate();
             if (startAfterLoad)
-                await RunBatchFromUiAsync(failedOnly ? UiBatchMode.RetryFailed : UiBatchMode.ContinueIncomplete);
+                await RunBatchFromUiAsync(failedOnly ? UiBatchMode.RecoveryFailed : UiBatchMode.Recovery);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
         finally
@@ -369,8 +369,8 @@ public partial class MainWindow : Window
             {
                 // Input signatures are validated on the worker thread, and the read observes the
                 // import's cancellation token.
-                var preview = DesktopTaskImport.Read(path, cancellation.Token, onValidatedPageSelection: null,
-                    validateInputFileSignatures: true);
+                var preview = DesktopTaskImport.Read(path, cancellation.Token, authorize: null,
+                    allowMixed: true);
                 var files = preview.Items.Select(item => new FileQueueItem(
                     item.Path, item.SourceRoot, item.RelativeInputPath,
                     item.OutputRelativeDirectory)).ToArray();

@@ -186,8 +186,8 @@ public partial class MainWindow : Window
                 {
                     row.Status = "Done";
                     row.SetOutputPaths(item.OutputFiles);
-                    // Metrics with a negative page index are dropped before display.
-                    row.SetOcrQualityMetrics(item.OcrQualityMetrics.Where(metric => metric.PageIndex >= 0).ToArray());
+                    // Metrics with a negative page count are dropped before display.
+                    row.SetOcrQualityMetrics(item.OcrQualityMetrics.Where(metric => metric.PageCount >= 0).ToArray());
                     row.Output = QueueResultMapper.FormatOutputSummary(item.OutputFiles);
                     row.SetProgress(UiText.T("已完成，输入与输出指纹已核对"), 100);
                 }
@@ -306,7 +306,7 @@ public partial class MainWindow : Window
     {
         // When history chose retry-failed, only failed items run again; otherwise the saved batch
         // resumes.
-        return RunBatchFromUiAsync(_historyRetryFailedOnly ? UiBatchMode.RetryFailed : UiBatchMode.Resume);
+        return RunBatchFromUiAsync(_historyRetryFailedOnly ? UiBatchMode.RecoveryFailed : UiBatchMode.Recovery);
     }
 
     /// <summary>

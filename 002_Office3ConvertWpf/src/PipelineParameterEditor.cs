@@ -267,22 +267,21 @@ public sealed class PipelineParameterEditor : StackPanel
         node["perPageOcrOptions"] = JsonSerializer.SerializeToNode(_perPageOcrGroup.IsEnabled ? _perPageOcr.Read() : null, DesktopTaskImport.JsonOptions);
         node["docxImageOptions"] = JsonSerializer.SerializeToNode(_docxImageGroup.IsEnabled ? _docxImages.Read() : null, DesktopTaskImport.JsonOptions);
         node["docxFormattingOptions"] = JsonSerializer.SerializeToNode(_docxFormattingGroup.IsEnabled ? _docxFormatting.Read() : null, DesktopTaskImport.JsonOptions);
-        // Some editors are read in a stricter mode here (strict, requireSelection, requireTarget),
-        // so an enabled group whose input is incomplete makes Apply throw instead of saving
-        // partial options.
-        node["pdfDocxReadingOptions"] = JsonSerializer.SerializeToNode(_docxReadingGroup.IsEnabled ? _docxReading.Read(strict: true) : null, DesktopTaskImport.JsonOptions);
+        // Some editors are read with their confirmation required here, so an enabled group whose
+        // input is incomplete makes Apply throw instead of saving partial options.
+        node["pdfDocxReadingOptions"] = JsonSerializer.SerializeToNode(_docxReadingGroup.IsEnabled ? _docxReading.Read(requireConfirmation: true) : null, DesktopTaskImport.JsonOptions);
         node["pdfManualTableOptions"] = JsonSerializer.SerializeToNode(_manualTableGroup.IsEnabled ? _manualTables.Read() : null, DesktopTaskImport.JsonOptions);
         node["pdfNUpOptions"] = JsonSerializer.SerializeToNode(_nupGroup.IsEnabled ? _nup.Read() : null, DesktopTaskImport.JsonOptions);
         node["imageJpegTargetOptions"] = JsonSerializer.SerializeToNode(_jpegTargetGroup.IsEnabled ? _jpegTarget.Read() : null, DesktopTaskImport.JsonOptions);
         node["imageStitchOptions"] = JsonSerializer.SerializeToNode(_stitchGroup.IsEnabled ? _stitch.Read() : null, DesktopTaskImport.JsonOptions);
         node["imageContactSheetOptions"] = JsonSerializer.SerializeToNode(_contactSheetGroup.IsEnabled ? _contactSheet.Read() : null, DesktopTaskImport.JsonOptions);
-        node["pdfAttachmentImportOptions"] = JsonSerializer.SerializeToNode(_attachmentImportGroup.IsEnabled ? _attachmentImport.Read(requireSelection: true) : null, DesktopTaskImport.JsonOptions);
-        node["pdfRegionImageOptions"] = JsonSerializer.SerializeToNode(_regionImageGroup.IsEnabled ? _regionImage.Read(requireTarget: true) : null, DesktopTaskImport.JsonOptions);
+        node["pdfAttachmentImportOptions"] = JsonSerializer.SerializeToNode(_attachmentImportGroup.IsEnabled ? _attachmentImport.Read(requireConfirmation: true) : null, DesktopTaskImport.JsonOptions);
+        node["pdfRegionImageOptions"] = JsonSerializer.SerializeToNode(_regionImageGroup.IsEnabled ? _regionImage.Read(requireConfirmation: true) : null, DesktopTaskImport.JsonOptions);
         node["pdfTiffOptions"] = JsonSerializer.SerializeToNode(_pdfTiffGroup.IsEnabled ? _pdfTiff.Read() : null, DesktopTaskImport.JsonOptions);
         node["pdfFormFlattenOptions"] = JsonSerializer.SerializeToNode(_formFlattenGroup.IsEnabled ? _formFlatten.Read() : null, DesktopTaskImport.JsonOptions);
         node["pdfFormFillOptions"] = JsonSerializer.SerializeToNode(_formFillGroup.IsEnabled ? _formFill.Read() : null, DesktopTaskImport.JsonOptions);
         node["pdfAnnotationOptions"] = JsonSerializer.SerializeToNode(_annotationsGroup.IsEnabled ? _annotations.Read() : null, DesktopTaskImport.JsonOptions);
-        node["pdfRasterRedactionOptions"] = JsonSerializer.SerializeToNode(_redactionGroup.IsEnabled ? _redaction.Read(requireTarget: true) : null, DesktopTaskImport.JsonOptions);
+        node["pdfRasterRedactionOptions"] = JsonSerializer.SerializeToNode(_redactionGroup.IsEnabled ? _redaction.Read(requireConfirmation: true) : null, DesktopTaskImport.JsonOptions);
         node["pdfMetadataOptions"] = JsonSerializer.SerializeToNode(_metadataGroup.IsEnabled ? _metadata.Read() : null, DesktopTaskImport.JsonOptions);
         var updated = JsonSerializer.Deserialize<ConversionTaskSpec>(node.ToJsonString(), DesktopTaskImport.JsonOptions)!;
         // The result is discarded; the call runs ToRequest with no inputs and the temp folder so

@@ -416,7 +416,7 @@ public partial class TaskCenterWindow : Window
             // The saved task is rebuilt through ConversionTaskSpec.FromRequest before being
             // serialized. The serialized text shown below is this rebuilt object, not the stored
             // one.
-            var safeTask = ConversionTaskSpec.FromRequest(task.ToRequest(), task.UseWorker ?? false, task.MaxConcurrency ?? 1, task.StopOnError ?? false, false, false, null, true, true, checkpointInterval: 0, consecutiveFailureLimit: task.ConsecutiveFailureLimit ?? 0);
+            var safeTask = ConversionTaskSpec.FromRequest(task.ToRequest(), task.UseWorker ?? false, task.MaxConcurrency ?? 1, task.StopOnError ?? false, false, false, null, true, true, consecutiveFailureLimit: task.ConsecutiveFailureLimit ?? 0);
             // Null members are omitted and enums are written as names, which keeps the shown JSON
             // short and readable.
             text.AppendLine(System.Text.Json.JsonSerializer.Serialize(safeTask, new System.Text.Json.JsonSerializerOptions

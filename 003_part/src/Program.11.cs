@@ -18,6 +18,7 @@ internal static partial class Program
         int SchemaVersion,
         string Kind,
         ConversionTaskSpec Request,
+        IReadOnlyList<string> ResolvedInputs,
         ProductPermissionDecision Permission,
         bool UsesWorker,
         int MaxConcurrency,
@@ -162,15 +163,15 @@ internal static partial class Program
     {
         var task = ToTaskSpec(request, options);
         task.ToRequest(request.InputFiles);
-        return new CliDryRunPayload(CliJsonContract.SchemaVersion, "dryRun", task, new ProductPermissionService().Check(request),
+        return new CliDryRunPayload(CliJsonContract.SchemaVersion, "dryRun", task, request.InputFiles, new ProductPermissionService().Check(request),
             options.UseWorker, options.MaxConcurrency, options.StopOnError, options.TransientRetries, options.ConsecutiveFailureLimit);
     }
 
     private static void WriteDryRunPayload(object payload)
     {
         var dryRun = (CliDryRunPayload)payload;
-        Console.WriteLine($"Dry run: {dryRun.Request.Operation}, {dryRun.Request.InputFiles?.Count ?? 0} input(s) -> {dryRun.Request.OutputDirectory}");
-        foreach (var input in dryRun.Request.InputFiles ?? []) Console.WriteLine("  " + input);
+        Console.WriteLine($"Dry run: {dryRun.Request.Operation}, {dryRun.ResolvedInputs.Count} input(s) -> {dryRun.Request.OutputDirectory}");
+        foreach (var input in dryRun.ResolvedInputs) Console.WriteLine("  " + input);
         Console.WriteLine($"Worker: {dryRun.UsesWorker}; concurrency: {dryRun.MaxConcurrency}; stop on error: {dryRun.StopOnError}; output policy: {dryRun.Request.OutputPolicy}");
         Console.WriteLine($"Permission: {(dryRun.Permission.Allowed ? "allowed" : "refused")} ({dryRun.Permission.Reason}). {dryRun.Permission.Message}");
         Console.WriteLine("The request is valid; nothing was converted. Use --json for every setting.");
