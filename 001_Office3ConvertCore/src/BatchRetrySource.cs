@@ -53,32 +53,27 @@ public sealed class BatchFailureRetryFilter
 public sealed record BatchFailureRetryItem(int Sequence, string Category, BatchConversionInput Input);
 
 public sealed record BatchRetrySelection(
-    string SourceReportPath,
     ConversionOperation Operation,
     IReadOnlyList<string> InputFiles,
     string OutputDirectory,
-    IReadOnlyList<BatchConversionInput> BatchInputs,
-    IReadOnlyList<int> Sequences);
+    IReadOnlyList<BatchConversionInput> BatchInputs);
 
 public sealed record BatchLowQualityRetrySelection(
     string SourceReportPath,
     ConversionOperation Operation,
     IReadOnlyList<string> InputFiles,
     string OutputDirectory,
-    IReadOnlyList<BatchConversionInput> BatchInputs,
-    IReadOnlyList<int> Sequences);
+    IReadOnlyList<BatchConversionInput> BatchInputs);
 
 /// <summary>
 /// RequestFingerprints are the settings fingerprints recorded in the report; DecisionReason says
 /// why the pending items may run again and is written to the new report.
 /// </summary>
 public sealed record BatchResumeSelection(
-    string SourceReportPath,
     ConversionOperation Operation,
     IReadOnlyList<string> InputFiles,
     string OutputDirectory,
     IReadOnlyList<BatchConversionInput> BatchInputs,
-    IReadOnlyList<int> Sequences,
     IReadOnlyList<string> RequestFingerprints,
     string? DecisionReason = null);
 
@@ -186,7 +181,7 @@ public static class BatchRetrySource
         var selected = failed.Where(row => filter.Matches(BatchFailureRetryFilter.Category(row.ErrorCategory, row.ErrorMessage), row.Sequence)).ToArray();
         if (selected.Length == 0) throw new InvalidOperationException("No failed item matches the retry filter.");
         var (files, root, inputs) = BatchReportSource.Inputs(report, selected);
-        return new(report, rows[0].Operation, files, root, inputs, selected.Select(row => row.Sequence).ToArray());
+        return new(rows[0].Operation, files, root, inputs);
     }
 }
 
@@ -201,7 +196,7 @@ public static class BatchLowQualityRetrySource
         var selected = rows.Where(row => row.Status == nameof(BatchItemStatus.Succeeded) && row.OcrQualityMetrics.Any(IsLowQuality)).ToArray();
         if (selected.Length == 0) throw new InvalidOperationException("The report has no low-quality OCR items to retry.");
         var (files, root, inputs) = BatchReportSource.Inputs(report, selected);
-        return new(report, rows[0].Operation, files, root, inputs, selected.Select(row => row.Sequence).ToArray());
+        return new(report, rows[0].Operation, files, root, inputs);
     }
 
     private static bool IsLowQuality(JsonElement metric) =>
@@ -222,7 +217,7 @@ public static class BatchResumeSource
         if (pending.Length == 0) throw new InvalidOperationException("The report has no pending items to resume.");
         var (files, root, inputs) = BatchReportSource.Inputs(report, pending);
         var fingerprints = rows.Select(row => row.RequestFingerprint).Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value!).Distinct(StringComparer.Ordinal).ToArray();
-        return new(report, rows[0].Operation, files, root, inputs, pending.Select(row => row.Sequence).ToArray(), fingerprints);
+        return new(rows[0].Operation, files, root, inputs, fingerprints);
     }
 
     /// <summary>

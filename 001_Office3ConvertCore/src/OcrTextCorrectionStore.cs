@@ -117,7 +117,7 @@ public static class OcrTextReplace
                     text[before..after]));
             }
         }
-        return new OcrTextReplacePreview(find, replacement, matchCase, hashes, matches);
+        return new OcrTextReplacePreview(hashes, matches);
     }
 
     /// <summary>Applies the chosen matches, only while each page still holds the text the preview saw.</summary>
@@ -151,8 +151,7 @@ public static class OcrTextReplace
 public sealed record OcrTextReplaceMatch(int Index, int Page, int Start, string Before, string After, string Context);
 
 /// <summary>The matches found, and a hash of each searched page's text so Apply can tell the text is unchanged.</summary>
-public sealed record OcrTextReplacePreview(string Find, string Replacement, bool MatchCase,
-    IReadOnlyDictionary<int, string> PageTextSha256, IReadOnlyList<OcrTextReplaceMatch> Matches);
+public sealed record OcrTextReplacePreview(IReadOnlyDictionary<int, string> PageTextSha256, IReadOnlyList<OcrTextReplaceMatch> Matches);
 
 /// <summary>Shared reading and writing of files bound to an OCR workspace.</summary>
 internal static class OcrWorkspace

@@ -96,6 +96,46 @@ public static class ReviewCenterStore
             return new ReadGuards(streams);}
         catch{foreach(var s in streams)s.Dispose();throw;}
     }
+    /// <summary>
+    /// Lists the items of recent batches that need a look: failed, canceled or skipped items and
+    /// items with low-confidence OCR pages, read from each batch's JSON-lines report. A report that
+    /// is missing or unreadable becomes an issue and the page is marked partial.
+    /// </summary>
+    public static ReviewCenterPage Query(string? historyPath=null,string? dispositionPath=null,string? checkpointDirectory=null,int maxBatches=200,System.Threading.CancellationToken token=default)
+    {
+        var dispositions=Load(dispositionPath);var issues=new List<string>();var items=new List<ReviewCenterItem>();
+        var batches=ConversionHistoryStore.LoadRecent(maxBatches,historyPath);
+        // Checkpoints are matched to batches by id, so a retry can find the saved parameters.
+        var checkpoints=new List<(string Path,BatchCheckpoint Checkpoint)>();
+        try{foreach(var path in BatchCheckpointStore.List(checkpointDirectory??BatchCheckpointStore.DefaultDirectory)){try{checkpoints.Add((path,BatchCheckpointStore.Load(path)));}catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException||ex is JsonException||ex is InvalidDataException){}}}
+        catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException){issues.Add(ex.Message);}
+        foreach(var batch in batches)
+        {
+            token.ThrowIfCancellationRequested();
+            if(batch.JsonLinesReport is not {} report||!System.IO.File.Exists(report)){issues.Add(UiText.F($"批次{batch.BatchId:N}的报告缺失。"));continue;}
+            try
+            {
+                var fingerprint=ConversionInputFingerprint.Capture(report);
+                if(fingerprint.Length>16*1024*1024)throw new InvalidDataException(UiText.T("批次报告超过16MiB。"));
+                var checkpoint=checkpoints.FirstOrDefault(c=>c.Checkpoint.BatchIds.Contains(batch.BatchId)||c.Checkpoint.LastBatchId==batch.BatchId).Path;
+                foreach(var line in System.IO.File.ReadLines(report).Where(line=>!string.IsNullOrWhiteSpace(line)))
+                {
+                    var row=JsonSerializer.Deserialize<ReportRow>(line,Json)??throw new InvalidDataException(UiText.T("批次报告行为空。"));
+                    var lowPages=(row.OcrQualityMetrics??[]).Sum(metric=>metric.LowConfidencePageCount);
+                    var failed=!string.Equals(row.Status,"Succeeded",StringComparison.OrdinalIgnoreCase);
+                    if(!failed&&lowPages==0)continue;
+                    var inputs=row.InputFiles??[];var inputFingerprints=row.InputFingerprints??[];long measured=0;
+                    var issue=SourceIssue(inputs,inputFingerprints,ref measured,token);
+                    var key=Hash(System.IO.Path.GetFullPath(report).ToUpperInvariant()+"|"+row.BatchId.ToString("N")+"|"+row.Sequence.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    items.Add(new ReviewCenterItem(key,row.BatchId,row.Sequence,batch.Timestamp,row.Operation,failed?row.Status:"LowOcrConfidence",report,fingerprint,inputs,inputFingerprints,
+                        row.OutputFiles??[],row.OutputDirectory??batch.OutputDirectory,row.RequestFingerprint,checkpoint,row.ErrorMessage,lowPages,issue==null,issue,
+                        dispositions.TryGetValue(key,out var entry)?entry.State:ReviewDisposition.Open));
+                }
+            }
+            catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException||ex is JsonException||ex is InvalidDataException){issues.Add(UiText.F($"批次{batch.BatchId:N}的报告不可读取：")+ex.Message);}
+        }
+        return new ReviewCenterPage(items,issues,batches.Count,issues.Count>0||batches.Count>=maxBatches);
+    }
     private static string? SourceIssue(IReadOnlyList<string> inputs,IReadOnlyList<ConversionInputFingerprint> fingerprints,ref long bytes,System.Threading.CancellationToken token)
     {
         // Fingerprints must pair one-to-one and in order with the inputs, compared as full paths

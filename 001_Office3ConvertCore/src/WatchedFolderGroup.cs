@@ -19,6 +19,9 @@ public sealed class WatchedFolderGroupSpec
 }
 public static class WatchedFolderGroupStore
 {
+    /// <summary>Schema of a group spec: 2 marks ordered routing, 1 every other group.</summary>
+    public const int SchemaVersion = 1;
+    public const int OrderedSchemaVersion = 2;
     public const int MaxProfiles = 16;
     public const int MaxBytes = 1024 * 1024;
     [DllImport("kernel32.dll", EntryPoint = "GetLongPathNameW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]

@@ -16,6 +16,7 @@ public sealed class DataDirectoryWindow : Window
     private readonly string _executable;
     public TextBox DirectoryText { get; } = new() { Width = 460, Margin = new Thickness(4) };
     public Button LaunchButton { get; } = new() { Content = UiText.T("检查可写并以此目录启动新窗口"), Margin = new Thickness(4) };
+    public Button HistoryCleanupButton { get; } = new() { Content = UiText.T("历史记录清理…"), Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Left };
     public DataGrid PathsGrid { get; } = new() { IsReadOnly = true, AutoGenerateColumns = true, Height = 300 };
     public TextBlock Status { get; } = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4) };
 
@@ -31,11 +32,14 @@ public sealed class DataDirectoryWindow : Window
         PathsGrid.ItemsSource = typeof(ApplicationDataPaths).GetProperties()
             .Select(property => new { Name = property.Name, Path = property.GetValue(paths)?.ToString() }).ToArray();
         root.Children.Add(PathsGrid);
+        root.Children.Add(HistoryCleanupButton);
         root.Children.Add(new TextBlock { Text = UiText.T("便携数据目录（不能位于当前账户数据目录内）"), Margin = new Thickness(4, 8, 4, 0) });
         var row = new WrapPanel(); row.Children.Add(DirectoryText); row.Children.Add(LaunchButton); root.Children.Add(row);
         root.Children.Add(Status);
         Content = root;
         DirectoryText.Text = directory ?? PortableDataDirectory.CurrentDirectory ?? "";
+        // History of this data folder is cleaned in its own window, which previews before deleting.
+        HistoryCleanupButton.Click += (_, _) => new HistoryCleanupWindow(paths.DataDirectory, paths.Checkpoints) { Owner = this }.ShowDialog();
         LaunchButton.Click += (_, _) =>
         {
             try

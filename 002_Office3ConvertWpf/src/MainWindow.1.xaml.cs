@@ -162,7 +162,7 @@ public partial class MainWindow
                 _queueSecretPresence = new SecretPresenceOverride(request.InputPassword is not null || _files.Any(file => file.HasInputPassword),
                     request.OwnerPassword is not null, request.UserPassword is not null);
             }
-            catch (Exception exception) when (exception is FormatException or OverflowException or InvalidOperationException or ArgumentException)
+            catch (Exception)
             {
                 // Settings that do not parse right now keep the last task that did.
                 task = _lastQueueTask;

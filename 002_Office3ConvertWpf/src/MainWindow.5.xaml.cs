@@ -431,6 +431,23 @@ public partial class MainWindow : Window
         poster.ShowDialog();
     }
 
+    /// <summary>
+    /// Opens the table-driven form filling for the selected PDF as template: one filled copy per
+    /// data row, written under the output folder.
+    /// </summary>
+    private void OpenFormTableClick(object sender, RoutedEventArgs args)
+    {
+        if (IsQueueBusy || HasActiveUiWork) return;
+        var file = FilesGrid.SelectedItem as FileQueueItem
+            ?? _files.FirstOrDefault(f => f.Extension.Equals("PDF", StringComparison.OrdinalIgnoreCase));
+        new PdfFormTableWindow(
+            file is not null && file.Extension.Equals("PDF", StringComparison.OrdinalIgnoreCase) ? file.Path : "",
+            file?.InputPassword ?? NormalizeSecret(InputPasswordBox.Password),
+            OutputFolderText.Text.Trim(),
+            ToolsFolderText.Text.Trim())
+        { Owner = this }.ShowDialog();
+    }
+
     private PowerPointPdfExportOptions? BuildPowerPointExportOptions(ConversionOperation operation)
     {
         if (operation is not (ConversionOperation.PowerPointToPdf or ConversionOperation.DocxToDoc)

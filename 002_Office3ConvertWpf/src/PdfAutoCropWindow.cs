@@ -172,7 +172,7 @@ public sealed class PdfAutoCropWindow : Window
             throw new IOException(UiText.T("源或可见页比例变化，不能定位建议。"));
         // If the budget reclaims this image, the preview is cleared only while it still shows this
         // image, so a newer preview is not wiped.
-        _budget.Register("auto-crop-page", new AssertedCapability<BitmapSource>(image), () => { if (PageImage.Source == image) ClearPreview(); }, true);
+        _budget.Register("auto-crop-page", new[] { image }, () => { if (PageImage.Source == image) ClearPreview(); }, true);
         Surface.Width = PageImage.Width = row.PageWidth; Surface.Height = PageImage.Height = row.PageHeight;
         PageImage.Source = image;
         // The box is the page minus the four suggested margins, e.g. 612 wide with 36 left and 36

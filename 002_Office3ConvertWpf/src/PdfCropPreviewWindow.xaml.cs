@@ -95,7 +95,7 @@ public sealed class PdfCropPreviewWindow : Window {
             var candidateRequest = ConversionTaskSpec.FromRequest(next,
                 _worker, 1, false, false, true).ToRequest(
                 outputDirectory: _scratch.GetPath("auto-candidate"),
-                policy: OutputPathPolicy.UniqueName);
+                outputPolicy: OutputPathPolicy.UniqueName);
             var result = await ConvertAsync(candidateRequest, token);
             // A crop of one input is expected to produce exactly one output file, and Single()
             // throws otherwise.
@@ -124,7 +124,7 @@ public sealed class PdfCropPreviewWindow : Window {
             _source = await Task.Run(() => ConversionInputFingerprint.Capture(_request.InputFiles[0]), token);
             _before = await Task.Run(() => PdfCropProcessor.PageSizes(_request.InputFiles[0], _request.InputPassword), token);
             var wholeRequest = ConversionTaskSpec.FromRequest(_request, _worker, 1, false, false, true)
-                .ToRequest(outputDirectory: _scratch.GetPath("candidate"), policy: OutputPathPolicy.UniqueName);
+                .ToRequest(outputDirectory: _scratch.GetPath("candidate"), outputPolicy: OutputPathPolicy.UniqueName);
             new ProductPermissionService().Demand(wholeRequest);
             var result = await ConvertAsync(wholeRequest, token);
             _candidate = result.OutputFiles.Single();

@@ -156,7 +156,7 @@ public sealed class PdfPageDuplicateWindow : Window
         if (!source.MatchesCurrent()) throw new IOException(UiText.T("预览源已变化。"));
         // The display callback clears the images only if they still show this pair. That way,
         // freeing an old pair does not blank a newer one.
-        _budget.Register("duplicate-pair", new[] { first, second }, () => { if (FirstImage.Source == first) { FirstImage.Source = null; SecondImage.Source = null; } }, mayExceedForDisplayOwnership: true);
+        _budget.Register("duplicate-pair", new[] { first, second }, () => { if (FirstImage.Source == first) { FirstImage.Source = null; SecondImage.Source = null; } }, pinned: true);
         FirstImage.Source = first; SecondImage.Source = second; Status.Text = UiText.F($"物理源页{pair.FirstPage}与{pair.SecondPage}：{pair.Kind}，请比对后明确选择删除，疑似不会自动删除。");
     }
     private void SetControls()

@@ -41,6 +41,34 @@ public sealed class PdfPosterWindow : Window
     public Canvas Surface { get; } = new() { Width=640, Height=420 }; public Image PageImage { get; } = new() { Width=640, Height=420, Stretch=System.Windows.Media.Stretch.Fill };
     public TextBlock Status { get; } = new() { Margin=new(0,6,0,6), TextWrapping=TextWrapping.Wrap };
 
+    public PdfPosterWindow(string input, string? password, string output, string tools)
+    {
+        _input = Path.GetFullPath(input); _password = password; _output = Path.GetFullPath(output); _tools = tools; _budget = new();
+        Title = UiText.T("海报分块"); Width = 1000; Height = 860; WindowUsability.Attach(this);
+        var root = new DockPanel { Margin = new Thickness(12) }; var top = new StackPanel(); DockPanel.SetDock(top, Dock.Top); root.Children.Add(top);
+        top.Children.Add(new TextBlock { Text = UiText.T("把所选源页放大分块到多张纸，相邻块按重叠量重复以便拼接。先预览计划和图像，核对后确认再生成新PDF；原件保留。"), TextWrapping = TextWrapping.Wrap });
+        void Row(params (string Label, FrameworkElement Field)[] fields) { var row = new WrapPanel(); foreach (var (label, field) in fields) { row.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Margin = new(8, 0, 4, 0) }); row.Children.Add(field); } top.Children.Add(row); }
+        Row((UiText.T("列"), ColumnsText), (UiText.T("行"), RowsText), (UiText.T("重叠mm"), OverlapText), (UiText.T("页边距mm"), MarginText));
+        Row((UiText.T("纸张"), PaperCombo), (UiText.T("方向"), OrientationCombo), (UiText.T("拼接顺序"), OrderCombo), (UiText.T("物理页范围"), PageRangeText));
+        top.Children.Add(MarksCheck); top.Children.Add(Confirm);
+        var buttons = new WrapPanel(); buttons.Children.Add(PreviewButton); buttons.Children.Add(GenerateButton); buttons.Children.Add(CancelButton); top.Children.Add(buttons);
+        top.Children.Add(Status);
+        foreach (var column in new[] { "OutputPage", "SourcePage", "Row", "Column", "Left", "Bottom", "Right", "Top", "Scale" })
+            TilesGrid.Columns.Add(new DataGridTextColumn { Header = column, Binding = new System.Windows.Data.Binding(column) });
+        top.Children.Add(TilesGrid);
+        Surface.Children.Add(PageImage);
+        root.Children.Add(new ScrollViewer { Content = Surface, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        Content = root;
+        foreach (var box in new[] { ColumnsText, RowsText, OverlapText, MarginText, PageRangeText }) box.TextChanged += Invalidate_TextChanged;
+        foreach (var combo in new[] { PaperCombo, OrientationCombo, OrderCombo }) combo.SelectionChanged += Invalidate_SelectionChanged;
+        // The marks change the plan, so either state discards it; the buttons then follow.
+        MarksCheck.Checked += Invalidate_Checked; MarksCheck.Unchecked += InvalidateConfirmation_Checked; MarksCheck.Click += MarksChanged;
+        Confirm.Checked += ConfirmChanged; Confirm.Unchecked += ConfirmChanged;
+        PreviewButton.Click += Preview_Click; GenerateButton.Click += Generate_Click; CancelButton.Click += Cancel_Click;
+        Closing += Window_Closing; Closed += Window_Closed;
+        Controls();
+    }
+
     /// <summary>
     /// Any option edit discards the plan and confirmation. Surface child 0 is kept because only the
     /// tile outlines after it are removed. Edits made while busy are ignored.

@@ -217,7 +217,7 @@ public sealed class PdfRasterRedactionWindow : Window
             throw new InvalidDataException(UiText.T("渲染与可见页几何比例不一致，不能框选。"));
         // If the budget evicts this image while it is still shown, drawing is disabled until a new
         // preview loads.
-        _budget.Register("redaction-page",image,() => {
+        _budget.Register("redaction-page",new[]{image},() => {
             if (ReferenceEquals(PageImage.Source,image)) { PageImage.Source=null; _rendered=false; }
         },true);
         // Page and size are updated only after a successful render, so a failed preview leaves the

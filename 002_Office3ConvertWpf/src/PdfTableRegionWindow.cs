@@ -370,7 +370,7 @@ public sealed class PdfTableRegionWindow : Window
             throw new InvalidDataException(UiText.T("渲染与可见页几何比例不一致，不能框选。"));
         // The release callback clears the page only if it still shows this bitmap. A newer preview
         // that replaced it stays on screen, and _rendered stays true.
-        _budget.Register("table-page", new Deferred<BitmapSource>(image), () => { if (PageImage.Source == image) { PageImage.Source = null; _rendered = false; } }, true);
+        _budget.Register("table-page", new[] { image }, () => { if (PageImage.Source == image) { PageImage.Source = null; _rendered = false; } }, true);
         // Page size and the rendered flag are set only after every check has passed, so a failed
         // preview keeps the previous page usable.
         _page = page; _width = width; _height = height;

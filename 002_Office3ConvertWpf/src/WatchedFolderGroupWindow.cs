@@ -104,7 +104,7 @@ public sealed class WatchedFolderGroupWindow : Window
         DemandEditable();
         // The profile is checked together with every existing profile under the current routing
         // mode. A conflict throws here, before the runner is reset or the row is added.
-        _ = WatchedFolderGroupStore.Validate(WithProfiles(Profiles.Select(row => row.Profile).Append(profile).ToArray()));
+        WatchedFolderGroupStore.Validate(WithProfiles(Profiles.Select(row => row.Profile).Append(profile).ToArray()));
         // Any change to the profile list discards the runner, because it was built from the
         // previous spec and its states would no longer match the rows.
         ResetRunner();
@@ -185,7 +185,7 @@ public sealed class WatchedFolderGroupWindow : Window
         var profile = new WatchedFolderProfile(row?.Profile.Id ?? Guid.NewGuid(), _name.Text.Trim(), spec);
         // Validation leaves out the row being edited by reference, so the profile is not checked
         // against its own old version.
-        _ = WatchedFolderGroupStore.Validate(WithProfiles([.. Profiles.Where(value => !ReferenceEquals(value, row)).Select(value => value.Profile), profile]));
+        WatchedFolderGroupStore.Validate(WithProfiles([.. Profiles.Where(value => !ReferenceEquals(value, row)).Select(value => value.Profile), profile]));
         ResetRunner();
         if (row is null)
         {
@@ -250,7 +250,7 @@ public sealed class WatchedFolderGroupWindow : Window
         try
         {
             DemandEditable();
-            _ = WatchedFolderGroupStore.Validate(BuildSpec());
+            WatchedFolderGroupStore.Validate(BuildSpec());
             ResetRunner();
         }
         catch (Exception ex)

@@ -85,18 +85,19 @@ namespace Office3Convert.Wpf
             // Unchecked means no custom style: null is returned and no field is parsed or
             // validated.
             if (EnableCheck.IsChecked != true) return null;
+            // The start number is parsed even for plain watermarks, so a non-integer in the hidden
+            // box still throws ArgumentException.
+            if (!int.TryParse(StartNumberText.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int start)) throw new System.ArgumentException(UiText.T("页码起始编号须为整数。"));
             var o = new PdfWatermarkOptions
             {
+                StartNumber = start, IncludePageCount = IncludePageCountCheck.IsChecked == true,
                 ImagePath = _numbering || string.IsNullOrWhiteSpace(ImagePathText.Text) ? null : Path.GetFullPath(ImagePathText.Text.Trim()),
                 Position = PositionCombo.SelectedValue is PdfWatermarkPosition p ? p : throw new System.ArgumentException(UiText.T("请选择水印位置。")),
                 FontSizePoints = Parse(FontSizeText), Color = ColorText.Text.Trim(), Opacity = Parse(OpacityText), AngleDegrees = Parse(AngleText), MarginPoints = Parse(MarginText), ImageWidthPoints = Parse(ImageWidthText)
             };
-            // The start number is parsed even for plain watermarks, so a non-integer in the hidden
-            // box still throws ArgumentException.
-            if (!int.TryParse(StartNumberText.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int start)) throw new System.ArgumentException(UiText.T("页码起始编号须为整数。"));
             // Range checks, such as the 0 to 1000000 start number, are left to
             // PdfWatermarkPolicy.Validate, which runs after every field is parsed.
-            o.StartNumber = start; o.IncludePageCount = IncludePageCountCheck.IsChecked == true; PdfWatermarkPolicy.Validate(o); return o;
+            PdfWatermarkPolicy.Validate(o); return o;
         }
         static string Format(double value) { return value.ToString(CultureInfo.InvariantCulture); }
         /// <summary>

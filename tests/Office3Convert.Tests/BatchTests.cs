@@ -63,6 +63,31 @@ public sealed class BatchTests : IDisposable
     }
 
     [Fact]
+    public async Task ReviewCenterListsFailedItemsAndKeepsDispositionsBoundToCurrentSources()
+    {
+        var output = Path.Combine(_root, "out");
+        Directory.CreateDirectory(output);
+        var inputs = Inputs("a.pdf", "b.pdf");
+        var batch = await new BatchConversionRunner().RunAsync(Request(output, inputs),
+            Executor(name => name == "b.pdf" ? new InvalidDataException("damaged") : null));
+        var history = Path.Combine(_root, "data", "history.jsonl");
+        ConversionHistoryStore.Append(batch, BatchReportWriter.Write(output, batch), history);
+        var dispositions = Path.Combine(_root, "data", "review.json");
+        ReviewCenterPage Query() => ReviewCenterStore.Query(history, dispositions, Path.Combine(_root, "checkpoints"));
+
+        var item = Assert.Single(Query().Items);
+        Assert.Equal((inputs[1], "Failed", "damaged", true, ReviewDisposition.Open), (item.InputFiles.Single(), item.Kind, item.Error, item.SourcesCurrent, item.Disposition));
+        ReviewCenterStore.SetDisposition(item, ReviewDisposition.Resolved, dispositions);
+        Assert.Equal(ReviewDisposition.Resolved, Assert.Single(Query().Items).Disposition);
+
+        // A changed source is reported and can no longer be settled.
+        File.AppendAllText(inputs[1], " edited");
+        var changed = Assert.Single(Query().Items);
+        Assert.False(changed.SourcesCurrent);
+        Assert.Throws<IOException>(() => ReviewCenterStore.SetDisposition(changed, ReviewDisposition.Dismissed, dispositions));
+    }
+
+    [Fact]
     public async Task InterruptedCheckpointResumesOnlyThePendingItem()
     {
         var output = Path.Combine(_root, "out");
@@ -108,7 +133,6 @@ public sealed class BatchTests : IDisposable
 
         var selection = BatchRetrySource.LoadFailedItems(report, new BatchFailureRetryFilter { Categories = [FailureCategoryClassifier.Timeout] });
         Assert.Equal(new[] { inputs[1] }, selection.InputFiles);
-        Assert.Equal(new[] { 2 }, selection.Sequences);
         Assert.Equal(Path.GetFullPath(output), Assert.Single(selection.BatchInputs).OutputDirectory);
         Assert.Equal(2, BatchRetrySource.LoadFailedItems(report, new BatchFailureRetryFilter()).InputFiles.Count);
         Assert.Throws<ArgumentException>(() => BatchRetrySource.LoadFailedItems(report, new BatchFailureRetryFilter { Categories = ["NoSuchCategory"] }));

@@ -1,0 +1,300 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using Office3Convert.Core;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using SkiaSharp;
+using static Office3Convert.Core.ConversionOperation;
+
+namespace Office3Convert.Tests;
+
+/// <summary>
+/// Each operation the catalog offers, run on input made here: paid ones through the batch runner and
+/// the engine as the CLI's executor calls them (behind the licence check), free ones from the CLI.
+/// Operations that need WPF imaging, Office or a certified tool stop where that host is needed.
+/// </summary>
+public sealed class OperationTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("o3c-ops-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    /// <summary>A4 pages reading "Page N hello world" for each number in <paramref name="pages"/>, "-" for a blank page.</summary>
+    private string Pdf(string name, string pages = "1,2,-,4", Action<PdfDocument>? extra = null)
+    {
+        Office3PdfFontResolver.EnsureInitialized();
+        using var document = new PdfDocument();
+        foreach (var number in pages.Split(','))
+        {
+            var page = document.AddPage();
+            if (number == "-") continue;
+            using var graphics = XGraphics.FromPdfPage(page);
+            graphics.DrawString($"Page {number} hello world", new XFont("Office3ConvertWatermark", 12), XBrushes.Black, 72, 100);
+        }
+        document.Outlines.Add("A", document.Pages[0]);
+        extra?.Invoke(document);
+        var path = Path.Combine(_root, name);
+        document.Save(path);
+        return path;
+    }
+
+    /// <summary>One page holding only a picture of printed words, as a scanner gives it.</summary>
+    private string ScannedPdf()
+    {
+        using var bitmap = new SKBitmap(1240, 300);
+        using (var canvas = new SKCanvas(bitmap))
+        using (var font = new SKFont(SKTypeface.FromFile("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"), 96))
+        using (var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true })
+        {
+            canvas.Clear(SKColors.White);
+            canvas.DrawText("INVOICE 2024", 80, 190, font, paint);
+        }
+        using var png = new MemoryStream(bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        using var document = new PdfDocument();
+        using (var graphics = XGraphics.FromPdfPage(document.AddPage()))
+            graphics.DrawImage(XImage.FromStream(png), 40, 60, 520, 126);
+        var path = Path.Combine(_root, "scan.pdf");
+        document.Save(path);
+        return path;
+    }
+
+    private static void Png(string path)
+    {
+        using var bitmap = new SKBitmap(40, 30);
+        bitmap.Erase(SKColors.Red);
+        File.WriteAllBytes(path, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+    }
+
+    private static void Docx(string path)
+    {
+        using var word = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document);
+        word.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text("Hello")))));
+    }
+
+    private static string Sha(string path) => ConversionInputFingerprint.Capture(path).Sha256;
+
+    /// <summary>stubs/tools of the source tree: the tesseract.exe stand-in and its tessdata.</summary>
+    private static string? StubTools([CallerFilePath] string source = "")
+    {
+        for (var dir = new FileInfo(source).Directory; dir != null; dir = dir.Parent)
+            if (File.Exists(Path.Combine(dir.FullName, "stubs", "tools", "tessdata", "eng.traineddata"))) return Path.Combine(dir.FullName, "stubs", "tools");
+        return null;
+    }
+
+    /// <summary>A request with the given init-only settings, e.g. ("PageRange", "2-3").</summary>
+    private ConversionRequest Request(ConversionOperation operation, string[] inputs, params (string Property, object? Value)[] settings)
+    {
+        var request = new ConversionRequest
+        {
+            Operation = operation, InputFiles = inputs, OutputDirectory = Path.Combine(_root, "out-" + operation), ToolsDirectory = StubTools() ?? _root
+        };
+        foreach (var (property, value) in settings) typeof(ConversionRequest).GetProperty(property)!.SetValue(request, value);
+        return request;
+    }
+
+    /// <summary>Runs a paid job as the CLI's executor does, without its licence demand: batch runner, then engine.</summary>
+    private static async Task<IReadOnlyList<string>> Run(ConversionRequest request)
+    {
+        Directory.CreateDirectory(request.OutputDirectory);
+        var engine = new ConversionEngine();
+        var batch = await new BatchConversionRunner().RunAsync(request, (item, progress, token) => engine.ConvertAsync(item, progress, token));
+        var result = Assert.Single(batch.Items);
+        Assert.True(result.Status == "Succeeded", result.ErrorMessage);
+        return result.OutputFiles;
+    }
+
+    /// <summary>"N" for each page showing "Page N", "-" for a page without it; PDFs in a folder are read in name order.</summary>
+    private static string Pages(string output) => string.Join(",",
+        (Directory.Exists(output) ? Directory.GetFiles(output, "*.pdf").Order().ToArray() : [output]).SelectMany(pdf =>
+        {
+            using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
+            return document.GetPages().Select(page => Regex.Match(page.Text, @"Page (\d+)") is { Success: true } match ? match.Groups[1].Value : "-").ToArray();
+        }));
+
+    private static string Text(string output)
+    {
+        if (Path.GetExtension(output) == ".pdf")
+        {
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(output);
+            return string.Join("\n", pdf.GetPages().Select(page => page.Text));
+        }
+        if (Path.GetExtension(output) != ".docx") return File.ReadAllText(output);
+        using var word = WordprocessingDocument.Open(output, false);
+        return word.MainDocumentPart!.Document.Body!.InnerText;
+    }
+
+    [Theory]
+    [InlineData(MergePdf, "1,2,-,4,5,6")]
+    [InlineData(ComposePdfPages, "5,4")]
+    [InlineData(BurstPdf, "1,2,-,4")]
+    [InlineData(ExtractPages, "2,-")]
+    [InlineData(DeletePdfPages, "1,-,4")]
+    [InlineData(RotatePdfPages, "1,2,-,4")]
+    [InlineData(OrganizePdfPages, "4,1")]
+    [InlineData(OptimizePdf, "1,2,-,4")]
+    [InlineData(CleanPdfPages, "1,2,4")]
+    [InlineData(NUpPdf, "1")]
+    [InlineData(CropPdfMargins, "1,2,-,4")]
+    [InlineData(EditPdfBookmarks, "1,2,-,4")]
+    [InlineData(EditPdfMetadata, "1,2,-,4")]
+    [InlineData(EditPdfPageLabels, "1,2,-,4")]
+    [InlineData(CreatePdfTableOfContents, "-,1,2,-,4")]
+    [InlineData(AddPdfAnnotations, "1,2,-,4")]
+    [InlineData(CompressPdf, "-,-,-,-")]
+    [InlineData(RasterRedactPdf, "-,-,-,-")]
+    public async Task PdfJobWritesItsPdf(ConversionOperation operation, string pages)
+    {
+        var input = Pdf("a.pdf");
+        var sha = Sha(input);
+        (string, object?)[] settings = operation switch
+        {
+            ComposePdfPages => [("PageRange", "2:1@90,1:4")],
+            ExtractPages => [("PageRange", "2-3")],
+            DeletePdfPages => [("PageRange", "2")],
+            RotatePdfPages => [("PageRange", "1")],
+            OrganizePdfPages => [("PageRange", "4@90,1")],
+            NUpPdf => [("PdfNUpOptions", new PdfNUpOptions { PaperSize = ImagePdfPaperSize.A4 })],
+            CropPdfMargins => [("PdfCropOptions", new PdfCropOptions { LeftPoints = 36, RightPoints = 36 })],
+            EditPdfBookmarks => [("PdfBookmarkOptions", new PdfBookmarkOptions { Entries = [new("Start", 1), new("End", 4)] })],
+            EditPdfMetadata => [("PdfMetadataOptions", new PdfMetadataOptions { Title = "Report" })],
+            EditPdfPageLabels => [("PdfPageLabelOptions", new PdfPageLabelOptions { Ranges = [new(1, PdfPageLabelStyle.LowerRoman)] })],
+            AddPdfAnnotations => [("PdfAnnotationOptions", new PdfAnnotationOptions
+                { SourceSha256 = sha, Confirmed = true, Items = [new() { Kind = PdfAnnotationKind.Note, Text = "check", Left = 72, Bottom = 700, Right = 96, Top = 724 },
+                    new() { Kind = PdfAnnotationKind.Highlight, Left = 72, Bottom = 735, Right = 200, Top = 750 }] })],
+            RasterRedactPdf => [("PdfRasterRedactionOptions", new PdfRasterRedactionOptions
+                { SourceSha256 = sha, Confirmed = true, Regions = [new() { Page = 1, Left = 60, Bottom = 720, Right = 300, Top = 760 }] })],
+            _ => []
+        };
+        var request = Request(operation, operation is MergePdf or ComposePdfPages ? [input, Pdf("b.pdf", "5,6")] : [input], settings);
+        var output = Assert.Single(await Run(request));
+        Assert.Equal(pages, Pages(output));
+        if (Directory.Exists(output)) return;
+        using var document = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        Assert.True(operation switch
+        {
+            RotatePdfPages => (document.Pages[0].Rotate, document.Pages[1].Rotate) == (90, 0),
+            ComposePdfPages or OrganizePdfPages => document.Pages[0].Rotate == 90,
+            CropPdfMargins => Math.Round(PdfCropProcessor.PageSizes(output)[0].WidthPoints) == 523,
+            EditPdfBookmarks => PdfBookmarkProcessor.Inspect(output, null, default).Targets.Select(target => target.Title).SequenceEqual(["Start", "End"]),
+            EditPdfMetadata => document.Info.Title == "Report",
+            EditPdfPageLabels => PdfPageLabelProcessor.Read(output).Pages[3].LogicalLabel == "iv",
+            AddPdfAnnotations => PdfInspector.Inspect(output, options: new() { Mode = PdfInspectionMode.Annotations }).Annotations!.Items.Select(item => item.Type).SequenceEqual(["Text", "Highlight"]),
+            _ => true
+        }, operation + " did not do its work");
+    }
+
+    [Fact]
+    public async Task EncryptedCopyOpensOnlyWithItsPasswordAndDecryptsBack()
+    {
+        var encrypted = Assert.Single(await Run(Request(EncryptPdf, [Pdf("a.pdf")], ("UserPassword", "s3cret"))));
+        Assert.ThrowsAny<Exception>(() => PdfReader.Open(encrypted, PdfDocumentOpenMode.Import));
+        var decrypted = Assert.Single(await Run(Request(DecryptPdf, [encrypted], ("InputPassword", "s3cret"))));
+        Assert.Equal("1,2,-,4", Pages(decrypted));
+    }
+
+    [Fact]
+    public async Task FormIsFilledThenFlattenedIntoPageText()
+    {
+        var form = Pdf("form.pdf", "1", document =>
+        {
+            var field = new PdfDictionary(document);
+            field.Elements["/Type"] = new PdfName("/Annot");
+            field.Elements["/Subtype"] = new PdfName("/Widget");
+            field.Elements["/FT"] = new PdfName("/Tx");
+            field.Elements["/T"] = new PdfString("customer");
+            field.Elements["/Rect"] = new PdfArray(document, new PdfReal(72), new PdfReal(600), new PdfReal(272), new PdfReal(620));
+            document.Internals.AddObject(field);
+            document.Pages[0].Elements["/Annots"] = new PdfArray(document, field.Reference!);
+            var acroForm = new PdfDictionary(document);
+            acroForm.Elements["/Fields"] = new PdfArray(document, field.Reference!);
+            document.Internals.AddObject(acroForm);
+            document.Internals.Catalog.Elements["/AcroForm"] = acroForm.Reference;
+        });
+        var filled = Assert.Single(await Run(Request(FillPdfForm, [form], ("PdfFormFillOptions", new PdfFormFillOptions
+            { SourceSha256 = Sha(form), Confirmed = true, Fields = [new() { Name = "customer", Text = "Ada Lovelace" }] }))));
+        Assert.Equal(["Ada Lovelace"], PdfInspector.Inspect(filled, options: new() { Mode = PdfInspectionMode.Forms }).Forms!.Fields.Single().Values);
+
+        var flat = Assert.Single(await Run(Request(FlattenPdfForms, [filled], ("PdfFormFlattenOptions", new PdfFormFlattenOptions { SourceSha256 = Sha(filled), Confirmed = true }))));
+        Assert.Empty(PdfInspector.Inspect(flat, options: new() { Mode = PdfInspectionMode.Forms }).Forms!.Fields);
+        Assert.Contains("Ada Lovelace", Text(flat));
+    }
+
+    [Fact]
+    public async Task SelectedAttachmentIsExportedWithItsBytes()
+    {
+        var input = Pdf("attached.pdf", "1", document => document.AddEmbeddedFile("notes.txt", new MemoryStream("hello"u8.ToArray())));
+        var folder = Assert.Single(await Run(Request(ExtractPdfAttachments, [input], ("PdfAttachmentOptions", new PdfAttachmentOptions { SourceSha256 = Sha(input), Indices = [1] }))));
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(folder, "attachment_0001.txt")));
+    }
+
+    [Fact]
+    public async Task ComparisonReportsTheChangedPageAndWhyPixelsWereNotCompared()
+    {
+        var folder = Assert.Single(await Run(Request(ComparePdf, [Pdf("old.pdf", "1,2"), Pdf("new.pdf", "1,3")])));
+        using var report = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "comparison.json")));
+        var pages = report.RootElement.GetProperty("pages").EnumerateArray().ToArray();
+        Assert.Equal([false, true], pages.Select(page => page.GetProperty("textChanged").GetBoolean()));
+        // Pixels are read through WPF imaging; without it the report says so instead of giving a verdict.
+        if (!OperatingSystem.IsWindows()) Assert.Contains("FileNotFoundException", pages[0].GetProperty("visualIssue").GetString());
+    }
+
+    [Theory]
+    [InlineData(PdfToText, false, "Page 2 hello world")]
+    [InlineData(PdfToText, true, "INVOICE")]
+    [InlineData(PdfOcrText, true, "INVOICE")]
+    [InlineData(PdfOcrSearchablePdf, true, "INVOICE")]
+    [InlineData(PdfOcrDocx, true, "INVOICE")]
+    public async Task TextComesFromThePageOrItsPrintedWords(ConversionOperation operation, bool scanned, string expected)
+    {
+        if (StubTools() is null || !File.Exists("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf")) return; // needs the tesseract stand-in
+        var output = Assert.Single(await Run(Request(operation, [scanned ? ScannedPdf() : Pdf("a.pdf")], ("OcrLanguage", "en-US"))));
+        Assert.Contains(expected, Text(output));
+    }
+
+    /// <summary>Jobs whose work needs a host this machine lacks; run behind the licence check and the worker hop.</summary>
+    [Theory]
+    [InlineData(ImagesToPdf, "png", "Image engine (WIC)")]
+    [InlineData(ImageStitchHorizontal, "png", "PresentationCore")]
+    [InlineData(PdfToPng, "pdf", "PresentationCore")]
+    [InlineData(PdfToTiff, "pdf", "PresentationCore")]
+    [InlineData(ExtractPdfImages, "scan", "PresentationCore")]
+    [InlineData(DocToPng, "docx", "Word.Application COM automation is not registered")]
+    [InlineData(PdfToLegacyDoc, "pdf", "certified Tools/office.exe")]
+    public async Task HostBoundJobStopsWhereItsHostIsNeeded(ConversionOperation operation, string kind, string reason)
+    {
+        var input = Path.Combine(_root, "input." + kind);
+        if (kind == "pdf") input = Pdf("input.pdf");
+        if (kind == "scan") input = ScannedPdf();
+        if (kind == "png") Png(input);
+        if (kind == "docx") Docx(input);
+        var request = Request(operation, OperationCatalog.Get(operation).CombinesInputs ? [input, input] : [input]);
+        Directory.CreateDirectory(request.OutputDirectory);
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => new ConversionEngine().ConvertAsync(new ConversionJob(request)));
+        Assert.Contains(reason, error.Message);
+    }
+
+    /// <summary>The two free operations, from the CLI: each reaches its host's refusal and the batch records it.</summary>
+    [Theory]
+    [InlineData(ImagesToPdf, "a.png", "Image engine (WIC)")]
+    [InlineData(WordToPdf, "a.docx", "Word.Application COM automation is not registered")]
+    public async Task FreeJobFromTheCliReachesItsHost(ConversionOperation operation, string name, string reason)
+    {
+        var input = Path.Combine(_root, name);
+        if (name.EndsWith(".png")) Png(input);
+        else Docx(input);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, Environment = { ["XDG_DATA_HOME"] = _root } };
+        foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "Office3Convert.Cli.dll"), "--operation", operation.ToString(), "--input", input, "--output", Path.Combine(_root, "out") })
+            start.ArgumentList.Add(argument);
+        using var cli = Process.Start(start)!;
+        var output = await cli.StandardOutput.ReadToEndAsync() + await cli.StandardError.ReadToEndAsync();
+        await cli.WaitForExitAsync();
+        Assert.Contains(reason, output);
+        Assert.Contains("Failed: " + name, output);
+    }
+}
