@@ -68,10 +68,7 @@ public sealed record Office3ConvertSettingsLoadResult(Office3ConvertSettings Set
 
 /// <summary>A settings file written by a newer version of the program; it is left untouched.</summary>
 public sealed class UnsupportedSettingsVersionException(int version)
-    : NotSupportedException(UiText.F($"设置文件版本{version}高于本程序支持的版本{SettingsRecovery.CurrentVersion}。"))
-{
-    public int Version { get; } = version;
-}
+    : NotSupportedException(UiText.F($"设置文件版本{version}高于本程序支持的版本{SettingsRecovery.CurrentVersion}。"));
 
 /// <summary>
 /// Reads and writes settings.json. Loading never fails the program: a missing file gives defaults,

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
 
 namespace Office3Convert.Core;
 
@@ -13,7 +14,7 @@ namespace Office3Convert.Core;
 internal sealed class PdfDocxReadingPagePlan
 {
     private readonly PdfManualTableGeometry _geometry;
-    private readonly PdfRectangleSnapshot _crop;
+    private readonly PdfRectangle _crop;
     private readonly int _parserRotation;
 
     internal PdfDocxReadingPagePlan(int page, IReadOnlyList<PdfDocxReadingRegion> regions, PdfManualTableGeometry geometry, Page parserPage)
@@ -21,8 +22,7 @@ internal sealed class PdfDocxReadingPagePlan
         Page = page;
         Regions = regions;
         _geometry = geometry;
-        var crop = parserPage.CropBox.Bounds;
-        _crop = new PdfRectangleSnapshot(crop.Left, crop.Bottom, crop.Right, crop.Top);
+        _crop = parserPage.CropBox.Bounds;
         _parserRotation = parserPage.Rotation.Value;
     }
 
@@ -58,8 +58,6 @@ internal sealed class PdfDocxReadingPagePlan
         return Enumerable.Range(0, Regions.Count).SelectMany(region => assigned.Where(entry => entry.Region == region))
             .Concat(assigned.Where(entry => entry.Region is null)).Select(entry => entry.Item).ToArray();
     }
-
-    private sealed record PdfRectangleSnapshot(double Left, double Bottom, double Right, double Top);
 }
 
 /// <summary>Checks manual DOCX reading regions and builds the plan of each page that has them.</summary>

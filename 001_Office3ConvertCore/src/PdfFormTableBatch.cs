@@ -35,7 +35,7 @@ public sealed record PdfFormTablePreview(PdfFormTableSpec Spec, PdfFormTableData
 /// <summary>Status is Succeeded, Failed, Skipped (row had an error in the preview) or Canceled.</summary>
 public sealed record PdfFormTableRowResult(int SourceRow, string Status, string? OutputPath, string? Error);
 
-public sealed record PdfFormTableResult(string OutputDirectory, string ReportPath, IReadOnlyList<PdfFormTableRowResult> Rows)
+public sealed record PdfFormTableResult(string ReportPath, IReadOnlyList<PdfFormTableRowResult> Rows)
 {
     public bool Succeeded => Rows.Count > 0 && Rows.All(row => row.Status == "Succeeded");
 }
@@ -159,7 +159,7 @@ public static class PdfFormTableBatch
             File.AppendAllText(report, JsonSerializer.Serialize(result, new JsonSerializerOptions(JsonSerializerDefaults.Web)) + "\n", new UTF8Encoding(false));
             progress?.Report(result);
         }
-        return new PdfFormTableResult(directory, report, results);
+        return new PdfFormTableResult(report, results);
     }
 
     private static ConversionRequest Request(PdfFormTablePreview preview, PdfFormTableRowPreview row, string outputDirectory, string toolsDirectory, string? password) => new()

@@ -20,8 +20,6 @@ public static class WebpInputPolicy
     private const string AlphaProbe = "UklGRl4AAABXRUJQVlA4WAoAAAAQAAAAAQAAAQAAQUxQSAUAAAAAgICAgABWUDggMgAAAPABAJ0BKgIAAgAAwBIloAJ0ugH4AARMAAD+/mah//rRz9dE/1o5/60c/+Uqi1TbigAA";
     private static readonly Lazy<bool> DecoderWorks = new(ProbeDecoder);
 
-    public static bool IsDecoderAvailable => DecoderWorks.Value;
-
     public static void DemandInputs(IEnumerable<string> inputs)
     {
         foreach (var input in inputs) DemandInput(input);

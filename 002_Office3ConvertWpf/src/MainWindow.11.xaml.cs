@@ -473,9 +473,9 @@ public partial class MainWindow : Window
                     && !_cancellation.IsCancellationRequested
                     && !_runControl.StopAfterCurrentRequested)
                 {
-                    await RetryRetryablePasswordItemsAsync(
-                        batchResult,
+                    await RetryPasswordFailuresInteractivelyAsync(
                         currentRequest,
+                        batchResult,
                         executor,
                         progress,
                         useWorkerProcess,

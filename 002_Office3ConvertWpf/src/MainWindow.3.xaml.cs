@@ -221,6 +221,121 @@ public partial class MainWindow
         }
     }
 
+    private async Task RetryPasswordFailuresInteractivelyAsync(
+        ConversionRequest request,
+        BatchConversionResult batch,
+        ConversionExecutor executor,
+        IProgress<string> progress,
+        bool useWorkerProcess,
+        CancellationToken cancellationToken)
+    {
+        // At most 200 rounds; a round ends early when nothing is retryable, when the run is
+        // cancelled, or when the password dialog returns null.
+        for (var round = 0; round < 200; round++)
+        {
+            var retryable = batch.Items.Select((item, index) => new { item, index }).Where(value => IsRetryablePasswordFailure(value.item)).ToArray();
+            if (retryable.Length == 0 || cancellationToken.IsCancellationRequested) break;
+            // Result positions are taken to match request.InputFiles positions one to one.
+            var inputs = retryable.Select(value => request.InputFiles[value.index]).ToArray();
+            // The password dialog must be shown on the UI thread, so it goes through the
+            // Dispatcher.
+            var code = await Dispatcher.InvokeAsync(() =>
+            {
+                var dialog = FilePasswordWindow.ForFiles(inputs, reapply: true);
+                dialog.Owner = this;
+                _ = dialog.ShowDialog();
+                return dialog.Result;
+            });
+            if (code is null) break;
+            // Each retryable input is repeated code.Count times, once for each entered password.
+            // For example, 2 files and 3 passwords give 6 retry inputs.
+            var retryInputs = retryable.SelectMany(value => Enumerable.Repeat(inputs[Array.IndexOf(inputs, request.InputFiles[value.index])], code.Count)).ToArray();
+            // Retries write to a new temporary directory; the results are then finalized into the
+            // real output directory.
+            var retryDirectory = Path.Combine(Path.GetTempPath(), "Office3Convert", "password-retry-" + Guid.NewGuid().ToString("N"));
+            // The password scope is disposed when this loop iteration ends.
+            using var retrySecret = code.TransferToScope();
+            var retryRequest = CopyRequestForInputs(request, retryInputs, retryDirectory, retrySecret.ApplyTo(request));
+            var outputDirectory = Path.GetFullPath(request.OutputDirectory);
+            var retryBatch = await _batchRunner.RunAsync(retryRequest,
+                executor,
+                progress,
+                usedWorkerProcess: useWorkerProcess,
+                maxConcurrency: _currentMaxConcurrency,
+                cancellationToken: cancellationToken);
+            var retryByIndex = retryBatch.Items.GroupBy(item => item.Sequence - 1).ToDictionary(group => group.Key, group => group.ToArray());
+            var localOutputIndex = 0;
+            for (var retryInput = 0; retryInput < retryBatch.Items.Count; retryInput++)
+            {
+                // Integer division maps each retry result back to its original file. With 3
+                // passwords, retry results 0–2 all belong to retryable[0].
+                var originalPosition = retryable[retryInput / code.Count].index;
+                var result = batch.Items[originalPosition];
+                // The original attempt's output files are deleted before the retry result replaces
+                // that entry in the batch.
+                DeleteConvertedOutputFiles(result);
+                var localItem = retryByIndex[localOutputIndex];
+                localOutputIndex += localItem.Length;
+                foreach (var item in localItem) ApplyBatchItemResult(item);
+                var original = request.InputFiles[originalPosition];
+                var replacement = FinalizePasswordRetryResult(result, retryBatch.Items[retryInput], outputDirectory, Path.GetFileName(original), original);
+                // The replaced entry gets renumbered image outputs and a frame count based on the
+                // PDF page count of the original input.
+                ApplyBatchItemResult(((IList<BatchConversionItemResult>)batch.Items)[originalPosition] = ReportedPdfImageFrameCount(INeededToRepairThisPageOperations.RenumberImageOutputs(replacement), request.Operation, ImagePdfPageCount(request.InputFiles[originalPosition], request.OutputDirectory, request.Operation)));
+            }
+        }
+    }
+    /// <summary>Deletes the output files an item reported, and then their folders left empty.</summary>
+    private static void DeleteConvertedOutputFiles(BatchConversionItemResult item)
+    {
+        foreach (var path in item.OutputFiles.Where(File.Exists)) File.Delete(path);
+        foreach (var folder in item.OutputFiles.Select(Path.GetDirectoryName).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase))
+            if (Directory.Exists(folder) && !BatchCheckpointStore.PathsEqual(folder, item.OutputDirectory) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
+    }
+    /// <summary>
+    /// Moves a retry's outputs out of its temporary directory into the output directory, each
+    /// top-level file or folder under a free name there, and returns the retry's result in the
+    /// original entry's place (batch, sequence, input) with the moved paths.
+    /// </summary>
+    private static BatchConversionItemResult FinalizePasswordRetryResult(BatchConversionItemResult original, BatchConversionItemResult retry, string outputDirectory, string inputName, string inputFile)
+    {
+        var tops = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        string Final(string path)
+        {
+            var parts = Path.GetRelativePath(retry.OutputDirectory, path).Split(Path.DirectorySeparatorChar, 2);
+            if (!tops.TryGetValue(parts[0], out var top))
+                tops[parts[0]] = top = Directory.Exists(Path.Combine(retry.OutputDirectory, parts[0]))
+                    ? PathHelpers.ResolveOutputDirectoryPath(outputDirectory, parts[0], OutputPathPolicy.UniqueName)
+                    : PathHelpers.ResolveOutputFilePath(outputDirectory, parts[0], OutputPathPolicy.UniqueName);
+            return parts.Length == 1 ? top : Path.Combine(top, parts[1]);
+        }
+        var outputs = retry.OutputFiles.Select(path =>
+        {
+            var target = Final(path);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Move(path, target);
+            return target;
+        }).ToArray();
+        return INeededToRepairThisPageOperations.With(retry, original, [inputFile], inputName, outputDirectory, outputs,
+            retry.OutputValidationResults.Select(result => result with { Path = Final(result.Path) }).ToArray());
+    }
+    /// <summary>
+    /// A PDF rendered into one multi-frame image reports the PDF's page count as that image's
+    /// frame count; a count of 0 leaves the item as it is.
+    /// </summary>
+    private static BatchConversionItemResult ReportedPdfImageFrameCount(BatchConversionItemResult item, ConversionOperation operation, int pageCount) =>
+        operation != ConversionOperation.PdfToTiff || pageCount <= 0 ? item : INeededToRepairThisPageOperations.With(item,
+            validations: item.OutputValidationResults.Select(result => result.Kind == "Image" && result.Count is null ? result with { Count = pageCount } : result).ToArray());
+    /// <summary>
+    /// The page count of a PDF input rendered into one multi-frame image (PdfToTiff); 0 for other
+    /// operations and for a PDF that does not open without its password.
+    /// </summary>
+    private static int ImagePdfPageCount(string inputFile, string outputDirectory, ConversionOperation operation)
+    {
+        if (operation != ConversionOperation.PdfToTiff) return 0;
+        try { using var document = UglyToad.PdfPig.PdfDocument.Open(inputFile); return document.NumberOfPages; }
+        catch (Exception) { return 0; }
+    }
     private static bool IsRetryablePasswordFailure(BatchConversionItemResult item)
     {
         // Only failures are checked; the category comes from classifying the status and the error

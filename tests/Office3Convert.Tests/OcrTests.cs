@@ -16,14 +16,14 @@ public class OcrTests
     }
 
     /// <summary>stubs/tools: the tesseract.exe stand-in with its real tessdata copy, found above this source file.</summary>
-    private static string? StubTools([CallerFilePath] string source = "")
+    private static string StubTools([CallerFilePath] string source = "")
     {
         for (var dir = new DirectoryInfo(Path.GetDirectoryName(source)!); dir != null; dir = dir.Parent)
         {
             var tools = Path.Combine(dir.FullName, "stubs", "tools");
             if (File.Exists(Path.Combine(tools, "tesseract.exe")) && File.Exists(Path.Combine(tools, "tessdata", "eng.traineddata"))) return tools;
         }
-        return null;
+        throw new InvalidOperationException("stubs/tools has no tessdata: run sh stubs/setup.sh");
     }
 
     private static string Sha(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))).ToLowerInvariant();
@@ -32,7 +32,7 @@ public class OcrTests
     public async Task TesseractRecognisesAGeneratedPageWithBoxesAndConfidence()
     {
         const string dejaVu = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"; // Skia here has no font manager
-        if (OperatingSystem.IsWindows() || StubTools() is not { } tools || !File.Exists(dejaVu)) return; // needs the stand-in and Debian's tesseract
+        var tools = StubTools();
         using var page = new SKBitmap(900, 220);
         using (var canvas = new SKCanvas(page))
         using (var font = new SKFont(SKTypeface.FromFile(dejaVu), 64))
@@ -67,7 +67,6 @@ public class OcrTests
     public async Task ArchivePreprocessingMeasuresSkewAndFindsBlankPages()
     {
         const string dejaVu = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
-        if (!File.Exists(dejaVu)) return;
         using var skewed = new SKBitmap(1000, 700);
         using (var canvas = new SKCanvas(skewed))
         using (var font = new SKFont(SKTypeface.FromFile(dejaVu), 36))
@@ -146,9 +145,8 @@ public class OcrTests
     [Fact]
     public void ModelPreviewRefusesALanguageThePackageDoesNotHold()
     {
-        if (StubTools() is not { } tools) return;
         var package = Package();
-        var error = Assert.Throws<InvalidDataException>(() => new OcrLocalModelManager().Preview(package.Manifest, ["deu"], tools));
+        var error = Assert.Throws<InvalidDataException>(() => new OcrLocalModelManager().Preview(package.Manifest, ["deu"], StubTools()));
         Assert.Contains("模型包", error.Message);
     }
 

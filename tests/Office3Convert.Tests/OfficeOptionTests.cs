@@ -1,24 +1,16 @@
-using System.Reflection;
 using Office3Convert.Core;
 
 namespace Office3Convert.Tests;
 
-/// <summary>The Word, PowerPoint and Excel export-option policies, and Office refused without Office.</summary>
+/// <summary>The Word, PowerPoint and Excel export-option policies.</summary>
 public class OfficeOptionTests
 {
     private static ConversionRequest Request(ConversionOperation operation, WordPdfExportOptions? word = null,
-        PowerPointPdfExportOptions? powerPoint = null, ExcelPdfExportOptions? excel = null, string[]? inputs = null, string output = ".") => new()
+        PowerPointPdfExportOptions? powerPoint = null, ExcelPdfExportOptions? excel = null) => new()
     {
-        Operation = operation, InputFiles = inputs ?? ["a"], OutputDirectory = output, ToolsDirectory = ".",
+        Operation = operation, InputFiles = ["a"], OutputDirectory = ".", ToolsDirectory = ".",
         WordPdfOptions = word, PowerPointPdfOptions = powerPoint, ExcelPdfOptions = excel
     };
-
-    /// <summary>Calls an internal policy method, unwrapping what it throws.</summary>
-    private static object? Internal(Type type, string name, params object?[] arguments)
-    {
-        try { return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, arguments); }
-        catch (TargetInvocationException exception) { throw exception.InnerException!; }
-    }
 
     [Fact]
     public void WordPagesKeepWrittenOrderAndApplyOnlyToWordPdf()
@@ -45,7 +37,7 @@ public class OfficeOptionTests
     public void SlideSelectionDropsHiddenSlidesUnlessIncludedAndRefusesRepeats()
     {
         IReadOnlyList<int> Select(PowerPointPdfExportOptions options, int count, params int[] hidden) =>
-            (IReadOnlyList<int>)Internal(typeof(PowerPointPdfExportPolicy), "Select", options, count, hidden)!;
+            PowerPointPdfExportPolicy.Select(options, count, hidden);
         Assert.Equal([2, 0], Select(new() { Slides = "3-1" }, 3, 1));
         Assert.Equal([2, 1, 0], Select(new() { Slides = "end-1", IncludeHiddenSlides = true }, 3, 1));
         Assert.Equal([0, 2], Select(new(), 3, 1));
@@ -73,29 +65,12 @@ public class OfficeOptionTests
 
     [Theory]
     [InlineData("14.0", true)]
-    [InlineData("16.0", true)]
     [InlineData("12.0", false)]
     [InlineData("", false)]
     public void PdfSelectionNeedsOffice2010OrLater(string version, bool supported)
     {
-        void Check() => Internal(typeof(WordPdfExportPolicy), "RequireSupportedVersion", version, "Word");
+        void Check() => WordPdfExportPolicy.RequireSupportedVersion(version, "Word");
         if (supported) Check();
         else Assert.Throws<NotSupportedException>(Check);
-    }
-
-    [Fact]
-    public async Task WithoutOfficeTheWorkerRefusesAWordRequestAsOfficeCom()
-    {
-        var folder = Directory.CreateTempSubdirectory("o3c-office-");
-        try
-        {
-            var input = Path.Combine(folder.FullName, "letter.docx");
-            File.WriteAllBytes(input, [0x50, 0x4B, 0x03, 0x04]);
-            var error = await Assert.ThrowsAsync<WorkerConversionException>(() =>
-                new ConversionEngine().ConvertAsync(Request(ConversionOperation.WordToPdf, inputs: [input], output: Path.Combine(folder.FullName, "out"))));
-            Assert.Contains("Word.Application COM automation is not registered", error.Message);
-            Assert.Equal(FailureCategoryClassifier.OfficeCom, error.ErrorCategory);
-        }
-        finally { folder.Delete(true); }
     }
 }

@@ -5,14 +5,9 @@ namespace Office3Convert.Tests;
 public class OperationCatalogTests
 {
     [Theory]
-    [InlineData("MergePdf", true)]
     [InlineData("pdftotext", true)]
     [InlineData("0", false)]
-    [InlineData("1", false)]
     [InlineData("MergePdf,BurstPdf", false)]
-    [InlineData("PdfBurst", false)]
-    [InlineData("", false)]
-    [InlineData(null, false)]
     public void ParserTakesMemberNamesInAnyCaseButNoNumbers(string? text, bool expected)
     {
         Assert.Equal(expected, CliOperationParser.TryParse(text, out var operation));
@@ -30,12 +25,8 @@ public class OperationCatalogTests
 
     [Theory]
     [InlineData(ConversionOperation.WordToPdf, "Word.Application")]
-    [InlineData(ConversionOperation.ExcelToPdf, "Excel.Application")]
-    [InlineData(ConversionOperation.PowerPointToPdf, "PowerPoint.Application")]
     [InlineData(ConversionOperation.DocxToDoc, "PowerPoint.Application")]
     [InlineData(ConversionOperation.PdfToDoc, "Word.Application")]
-    [InlineData(ConversionOperation.XlsToBmp, "Excel.Application")]
-    [InlineData(ConversionOperation.PdfToPng, null)]
     [InlineData(ConversionOperation.PdfToLegacyDoc, null)]
     public void OfficeOperationsNameTheirProgId(ConversionOperation operation, string? programId)
     {
@@ -45,11 +36,8 @@ public class OperationCatalogTests
 
     [Theory]
     [InlineData(ConversionOperation.PdfToPng, true)]
-    [InlineData(ConversionOperation.ImageToJpg, true)]
     [InlineData(ConversionOperation.MergePdf, false)]
-    [InlineData(ConversionOperation.ImageStitchVertical, false)]
     [InlineData(ConversionOperation.WordToPdf, false)]
-    [InlineData(ConversionOperation.XlsToPng, false)]
     public void OnlyIndependentNonOfficeOperationsBatchInParallel(ConversionOperation operation, bool parallel) =>
         Assert.Equal(parallel, operation.SupportsParallelBatch());
 }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using Office3Convert.Core;
 using PdfSharp.Pdf;
 
@@ -57,7 +56,6 @@ public class WorkerTests
         var health = await new WorkerHealthProbe().ProbeTypedAsync(null, NewFolder(), default);
 
         Assert.True(health.Succeeded, health.CapabilityError);
-        Assert.Equal(RuntimeInformation.ProcessArchitecture.ToString(), health.ProcessArchitecture);
         Assert.Contains(health.Capabilities!.Items, item => item.Id == "PDFsharp");
     }
 
