@@ -12,7 +12,8 @@ namespace Office3Convert.Core;
 /// <summary>
 /// Runs one conversion request in a Worker process: the request file holds no passwords (they go
 /// on standard input), progress is read from the Worker's journal while it runs, and the Worker is
-/// killed, then awaited, on cancellation, on timeout and on every other way out.
+/// killed, then awaited, on cancellation, on timeout and on every other way out, together with the
+/// Office processes it recorded as started.
 /// </summary>
 public sealed class LegacyBridgeClient
 {
@@ -32,6 +33,7 @@ public sealed class LegacyBridgeClient
         var requestPath = temp.GetPath("request.json");
         var responsePath = temp.GetPath("response.json");
         var journalPath = temp.GetPath("progress.jsonl");
+        var officeProcessPath = temp.GetPath("office-process.json");
         AtomicFile.WriteAllText(requestPath, BridgeJson.SerializeRequest(request));
         var info = new ProcessStartInfo(workerPath)
         {
@@ -39,7 +41,7 @@ public sealed class LegacyBridgeClient
             RedirectStandardInput = true, RedirectStandardError = true
         };
         foreach (var argument in new[] { "--request", requestPath, "--response", responsePath, "--progress", journalPath,
-                     "--office-process", temp.GetPath("office-process.json"), "--secrets-stdin" })
+                     "--office-process", officeProcessPath, "--secrets-stdin" })
             info.ArgumentList.Add(argument);
         using var process = new Process { StartInfo = info };
         if (!process.Start())
@@ -49,7 +51,8 @@ public sealed class LegacyBridgeClient
         var journal = new WorkerProgressJournalReader(journalPath, progress as IProgress<ConversionProgress>);
         async Task StopAsync()
         {
-            if (!process.HasExited)
+            var killed = !process.HasExited;
+            if (killed)
             {
                 try { process.Kill(entireProcessTree: true); }
                 catch (InvalidOperationException) { }
@@ -57,6 +60,7 @@ public sealed class LegacyBridgeClient
             // Waits without the caller's token so the Worker has fully exited before the
             // temporary directory is removed.
             await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
+            if (killed) KillRecordedOfficeProcesses(officeProcessPath);
         }
         try
         {
@@ -110,6 +114,29 @@ public sealed class LegacyBridgeClient
         if (response.RetrySafeSharingHResult is int hresult)
             throw new SafeTransientIOException(response.ErrorMessage, hresult);
         throw new WorkerConversionException(response.ErrorMessage, response.ErrorCategory ?? FailureCategoryClassifier.Unknown);
+    }
+
+    /// <summary>
+    /// An Office COM server is no child of the Worker, so the ones in its ownership record are stopped
+    /// here; an id whose name or start time no longer matches belongs to another process and is left alone.
+    /// </summary>
+    private static void KillRecordedOfficeProcesses(string path)
+    {
+        List<BatchResourceProcessIdentity>? owned;
+        try { owned = JsonSerializer.Deserialize<List<BatchResourceProcessIdentity>>(File.ReadAllText(path)); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { return; }
+        foreach (var record in owned ?? [])
+        {
+            try
+            {
+                using var office = Process.GetProcessById(record.ProcessId);
+                // Start times read in two processes may differ slightly, so they match within a second.
+                if (string.Equals(office.ProcessName, record.Name, StringComparison.OrdinalIgnoreCase)
+                    && Math.Abs((office.StartTime.ToUniversalTime() - record.StartedUtc).TotalSeconds) < 1)
+                    office.Kill();
+            }
+            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { }
+        }
     }
 
     /// <summary>Reads the journal's complete lines added since the last poll.</summary>

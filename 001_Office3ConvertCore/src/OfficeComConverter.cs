@@ -140,17 +140,17 @@ public sealed class OfficeComConverter
     {
         var path = WorkerProcessContext.OfficeProcessRecordPath;
         if (path is null) return;
-        var owned = new List<OfficeProcessRecord>();
+        var owned = new List<BatchResourceProcessIdentity>();
         foreach (var process in Process.GetProcessesByName(image))
         {
             using (process)
             {
                 if (before.Contains(process.Id)) continue;
-                try { owned.Add(new OfficeProcessRecord(process.Id, process.ProcessName, process.StartTime.ToUniversalTime())); }
+                try { owned.Add(new BatchResourceProcessIdentity(process.Id, process.ProcessName, process.StartTime.ToUniversalTime())); }
                 catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception) { }
             }
         }
-        var existing = File.Exists(path) ? JsonSerializer.Deserialize<List<OfficeProcessRecord>>(File.ReadAllText(path)) ?? [] : [];
+        var existing = File.Exists(path) ? JsonSerializer.Deserialize<List<BatchResourceProcessIdentity>>(File.ReadAllText(path)) ?? [] : [];
         AtomicFile.WriteAllText(path, JsonSerializer.Serialize(existing.Concat(owned).ToList()));
         log(owned.Count == 0 ? $"Office process {image} was already running; none recorded." : $"Recorded Office process {image} ({string.Join(", ", owned.Select(item => item.ProcessId))}).");
     }
@@ -547,8 +547,6 @@ public sealed class OfficeComConverter
     {
         if (value is not null && OperatingSystem.IsWindows() && Marshal.IsComObject(value)) Marshal.FinalReleaseComObject(value);
     }
-
-    private sealed record OfficeProcessRecord(int ProcessId, string Name, DateTime StartedUtc);
 
     /// <summary>Minimal RTF: escaped paragraphs and simple equal-width tables.</summary>
     private sealed class RtfBuilder
