@@ -18,7 +18,6 @@ public sealed class CropOptionsEditor : UserControl
     public TextBox TopText { get; } = new() { Width = 70, Margin = new Thickness(4) };
     public TextBox RightText { get; } = new() { Width = 70, Margin = new Thickness(4) };
     public TextBox BottomText { get; } = new() { Width = 70, Margin = new Thickness(4) };
-    public Button ClearPagesButton { get; } = new() { Content = UiText.T("清除逐页裁切"), Margin = new Thickness(4), IsEnabled = false };
     public TextBlock Status { get; } = new() { TextWrapping = TextWrapping.Wrap };
 
     public CropOptionsEditor()
@@ -30,8 +29,7 @@ public sealed class CropOptionsEditor : UserControl
         {
             row.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center }); row.Children.Add(box);
         }
-        panel.Children.Add(Status); panel.Children.Add(ClearPagesButton);
-        ClearPagesButton.Click += (_, _) => { if (_loaded is not null) _loaded = new PdfCropOptions { LeftPoints = _loaded.LeftPoints, TopPoints = _loaded.TopPoints, RightPoints = _loaded.RightPoints, BottomPoints = _loaded.BottomPoints }; ShowNote(); };
+        panel.Children.Add(Status);
         Load(null);
     }
 
@@ -59,7 +57,6 @@ public sealed class CropOptionsEditor : UserControl
 
     private void ShowNote()
     {
-        ClearPagesButton.IsEnabled = _loaded?.Pages is not null || _loaded?.Poster is not null || _loaded?.SpreadSplit is not null;
         Status.Text = _loaded?.Pages is { } pages ? UiText.F($"另有{pages.Count}页已确认的逐页裁切（绑定源PDF）。")
             : _loaded?.Poster is not null ? UiText.T("另含海报分割设置。")
             : _loaded?.SpreadSplit is not null ? UiText.T("另含双页拆分设置。") : "";

@@ -27,7 +27,6 @@ public sealed class MixedTaskQueueWindow : Window
     private readonly BatchRunControl _control = new();
     private CancellationTokenSource? _run;
     public ObservableCollection<GroupRow> Rows { get; } = new();
-    public IReadOnlyList<DesktopMixedTaskResult> Results { get; private set; } = Array.Empty<DesktopMixedTaskResult>();
     public DataGrid Grid { get; } = new() { IsReadOnly = true, AutoGenerateColumns = true, Height = 260 };
     public Button AddButton { get; } = new() { Content = UiText.T("添加任务文件…"), Margin = new Thickness(4) };
     public Button RemoveButton { get; } = new() { Content = UiText.T("移除所选组"), Margin = new Thickness(4) };
@@ -115,7 +114,7 @@ public sealed class MixedTaskQueueWindow : Window
         {
             var runs = _groups.Select(group => DesktopMixedTaskRun.Freeze(group, Secret(InputPasswordBox), Secret(OwnerPasswordBox), Secret(UserPasswordBox))).ToArray();
             var progress = new Progress<string>(Log);
-            Results = await DesktopMixedTaskQueue.RunAsync(runs,
+            var results = await DesktopMixedTaskQueue.RunAsync(runs,
                 run => run.UseWorker
                     ? new ConversionExecutor((request, itemProgress, token) => new LegacyBridgeClient().ConvertAsync(request, LegacyBridgeLocator.FindDefault() ?? throw new FileNotFoundException(UiText.T("Worker不可用。")), itemProgress, token))
                     : new ConversionExecutor((request, itemProgress, token) => new ConversionEngine().ConvertAsync(request, itemProgress, token)),
@@ -123,7 +122,7 @@ public sealed class MixedTaskQueueWindow : Window
                 status: (sequence, status) => Dispatcher.Invoke(() => { Rows[sequence - 1].Status = status; Grid.Items.Refresh(); }),
                 completed: result => Dispatcher.Invoke(() => Log(UiText.F($"第{result.Sequence}组：{result.Batch.Status}"))),
                 progress: progress, control: _control, cancellationToken: _run.Token);
-            Log(UiText.F($"已执行{Results.Count}/{runs.Length}组。"));
+            Log(UiText.F($"已执行{results.Count}/{runs.Length}组。"));
         }
         catch (OperationCanceledException) { Log(UiText.T("已取消；已完成的组保留报告。")); }
         catch (Exception exception) { Log(exception.Message); }

@@ -15,7 +15,6 @@ public sealed class PdfBookletWindow : Window
 {
     private readonly ConversionRequest _request;
     private readonly CancellationTokenSource _cancel = new();
-    public PdfBookletPlan? Plan { get; private set; }
     public DataGrid SidesGrid { get; } = new() { IsReadOnly = true, AutoGenerateColumns = true, Height = 220 };
     public DataGrid SourcesGrid { get; } = new() { IsReadOnly = true, AutoGenerateColumns = true, Height = 160 };
     public TextBlock Status { get; } = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4) };
@@ -40,7 +39,6 @@ public sealed class PdfBookletWindow : Window
         try
         {
             var plan = await Task.Run(() => PdfBookletPlanner.Preview(_request, _cancel.Token), _cancel.Token);
-            Plan = plan;
             SidesGrid.ItemsSource = plan.Sides;
             SourcesGrid.ItemsSource = plan.Sources;
             Status.Text = UiText.F($"{plan.SourcePageCount}源页，选中{plan.SelectedPageCount}页，补白{plan.BlankPageCount}页，共{plan.Sides.Count / 2}张纸。");

@@ -16,7 +16,6 @@ public sealed class PdfComparisonAlignmentWindow : Window
 {
     private readonly string _output;
     private CancellationTokenSource? _cancel;
-    public PdfAlignmentResult? Result { get; private set; }
     public TextBox ReportText { get; } = new() { Width = 520, Margin = new Thickness(4) };
     public Button BrowseButton { get; } = new() { Content = UiText.T("选择比较报告…"), Margin = new Thickness(4) };
     public Button RunButton { get; } = new() { Content = UiText.T("生成对齐辅助"), Margin = new Thickness(4) };
@@ -48,9 +47,9 @@ public sealed class PdfComparisonAlignmentWindow : Window
         try
         {
             var token = _cancel.Token;
-            Result = await Task.Run(() => PdfComparisonAlignment.Create(report, _output, token), token);
-            PairsGrid.ItemsSource = Result.Report.Pairs;
-            Status.Text = UiText.T("已生成：") + Result.Directory;
+            var result = await Task.Run(() => PdfComparisonAlignment.Create(report, _output, token), token);
+            PairsGrid.ItemsSource = result.Report.Pairs;
+            Status.Text = UiText.T("已生成：") + result.Directory;
         }
         catch (OperationCanceledException) { Status.Text = UiText.T("已取消，未提交输出。"); }
         catch (Exception exception) { Status.Text = exception.Message; }

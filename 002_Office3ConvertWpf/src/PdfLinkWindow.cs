@@ -15,7 +15,6 @@ namespace Office3Convert.Wpf;
 public sealed class PdfLinkWindow : Window
 {
     private readonly PdfInspectionResult _result;
-    private string? _password;
     public DataGrid ItemsGrid { get; } = new() { IsReadOnly = true, AutoGenerateColumns = true, Height = 380 };
     public Button ExportButton { get; } = new() { Content = UiText.T("导出链接JSON报告…"), Margin = new Thickness(4) };
     public TextBlock Status { get; } = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4) };
@@ -23,7 +22,7 @@ public sealed class PdfLinkWindow : Window
     public PdfLinkWindow(PdfInspectionResult result, string? password = null)
     {
         if (result.Links is null) throw new ArgumentException(UiText.T("请先执行链接探测。"));
-        _result = result; _password = password;
+        _result = result;
         Title = UiText.T("PDF链接清单"); Width = 1000; Height = 560; WindowUsability.Attach(this);
         var root = new StackPanel { Margin = new Thickness(12) };
         root.Children.Add(new TextBlock { Text = UiText.T("清单显示页号、类型、动作、目标及可见范围；坐标为可见页左下角PDF点。链接不会被打开。"), TextWrapping = TextWrapping.Wrap });
@@ -38,6 +37,5 @@ public sealed class PdfLinkWindow : Window
             try { await Task.Run(() => PdfLinkInspector.SaveReport(dialog.FileName, _result)); Status.Text = UiText.T("已导出链接报告。"); }
             catch (Exception exception) { Status.Text = exception.Message; }
         };
-        Closed += (_, _) => _password = null;
     }
 }

@@ -16,7 +16,6 @@ public sealed class PdfTextSearchWindow : Window
 {
     private readonly string _input; private readonly string? _workerPath; private string? _password;
     private CancellationTokenSource? _cancel; private bool _closing;
-    public PdfSearchListing? Listing { get; private set; }
     public TextBox QueryText { get; } = new() { Width = 320, Margin = new Thickness(4) };
     public CheckBox MatchCaseCheck { get; } = new() { Content = UiText.T("区分大小写"), Margin = new Thickness(4), VerticalAlignment = VerticalAlignment.Center };
     public Button SearchButton { get; } = new() { Content = UiText.T("查找"), Margin = new Thickness(4), IsDefault = true };
@@ -44,14 +43,13 @@ public sealed class PdfTextSearchWindow : Window
         try { PdfTextSearchInspector.ValidateQuery(QueryText.Text); }
         catch (ArgumentException exception) { Status.Text = exception.Message; return; }
         _cancel = new CancellationTokenSource(); SearchButton.IsEnabled = false; CancelButton.IsEnabled = true;
-        HitsGrid.ItemsSource = null; Listing = null;
+        HitsGrid.ItemsSource = null;
         try
         {
             var options = new PdfInspectionOptions { Mode = PdfInspectionMode.Search, SearchQuery = QueryText.Text, SearchMatchCase = MatchCaseCheck.IsChecked == true, SearchIncludeContext = true, MaxPages = 10000 };
             var result = await PdfInspectionWorker.InspectAsync(_input, _password, options, _cancel.Token, null, _workerPath);
             if (result.Search is not { } listing) throw new InvalidOperationException(UiText.T("查找未完成：") + result.StopReason);
             PdfTextSearchInspector.RequireCurrentSource(_input, listing);
-            Listing = listing;
             HitsGrid.ItemsSource = listing.Hits.Select(hit => new { hit.Sequence, hit.Page, hit.Offset, hit.Context }).ToArray();
             Status.Text = UiText.F($"{listing.Hits.Count}处命中，已完成{result.InspectedPageCount}页") + (result.Partial ? UiText.T("（部分结果：") + result.StopReason + "）" : "") +
                 (listing.NoNativeTextPages.Count > 0 ? UiText.T("；无原生文字页：") + string.Join(",", listing.NoNativeTextPages) : "");

@@ -267,8 +267,9 @@ public sealed class PipelineParameterEditor : StackPanel
         node["perPageOcrOptions"] = JsonSerializer.SerializeToNode(_perPageOcrGroup.IsEnabled ? _perPageOcr.Read() : null, DesktopTaskImport.JsonOptions);
         node["docxImageOptions"] = JsonSerializer.SerializeToNode(_docxImageGroup.IsEnabled ? _docxImages.Read() : null, DesktopTaskImport.JsonOptions);
         node["docxFormattingOptions"] = JsonSerializer.SerializeToNode(_docxFormattingGroup.IsEnabled ? _docxFormatting.Read() : null, DesktopTaskImport.JsonOptions);
-        // Some editors are read with their confirmation required here, so an enabled group whose
-        // input is incomplete makes Apply throw instead of saving partial options.
+        // Some editors are read in a stricter mode here (requireConfirmation),
+        // so an enabled group whose input is incomplete makes Apply throw instead of saving
+        // partial options.
         node["pdfDocxReadingOptions"] = JsonSerializer.SerializeToNode(_docxReadingGroup.IsEnabled ? _docxReading.Read(requireConfirmation: true) : null, DesktopTaskImport.JsonOptions);
         node["pdfManualTableOptions"] = JsonSerializer.SerializeToNode(_manualTableGroup.IsEnabled ? _manualTables.Read() : null, DesktopTaskImport.JsonOptions);
         node["pdfNUpOptions"] = JsonSerializer.SerializeToNode(_nupGroup.IsEnabled ? _nup.Read() : null, DesktopTaskImport.JsonOptions);

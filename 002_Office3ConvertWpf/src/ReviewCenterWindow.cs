@@ -48,7 +48,7 @@ public sealed class ReviewCenterWindow : Window
         root.Children.Add(Status);
         Content = root;
         RefreshButton.Click += async (_, _) => await RefreshAsync();
-        OpenOnlyCheck.Click += (_, _) => Show();
+        OpenOnlyCheck.Click += (_, _) => ShowItems();
         ResolvedButton.Click += async (_, _) => await MarkAsync(ReviewDisposition.Resolved);
         DismissedButton.Click += async (_, _) => await MarkAsync(ReviewDisposition.Dismissed);
         ReopenButton.Click += async (_, _) => await MarkAsync(ReviewDisposition.Open);
@@ -67,7 +67,7 @@ public sealed class ReviewCenterWindow : Window
 
     private ReviewCenterItem Selected() => Grid.SelectedItem as ReviewCenterItem ?? throw new ArgumentException(UiText.T("请先选择一项。"));
 
-    private void Show()
+    private void ShowItems()
     {
         Grid.ItemsSource = Page?.Items.Where(item => OpenOnlyCheck.IsChecked != true || item.Disposition == ReviewDisposition.Open).ToArray();
         if (Page is { } page)
@@ -77,7 +77,7 @@ public sealed class ReviewCenterWindow : Window
     private Task RefreshAsync() => Work(async token =>
     {
         Page = await Task.Run(() => ReviewCenterStore.Query(token: token), token);
-        Show();
+        ShowItems();
     });
 
     private Task MarkAsync(ReviewDisposition state) => Work(async token =>
@@ -85,7 +85,7 @@ public sealed class ReviewCenterWindow : Window
         var item = Selected();
         await Task.Run(() => ReviewCenterStore.SetDisposition(item, state, null, token), token);
         Page = await Task.Run(() => ReviewCenterStore.Query(token: token), token);
-        Show();
+        ShowItems();
     });
 
     private async Task Work(Func<CancellationToken, Task> action)

@@ -88,25 +88,7 @@ internal static partial class Program
                 consecutiveFailureLimit: options.ConsecutiveFailureLimit).ConfigureAwait(false);
             var reports = BatchReportWriter.Write(request.OutputDirectory, batchResult);
             var historyPath = ConversionHistoryStore.Append(batchResult, reports);
-            return new CliTaskRunResult(batchResult.Succeeded ? 0 : 2, new
-            {
-                schemaVersion = 1,
-                type = "batchResult",
-                task = index,
-                batchResult.BatchId,
-                batchResult.Status,
-                batchResult.TotalCount,
-                batchResult.SucceededCount,
-                batchResult.FailedCount,
-                batchResult.CanceledCount,
-                batchResult.SkippedCount,
-                batchResult.ConsecutiveFailureLimit,
-                batchResult.FailureLimitReached,
-                batchResult.StopReason,
-                reports,
-                historyPath,
-                Items = batchResult.Items
-            }, batchResult.FailureLimitReached);
+            return new CliTaskRunResult(batchResult.Succeeded ? 0 : 2, BatchResultPayload(batchResult, reports, historyPath), batchResult.FailureLimitReached);
         }
         catch (Exception exception)
         {
@@ -125,6 +107,26 @@ internal static partial class Program
             return new CliTaskRunResult(1, new { code = 1, type = "cliError", task = index, message = exception.Message, exceptionType = exception.GetType().FullName });
         }
     }
+
+    /// <summary>The JSON document of a finished batch, for a conversion command and each --batch-json task.</summary>
+    private static object BatchResultPayload(BatchConversionResult batchResult, BatchReportPaths reports, string historyPath) => new
+    {
+        schemaVersion = 1,
+        type = "batchResult",
+        batchResult.BatchId,
+        batchResult.Status,
+        batchResult.TotalCount,
+        batchResult.SucceededCount,
+        batchResult.FailedCount,
+        batchResult.CanceledCount,
+        batchResult.SkippedCount,
+        batchResult.ConsecutiveFailureLimit,
+        batchResult.FailureLimitReached,
+        batchResult.StopReason,
+        reports,
+        historyPath,
+        Items = batchResult.Items
+    };
 
     /// <summary>
     /// Saves one page's manual table regions as a template, or lays a template over chosen pages

@@ -238,13 +238,13 @@ internal static partial class Program
                     options.JsonOutput,
                     options.InspectionOptions).ConfigureAwait(false);
             }
-            // The task spec fills only the options not typed on the command line, so flags such as
-            // --dry-run or --output given with the request JSON still apply.
+            // The task spec is applied with CLI overrides disabled, so values from the request
+            // JSON win over flags given on the command line.
             if (!string.IsNullOrWhiteSpace(options.RequestJsonPath))
             {
                 var requestJsonPath = options.RequestJsonPath!;
                 var taskSpec = LoadTaskSpec(requestJsonPath);
-                options.ApplyTaskSpec(taskSpec, overrideSpecified: false);
+                options.ApplyTaskSpec(taskSpec, overrideSpecified: true);
             }
             if (!string.IsNullOrWhiteSpace(options.BatchJsonPath))
             {
@@ -409,24 +409,7 @@ internal static partial class Program
             var historyPath = ConversionHistoryStore.Append(batchResult, reports);
             if (options.JsonOutput)
             {
-                WriteJson(new
-                {
-                    schemaVersion = 1,
-                    type = "batchResult",
-                    batchResult.BatchId,
-                    batchResult.Status,
-                    batchResult.TotalCount,
-                    batchResult.SucceededCount,
-                    batchResult.FailedCount,
-                    batchResult.CanceledCount,
-                    batchResult.SkippedCount,
-                    batchResult.ConsecutiveFailureLimit,
-                    batchResult.FailureLimitReached,
-                    batchResult.StopReason,
-                    reports,
-                    historyPath,
-                    Items = batchResult.Items
-                });
+                WriteJson(BatchResultPayload(batchResult, reports, historyPath));
             }
             else
             {

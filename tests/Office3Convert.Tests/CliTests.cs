@@ -127,7 +127,7 @@ public sealed class CliTests : IDisposable
 
         var plan = Cli(null, "--request-json", P("t.json"), "--plan");
         Assert.Contains(Path.Combine(P("out"), "a.txt"), plan.Text);
-        var dryRun = Cli(null, "--request-json", P("t.json"), "--dry-run", "--json");
+        var dryRun = Cli(null, "--operation", "PdfToText", "--input", TwoPagePdf(), "--output", P("out"), "--dry-run", "--json");
         Assert.Equal(0, dryRun.Code);
         Assert.Contains("\"allowed\": false", dryRun.Text);
         Assert.False(Directory.Exists(P("out")));
@@ -241,7 +241,9 @@ public sealed class CliTests : IDisposable
 
         Assert.Contains(ProductPermissionService.PaidUnlockInstructions, Cli(null, "--create-cell-review", P("review.json"), "--request-json", P("manual.json")).Text);
         Assert.Contains(ProductPermissionService.PaidUnlockInstructions, Cli(null, "--align-pdf-comparison", Write("comparison.json", "{}"), "--output", P("aligned")).Text);
-        Assert.Equal(1, Cli(null, "--page-duplicate-review", P("duplicates.json"), "--request-json", P("organize.json")).Code);
-        Assert.Equal(1, Cli(null, "--compare-ocr-engines", pdf, "--ocr-compare-page", "1", "--ocr-compare-dpi", "300", "--ocr-compare-language", "en-US", "--output", P("ocr")).Code);
+        // The duplicate scan fails whole, leaving the source as it was; the dual-OCR comparison
+        // reports itself unavailable.
+        Assert.Contains("重复页检查未完成", Cli(null, "--page-duplicate-review", P("duplicates.json"), "--request-json", P("organize.json")).Text);
+        Assert.Contains("双OCR引擎仅支持Modern", Cli(null, "--compare-ocr-engines", pdf, "--ocr-compare-page", "1", "--ocr-compare-dpi", "300", "--ocr-compare-language", "en-US", "--output", P("ocr")).Text);
     }
 }

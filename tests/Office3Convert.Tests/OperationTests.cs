@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -15,8 +14,8 @@ using static Office3Convert.Core.ConversionOperation;
 namespace Office3Convert.Tests;
 
 /// <summary>
-/// Each operation the catalog offers, run on input made here: paid ones through the batch runner and
-/// the engine as the CLI's executor calls them (behind the licence check), free ones from the CLI.
+/// Each operation the catalog offers, run on input made here through the batch runner and the engine
+/// as the CLI's executor calls them (behind the licence check); CliTests runs a free one from the CLI.
 /// Operations that need WPF imaging, Office or a certified tool stop where that host is needed.
 /// </summary>
 public sealed class OperationTests : IDisposable
@@ -252,7 +251,7 @@ public sealed class OperationTests : IDisposable
     [InlineData(PdfOcrDocx, true, "INVOICE")]
     public async Task TextComesFromThePageOrItsPrintedWords(ConversionOperation operation, bool scanned, string expected)
     {
-        if (StubTools() is null || !File.Exists("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf")) return; // needs the tesseract stand-in
+        Assert.True(StubTools() is not null && File.Exists("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"), "run sh stubs/setup.sh (tesseract, tessdata, DejaVu fonts)");
         var output = Assert.Single(await Run(Request(operation, [scanned ? ScannedPdf() : Pdf("a.pdf")], ("OcrLanguage", "en-US"))));
         Assert.Contains(expected, Text(output));
     }
@@ -277,24 +276,5 @@ public sealed class OperationTests : IDisposable
         Directory.CreateDirectory(request.OutputDirectory);
         var error = await Assert.ThrowsAnyAsync<Exception>(() => new ConversionEngine().ConvertAsync(new ConversionJob(request)));
         Assert.Contains(reason, error.Message);
-    }
-
-    /// <summary>The two free operations, from the CLI: each reaches its host's refusal and the batch records it.</summary>
-    [Theory]
-    [InlineData(ImagesToPdf, "a.png", "Image engine (WIC)")]
-    [InlineData(WordToPdf, "a.docx", "Word.Application COM automation is not registered")]
-    public async Task FreeJobFromTheCliReachesItsHost(ConversionOperation operation, string name, string reason)
-    {
-        var input = Path.Combine(_root, name);
-        if (name.EndsWith(".png")) Png(input);
-        else Docx(input);
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, Environment = { ["XDG_DATA_HOME"] = _root } };
-        foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "Office3Convert.Cli.dll"), "--operation", operation.ToString(), "--input", input, "--output", Path.Combine(_root, "out") })
-            start.ArgumentList.Add(argument);
-        using var cli = Process.Start(start)!;
-        var output = await cli.StandardOutput.ReadToEndAsync() + await cli.StandardError.ReadToEndAsync();
-        await cli.WaitForExitAsync();
-        Assert.Contains(reason, output);
-        Assert.Contains("Failed: " + name, output);
     }
 }

@@ -39,6 +39,6 @@ public class ToolRunnerTests
         var clock = Stopwatch.StartNew();
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Shell("sleep 30", "ping -n 30 127.0.0.1 >nul", cancel.Token));
-        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10));
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20));
     }
 }

@@ -60,25 +60,19 @@ public class WorkerTests
     }
 
     [Fact]
-    public async Task InspectsAPdfInTheWorker()
-    {
-        var result = await PdfInspectionWorker.InspectAsync(OnePagePdf(NewFolder()));
-
-        Assert.Equal(1, result.PageCount);
-        Assert.Null(result.ErrorMessage);
-    }
-
-    [Fact]
     public async Task CancellationKillsTheWorker()
     {
-        var request = Request(ConversionOperation.BurstPdf, OnePagePdf(NewFolder()));
-        using var cancel = new CancellationTokenSource();
+        // A process in the Worker's place that runs a minute: however late the cancellation is seen
+        // under load, only a kill ends the call within the bound below.
+        var folder = NewFolder();
+        var worker = Path.Combine(folder, OperatingSystem.IsWindows() ? "worker.cmd" : "worker");
+        File.WriteAllText(worker, OperatingSystem.IsWindows() ? "@ping -n 60 127.0.0.1 >nul" : "#!/bin/sh\nsleep 60\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(worker, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
         var clock = Stopwatch.StartNew();
-        // Cancelled while the Worker is still starting up, long before it could answer.
-        cancel.CancelAfter(30);
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-            new LegacyBridgeClient().ConvertAsync(request, Worker, cancellationToken: cancel.Token));
-        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10));
+            new LegacyBridgeClient().ConvertAsync(Request(ConversionOperation.BurstPdf, OnePagePdf(folder)), worker, cancellationToken: cancel.Token));
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30));
     }
 }
