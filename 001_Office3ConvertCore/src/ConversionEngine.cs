@@ -997,13 +997,13 @@ namespace Office3Convert.Core
                 [ConversionOperation.PdfToSwf] = WithoutOcrQuality(PdfToSwfAsync),
                 [ConversionOperation.ImageTiffAssembly] = (request, log, _, token) =>
                     Task.FromResult(ImageTiffAssemblyBuilder.Build(request, log, token)),
-                [ConversionOperation.ImageStitchHorizontal] = (request, log, _, token) =>
+                [ConversionOperation.ImagesStitchPng] = (request, log, _, token) =>
                     Task.FromResult(ImageStitchBuilder.Build(request, log, token)),
-                [ConversionOperation.ImageStitchVertical] = (request, log, _, token) =>
+                [ConversionOperation.ImagesStitchJpeg] = (request, log, _, token) =>
                     Task.FromResult(ImageStitchBuilder.Build(request, log, token)),
-                [ConversionOperation.ImageContactSheetPng] = (request, log, _, token) =>
+                [ConversionOperation.ImagesContactSheetPng] = (request, log, _, token) =>
                     Task.FromResult(ImageContactSheetBuilder.Build(request, log, token)),
-                [ConversionOperation.ImageContactSheetPdf] = (request, log, _, token) =>
+                [ConversionOperation.ImagesContactSheetJpeg] = (request, log, _, token) =>
                     Task.FromResult(ImageContactSheetBuilder.Build(request, log, token)),
                 [ConversionOperation.ImageToPng] = (request, log, _, token) =>
                     Task.FromResult(ConvertImages(request, ImageOutputFormat.Png, log, token)),
@@ -1016,16 +1016,16 @@ namespace Office3Convert.Core
                 [ConversionOperation.WordToPdf] = WithoutOcrQuality(ConvertOfficeAsync),
                 [ConversionOperation.ExcelToPdf] = WithoutOcrQuality(ConvertOfficeAsync),
                 [ConversionOperation.PowerPointToPdf] = WithoutOcrQuality(ConvertOfficeAsync),
-                [ConversionOperation.DocToDocx] = WithoutOcrQuality(ConvertOfficeAsync),
-                [ConversionOperation.XlsToXlsx] = WithoutOcrQuality(ConvertOfficeAsync),
+                [ConversionOperation.WordToHtml] = WithoutOcrQuality(ConvertOfficeAsync),
+                [ConversionOperation.ExcelToHtml] = WithoutOcrQuality(ConvertOfficeAsync),
             };
             // These Office conversions share the same COM route as the entries above. They are
             // added after the initializer, and any duplicate key here overwrites the earlier
             // entry.
             foreach (var operation in new[]
                      {
-                         ConversionOperation.PptToPptx, ConversionOperation.DocxToDoc, ConversionOperation.XlsxToXls,
-                         ConversionOperation.PptxToPpt, ConversionOperation.WordToRtf, ConversionOperation.ExcelToCsv,
+                         ConversionOperation.PowerPointToText, ConversionOperation.PowerPointNotesToText, ConversionOperation.ExcelToRtf,
+                         ConversionOperation.PowerPointToRtf, ConversionOperation.WordToRtf, ConversionOperation.ExcelToText,
                          ConversionOperation.WordToTxt,
                      })
                 handlers[operation] = WithoutOcrQuality(ConvertOfficeAsync);

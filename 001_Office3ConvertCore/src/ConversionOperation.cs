@@ -57,15 +57,15 @@ public enum ConversionOperation
     WordToTxt,
     WordToRtf,
     /// <summary>Excel, all worksheets, to TXT.</summary>
-    ExcelToCsv,
+    ExcelToText,
     /// <summary>Excel to RTF tables.</summary>
-    XlsxToXls,
+    ExcelToRtf,
     /// <summary>PowerPoint to TXT.</summary>
-    PptToPptx,
+    PowerPointToText,
     /// <summary>PowerPoint speaker notes to TXT (&lt;stem&gt;_notes.txt).</summary>
-    DocxToDoc,
+    PowerPointNotesToText,
     /// <summary>PowerPoint to RTF text and tables.</summary>
-    PptxToPpt,
+    PowerPointToRtf,
     DocToPng,
     DocToJpg,
     DocToBmp,
@@ -79,10 +79,10 @@ public enum ConversionOperation
     PdfToSwf,
     WordToPdf,
     /// <summary>Word to HTML (with a &lt;stem&gt;_files folder).</summary>
-    DocToDocx,
+    WordToHtml,
     ExcelToPdf,
     /// <summary>Excel to HTML (with a &lt;stem&gt;_files folder).</summary>
-    XlsToXlsx,
+    ExcelToHtml,
     PowerPointToPdf,
     ImageToPng,
     ImageToJpg,
@@ -92,12 +92,12 @@ public enum ConversionOperation
     ImageTiffAssembly,
     ImagesToPdf,
     /// <summary>Images stitched into one PNG (direction is an option).</summary>
-    ImageStitchHorizontal,
+    ImagesStitchPng,
     /// <summary>Images stitched into one JPEG (direction is an option).</summary>
-    ImageStitchVertical,
-    ImageContactSheetPng,
+    ImagesStitchJpeg,
+    ImagesContactSheetPng,
     /// <summary>Contact sheet written as JPEG.</summary>
-    ImageContactSheetPdf,
+    ImagesContactSheetJpeg,
 
     // Named only by the public free list; no handler holds them.
     VideoFramesToZip,

@@ -59,7 +59,7 @@ internal sealed class ConversionOutputTransaction : IDisposable
     {
         // Pre-allocate the "<stem>.html" entry shown by conversion results. Reserve both
         // "<name>.html" and "<name>_files" so the page and its companion folder stay one group.
-        if (request.Operation is ConversionOperation.DocToDocx or ConversionOperation.XlsToXlsx &&
+        if (request.Operation is ConversionOperation.WordToHtml or ConversionOperation.ExcelToHtml &&
             request.InputFiles.Count == 1)
         {
             PreallocateOfficeHtmlGroup(request.InputFiles[0], request);

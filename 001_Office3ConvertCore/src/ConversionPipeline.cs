@@ -518,14 +518,14 @@ public static class ConversionPipeline
             or ConversionOperation.PdfOcrSearchablePdf
             or ConversionOperation.ImageOcrSearchablePdf => [".pdf"],
         ConversionOperation.PdfToPng or ConversionOperation.PdfRegionToPng or
-            ConversionOperation.ImageToPng or ConversionOperation.ImageStitchHorizontal or
-            ConversionOperation.ImageContactSheetPng or ConversionOperation.DocToPng or
+            ConversionOperation.ImageToPng or ConversionOperation.ImagesStitchPng or
+            ConversionOperation.ImagesContactSheetPng or ConversionOperation.DocToPng or
             ConversionOperation.XlsToPng
             or ConversionOperation.PptToPng => [".png"],
         ConversionOperation.PdfToJpg or ConversionOperation.PdfRegionToJpg or
             ConversionOperation.ImageToJpg or ConversionOperation.PptToJpg
-            or ConversionOperation.ImageStitchVertical
-            or ConversionOperation.ImageContactSheetPdf or ConversionOperation.DocToJpg or ConversionOperation.XlsToJpg => [".jpg"],
+            or ConversionOperation.ImagesStitchJpeg
+            or ConversionOperation.ImagesContactSheetJpeg or ConversionOperation.DocToJpg or ConversionOperation.XlsToJpg => [".jpg"],
         ConversionOperation.ImageToBmp or ConversionOperation.DocToBmp or
             ConversionOperation.XlsToBmp
             or ConversionOperation.PptToBmp => [".bmp"],
@@ -533,16 +533,16 @@ public static class ConversionPipeline
             or ConversionOperation.ImageTiffAssembly =>
             [".tif"],
         ConversionOperation.PdfToText or ConversionOperation.PdfOcrText
-            or ConversionOperation.ImageOcrText or ConversionOperation.WordToTxt or ConversionOperation.ExcelToCsv
-            or ConversionOperation.PptToPptx or ConversionOperation.DocxToDoc => [".txt"],
+            or ConversionOperation.ImageOcrText or ConversionOperation.WordToTxt or ConversionOperation.ExcelToText
+            or ConversionOperation.PowerPointToText or ConversionOperation.PowerPointNotesToText => [".txt"],
         ConversionOperation.PdfToDocx or ConversionOperation.PdfOcrDocx =>
             [".docx"],
         ConversionOperation.PdfToLegacyDoc or ConversionOperation.PdfToDoc => [".doc"],
         ConversionOperation.PdfToXlsx => [".xlsx"],
         ConversionOperation.PdfToXls => [".xls"],
         ConversionOperation.ExtractPdfTables => [".csv", ".xlsx"],
-        ConversionOperation.WordToRtf or ConversionOperation.XlsxToXls
-            or ConversionOperation.PptxToPpt => [".rtf"],
+        ConversionOperation.WordToRtf or ConversionOperation.ExcelToRtf
+            or ConversionOperation.PowerPointToRtf => [".rtf"],
         _ => throw new NotSupportedException($"{operation} can be a final step, but its output types cannot be preflighted for chaining.")
     };
 }

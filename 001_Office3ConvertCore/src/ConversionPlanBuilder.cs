@@ -104,11 +104,11 @@ public static class ConversionPlanBuilder
                 {
                     PredictFile(request, GetMergeOutputName(request), occupied)
                 };
-            case ConversionOperation.ImageStitchHorizontal:
-            case ConversionOperation.ImageStitchVertical:
+            case ConversionOperation.ImagesStitchPng:
+            case ConversionOperation.ImagesStitchJpeg:
                 return PredictStitch(request, occupied);
-            case ConversionOperation.ImageContactSheetPdf:
-            case ConversionOperation.ImageContactSheetPng:
+            case ConversionOperation.ImagesContactSheetJpeg:
+            case ConversionOperation.ImagesContactSheetPng:
                 return PredictContactSheet(request, occupied);
             case ConversionOperation.ImagesToPdf:
                 return new[]
@@ -355,7 +355,7 @@ public static class ConversionPlanBuilder
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".xls", occupied)
                 };
-            case ConversionOperation.DocxToDoc:
+            case ConversionOperation.PowerPointNotesToText:
                 return new[]
                 {
                     PredictFile(
@@ -364,15 +364,15 @@ public static class ConversionPlanBuilder
                         occupied)
                 };
             case ConversionOperation.WordToTxt:
-            case ConversionOperation.PptToPptx:
-            case ConversionOperation.ExcelToCsv:
+            case ConversionOperation.PowerPointToText:
+            case ConversionOperation.ExcelToText:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".txt", occupied)
                 };
             case ConversionOperation.WordToRtf:
-            case ConversionOperation.PptxToPpt:
-            case ConversionOperation.XlsxToXls:
+            case ConversionOperation.PowerPointToRtf:
+            case ConversionOperation.ExcelToRtf:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".rtf", occupied)
@@ -420,8 +420,8 @@ public static class ConversionPlanBuilder
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".pdf", occupied)
                 };
-            case ConversionOperation.DocToDocx:
-            case ConversionOperation.XlsToXlsx:
+            case ConversionOperation.WordToHtml:
+            case ConversionOperation.ExcelToHtml:
                 return new[]
                 {
                     PredictFile(request, PathHelpers.SafeFileStem(request.InputFiles[0]) + ".html", occupied)

@@ -19,7 +19,7 @@ public static class ImageContactSheetBuilder
     public const long MaximumSourcePixels = 128_000_000;
     public const int CaptionHeight = 20;
 
-    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.ImageContactSheetPng or ConversionOperation.ImageContactSheetPdf;
+    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.ImagesContactSheetPng or ConversionOperation.ImagesContactSheetJpeg;
 
     public static void ValidateOptions(ImageContactSheetOptions options)
     {
@@ -67,7 +67,7 @@ public static class ImageContactSheetBuilder
 
     public static string OutputFileName(ConversionRequest request)
     {
-        var extension = request.Operation == ConversionOperation.ImageContactSheetPdf ? ".jpg" : ".png";
+        var extension = request.Operation == ConversionOperation.ImagesContactSheetJpeg ? ".jpg" : ".png";
         var name = string.IsNullOrWhiteSpace(request.OutputFileName) ? "contact-sheet" : request.OutputFileName;
         OutputNameValidator.ValidateOptionalLeaf(name, "output file name");
         var typed = Path.GetExtension(name);
@@ -184,7 +184,7 @@ public static class ImageContactSheetBuilder
         var source = BitmapSource.Create(layout.Width, layout.Height, 96, 96, PixelFormats.Bgra32, null, pixels, stride);
         source.Freeze();
         BitmapEncoder encoder;
-        if (request.Operation == ConversionOperation.ImageContactSheetPdf)
+        if (request.Operation == ConversionOperation.ImagesContactSheetJpeg)
         {
             // JPEG has no alpha channel, so the transparent canvas is flattened onto the
             // configured background before encoding.

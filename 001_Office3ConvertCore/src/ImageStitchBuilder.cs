@@ -14,7 +14,7 @@ public sealed record ImageStitchLayout(int Width, int Height, IReadOnlyList<Imag
 public static class ImageStitchBuilder
 {
     public const long MaximumCanvasPixels = 16_000_000;
-    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.ImageStitchHorizontal or ConversionOperation.ImageStitchVertical;
+    public static bool Supports(ConversionOperation operation) => operation is ConversionOperation.ImagesStitchPng or ConversionOperation.ImagesStitchJpeg;
 
     public static void ValidateOptions(ImageStitchOptions options)
     {
@@ -42,7 +42,7 @@ public static class ImageStitchBuilder
 
     public static string OutputFileName(ConversionRequest request)
     {
-        string expected = request.Operation == ConversionOperation.ImageStitchVertical ? ".jpg" : ".png", name = string.IsNullOrWhiteSpace(request.OutputFileName) ? "stitched" : request.OutputFileName!;
+        string expected = request.Operation == ConversionOperation.ImagesStitchJpeg ? ".jpg" : ".png", name = string.IsNullOrWhiteSpace(request.OutputFileName) ? "stitched" : request.OutputFileName!;
         OutputNameValidator.ValidateOptionalLeaf(name, "output file name");
         string extension = Path.GetExtension(name);
         if (extension.Length != 0 && !extension.Equals(expected, StringComparison.OrdinalIgnoreCase)) throw new ArgumentException(UiText.T("拼接输出名称后缀须与所选PNG/JPEG操作一致。"));
@@ -117,7 +117,7 @@ public static class ImageStitchBuilder
         }
         BitmapSource stitched = BitmapSource.Create(layout.Width, layout.Height, 96, 96, PixelFormats.Bgra32, null, canvas, stride); stitched.Freeze();
         BitmapEncoder encoder;
-        if (request.Operation == ConversionOperation.ImageStitchVertical)
+        if (request.Operation == ConversionOperation.ImagesStitchJpeg)
         {
             // JPEG has no alpha, so transparent areas are composited onto the chosen background
             // color before encoding.

@@ -34,16 +34,16 @@ public sealed class OfficeComConverter
         [ConversionOperation.PdfToDoc] = (OfficeApp.Word, Target.Doc),
         [ConversionOperation.WordToTxt] = (OfficeApp.Word, Target.Txt),
         [ConversionOperation.WordToRtf] = (OfficeApp.Word, Target.Rtf),
-        [ConversionOperation.DocToDocx] = (OfficeApp.Word, Target.Html),
+        [ConversionOperation.WordToHtml] = (OfficeApp.Word, Target.Html),
         [ConversionOperation.ExcelToPdf] = (OfficeApp.Excel, Target.Pdf),
         [ConversionOperation.PdfToXls] = (OfficeApp.Excel, Target.Xls),
-        [ConversionOperation.ExcelToCsv] = (OfficeApp.Excel, Target.Txt),
-        [ConversionOperation.XlsxToXls] = (OfficeApp.Excel, Target.Rtf),
-        [ConversionOperation.XlsToXlsx] = (OfficeApp.Excel, Target.Html),
+        [ConversionOperation.ExcelToText] = (OfficeApp.Excel, Target.Txt),
+        [ConversionOperation.ExcelToRtf] = (OfficeApp.Excel, Target.Rtf),
+        [ConversionOperation.ExcelToHtml] = (OfficeApp.Excel, Target.Html),
         [ConversionOperation.PowerPointToPdf] = (OfficeApp.PowerPoint, Target.Pdf),
-        [ConversionOperation.PptToPptx] = (OfficeApp.PowerPoint, Target.Txt),
-        [ConversionOperation.DocxToDoc] = (OfficeApp.PowerPoint, Target.NotesTxt),
-        [ConversionOperation.PptxToPpt] = (OfficeApp.PowerPoint, Target.Rtf),
+        [ConversionOperation.PowerPointToText] = (OfficeApp.PowerPoint, Target.Txt),
+        [ConversionOperation.PowerPointNotesToText] = (OfficeApp.PowerPoint, Target.NotesTxt),
+        [ConversionOperation.PowerPointToRtf] = (OfficeApp.PowerPoint, Target.Rtf),
     };
 
     public Task<IReadOnlyList<string>> ConvertAsync(ConversionRequest request, Action<string> log, CancellationToken cancellationToken)

@@ -21,7 +21,7 @@ IReadOnlyList<OutputConflictDecision>? decisions=null,CancellationToken token=de
  {
   var groups=BatchConversionInputMapper.Resolve(request,inputs);
   if(groups.Count>1000)throw new InvalidDataException(UiText.T("逐项冲突复核最多1000项，请分批处理。"));
-  if(request.Operation is ConversionOperation.DocToDocx or ConversionOperation.XlsToXlsx)
+  if(request.Operation is ConversionOperation.WordToHtml or ConversionOperation.ExcelToHtml)
    throw new NotSupportedException(UiText.T("HTML附属文件的完整清单无法提前确定，请使用原批处理输出策略。"));
   // Decisions must cover every group exactly once. Sequences must be unique, run from 1 to the
   // group count, and use one of the four actions.

@@ -7,11 +7,11 @@ public static class PowerPointPdfExportPolicy
         var options = request.PowerPointPdfOptions;
         if (options is null) return;
         // Options are allowed only for PDF and notes output; null options skip all checks.
-        if (request.Operation is not ConversionOperation.PowerPointToPdf and not ConversionOperation.DocxToDoc)
+        if (request.Operation is not ConversionOperation.PowerPointToPdf and not ConversionOperation.PowerPointNotesToText)
             throw new ArgumentException("PowerPoint options apply to PDF or speaker notes output.");
         // Notes output must keep the default layout and order, because handout settings do not
         // apply to it.
-        if (request.Operation == ConversionOperation.DocxToDoc && (options.Layout != PowerPointPdfLayout.SlidePerPage || options.HandoutOrder != PowerPointHandoutOrder.Horizontal))
+        if (request.Operation == ConversionOperation.PowerPointNotesToText && (options.Layout != PowerPointPdfLayout.SlidePerPage || options.HandoutOrder != PowerPointHandoutOrder.Horizontal))
             throw new ArgumentException(UiText.T("演讲者备注只使用选页及隐藏页规则，不能配置讲义布局/顺序。"));
         if (!Enum.IsDefined(typeof(PowerPointPdfLayout), options.Layout) || !Enum.IsDefined(typeof(PowerPointHandoutOrder), options.HandoutOrder)) throw new ArgumentException("Unsupported PowerPoint handout layout or order.");
         WordPdfExportPolicy.ValidatePages(options.Slides);

@@ -450,7 +450,7 @@ public partial class MainWindow : Window
 
     private PowerPointPdfExportOptions? BuildPowerPointExportOptions(ConversionOperation operation)
     {
-        if (operation is not (ConversionOperation.PowerPointToPdf or ConversionOperation.DocxToDoc)
+        if (operation is not (ConversionOperation.PowerPointToPdf or ConversionOperation.PowerPointNotesToText)
             || PowerPointExportEnabledCheck.IsChecked != true)
         {
             return null;
@@ -461,12 +461,12 @@ public partial class MainWindow : Window
                 ? null
                 : PowerPointSlidesText.Text.Trim(),
             IncludeHiddenSlides = PowerPointHiddenCheck.IsChecked == true,
-            Layout = operation == ConversionOperation.DocxToDoc
+            Layout = operation == ConversionOperation.PowerPointNotesToText
                 ? PowerPointPdfLayout.SlidePerPage
                 : PowerPointLayoutCombo.SelectedItem is PowerPointPdfLayout layout
                     ? layout
                     : PowerPointPdfLayout.SlidePerPage,
-            HandoutOrder = operation == ConversionOperation.DocxToDoc
+            HandoutOrder = operation == ConversionOperation.PowerPointNotesToText
                 ? PowerPointHandoutOrder.Horizontal
                 : PowerPointHandoutOrderCombo.SelectedItem is PowerPointHandoutOrder order
                     ? order

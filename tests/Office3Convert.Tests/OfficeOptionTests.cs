@@ -26,9 +26,9 @@ public class OfficeOptionTests
     public void HandoutLayoutsAreForSlidesAndNotesKeepTheDefaults()
     {
         PowerPointPdfExportPolicy.Validate(Request(ConversionOperation.PowerPointToPdf, powerPoint: new() { Layout = PowerPointPdfLayout.Handout6, HandoutOrder = PowerPointHandoutOrder.Vertical }));
-        PowerPointPdfExportPolicy.Validate(Request(ConversionOperation.DocxToDoc, powerPoint: new() { Slides = "2-end" }));
-        Assert.Throws<ArgumentException>(() => PowerPointPdfExportPolicy.Validate(Request(ConversionOperation.DocxToDoc, powerPoint: new() { Layout = PowerPointPdfLayout.Handout2 })));
-        Assert.Throws<ArgumentException>(() => PowerPointPdfExportPolicy.Validate(Request(ConversionOperation.DocxToDoc, powerPoint: new() { HandoutOrder = PowerPointHandoutOrder.Vertical })));
+        PowerPointPdfExportPolicy.Validate(Request(ConversionOperation.PowerPointNotesToText, powerPoint: new() { Slides = "2-end" }));
+        Assert.Throws<ArgumentException>(() => PowerPointPdfExportPolicy.Validate(Request(ConversionOperation.PowerPointNotesToText, powerPoint: new() { Layout = PowerPointPdfLayout.Handout2 })));
+        Assert.Throws<ArgumentException>(() => PowerPointPdfExportPolicy.Validate(Request(ConversionOperation.PowerPointNotesToText, powerPoint: new() { HandoutOrder = PowerPointHandoutOrder.Vertical })));
         Assert.Throws<ArgumentException>(() => PowerPointPdfExportPolicy.Validate(Request(ConversionOperation.PowerPointToPdf, powerPoint: new() { Layout = (PowerPointPdfLayout)99 })));
         Assert.Throws<ArgumentException>(() => PowerPointPdfExportPolicy.Validate(Request(ConversionOperation.WordToPdf, powerPoint: new())));
     }

@@ -25,7 +25,7 @@ public class OperationCatalogTests
 
     [Theory]
     [InlineData(ConversionOperation.WordToPdf, "Word.Application")]
-    [InlineData(ConversionOperation.DocxToDoc, "PowerPoint.Application")]
+    [InlineData(ConversionOperation.PowerPointNotesToText, "PowerPoint.Application")]
     [InlineData(ConversionOperation.PdfToDoc, "Word.Application")]
     [InlineData(ConversionOperation.PdfToLegacyDoc, null)]
     public void OfficeOperationsNameTheirProgId(ConversionOperation operation, string? programId)

@@ -259,7 +259,7 @@ public sealed class OperationTests : IDisposable
     /// <summary>Jobs whose work needs a host this machine lacks; run behind the licence check and the worker hop.</summary>
     [Theory]
     [InlineData(ImagesToPdf, "png", "Image engine (WIC)")]
-    [InlineData(ImageStitchHorizontal, "png", "PresentationCore")]
+    [InlineData(ImagesStitchPng, "png", "PresentationCore")]
     [InlineData(PdfToPng, "pdf", "PresentationCore")]
     [InlineData(PdfToTiff, "pdf", "PresentationCore")]
     [InlineData(ExtractPdfImages, "scan", "PresentationCore")]
