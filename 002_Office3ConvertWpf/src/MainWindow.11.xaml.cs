@@ -479,7 +479,8 @@ public partial class MainWindow : Window
                         executor,
                         progress,
                         useWorkerProcess,
-                        _cancellation.Token);
+                        _cancellation.Token,
+                        assignedPasswords);
                 }
                 // Counted from the whole queue after any interactive retry, not from batchResult,
                 // so files fixed by that retry are not counted as failed.

@@ -71,6 +71,7 @@ public partial class MainWindow
             UiBatchMode.Failed or UiBatchMode.IncompleteOrFailed or UiBatchMode.LowQualityOcr => BatchStartMode.Retry,
             _ => BatchStartMode.All
         };
+        if (string.IsNullOrWhiteSpace(OutputFolderText.Text)) { System.Windows.MessageBox.Show(this, UiText.T("请先选择输出目录。"), UiText.TechnicalWarning("ERROR"), MessageBoxButton.OK, MessageBoxImage.Error); return; }
         // Reuses the in-memory session only when it belongs to the same state file; otherwise it
         // loads one from disk for this mode and output folder.
         var session = _batchStartSession?.Path == Path.GetFullPath(SessionStatePath) ? _batchStartSession : BatchStartSession.Load(Path.GetDirectoryName(SessionStatePath)!, startMode, OutputFolderText.Text);
@@ -227,7 +228,8 @@ public partial class MainWindow
         ConversionExecutor executor,
         IProgress<string> progress,
         bool useWorkerProcess,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        IDictionary<string, string?> assignedPasswords)
     {
         // At most 200 rounds; a round ends early when nothing is retryable, when the run is
         // cancelled, or when the password dialog returns null.
@@ -256,6 +258,9 @@ public partial class MainWindow
             // The password scope is disposed when this loop iteration ends.
             using var retrySecret = code.TransferToScope();
             var retryRequest = CopyRequestForInputs(request, retryInputs, retryDirectory, retrySecret.ApplyTo(request));
+            // The executor accepts a password only for the files it is assigned to: the typed one
+            // is assigned to the files listed in the dialog.
+            foreach (var input in inputs) assignedPasswords[input] = retryRequest.InputPassword;
             var outputDirectory = Path.GetFullPath(request.OutputDirectory);
             var retryBatch = await _batchRunner.RunAsync(retryRequest,
                 executor,

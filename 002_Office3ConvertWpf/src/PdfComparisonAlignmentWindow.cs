@@ -47,6 +47,7 @@ public sealed class PdfComparisonAlignmentWindow : Window
         try
         {
             var token = _cancel.Token;
+            IndependentContentPermissions.DemandPdfAlignment(_output);
             var result = await Task.Run(() => PdfComparisonAlignment.Create(report, _output, token), token);
             PairsGrid.ItemsSource = result.Report.Pairs;
             Status.Text = UiText.T("已生成：") + result.Directory;
