@@ -118,15 +118,20 @@ public sealed class CapabilityDetector
 public static class CapabilityReportExtensions
 {
     /// <summary>
-    /// Why the operation cannot run with these capabilities, or null when it can: its Office
-    /// program, the SWF tool, or a built-in engine it uses is missing. A missing PDF image engine
-    /// counts only when the certified ptj.exe fallback is missing too.
+    /// Why the operation cannot run with these capabilities, or null when it can: the engine has
+    /// no handler for it, or its Office program, the SWF tool, the legacy office.exe, an OCR
+    /// engine or a built-in engine it uses is missing. A missing PDF image engine counts only when
+    /// the certified ptj.exe fallback is missing too; OCR needs Tesseract unless Windows OCR is here.
     /// </summary>
     public static string? GetUnavailableReason(this CapabilityReport report, ConversionOperation operation)
     {
+        var descriptor = OperationCatalog.Get(operation);
+        if (!descriptor.HasEngineHandler) return $"Unsupported operation: {operation}";
         var required = new List<string>();
         if (operation.RequiresOffice()) required.Add(operation.RequiredOfficeProgramId());
         if (operation.RequiresSwfTool()) required.Add("p2s.exe");
+        if (operation == ConversionOperation.PdfToLegacyDoc) required.Add("office.exe");
+        if (descriptor.RequiresOcrEngine && !report.IsAvailable("Windows.Media.Ocr")) required.Add("Tesseract.OCR");
         if (operation.UsesBuiltInPdfEngine()) required.Add("PDFsharp");
         if (operation.UsesBuiltInPdfTextEngine()) required.Add("PdfPig");
         if (operation.UsesBuiltInImageTranscoder()) required.Add("WIC");

@@ -408,11 +408,11 @@ public static class ConversionRequestFingerprint
 
 /// <summary>
 /// Checks the environment a request needs: input files, external tools and COM registration. Its
-/// last step creates the output directory.
+/// last step creates the output directory, unless the caller only checks (the CLI's dry run).
 /// </summary>
 public static class ConversionRequestValidator
 {
-    public static void Validate(ConversionRequest request)
+    public static void Validate(ConversionRequest request, bool createOutputDirectory = true)
     {
         // Input format checks run before the empty-list check, so they must tolerate an empty
         // list.
@@ -467,7 +467,7 @@ public static class ConversionRequestValidator
         // Reject operations whose behavior depends on tools this build cannot honor
         // before touching the output directory, so a rejected request leaves no trace.
         ToolPathPolicy.DemandCompatible(request);
-        Directory.CreateDirectory(request.OutputDirectory);
+        if (createOutputDirectory) Directory.CreateDirectory(request.OutputDirectory);
     }
 
     /// <summary>

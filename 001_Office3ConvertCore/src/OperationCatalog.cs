@@ -62,11 +62,11 @@ public static class OperationCatalog
         PageImages(ConversionOperation.PdfToPng, "PDF to PNG images", null, PdfFilter, PdfPatterns),
         PageImages(ConversionOperation.PdfToJpg, "PDF to JPG images", null, PdfFilter, PdfPatterns) with { SupportsJpegQuality = true },
         PdfText(ConversionOperation.PdfToText, "PDF extract text") with { SupportsOcrLanguage = true },
-        PdfRender(ConversionOperation.PdfOcrText, "PDF OCR to text") with { UsesBuiltInPdfEngine = false, SupportsOcrLanguage = true },
-        PdfRender(ConversionOperation.PdfOcrSearchablePdf, "PDF OCR to searchable PDF") with { UsesBuiltInPdfTextEngine = true, SupportsJpegQuality = true, SupportsOcrLanguage = true },
-        PdfRender(ConversionOperation.PdfOcrDocx, "PDF OCR to Word DOCX") with { UsesBuiltInPdfEngine = false, UsesBuiltInPdfTextEngine = true, SupportsOcrLanguage = true, SupportsDocxLayout = true },
-        Image(ConversionOperation.ImageOcrText, "Image OCR to text") with { SupportsPageRange = true, SupportsOcrLanguage = true },
-        Image(ConversionOperation.ImageOcrSearchablePdf, "Image OCR to searchable PDF") with { UsesBuiltInPdfEngine = true, SupportsPageRange = true, SupportsOcrLanguage = true },
+        PdfRender(ConversionOperation.PdfOcrText, "PDF OCR to text") with { UsesBuiltInPdfEngine = false, RequiresOcrEngine = true, SupportsOcrLanguage = true },
+        PdfRender(ConversionOperation.PdfOcrSearchablePdf, "PDF OCR to searchable PDF") with { UsesBuiltInPdfTextEngine = true, RequiresOcrEngine = true, SupportsJpegQuality = true, SupportsOcrLanguage = true },
+        PdfRender(ConversionOperation.PdfOcrDocx, "PDF OCR to Word DOCX") with { UsesBuiltInPdfEngine = false, UsesBuiltInPdfTextEngine = true, RequiresOcrEngine = true, SupportsOcrLanguage = true, SupportsDocxLayout = true },
+        Image(ConversionOperation.ImageOcrText, "Image OCR to text") with { RequiresOcrEngine = true, SupportsPageRange = true, SupportsOcrLanguage = true },
+        Image(ConversionOperation.ImageOcrSearchablePdf, "Image OCR to searchable PDF") with { UsesBuiltInPdfEngine = true, RequiresOcrEngine = true, SupportsPageRange = true, SupportsOcrLanguage = true },
         PdfText(ConversionOperation.PdfToDocx, "PDF to Word DOCX") with { SupportsDocxLayout = true },
         new(ConversionOperation.PdfToLegacyDoc, "Legacy tool PDF to DOC (RTF compatible)", PdfFilter, PdfPatterns),
         PdfText(ConversionOperation.PdfToDoc, "PDF to Word DOC (binary, needs Word)") with { RequiredOfficeProgramId = Word, SupportsDocxLayout = true },
@@ -150,5 +150,5 @@ public static class OperationCatalog
         new(operation, name, ImageFilter, ImagePatterns, UsesBuiltInImageTranscoder: true);
 
     private static IEnumerable<OperationDescriptor> HandlerLess(params ConversionOperation[] operations) =>
-        operations.Select(operation => new OperationDescriptor(operation, operation.ToString(), AllFilter, AllPatterns));
+        operations.Select(operation => new OperationDescriptor(operation, operation.ToString(), AllFilter, AllPatterns, HasEngineHandler: false));
 }

@@ -15,6 +15,7 @@ public sealed record OperationDescriptor(
     bool UsesBuiltInPdfImageEngine = false,
     bool UsesBuiltInImageTranscoder = false,
     bool RequiresSwfTool = false,
+    bool RequiresOcrEngine = false,
     string? RequiredOfficeProgramId = null,
     bool SupportsOutputFileName = false,
     bool SupportsPageRange = false,
@@ -28,7 +29,8 @@ public sealed record OperationDescriptor(
     bool SupportsWatermark = false,
     bool SupportsEncryptionPasswords = false,
     bool CombinesInputs = false,
-    bool SupportsImagePdfLayout = false)
+    bool SupportsImagePdfLayout = false,
+    bool HasEngineHandler = true)
 {
     /// <summary>Gets whether the operation requires a registered Word or Excel 97-2003 server.</summary>
     public bool RequiresOffice => RequiredOfficeProgramId is not null;

@@ -479,10 +479,11 @@ internal static partial class Program {
                 : inputs;
         }
 
-        private static string RequireValue(string[] args, ref int index, string optionName, bool allowLeadingDash = false) {
+        private static string RequireValue(string[] args, ref int index, string optionName, bool allowLeadingDash = false, bool secret = false) {
             // A next argument that starts with "-" is taken as the next option, not a value. Pass
-            // allowLeadingDash for values such as negative numbers.
-            if (index + 1 >= args.Length || (!allowLeadingDash && args[index + 1].StartsWith("-", StringComparison.Ordinal))) {
+            // allowLeadingDash for values such as negative numbers. A secret (a password) is taken
+            // whatever it starts with, and no message names its value.
+            if (index + 1 >= args.Length || (!allowLeadingDash && !secret && args[index + 1].StartsWith("-", StringComparison.Ordinal))) {
                 throw new InvalidOperationException($"{optionName} requires a value.");
             }
 

@@ -155,14 +155,16 @@ internal static partial class Program
     }
 
     /// <summary>
-    /// The resolved request as it would run, passwords left out. Restoring it as a saved task runs
-    /// every request validator, so an invalid combination fails here as it would at run time. The
-    /// permission decision is reported only; nothing is authorised.
+    /// The resolved request as it would run, passwords left out. The request goes through the
+    /// validators the engine calls before a run (inputs, tools, option blocks), so what the run
+    /// refuses fails here too; the output directory is not created. The permission decision is
+    /// reported only; nothing is authorised.
     /// </summary>
     private static object BuildDryRunPayload(ConversionRequest request, CliOptions options)
     {
         var task = ToTaskSpec(request, options);
-        task.ToRequest(request.InputFiles);
+        ConversionRequestValidator.Validate(request, createOutputDirectory: false);
+        ConversionRequestBoundaryValidator.Validate(request);
         return new CliDryRunPayload(CliJsonContract.SchemaVersion, "dryRun", task, request.InputFiles, new ProductPermissionService().Check(request),
             options.UseWorker, options.MaxConcurrency, options.StopOnError, options.TransientRetries, options.ConsecutiveFailureLimit);
     }

@@ -311,7 +311,8 @@ internal static partial class Program
                 request = BuildRequest(options, operation);
             }
             // Export, plan and dry-run all return before the permission and tool-path checks, so
-            // they never start a conversion.
+            // they never start a conversion; the dry run reaches its verdict through the validators
+            // the engine runs (tool paths included).
             if (!string.IsNullOrWhiteSpace(options.ExportRequestPath))
             {
                 WriteExportedTaskSpec(

@@ -318,6 +318,7 @@ internal static partial class Program
                 requiresSwfTool = descriptor.Operation.RequiresSwfTool(),
                 isFree = permission.IsFree,
                 isPremium = !permission.IsFree,
+                requiresRegistration = !permission.IsFree,
                 permissionAllowed = permission.PermissionAllowed,
                 supportedInputExtensions = permission.SupportedInputExtensions,
                 allowedInputExtensions = permission.AllowedInputExtensions,

@@ -579,20 +579,21 @@ internal static partial class Program
                         options.MarkSpecified(nameof(PageRange));
                         break;
                     case "--input-password":
-                    // Both spellings fill the same field.
+                    // Both spellings fill the same field. The secret flag is passed so
+                    // RequireValue can treat the value as sensitive.
                     case "--password":
                         options.InputPassword = RequireValue(
-                            args, ref i, arg);
+                            args, ref i, arg, secret: true);
                         options.MarkSpecified(nameof(InputPassword));
                         break;
                     case "--owner-password":
                         options.OwnerPassword = RequireValue(
-                            args, ref i, arg);
+                            args, ref i, arg, secret: true);
                         options.MarkSpecified(nameof(OwnerPassword));
                         break;
                     case "--user-password":
                         options.UserPassword = RequireValue(
-                            args, ref i, arg);
+                            args, ref i, arg, secret: true);
                         options.MarkSpecified(nameof(UserPassword));
                         break;
                     case "--jpeg-quality":

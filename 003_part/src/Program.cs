@@ -61,6 +61,7 @@ internal static partial class Program
             taskOptions.ApplyTaskSpec(specs[index], jsonOutput: true);
             var taskResult = await RunSingleTaskAsync(taskOptions, logger, index + 1, specs.Count).ConfigureAwait(false);
             results.Add(taskResult.Payload);
+            if (!options.JsonOutput) WriteBatchTaskText(taskResult.Payload, index + 1, specs.Count);
             // The batch exit code is the first nonzero task exit code; later failures do not
             // replace it.
             if ((taskResult.ExitCode != 0) && (exitCode == 0)) exitCode = taskResult.ExitCode;
@@ -71,6 +72,18 @@ internal static partial class Program
         if (options.JsonOutput)
             WriteJson(new { schemaVersion = 1, resultType = "batchJsonResult", taskCount = specs.Count, completedCount = results.Count, skippedCount = specs.Count - results.Count, results });
         return exitCode;
+    }
+    /// <summary>
+    /// Text form of one --batch-json task, as the single-task run shows it: its plan or dry run, its
+    /// batch line, or its error (on stderr).
+    /// </summary>
+    private static void WriteBatchTaskText(object payload, int index, int count)
+    {
+        object? Value(string name) => payload.GetType().GetProperty(name)?.GetValue(payload);
+        if (payload is CliDryRunPayload) WriteDryRunPayload(payload);
+        else if (Value("plan") is not null) WritePlanPayload(payload);
+        else if (Value("message") is string message) Console.Error.WriteLine($"[{index}/{count}] ERROR: {message}");
+        else Console.WriteLine($"[{index}/{count}] Batch: {Value("Status")}. {Value("SucceededCount")}/{Value("TotalCount")} succeeded.");
     }
     private static async Task<int> ExportBookmarkPlanAsync(CliOptions options)
     {

@@ -58,6 +58,7 @@ public sealed class CliTests : IDisposable
     [InlineData(0, "\"kind\": \"version\"", "--version", "--json")]
     [InlineData(0, "\"mode\": \"Portable\"", "--show-data-paths", "--json")]
     [InlineData(0, "\"isFree\": true", "--list-operations", "--json")]
+    [InlineData(0, "| Unsupported operation: FileInfo", "--list-operations")]
     [InlineData(0, "PDF engine (PDFsharp)", "--list-capabilities")]
     [InlineData(0, "Worker status: Available", "--check-worker")]
     [InlineData(0, "\"command\": \"editionStatus\"", "--edition-status", "--json")]
@@ -91,9 +92,20 @@ public sealed class CliTests : IDisposable
         Assert.Equal(2, File.ReadAllLines(P("tasks.jsonl")).Length);
 
         Assert.Equal(1, Cli(null, "--init-task", P("task.json")).Code);
-        var dryRun = Cli(null, "--config", P("config.json"), "--request-json", P("task.json"), "--dry-run", "--json");
-        Assert.Equal(0, dryRun.Code);
-        Assert.Contains("\"operation\": \"WordToPdf\"", dryRun.Text);
+        var plan = Cli(null, "--config", P("config.json"), "--request-json", P("task.json"), "--plan", "--json");
+        Assert.Equal(0, plan.Code);
+        Assert.Contains("\"operation\": \"WordToPdf\"", plan.Text);
+    }
+
+    [Fact]
+    public void DryRunRefusesWhatTheRunRefuses()
+    {
+        Write("nup.json", $"{{\"operation\":\"PdfText\",\"inputFiles\":[\"{TwoPagePdf().Replace("\\", "\\\\")}\"],\"outputDirectory\":\"out\",\"pdfNUpOptions\":{{\"columns\":2,\"rows\":1}}}}");
+
+        var dryRun = Cli(null, "--request-json", P("nup.json"), "--dry-run");
+        Assert.Equal(1, dryRun.Code);
+        Assert.Contains("拼版配置只用于PDF拼版。", dryRun.Text);
+        Assert.Contains("Input file was not found.", Cli(null, "--operation", "PdfText", "--input", P("none.pdf"), "--output", P("out"), "--dry-run").Text);
     }
 
     [Fact]
@@ -127,9 +139,11 @@ public sealed class CliTests : IDisposable
 
         var plan = Cli(null, "--request-json", P("t.json"), "--plan");
         Assert.Contains(Path.Combine(P("out"), "a.txt"), plan.Text);
-        var dryRun = Cli(null, "--operation", "PdfToText", "--input", TwoPagePdf(), "--output", P("out"), "--dry-run", "--json");
+        // A password may start with "-"; it is taken as the value and never shown.
+        var dryRun = Cli(null, "--operation", "PdfToText", "--input", TwoPagePdf(), "--output", P("out"), "--password", "-abc123", "--dry-run", "--json");
         Assert.Equal(0, dryRun.Code);
         Assert.Contains("\"allowed\": false", dryRun.Text);
+        Assert.DoesNotContain("abc123", dryRun.Text);
         Assert.False(Directory.Exists(P("out")));
     }
 

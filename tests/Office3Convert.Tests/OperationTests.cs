@@ -264,7 +264,7 @@ public sealed class OperationTests : IDisposable
     [InlineData(PdfToTiff, "pdf", "PresentationCore")]
     [InlineData(ExtractPdfImages, "scan", "PresentationCore")]
     [InlineData(DocToPng, "docx", "Word.Application COM automation is not registered")]
-    [InlineData(PdfToLegacyDoc, "pdf", "certified Tools/office.exe")]
+    [InlineData(PdfToLegacyDoc, "pdf", "office.exe was not found")]
     public async Task HostBoundJobStopsWhereItsHostIsNeeded(ConversionOperation operation, string kind, string reason)
     {
         var input = Path.Combine(_root, "input." + kind);
