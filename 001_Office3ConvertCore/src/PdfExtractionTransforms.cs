@@ -78,7 +78,7 @@ public static class PdfSpreadSplitter
     {
         // The fingerprint is captured after the hash check has passed and is compared again at the
         // end.
-        Validate(options); token.ThrowIfCancellationRequested(); using var input0 = Guard(input, options); var fingerprint = ConversionInputFingerprint.Capture(input); using var source = PdfReader.Open(input0, password ?? "", PdfDocumentOpenMode.ReadOnly); var plan = Layout(source, options, range, token);
+        Validate(options); token.ThrowIfCancellationRequested(); using var input0 = Guard(input, options); var fingerprint = ConversionInputFingerprint.Capture(input); using var source = PdfReader.Open(input0, password ?? "", PdfDocumentOpenMode.Import); var plan = Layout(source, options, range, token);
         using var result = new PdfDocument(); var bookmarks = PdfBookmarkProcessor.Read(source, token);
         foreach (var item in plan.Pages)
         {

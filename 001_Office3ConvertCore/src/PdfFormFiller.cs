@@ -80,8 +80,8 @@ public static class PdfFormFiller{
         foreach(PdfFormFieldInfo original in listing.Fields)
         {
             // Every original field must survive by name with unchanged type, read-only flag and
-            // widget locations.
-            PdfFormFieldInfo? roundTrip=final.Fields.SingleOrDefault(f=>f.Name==original.Name);if(roundTrip is null||roundTrip.Type!=original.Type||roundTrip.ReadOnly!=original.ReadOnly||!roundTrip.Locations.SequenceEqual(original.Locations))throw new InvalidDataException(UiText.T("保存重开后的字段类型、属性或位置发生变化。"));
+            // widget locations (within the 0.02 rounding of written reals).
+            PdfFormFieldInfo? roundTrip=final.Fields.SingleOrDefault(f=>f.Name==original.Name);if(roundTrip is null||roundTrip.Type!=original.Type||roundTrip.ReadOnly!=original.ReadOnly||roundTrip.Locations.Count!=original.Locations.Count||!roundTrip.Locations.Zip(original.Locations,SameLocation).All(same=>same))throw new InvalidDataException(UiText.T("保存重开后的字段类型、属性或位置发生变化。"));
             // A filled field must read back exactly one value equal to what was written. For a
             // checkbox that is the state name without the leading slash. Any field that was not
             // chosen must keep its original value list.
@@ -90,6 +90,7 @@ public static class PdfFormFiller{
         using PdfDocument reopened=PdfReader.Open(output,request.InputPassword??"",PdfDocumentOpenMode.Import);if(reopened.PageCount!=pages||!inputState.MatchesCurrent())throw new IOException(UiText.T("表单页数或源文件发生变化。"));
         log(string.Format(CultureInfo.InvariantCulture,"Verified {0} explicitly updated fields after reopening; {1} pages and all unselected field values retained.",values.Count,pages));
     }
+    private static bool SameLocation(PdfFormLocation a,PdfFormLocation b)=>(a.Page,a.Hidden,a.Reason)==(b.Page,b.Hidden,b.Reason)&&PdfManualTableGeometry.Near(a.PageWidth-b.PageWidth,a.PageHeight-b.PageHeight)&&(a.VisibleBounds is{}x&&b.VisibleBounds is{}y?PdfManualTableGeometry.Near(x.Left-y.Left,x.Bottom-y.Bottom,x.Right-y.Right,x.Top-y.Top):a.VisibleBounds==b.VisibleBounds);
     private static PdfFormListing Inspect(string input,string? password,CancellationToken token)
     {
         PdfInspectionResult result=PdfInspector.Inspect(input,password,new PdfInspectionOptions{Mode=PdfInspectionMode.Forms,MaxPages=10000,MaxTextCharacters=200000},token);token.ThrowIfCancellationRequested();

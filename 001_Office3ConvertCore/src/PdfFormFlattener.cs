@@ -207,11 +207,11 @@ public static class PdfFormFlattener
         token.ThrowIfCancellationRequested();
 
         using PdfDocument verified = PdfReader.Open(output, request.InputPassword ?? "", PdfDocumentOpenMode.Import);
-        // Reopens the saved file and requires the same page count, identical page geometry, no
-        // /AcroForm and no remaining /Widget annotation.
+        // Reopens the saved file and requires the same page count, the same page geometry (within
+        // the 0.02 rounding of written reals), no /AcroForm and no remaining /Widget annotation.
         if (verified.PageCount != inputPageCount ||
             ((PdfDictionary)verified.Internals.Catalog).Elements.ContainsKey("/AcroForm") ||
-            !verified.Pages.Cast<PdfPage>().Select(p => PdfManualTableGeometry.FromPage(p, inputPageCount)).SequenceEqual(inputGeometry) ||
+            !verified.Pages.Cast<PdfPage>().Select(p => PdfManualTableGeometry.FromPage(p, inputPageCount)).Zip(inputGeometry, (a, b) => a.Matches(b)).All(same => same) ||
             verified.Pages.Cast<PdfPage>().SelectMany(p => (((PdfDictionary)p).Elements.GetArray("/Annots")?.Elements.Items) ?? Array.Empty<PdfItem>())
                 .Any(item => Resolve(item) as PdfDictionary is { } annotation && annotation.Elements.GetName("/Subtype") == "/Widget"))
         {

@@ -77,7 +77,8 @@ public sealed record PdfManualTableGeometry(
     internal static PdfManualTableGeometry FromPage(PdfPage page, int pageCount)
     {
         var mediaBox = page.MediaBox;
-        var cropBox = page.CropBox;
+        // CropBoxReadOnly, because the CropBox getter adds an empty /CropBox to a page that has none.
+        var cropBox = page.CropBoxReadOnly;
         // A crop box with zero or negative size falls back to the media box.
         if (cropBox.Width <= 0 || cropBox.Height <= 0) cropBox = mediaBox;
         // The visible area is the overlap of the media box and the crop box.
@@ -99,6 +100,16 @@ public sealed record PdfManualTableGeometry(
             throw new InvalidDataException(UiText.T("人工表格可见页几何无效或超过支持范围。"));
         return geometry;
     }
+
+    /// <summary>
+    /// Same geometry after a save and reopen: PDFsharp writes reals with three decimals (595.2756
+    /// reads back as 595.276), so sizes and UserUnit may differ by up to 0.02, as in the spread and
+    /// poster checks; rotation and page count must match exactly.
+    /// </summary>
+    internal bool Matches(PdfManualTableGeometry other) => Rotation == other.Rotation && PageCount == other.PageCount &&
+        Near(Left - other.Left, Bottom - other.Bottom, CropWidth - other.CropWidth, CropHeight - other.CropHeight, UserUnit - other.UserUnit);
+
+    internal static bool Near(params double[] differences) => differences.All(difference => Math.Abs(difference) <= .02);
 
     /// <summary>把PDF原始坐标转换到可见页坐标，并处理页旋转和UserUnit。</summary>
     public (double X, double Y) FromRaw(double x, double y)

@@ -12,7 +12,10 @@ public sealed class PdfOperationTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    /// <summary>A4 pages with one text line each; bookmarks "A" (page 1), "B" (page 3) and its child "B1" (page 4).</summary>
+    /// <summary>
+    /// A4 pages with one text line each; bookmarks "A" (page 1), "B" (page 3) and its child "B1" (page 4).
+    /// Boxes as common generators (reportlab) write them: four decimals and no /CropBox.
+    /// </summary>
     private string Pdf(string name, int pages, bool bookmarks = false, bool table = false)
     {
         Office3PdfFontResolver.EnsureInitialized();
@@ -22,12 +25,15 @@ public sealed class PdfOperationTests : IDisposable
         for (var index = 0; index < pages; index++)
         {
             var page = document.AddPage();
-            using var graphics = XGraphics.FromPdfPage(page);
-            graphics.DrawString($"Page {index + 1} hello world", font, XBrushes.Black, new XPoint(72, 100));
-            string[][] cells = [["Name", "Qty", "Price"], ["Item1", "10", "1.50"], ["Item2", "20", "3.00"]];
-            for (var row = 0; table && row < cells.Length; row++)
-                for (var column = 0; column < 3; column++)
-                    graphics.DrawString(cells[row][column], font, XBrushes.Black, new XPoint(72 + column * 170, 200 + row * 20));
+            using (var graphics = XGraphics.FromPdfPage(page))
+            {
+                graphics.DrawString($"Page {index + 1} hello world", font, XBrushes.Black, new XPoint(72, 100));
+                string[][] cells = [["Name", "Qty", "Price"], ["Item1", "10", "1.50"], ["Item2", "20", "3.00"]];
+                for (var row = 0; table && row < cells.Length; row++)
+                    for (var column = 0; column < 3; column++)
+                        graphics.DrawString(cells[row][column], font, XBrushes.Black, new XPoint(72 + column * 170, 200 + row * 20));
+            }
+            page.Elements["/MediaBox"] = new PdfLiteral("[0 0 595.2756 841.8898]");
         }
         if (bookmarks)
         {
@@ -91,7 +97,7 @@ public sealed class PdfOperationTests : IDisposable
     }
 
     [Fact]
-    public void CropMarginsShrinkTheVisiblePages()
+    public void CropMarginsSpreadSplitAndPosterShapeTheVisiblePages()
     {
         var input = Pdf("two.pdf", 2);
         var output = Path.Combine(_root, "crop.pdf");
@@ -99,6 +105,12 @@ public sealed class PdfOperationTests : IDisposable
         var sizes = PdfCropProcessor.PageSizes(output);
         Assert.Equal(595, sizes[0].WidthPoints, 0);
         Assert.Equal((523, 698), (Math.Round(sizes[1].WidthPoints), Math.Round(sizes[1].HeightPoints)));
+        // A spread split halves both pages; a 2x2 poster of page 1 gives four sheets.
+        var sha = ConversionInputFingerprint.Capture(input).Sha256;
+        PdfCropProcessor.Write(input, output = Path.Combine(_root, "spread.pdf"), new PdfCropOptions { SpreadSplit = new() { SourceSha256 = sha, Confirmed = true } }, null, null, _ => { }, default);
+        Assert.Equal([298d, 298, 298, 298], PdfCropProcessor.PageSizes(output).Select(size => Math.Round(size.WidthPoints)));
+        PdfCropProcessor.Write(input, output = Path.Combine(_root, "poster.pdf"), new PdfCropOptions { Poster = new() { SourceSha256 = sha, Confirmed = true, PaperSize = ImagePdfPaperSize.A4 } }, "1", null, _ => { }, default);
+        Assert.Equal(4, Pages(output));
         Assert.Throws<ArgumentException>(() => PdfCropPolicy.Validate(new PdfCropOptions()));
     }
 
