@@ -272,7 +272,8 @@ public sealed class PdfOcrTextExtractor
                     lowConfidenceWordCount,
                     prepared.OrientationDegrees,
                     prepared.DeskewDegrees,
-                    prepared.BlankCandidate,
+                    // A page with printed words is not blank, however few its dark pixels.
+                    prepared.BlankCandidate && words.Length == 0,
                     Removed: false,
                     ExtractableWordCount: words.Length));
 

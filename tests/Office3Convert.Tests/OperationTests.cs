@@ -24,7 +24,7 @@ public sealed class OperationTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    /// <summary>A4 pages reading "Page N hello world" for each number in <paramref name="pages"/>, "-" for a blank page.</summary>
+    /// <summary>A4 pages reading "Page N hello world" for each number in <paramref name="pages"/>, "-" for a blank page, with a generator's boxes.</summary>
     private string Pdf(string name, string pages = "1,2,-,4", Action<PdfDocument>? extra = null)
     {
         Office3PdfFontResolver.EnsureInitialized();
@@ -40,24 +40,35 @@ public sealed class OperationTests : IDisposable
         extra?.Invoke(document);
         var path = Path.Combine(_root, name);
         document.Save(path);
+        return GeneratorBoxes(path);
+    }
+
+    /// <summary>Page boxes as common generators (reportlab) write them: A4 to four decimals (PDFsharp writes three) and no /CropBox.</summary>
+    private static string GeneratorBoxes(string path)
+    {
+        using (var document = PdfReader.Open(new MemoryStream(File.ReadAllBytes(path)), PdfDocumentOpenMode.Modify))
+        {
+            foreach (var page in document.Pages) page.Elements["/MediaBox"] = new PdfLiteral("[0 0 595.2756 841.8898]");
+            document.Save(path);
+        }
         return path;
     }
 
-    /// <summary>One page holding only a picture of printed words, as a scanner gives it.</summary>
+    /// <summary>One page holding only a picture of one printed line of four words in 12-point type, as a scanner gives it.</summary>
     private string ScannedPdf()
     {
-        using var bitmap = new SKBitmap(1240, 300);
+        using var bitmap = new SKBitmap(1000, 60);
         using (var canvas = new SKCanvas(bitmap))
-        using (var font = new SKFont(SKTypeface.FromFile("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"), 96))
+        using (var font = new SKFont(SKTypeface.FromFile("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"), 48))
         using (var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true })
         {
             canvas.Clear(SKColors.White);
-            canvas.DrawText("INVOICE 2024", 80, 190, font, paint);
+            canvas.DrawText("INVOICE 2024 PAID TODAY", 10, 48, font, paint);
         }
         using var png = new MemoryStream(bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
         using var document = new PdfDocument();
         using (var graphics = XGraphics.FromPdfPage(document.AddPage()))
-            graphics.DrawImage(XImage.FromStream(png), 40, 60, 520, 126);
+            graphics.DrawImage(XImage.FromStream(png), 72, 72, 250, 15);
         var path = Path.Combine(_root, "scan.pdf");
         document.Save(path);
         return path;
@@ -98,15 +109,17 @@ public sealed class OperationTests : IDisposable
     }
 
     /// <summary>Runs a paid job as the CLI's executor does, without its licence demand: batch runner, then engine.</summary>
-    private static async Task<IReadOnlyList<string>> Run(ConversionRequest request)
+    private static async Task<BatchConversionItemResult> RunItem(ConversionRequest request)
     {
         Directory.CreateDirectory(request.OutputDirectory);
         var engine = new ConversionEngine();
         var batch = await new BatchConversionRunner().RunAsync(request, (item, progress, token) => engine.ConvertAsync(item, progress, token));
         var result = Assert.Single(batch.Items);
         Assert.True(result.Status == "Succeeded", result.ErrorMessage);
-        return result.OutputFiles;
+        return result;
     }
+
+    private static async Task<IReadOnlyList<string>> Run(ConversionRequest request) => (await RunItem(request)).OutputFiles;
 
     /// <summary>"N" for each page showing "Page N", "-" for a page without it; PDFs in a folder are read in name order.</summary>
     private static string Pages(string output) => string.Join(",",
@@ -215,8 +228,9 @@ public sealed class OperationTests : IDisposable
             document.Internals.AddObject(acroForm);
             document.Internals.Catalog.Elements["/AcroForm"] = acroForm.Reference;
         });
-        var filled = Assert.Single(await Run(Request(FillPdfForm, [form], ("PdfFormFillOptions", new PdfFormFillOptions
-            { SourceSha256 = Sha(form), Confirmed = true, Fields = [new() { Name = "customer", Text = "Ada Lovelace" }] }))));
+        // The filled form is kept with the generator's boxes, as a viewer that fills it would save it.
+        var filled = GeneratorBoxes(Assert.Single(await Run(Request(FillPdfForm, [form], ("PdfFormFillOptions", new PdfFormFillOptions
+            { SourceSha256 = Sha(form), Confirmed = true, Fields = [new() { Name = "customer", Text = "Ada Lovelace" }] })))));
         Assert.Equal(["Ada Lovelace"], PdfInspector.Inspect(filled, options: new() { Mode = PdfInspectionMode.Forms }).Forms!.Fields.Single().Values);
 
         var flat = Assert.Single(await Run(Request(FlattenPdfForms, [filled], ("PdfFormFlattenOptions", new PdfFormFlattenOptions { SourceSha256 = Sha(filled), Confirmed = true }))));
@@ -252,8 +266,10 @@ public sealed class OperationTests : IDisposable
     public async Task TextComesFromThePageOrItsPrintedWords(ConversionOperation operation, bool scanned, string expected)
     {
         Assert.True(StubTools() is not null && File.Exists("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"), "run sh stubs/setup.sh (tesseract, tessdata, DejaVu fonts)");
-        var output = Assert.Single(await Run(Request(operation, [scanned ? ScannedPdf() : Pdf("a.pdf")], ("OcrLanguage", "en-US"))));
-        Assert.Contains(expected, Text(output));
+        var item = await RunItem(Request(operation, [scanned ? ScannedPdf() : Pdf("a.pdf")], ("OcrLanguage", "en-US")));
+        Assert.Contains(expected, Text(Assert.Single(item.OutputFiles)));
+        // The one printed line has few dark pixels but words, so unlike the empty page 3 of a.pdf it is no blank candidate: the confidence bar applies.
+        Assert.Equal([!scanned], item.OcrQualityMetrics.SelectMany(metrics => metrics.Pages).Where(page => page.OcrPerformed).Select(page => page.BlankCandidate));
     }
 
     /// <summary>Jobs whose work needs a host this machine lacks; run behind the licence check and the worker hop.</summary>
