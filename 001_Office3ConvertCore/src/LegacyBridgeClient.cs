@@ -52,11 +52,7 @@ public sealed class LegacyBridgeClient
         async Task StopAsync()
         {
             var killed = !process.HasExited;
-            if (killed)
-            {
-                try { process.Kill(entireProcessTree: true); }
-                catch (InvalidOperationException) { }
-            }
+            if (killed) PlatformCompatibility.Kill(process);
             // Waits without the caller's token so the Worker has fully exited before the
             // temporary directory is removed.
             await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);

@@ -67,8 +67,8 @@ public sealed class OfficeComConverter
         if (!Routes.TryGetValue(request.Operation, out var route))
             throw new NotSupportedException($"Unsupported operation: {request.Operation}");
         var progId = request.Operation.RequiredOfficeProgramId();
-        var type = Type.GetTypeFromProgID(progId)
-            ?? throw new InvalidOperationException($"{progId} is not registered; Office COM automation is unavailable on this computer.");
+        // ConversionRequestValidator has already refused the request when this ProgID is not registered.
+        var type = Type.GetTypeFromProgID(progId!)!;
         if (route.App == OfficeApp.PowerPoint && !string.IsNullOrEmpty(request.InputPassword))
             throw new ArgumentException("PowerPoint input cannot be opened with an input password; only Word and Excel input passwords are supported.");
         var secrets = ExternalToolLogHelper.GetRequestSecrets(request);

@@ -54,8 +54,7 @@ public sealed class ToolRunner : IToolRunner
         {
             // The whole tree is ended and awaited, so no child keeps writing into the scratch
             // folder the caller is about to delete.
-            try { process.Kill(entireProcessTree: true); }
-            catch (InvalidOperationException) { }
+            PlatformCompatibility.Kill(process);
             await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
             throw;
         }

@@ -30,8 +30,7 @@ public sealed class WorkerHealthProbe
         }
         catch (OperationCanceledException)
         {
-            try { process.Kill(entireProcessTree: true); }
-            catch (InvalidOperationException) { }
+            PlatformCompatibility.Kill(process);
             await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             throw new TimeoutException("Worker health check did not finish within 30 seconds.");

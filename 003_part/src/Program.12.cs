@@ -33,17 +33,7 @@ internal static partial class Program
                 resumeSelection = BatchResumeSource.LoadPendingItems(options.ResumeSource!);
                 options.ApplyResume(resumeSelection);
             }
-            options.Validate();
-            if (!CliOperationParser.TryParse(options.Operation, out var operation))
-                throw new InvalidOperationException("Unknown operation: " + options.Operation);
-            options.ResolveInputSource(operation);
-            var request = BuildRequest(options, operation);
-            if (resumeSelection is not null)
-            {
-                resumeSelection = BatchResumeSource.MatchCurrentRequest(resumeSelection, request);
-                options.ApplyResume(resumeSelection);
-                request = BuildRequest(options, operation);
-            }
+            var request = BuildValidatedRequest(options, ref resumeSelection);
             if (options.PlanOnly) return new CliTaskRunResult(0, BuildPlanPayload(request, options));
             if (options.DryRun) return new CliTaskRunResult(0, BuildDryRunPayload(request, options));
 

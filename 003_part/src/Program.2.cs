@@ -290,26 +290,7 @@ internal static partial class Program
                 resumeSelection = BatchResumeSource.LoadPendingItems(options.ResumeSource!);
                 options.ApplyResume(resumeSelection);
             }
-            options.Validate();
-            // The operation is resolved only after validation, so an unknown operation name is
-            // reported after option errors.
-            if (!CliOperationParser.TryParse(options.Operation, out var operation))
-            {
-                throw new InvalidOperationException("Unknown operation: " + options.Operation);
-            }
-            options.ResolveInputSource(operation);
-            var request = BuildRequest(options, operation);
-            // The first request is built only so resume entries can be matched against it. The
-            // resume selection is then narrowed, and the request is rebuilt so it contains only
-            // the matched pending items.
-            if (resumeSelection is not null)
-            {
-                resumeSelection = BatchResumeSource.MatchCurrentRequest(
-                    resumeSelection,
-                    request);
-                options.ApplyResume(resumeSelection);
-                request = BuildRequest(options, operation);
-            }
+            var request = BuildValidatedRequest(options, ref resumeSelection);
             // Export, plan and dry-run all return before the permission and tool-path checks, so
             // they never start a conversion; the dry run reaches its verdict through the validators
             // the engine runs (tool paths included).
@@ -472,6 +453,35 @@ internal static partial class Program
             }
             return 1;
         }
+    }
+
+    /// <summary>
+    /// Validates the options and builds the request of a conversion command or a --batch-json task;
+    /// a resume selection is narrowed to the pending items that match the request.
+    /// </summary>
+    private static ConversionRequest BuildValidatedRequest(CliOptions options, ref BatchResumeSelection? resumeSelection)
+    {
+        options.Validate();
+        // The operation is resolved only after validation, so an unknown operation name is
+        // reported after option errors.
+        if (!CliOperationParser.TryParse(options.Operation, out var operation))
+        {
+            throw new InvalidOperationException("Unknown operation: " + options.Operation);
+        }
+        options.ResolveInputSource(operation);
+        var request = BuildRequest(options, operation);
+        // The first request is built only so resume entries can be matched against it. The
+        // resume selection is then narrowed, and the request is rebuilt so it contains only
+        // the matched pending items.
+        if (resumeSelection is not null)
+        {
+            resumeSelection = BatchResumeSource.MatchCurrentRequest(
+                resumeSelection,
+                request);
+            options.ApplyResume(resumeSelection);
+            request = BuildRequest(options, operation);
+        }
+        return request;
     }
 
     /// <summary>

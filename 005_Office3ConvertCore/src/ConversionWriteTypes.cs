@@ -2,9 +2,15 @@ using System.Text.Json.Serialization;
 
 namespace Office3Convert.Core;
 
-/// <summary>Controls what an OCR run does with pages whose mean confidence is below the threshold.</summary>
+/// <summary>Controls how quality is maintained when selecting a searchable-PDF compression profile.</summary>
 public enum OcrQualityPolicy
 {
+    /// <summary>Preserve visual quality even when the selected profile leaves a larger archive.</summary>
+    PreserveQualityFirst,
+    /// <summary>Use the smallest-readable profile that passes the OCR quality preflight.</summary>
+    SizeAware,
+    /// <summary>Use the most aggressive OCR compression profile that remains readable.</summary>
+    MaximumSizeReduction,
     /// <summary>Report the quality figures only; low pages never fail the run.</summary>
     ReportOnly,
     /// <summary>Fail the run, before writing output, when scores are missing or a page is below the threshold.</summary>

@@ -121,7 +121,6 @@ public sealed class CliTests : IDisposable
     [Fact]
     public void FreeConversionReportFeedsSummaryAndRetry()
     {
-        if (Type.GetTypeFromProgID("Word.Application") is not null) return; // a PC with Word would convert
         Write("memo.docx", "not really Word");
 
         Assert.Equal(2, Cli(null, "--operation", "WordToPdf", "--input", P("memo.docx"), "--output", P("out")).Code);

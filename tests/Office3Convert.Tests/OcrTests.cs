@@ -16,7 +16,7 @@ public class OcrTests
     }
 
     /// <summary>stubs/tools: the tesseract.exe stand-in with its real tessdata copy, found above this source file.</summary>
-    private static string StubTools([CallerFilePath] string source = "")
+    internal static string StubTools([CallerFilePath] string source = "")
     {
         for (var dir = new DirectoryInfo(Path.GetDirectoryName(source)!); dir != null; dir = dir.Parent)
         {

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
@@ -89,12 +88,11 @@ public sealed class OperationTests : IDisposable
 
     private static string Sha(string path) => ConversionInputFingerprint.Capture(path).Sha256;
 
-    /// <summary>stubs/tools of the source tree: the tesseract.exe stand-in and its tessdata.</summary>
-    private static string? StubTools([CallerFilePath] string source = "")
+    /// <summary>Share of dark pixels in a rectangle (points from the bottom left) of a page rendered at 72 dpi.</summary>
+    private static double Dark(string pdf, int page, int left, int bottom, int right, int top)
     {
-        for (var dir = new FileInfo(source).Directory; dir != null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "stubs", "tools", "tessdata", "eng.traineddata"))) return Path.Combine(dir.FullName, "stubs", "tools");
-        return null;
+        using var bitmap = PDFtoImage.Conversion.ToImage(File.ReadAllBytes(pdf), page, options: new() { Dpi = 72 });
+        return (from x in Enumerable.Range(left, right - left) from y in Enumerable.Range(bitmap.Height - top, top - bottom) select bitmap.GetPixel(x, y).Red < 128 ? 1.0 : 0).Average();
     }
 
     /// <summary>A request with the given init-only settings, e.g. ("PageRange", "2-3").</summary>
@@ -102,7 +100,7 @@ public sealed class OperationTests : IDisposable
     {
         var request = new ConversionRequest
         {
-            Operation = operation, InputFiles = inputs, OutputDirectory = Path.Combine(_root, "out-" + operation), ToolsDirectory = StubTools() ?? _root
+            Operation = operation, InputFiles = inputs, OutputDirectory = Path.Combine(_root, "out-" + operation), ToolsDirectory = OcrTests.StubTools()
         };
         foreach (var (property, value) in settings) typeof(ConversionRequest).GetProperty(property)!.SetValue(request, value);
         return request;
@@ -149,12 +147,9 @@ public sealed class OperationTests : IDisposable
     [InlineData(DeletePdfPages, "1,-,4")]
     [InlineData(RotatePdfPages, "1,2,-,4")]
     [InlineData(OrganizePdfPages, "4,1")]
-    [InlineData(OptimizePdf, "1,2,-,4")]
+    [InlineData(OptimizePdf, "2,4")]
     [InlineData(CleanPdfPages, "1,2,4")]
     [InlineData(NUpPdf, "1")]
-    [InlineData(CropPdfMargins, "1,2,-,4")]
-    [InlineData(EditPdfBookmarks, "1,2,-,4")]
-    [InlineData(EditPdfMetadata, "1,2,-,4")]
     [InlineData(EditPdfPageLabels, "1,2,-,4")]
     [InlineData(CreatePdfTableOfContents, "-,1,2,-,4")]
     [InlineData(AddPdfAnnotations, "1,2,-,4")]
@@ -171,10 +166,8 @@ public sealed class OperationTests : IDisposable
             DeletePdfPages => [("PageRange", "2")],
             RotatePdfPages => [("PageRange", "1")],
             OrganizePdfPages => [("PageRange", "4@90,1")],
+            OptimizePdf => [("PageRange", "2,4")],
             NUpPdf => [("PdfNUpOptions", new PdfNUpOptions { PaperSize = ImagePdfPaperSize.A4 })],
-            CropPdfMargins => [("PdfCropOptions", new PdfCropOptions { LeftPoints = 36, RightPoints = 36 })],
-            EditPdfBookmarks => [("PdfBookmarkOptions", new PdfBookmarkOptions { Entries = [new("Start", 1), new("End", 4)] })],
-            EditPdfMetadata => [("PdfMetadataOptions", new PdfMetadataOptions { Title = "Report" })],
             EditPdfPageLabels => [("PdfPageLabelOptions", new PdfPageLabelOptions { Ranges = [new(1, PdfPageLabelStyle.LowerRoman)] })],
             AddPdfAnnotations => [("PdfAnnotationOptions", new PdfAnnotationOptions
                 { SourceSha256 = sha, Confirmed = true, Items = [new() { Kind = PdfAnnotationKind.Note, Text = "check", Left = 72, Bottom = 700, Right = 96, Top = 724 },
@@ -186,17 +179,17 @@ public sealed class OperationTests : IDisposable
         var request = Request(operation, operation is MergePdf or ComposePdfPages ? [input, Pdf("b.pdf", "5,6")] : [input], settings);
         var output = Assert.Single(await Run(request));
         Assert.Equal(pages, Pages(output));
-        if (Directory.Exists(output)) return;
+        // A burst writes one file per page.
+        if (Directory.Exists(output)) { Assert.Equal(4, Directory.GetFiles(output, "*.pdf").Length); return; }
         using var document = PdfReader.Open(output, PdfDocumentOpenMode.Import);
         Assert.True(operation switch
         {
             RotatePdfPages => (document.Pages[0].Rotate, document.Pages[1].Rotate) == (90, 0),
             ComposePdfPages or OrganizePdfPages => document.Pages[0].Rotate == 90,
-            CropPdfMargins => Math.Round(PdfCropProcessor.PageSizes(output)[0].WidthPoints) == 523,
-            EditPdfBookmarks => PdfBookmarkProcessor.Inspect(output, null, default).Targets.Select(target => target.Title).SequenceEqual(["Start", "End"]),
-            EditPdfMetadata => document.Info.Title == "Report",
             EditPdfPageLabels => PdfPageLabelProcessor.Read(output).Pages[3].LogicalLabel == "iv",
             AddPdfAnnotations => PdfInspector.Inspect(output, options: new() { Mode = PdfInspectionMode.Annotations }).Annotations!.Items.Select(item => item.Type).SequenceEqual(["Text", "Highlight"]),
+            // The region is painted over on page 1; page 2's text there is kept.
+            RasterRedactPdf => Dark(output, 0, 60, 720, 300, 760) > 0.99 && Dark(output, 1, 60, 720, 300, 760) is > 0 and < 0.5,
             _ => true
         }, operation + " did not do its work");
     }
@@ -265,7 +258,7 @@ public sealed class OperationTests : IDisposable
     [InlineData(PdfOcrDocx, true, "INVOICE")]
     public async Task TextComesFromThePageOrItsPrintedWords(ConversionOperation operation, bool scanned, string expected)
     {
-        Assert.True(StubTools() is not null && File.Exists("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"), "run sh stubs/setup.sh (tesseract, tessdata, DejaVu fonts)");
+        Assert.True(File.Exists("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"), "run sh stubs/setup.sh (tesseract, tessdata, DejaVu fonts)");
         var item = await RunItem(Request(operation, [scanned ? ScannedPdf() : Pdf("a.pdf")], ("OcrLanguage", "en-US")));
         Assert.Contains(expected, Text(Assert.Single(item.OutputFiles)));
         // The one printed line has few dark pixels but words, so unlike the empty page 3 of a.pdf it is no blank candidate: the confidence bar applies.

@@ -25,7 +25,6 @@ public class ToolRunnerTests
     [Fact]
     public async Task EachArgumentArrivesWhole()
     {
-        if (OperatingSystem.IsWindows()) return; // cmd has no "$@"
         var result = await Shell("printf '%s|' \"$@\"", "", default, "a b", "c\"d", "");
 
         Assert.True(result.Succeeded);

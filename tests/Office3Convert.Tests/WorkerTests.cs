@@ -38,7 +38,6 @@ public class WorkerTests
     [Fact]
     public async Task OfficeOperationIsForwardedToTheWorkerAndComesBackRefusedWithoutOffice()
     {
-        if (Type.GetTypeFromProgID("Word.Application") is not null) return; // a PC with Word would convert
         var input = Path.Combine(NewFolder(), "letter.docx");
         File.WriteAllBytes(input, [0x50, 0x4B, 0x03, 0x04]);
 
