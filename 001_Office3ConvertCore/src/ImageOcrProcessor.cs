@@ -92,7 +92,7 @@ public sealed class ImageOcrProcessor
             var metrics = new OcrPageQualityMetrics(frame.PageNumber, false, true,
                 words.Length, mean, engine.ProvidesConfidenceScores
                     ? words.Count(word => word.Confidence < request.OcrMinimumMeanConfidence) : 0,
-                preprocessed.OrientationDegrees, preprocessed.DeskewDegrees, preprocessed.BlankCandidate && words.Length == 0, removed,
+                preprocessed.OrientationDegrees, preprocessed.DeskewDegrees, preprocessed.BlankCandidate, removed,
                 pdf ? 0 : words.Length);
             pages.Add(metrics);
             if (!pdf)

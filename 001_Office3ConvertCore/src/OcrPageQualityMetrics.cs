@@ -20,6 +20,8 @@ public sealed record OcrPageQualityMetrics(
     bool Removed,
     int ExtractableWordCount)
 {
+    /// <summary>Preprocessing's blank guess, kept only when recognition found no words: a page with printed words is not blank, however few its dark pixels.</summary>
+    public bool BlankCandidate { get; init; } = BlankCandidate && WordCount == 0;
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? ManualRotationOverrideDegrees { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

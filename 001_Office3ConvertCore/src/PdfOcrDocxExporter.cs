@@ -125,7 +125,7 @@ public sealed class PdfOcrDocxExporter
             detailed.Add(new OcrPageQualityMetrics(
                 page.PageNumber, false, true, words.Length, confidence,
                 words.Count(word => word.Confidence < threshold),
-                prepared.OrientationDegrees, prepared.DeskewDegrees, prepared.BlankCandidate && words.Length == 0, isBlank, words.Length));
+                prepared.OrientationDegrees, prepared.DeskewDegrees, prepared.BlankCandidate, isBlank, words.Length));
             string confidenceText = engine.ProvidesConfidenceScores ? confidence.ToString("0.000") : "n/a";
             log($"OCR DOCX page {page.PageNumber}: {words.Length} word(s), confidence={confidenceText}, removed={isBlank}.");
             ConversionProgressContext.Report("Ocr", detailed.Count, analyzed.Pages.Count, page.PageNumber);

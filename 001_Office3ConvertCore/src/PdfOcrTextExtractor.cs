@@ -272,8 +272,7 @@ public sealed class PdfOcrTextExtractor
                     lowConfidenceWordCount,
                     prepared.OrientationDegrees,
                     prepared.DeskewDegrees,
-                    // A page with printed words is not blank, however few its dark pixels.
-                    prepared.BlankCandidate && words.Length == 0,
+                    prepared.BlankCandidate,
                     Removed: false,
                     ExtractableWordCount: words.Length));
 

@@ -160,7 +160,7 @@ namespace Office3Convert.Core
                             DrawPreparedOrMappedTextLayer(gfx, raw, ocrResult, prepared, page.Width.Point, page.Height.Point);
                         }
                     }
-                    metrics.Add(new OcrPageQualityMetrics(pageIndex + 1, false, true, words.Length, confidence, words.Count(word => word.Confidence < qualityThreshold), prepared.OrientationDegrees, prepared.DeskewDegrees, prepared.BlankCandidate && words.Length == 0, removed, words.Length));
+                    metrics.Add(new OcrPageQualityMetrics(pageIndex + 1, false, true, words.Length, confidence, words.Count(word => word.Confidence < qualityThreshold), prepared.OrientationDegrees, prepared.DeskewDegrees, prepared.BlankCandidate, removed, words.Length));
                     var conf = recognizer.ProvidesConfidenceScores ? confidence.ToString("0.000") : "n/a";
                     log($"Searchable OCR page {selectedIndex + 1}/{indexes.Count}: {words.Length} word(s), confidence={conf}, rotation={prepared.OrientationDegrees}, deskew={prepared.DeskewDegrees:0.00}, removed={removed}.");
                     ConversionProgressContext.Report("Ocr", selectedIndex + 1, indexes.Count, indexes[selectedIndex] + 1);

@@ -196,7 +196,7 @@ public sealed class PdfTableExtractor
                     LowConfidenceWordCount: ocrWords.Count(word => word.Confidence < lowConfidenceThreshold),
                     prepared.OrientationDegrees,
                     prepared.DeskewDegrees,
-                    prepared.BlankCandidate && ocrWords.Length == 0,
+                    prepared.BlankCandidate,
                     Removed: false,
                     ExtractableWordCount: ocrWords.Length));
                 log($"Native text was absent on page {pageNumber}; OCR supplied {ocrWords.Length} word(s) for table inference.");
