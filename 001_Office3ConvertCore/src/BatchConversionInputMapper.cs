@@ -170,9 +170,14 @@ public static class BatchConversionInputMapper
     }
 
     /// <summary>
-    /// The separator is appended before StartsWith so that C:\out2 is not taken as inside C:\out.
+    /// The separator is appended before StartsWith so that C:\out2 is not taken as inside C:\out,
+    /// unless the root already ends in one, as a drive root does.
     /// </summary>
     private static bool IsContained(string root, string candidate) =>
         string.Equals(root, candidate, StringComparison.OrdinalIgnoreCase)
-        || candidate.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        || candidate.StartsWith(
+            root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
+                ? root
+                : root + Path.DirectorySeparatorChar,
+            StringComparison.OrdinalIgnoreCase);
 }

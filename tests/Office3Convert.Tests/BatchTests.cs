@@ -136,6 +136,9 @@ public sealed class BatchTests : IDisposable
         Assert.Equal(Path.GetFullPath(output), Assert.Single(selection.BatchInputs).OutputDirectory);
         Assert.Equal(2, BatchRetrySource.LoadFailedItems(report, new BatchFailureRetryFilter()).InputFiles.Count);
         Assert.Throws<ArgumentException>(() => BatchRetrySource.LoadFailedItems(report, new BatchFailureRetryFilter { Categories = ["NoSuchCategory"] }));
+        // Output folders that share only the drive or file-system root are rooted there.
+        var root = Path.GetPathRoot(_root)!;
+        Assert.Equal(root, BatchConversionInputMapper.ResolveReportedOutputRoot(report, [Path.Combine(root, "o3c-a"), Path.Combine(root, "o3c-b")]));
     }
 
     [Fact]
