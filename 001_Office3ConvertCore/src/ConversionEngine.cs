@@ -60,7 +60,7 @@ namespace Office3Convert.Core
             // the output policy.
             if (request.InputFiles.Count != 2) throw new ArgumentException(UiText.T("PDF差异比较须恰好两份PDF。"));
             var output = PathHelpers.ResolveOutputDirectoryPath(request.OutputDirectory, "pdf-comparison", request.OutputPolicy);
-            var reason = new CapabilityDetector().Detect(@"C:\Users\Administrator\OneDrive\code\Office3 Convert", request.ToolsDirectory).GetUnavailableReason(ConversionOperation.PdfToPng);
+            var reason = new CapabilityDetector().Detect(AppDomain.CurrentDomain.BaseDirectory, request.ToolsDirectory).GetUnavailableReason(ConversionOperation.PdfToPng);
             // When PNG rendering is unavailable, the comparison gets no page renderer, together
             // with the reason it is missing. The rendering branch is used only when `reason` is
             // null.
@@ -608,7 +608,7 @@ namespace Office3Convert.Core
 
         private static void EnsureRuntimeCapability(ConversionRequest request)
         {
-            var report = new CapabilityDetector().Detect(@"C:\Users\Administrator\OneDrive\code\Office3 Convert", request.ToolsDirectory);
+            var report = new CapabilityDetector().Detect(AppDomain.CurrentDomain.BaseDirectory, request.ToolsDirectory);
             var reason = report.GetUnavailableReason(request.Operation);
             PerPageOcrPolicy.ValidateRotationRuntime(request, report.IsAvailable("PDFtoImage"));
             OcrRecognitionRegionPolicy.ValidateRuntime(request, report.IsAvailable("PDFtoImage"));
