@@ -220,7 +220,7 @@ internal sealed class ConversionOutputTransaction : IDisposable
             var stagedName = Path.GetFileName(stagedRoot);
             // Only true companions belong to the semantic-conflict group. Unrelated roots in a
             // mixed-input batch keep ordinary independent output-policy resolution.
-            if (primaryFrom is not null && primaryTo is not null && stagedName.StartsWith(primaryFrom, StringComparison.OrdinalIgnoreCase))
+            if (primaryFrom is not null && primaryTo is not null && string.Equals(stagedName, primaryFrom + "_files", StringComparison.OrdinalIgnoreCase))
             {
                 var companionName = primaryTo + stagedName.Substring(primaryFrom.Length);
                 OutputNameValidator.ValidateLeaf(companionName, "generated companion name");
