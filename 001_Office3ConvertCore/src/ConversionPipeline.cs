@@ -275,7 +275,7 @@ public static class ConversionPipeline
             if (request.Operation is ConversionOperation.MergePdf && inputs.Length < 2 && index == 0)
                 throw new InvalidDataException("PDF merge needs at least two inputs.");
             authorize?.Invoke(request);
-            var capability = new CapabilityDetector().Detect(@"C:\Users\Administrator\OneDrive\code\Office3 Convert", request.ToolsDirectory);
+            var capability = new CapabilityDetector().Detect(AppContext.BaseDirectory, request.ToolsDirectory);
             var missing = capability.GetUnavailableReason(request.Operation);
             if (missing is not null) throw new NotSupportedException($"Step {index + 1}: {missing}");
             var office = request.Operation.RequiredOfficeProgramId();
