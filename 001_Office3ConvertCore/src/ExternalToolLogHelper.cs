@@ -52,10 +52,10 @@ namespace Office3Convert.Core
         public static string RedactSecrets(string text, IReadOnlyList<string> secrets)
         {
             var result = text;
-            foreach (var secret in secrets)
+            foreach (var secret in secrets.OrderByDescending(secret => secret.Length))
             {
-                // Secrets are replaced in list order, so a secret that contains another may
-                // already be partly replaced by the time its own turn comes.
+                // Secrets are replaced longest first, so a secret that contains another is
+                // replaced whole before the shorter one's turn comes.
                 result = result.Replace(secret, "<redacted>", StringComparison.Ordinal);
             }
 

@@ -23,6 +23,15 @@ public class ToolRunnerTests
     }
 
     [Fact]
+    public async Task FailureMessageHidesEveryPasswordEvenOneInsideAnother()
+    {
+        var result = await Shell("echo owner=s3cret-long user=s3cret >&2; exit 1", "echo owner=s3cret-long user=s3cret 1>&2& exit /b 1");
+
+        var error = Assert.Throws<InvalidOperationException>(() => ExternalToolLogHelper.EnsureToolSucceeded(result, "tool", ["s3cret", "s3cret-long"]));
+        Assert.Contains("owner=<redacted> user=<redacted>", error.Message);
+    }
+
+    [Fact]
     public async Task EachArgumentArrivesWhole()
     {
         var result = await Shell("printf '%s|' \"$@\"", "", default, "a b", "c\"d", "");
