@@ -178,7 +178,7 @@ public sealed class LegacyPdfRasterBackend
     {
         // Colour JPEG output is a byte copy of the rendered page, so no second lossy encode
         // happens.
-        if (format == PdfImageFormat.Jpeg && !gray) { File.Copy(input, output); return; }
+        if (format == PdfImageFormat.Jpeg && !gray) { File.Copy(input, output, true); return; }
         using var stream = File.OpenRead(input);
         var source = System.Windows.Media.Imaging.BitmapDecoder.Create(stream,
             System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
