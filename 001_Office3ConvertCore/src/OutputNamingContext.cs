@@ -57,8 +57,14 @@ internal static class OutputNamingContext
             // A name that is already a templated result is returned as is, so it is not renamed
             // twice.
             if (state.Names.Values.Contains(name, StringComparer.OrdinalIgnoreCase)) return name;
-            existing = OutputPathRedirection.MapName(OutputNamingPolicy.Format(
+            var formatted = OutputPathRedirection.MapName(OutputNamingPolicy.Format(
                 state.Request, name, folder, ++state.Ordinal));
+            existing = formatted;
+            // Distinct generated names must not share one final name; a clash is numbered as
+            // UniqueName numbers, e.g. "report_001.pdf".
+            for (var n = 1; state.Names.Values.Contains(existing, StringComparer.OrdinalIgnoreCase); n++)
+                existing = folder ? $"{formatted}_{n:000}"
+                    : $"{Path.GetFileNameWithoutExtension(formatted)}_{n:000}{Path.GetExtension(formatted)}";
             state.Names.Add(key, existing);
             return existing;
         }
