@@ -36,12 +36,13 @@ public static class OutputNamingPolicy
         if (string.IsNullOrWhiteSpace(request.OutputNamingTemplate)) return generatedName;
         Validate(request.OutputNamingTemplate);
         var input = request.InputFiles.FirstOrDefault() ?? "input";
-        // For per-input operations the input whose safe stem prefixes the generated name supplies
-        // stem and folder; otherwise the first input is used.
+        // For per-input operations the input whose safe stem is the longest prefix of the generated
+        // name supplies stem and folder; otherwise the first input is used.
         if (!request.Operation.CombinesInputs())
-            input = request.InputFiles.FirstOrDefault(path =>
+            input = request.InputFiles.Where(path =>
                 Path.GetFileNameWithoutExtension(generatedName)
-                    .StartsWith(PathHelpers.SafeFileStem(path), StringComparison.OrdinalIgnoreCase)) ?? input;
+                    .StartsWith(PathHelpers.SafeFileStem(path), StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(path => PathHelpers.SafeFileStem(path).Length).FirstOrDefault() ?? input;
         // Files keep their generated extension; directories are renamed whole with no suffix.
         var suffix = directory ? "" : Path.GetExtension(generatedName);
         var name = directory ? generatedName : Path.GetFileNameWithoutExtension(generatedName);
