@@ -99,12 +99,12 @@ public sealed class PdfImageRenderer
         // The padded {page:0000} token is replaced before {page}, otherwise {page} would consume
         // its prefix; page 7 gives "page_0007".
         var template = string.IsNullOrWhiteSpace(pattern) ? "page_{page:0000}" : pattern!.Trim();
-        var fileName = template.Replace("{stem}", inputStem, StringComparison.OrdinalIgnoreCase)
+        var fileName = Path.GetFileNameWithoutExtension(template).Replace("{stem}", inputStem, StringComparison.OrdinalIgnoreCase)
             .Replace("{page:0000}", pageNumber.ToString("0000"), StringComparison.OrdinalIgnoreCase)
             .Replace("{page}", pageNumber.ToString(), StringComparison.OrdinalIgnoreCase);
         // Any extension typed in the pattern is stripped so the format's extension is the only one
         // appended.
-        fileName = SanitizeFileName(Path.GetFileNameWithoutExtension(fileName));
+        fileName = SanitizeFileName(fileName);
         // A pattern that sanitizes to nothing falls back to the default page name.
         if (string.IsNullOrWhiteSpace(fileName)) fileName = $"page_{pageNumber:0000}";
         return fileName + extension;
