@@ -53,14 +53,14 @@ public static class PdfInspectionWorker
                 throw new InvalidOperationException("PDF inspection Worker did not start.");
             using var resources = ProcessJob.TryAttach(process);
             long responseStamp = -1;
-            void Poll()
+            void Poll(bool force = false)
             {
                 try
                 {
                     var file = new FileInfo(response);
                     // Skips a missing, oversized or unchanged response file, so the same progress
                     // snapshot is never parsed or reported twice.
-                    if (!file.Exists || file.Length > 4L * 1024 * 1024 || file.LastWriteTimeUtc.Ticks == responseStamp)
+                    if (!file.Exists || file.Length > 4L * 1024 * 1024 || (!force && file.LastWriteTimeUtc.Ticks == responseStamp))
                         return;
                     var latest = JsonSerializer.Deserialize<PdfInspectionResult>(File.ReadAllText(response), Json);
                     // A response is accepted only if it names the same full path and stays within
@@ -113,7 +113,7 @@ public static class PdfInspectionWorker
                     }
                     await Task.Delay(50).ConfigureAwait(false);
                 }
-                Poll();
+                Poll(force: true);
                 // A nonzero exit counts as a failure only if no completed or limit-stopped result
                 // was received; a snapshot with its own stop reason is kept.
                 var failed = process.ExitCode != 0 && snapshot.StopReason is "NotStarted" or "InProgress";
