@@ -57,7 +57,7 @@ public sealed class PdfMultiSearchService
                 string status=report.Completed?"Completed":report.StopReason.StartsWith("Resource limit:",StringComparison.Ordinal)?"ResourceLimited":"Partial";
                 // These reasons count as a resource limit even when reported without the "Resource
                 // limit:" prefix.
-                bool resourceLimited=status=="Partial"&&report.StopReason is "Operation iteration limit reached."or"Operation time limit reached."or"Resource limit:SearchTimeLimit"or"Resource limit:IterationLimit";
+                bool resourceLimited=status=="ResourceLimited"||status=="Partial"&&report.StopReason is "Operation iteration limit reached."or"Operation time limit reached."or"Resource limit:SearchTimeLimit"or"Resource limit:IterationLimit";
                 if(resourceLimited)status="ResourceLimited";
                 // Any hit with missing or over-long context or a page outside 1..MaxPages fails
                 // the whole file, though its hits are still returned.
