@@ -58,7 +58,7 @@ public static class PdfPageDuplicateDetector
         using var parsing = new PdfManualTableParsingSource(input, request.InputPassword, token);
         using var text = PdfPig.Open(parsing.Path, new ParsingOptions { Password = request.InputPassword ?? "" });
         string? unavailable = await Task.Run(
-            () => new CapabilityDetector().Detect("C:\\Users\\Administrator\\OneDrive\\code\\Office3 Convert", request.ToolsDirectory)
+            () => new CapabilityDetector().Detect(AppContext.BaseDirectory, request.ToolsDirectory)
                 .GetUnavailableReason(ConversionOperation.PdfToPng), token);
         using var scratch = SecureTemporaryDirectory.Create("page-duplicate-analysis");
         var records = new List<PdfPageDuplicateInfo>(); var pixels = new Dictionary<int, Pixels>();
