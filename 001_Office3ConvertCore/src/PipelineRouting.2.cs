@@ -85,7 +85,7 @@ public static class PipelineRouting
         // The two-input rule for merge applies only to original inputs, since an earlier step's
         // output count is known only from planned extensions.
         if (original && request.Operation == ConversionOperation.MergePdf && request.InputFiles.Count < 2) throw new InvalidDataException(UiText.T("PDF合并至少需要两个明确输入。"));
-        var reason = new CapabilityDetector().Detect(@"C:\Users\Administrator\OneDrive\code\Office3 Convert", request.ToolsDirectory).GetUnavailableReason(request.Operation);
+        var reason = new CapabilityDetector().Detect(AppContext.BaseDirectory, request.ToolsDirectory).GetUnavailableReason(request.Operation);
         if (reason is not null) throw new NotSupportedException(UiText.F($"步骤{step}：{reason}"));
     }
 }
