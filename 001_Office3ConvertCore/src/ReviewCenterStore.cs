@@ -65,7 +65,7 @@ public static class ReviewCenterStore
         var request=BridgeJson.ApplySecrets(original.TaskSpec.ToRequest(item.InputFiles.ToArray(),output,OutputPathPolicy.Reject),JsonSerializer.Serialize(new{inputPassword,ownerPassword,userPassword}));
         ConversionRequestBoundaryValidator.Validate(request);
         (authorize??ProductPermissionService.DemandCurrent)(request);
-        var reason=new CapabilityDetector().Detect("C:\\Users\\Administrator\\OneDrive\\code\\Office3 Convert",request.ToolsDirectory).GetUnavailableReason(request.Operation);
+        var reason=new CapabilityDetector().Detect(AppContext.BaseDirectory,request.ToolsDirectory).GetUnavailableReason(request.Operation);
         if(reason!=null)throw new NotSupportedException(reason);
         // Office-dependent operations always go through the worker, even when the checkpoint did
         // not use it.
