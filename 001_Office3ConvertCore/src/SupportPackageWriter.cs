@@ -62,7 +62,7 @@ public static class SupportPackageWriter
             : string.Empty;
         var legacyProjectDirectory = capabilities
             ? string.IsNullOrWhiteSpace(options.LegacyProjectDirectory)
-                ? @"C:\Users\Administrator\OneDrive\code\Office3 Convert"
+                ? AppContext.BaseDirectory
                 : Path.GetFullPath(options.LegacyProjectDirectory)
             : string.Empty;
         var logsDirectory = options.Selection.Logs
