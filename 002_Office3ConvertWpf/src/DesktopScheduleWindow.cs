@@ -197,7 +197,7 @@ public sealed class DesktopScheduleWindow : Window
         {
             Refresh();
             if (_closePending)
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
         }
     }
     private void Refresh(string? id = null)
