@@ -492,7 +492,7 @@ public partial class MainWindow : Window
             }
         }
 
-        return @"C:\Users\Administrator\OneDrive\code\Office3 Convert";
+        return AppContext.BaseDirectory;
     }
 
     private void ComparisonAlignmentClick(object sender, RoutedEventArgs args)
