@@ -72,11 +72,18 @@ public partial class MainWindow
             _ => BatchStartMode.All
         };
         if (string.IsNullOrWhiteSpace(OutputFolderText.Text)) { System.Windows.MessageBox.Show(this, UiText.T("请先选择输出目录。"), UiText.TechnicalWarning("ERROR"), MessageBoxButton.OK, MessageBoxImage.Error); return; }
+        string fullOutputDirectory;
+        try { fullOutputDirectory = Path.GetFullPath(OutputFolderText.Text.Trim()); }
+        catch (Exception exception)
+        {
+            System.Windows.MessageBox.Show(this, ExceptionText.UserMessage(exception), UiText.TechnicalWarning("ERROR"), MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         // Reuses the in-memory session only when it belongs to the same state file; otherwise it
         // loads one from disk for this mode and output folder.
         var session = _batchStartSession?.Path == Path.GetFullPath(SessionStatePath) ? _batchStartSession : BatchStartSession.Load(Path.GetDirectoryName(SessionStatePath)!, startMode, OutputFolderText.Text);
         session.Mode = startMode;
-        session.OutputDirectory = Path.GetFullPath(OutputFolderText.Text.Trim());
+        session.OutputDirectory = fullOutputDirectory;
         session.UpdatedUtc = DateTimeOffset.UtcNow;
         _batchStartSession = session;
         if (startMode == BatchStartMode.Searched) session.SearchKeyword = QueueFilterText.Text;
@@ -484,9 +491,16 @@ public partial class MainWindow
     {
         var directory = OutputFolderText.Text.Trim();
         if (string.IsNullOrWhiteSpace(directory)) return;
-        // Creates the folder first so the shell always has a folder to open.
-        Directory.CreateDirectory(directory);
-        Process.Start(new ProcessStartInfo { FileName = directory, UseShellExecute = true });
+        try
+        {
+            // Creates the folder first so the shell always has a folder to open.
+            Directory.CreateDirectory(directory);
+            Process.Start(new ProcessStartInfo { FileName = directory, UseShellExecute = true });
+        }
+        catch (Exception exception)
+        {
+            System.Windows.MessageBox.Show(this, ExceptionText.UserMessage(exception), UiText.TechnicalWarning("ERROR"), MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void ExportLogClick(object sender, RoutedEventArgs e)
