@@ -107,7 +107,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Stores the values from the request just built, so preferences match exactly what was run; a
-    /// few fields such as concurrency and retries are read straight from the form instead.
+    /// few fields such as concurrency and retries are read straight from the form instead. The
+    /// option blocks of operations other than this one keep their stored values.
     /// </summary>
     private void SaveCurrentSettings(ConversionRequest request)
     {
@@ -116,6 +117,7 @@ public partial class MainWindow : Window
         if (_returnQueueSnapshotPath is not null) return;
         try
         {
+            var previous = Office3ConvertSettingsStore.LoadOrDefault();
             Office3ConvertSettingsStore.Save(new Office3ConvertSettings
             {
             PreviewCacheMegabytes = ParsePreviewCacheMegabytes(),
@@ -123,24 +125,24 @@ public partial class MainWindow : Window
                 ToolsDirectory = request.ToolsDirectory,
                 UseWorkerProcess = UseBridgeCheck.IsChecked == true,
                 JpegQuality = request.JpegQuality,
-                PowerPointPdfOptions = request.PowerPointPdfOptions,
-                WordPdfOptions = request.WordPdfOptions,
-                ExcelPdfOptions = request.ExcelPdfOptions,
-                ImageTransformOptions = request.ImageTransformOptions,
-                PerPageOcrOptions = request.PerPageOcrOptions,
-                PdfManualTableOptions = request.PdfManualTableOptions,
-                PdfDocxReadingOptions = request.PdfDocxReadingOptions,
-                DocxFormattingOptions = request.DocxFormattingOptions,
-                DocxImageOptions = request.DocxImageOptions,
+                PowerPointPdfOptions = request.Operation is ConversionOperation.PowerPointToPdf or ConversionOperation.PowerPointNotesToText ? request.PowerPointPdfOptions : previous.PowerPointPdfOptions,
+                WordPdfOptions = request.Operation == ConversionOperation.WordToPdf ? request.WordPdfOptions : previous.WordPdfOptions,
+                ExcelPdfOptions = ExcelPdfExportPolicy.Supports(request.Operation) ? request.ExcelPdfOptions : previous.ExcelPdfOptions,
+                ImageTransformOptions = ImageTransform.Supports(request.Operation) ? request.ImageTransformOptions : previous.ImageTransformOptions,
+                PerPageOcrOptions = PerPageOcrPolicy.Supports(request.Operation) ? request.PerPageOcrOptions : previous.PerPageOcrOptions,
+                PdfManualTableOptions = PdfManualTableExtractor.Supports(request.Operation) ? request.PdfManualTableOptions : previous.PdfManualTableOptions,
+                PdfDocxReadingOptions = PdfDocxReadingPolicy.Supports(request.Operation) ? request.PdfDocxReadingOptions : previous.PdfDocxReadingOptions,
+                DocxFormattingOptions = DocxFormattingPolicy.Supports(request.Operation) ? request.DocxFormattingOptions : previous.DocxFormattingOptions,
+                DocxImageOptions = DocxImagePolicy.Supports(request.Operation) ? request.DocxImageOptions : previous.DocxImageOptions,
                 OutputNamingTemplate = request.OutputNamingTemplate,
-                PdfNUpOptions = request.PdfNUpOptions,
-                PdfCropOptions = request.PdfCropOptions,
-                PdfBookmarkOptions = request.PdfBookmarkOptions,
-                PdfWatermarkOptions = request.PdfWatermarkOptions,
-                PdfSplitOptions = request.PdfSplitOptions,
-                PdfAttachmentOptions = request.PdfAttachmentOptions,
-                PdfPageLabelOptions = request.PdfPageLabelOptions,
-                PdfTocOptions = request.PdfTocOptions,
+                PdfNUpOptions = request.PdfNUpOptions ?? previous.PdfNUpOptions,
+                PdfCropOptions = request.Operation == ConversionOperation.CropPdfMargins ? request.PdfCropOptions : previous.PdfCropOptions,
+                PdfBookmarkOptions = request.PdfBookmarkOptions ?? previous.PdfBookmarkOptions,
+                PdfWatermarkOptions = request.PdfWatermarkOptions ?? previous.PdfWatermarkOptions,
+                PdfSplitOptions = request.PdfSplitOptions ?? previous.PdfSplitOptions,
+                PdfAttachmentOptions = request.Operation == ConversionOperation.ExtractPdfAttachments ? request.PdfAttachmentOptions : previous.PdfAttachmentOptions,
+                PdfPageLabelOptions = request.Operation == ConversionOperation.EditPdfPageLabels ? request.PdfPageLabelOptions : previous.PdfPageLabelOptions,
+                PdfTocOptions = request.PdfTocOptions ?? previous.PdfTocOptions,
                 PdfImageDpi = request.PdfImageDpi,
                 ImageGrayscale = request.ImageGrayscale,
                 ImageFileNamePattern = request.ImageFileNamePattern,
