@@ -91,11 +91,12 @@ public sealed class OcrReadingOrderWindow : Window
         PdfPerPageOcrDocument original = OcrReadingOrderStore.ReadOriginal(_document);
         OcrPageBlockOrder current = _document.Pages.Single(p => p.Page == page);
         Dictionary<int, OcrLocatedWord[]> lines = original.Pages[page - 1].WordGeometry.Words.GroupBy(w => w.Line).ToDictionary(g => g.Key, g => g.ToArray());
+        if (current.OriginalLineOrder.Any(l => !lines.ContainsKey(l))) throw new InvalidDataException(UiText.T("顺序中的识别行在原结果中没有词。"));
         // _loading stays set until the end of ShowPage. This stops the SelectionChanged handler
         // and Flush from reacting to the combo and grid changes made here.
         _loading = true; _page = page; PageCombo.SelectedItem = page; Blocks.Clear();
-        // A line number in the order that has no words in the original makes the dictionary lookup
-        // throw, and the page is not shown.
+        // A line number in the order that has no words in the original is rejected above before any
+        // state changes, and the page is not shown.
         foreach (int line in current.OriginalLineOrder)
         {
             OcrLocatedWord[] words = lines[line]; string text = string.Join(" ", words.Select(w => w.Text));
@@ -140,8 +141,9 @@ public sealed class OcrReadingOrderWindow : Window
             throw new IOException(UiText.T("顺序复核属于其他工作区或选页。"));
         // This replaces the whole document, so edits on the current page that were not flushed are
         // dropped. The same page is then shown again from the loaded order.
+        OcrReadingOrderDocument previous = _document;
         _document = loaded;
-        ShowPage(_page);
+        try { ShowPage(_page); } catch { _document = previous; throw; }
         Status.Text = UiText.T("已载入绑定原尝试的顺序复核。");
     }
     public Task SaveToAsync(string path) => WriteAsync(path, true, OutputPathPolicy.Overwrite);
