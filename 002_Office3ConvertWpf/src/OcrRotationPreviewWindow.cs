@@ -28,7 +28,7 @@ public sealed class OcrRotationPreviewWindow : Window {
     public Image Image{get;} = new Image{Stretch=Stretch.Uniform}; public TextBlock Status{get;} = new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(6)};
     async System.Threading.Tasks.Task LoadAsync(){
         try{
-            var token=_cancel.Token; var detected=new CapabilityDetector().Detect("C:\\Users\\Administrator\\OneDrive\\code\\Office3 Convert",_tools);
+            var token=_cancel.Token; var detected=new CapabilityDetector().Detect(AppContext.BaseDirectory,_tools);
             if(!detected.IsAvailable("PDFtoImage")) throw new NotSupportedException(UiText.T("手动方向预览需要现代图像引擎；Win7路径未解禁。"));
             // Keeping the source open for read stops it being deleted while the page is inspected
             // and rendered; the temporary directory and rendered image are removed when the block
