@@ -65,7 +65,7 @@ public sealed class PdfAnnotationWindow:Window{
         if(!first.Sha256.Equals(_result.Annotations.SourceSha256,StringComparison.OrdinalIgnoreCase))throw new IOException(UiText.T("源PDF已变化，请重新探测注释。"));
         PreviewImageBudget.DemandGeometry(item.PageWidth,item.PageHeight,72);
         ConversionRequest request=new(){Operation=ConversionOperation.PdfToPng,InputFiles=[_result.Path],ToolsDirectory=Path.Combine(AppContext.BaseDirectory,"Tools"),
-            OutputDirectory=_scratch.GetPath("page"+item.Page),PageRange=item.Page.ToString(),PdfImageDpi=72,InputPassword=_password,
+            OutputDirectory=_scratch.GetPath("page"+item.Page+"-"+Guid.NewGuid().ToString("N")),PageRange=item.Page.ToString(),PdfImageDpi=72,InputPassword=_password,
             OutputPolicy=OutputPathPolicy.Reject,WorkerTimeoutSeconds=30};
         var result=await new LegacyBridgeClient().ConvertAsync(request,LegacyBridgeLocator.FindDefault()??throw new FileNotFoundException(UiText.T("Worker不可用。")),null,token);
         BitmapSource image=PreviewImageBudget.Decode(result.OutputFiles.Single());
