@@ -193,7 +193,7 @@ public sealed class PdfCropPreviewWindow : Window {
         var beforeSize = _before[page - 1]; var afterSize = _after[page - 1];
         var dimensions = UiText.F($"第{page}页（旋转{beforeSize.RotationDegrees}°）：{beforeSize.WidthPoints:0.##}×{beforeSize.HeightPoints:0.##} → {afterSize.WidthPoints:0.##}×{afterSize.HeightPoints:0.##} 点。");
         var unavailable = (await Task.Run(() => new CapabilityDetector().Detect(
-            "C:\\Users\\Administrator\\OneDrive\\code\\Office3 Convert", _request.ToolsDirectory), token))
+            AppContext.BaseDirectory, _request.ToolsDirectory), token))
             .GetUnavailableReason(ConversionOperation.PdfToPng);
         if (unavailable is not null) {
             Dimensions.Text = dimensions;
