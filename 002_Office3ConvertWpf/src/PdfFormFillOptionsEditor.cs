@@ -26,7 +26,7 @@ using EventArgs=System.EventArgs;using EventHandler=System.EventHandler;using Of
  /// unchecked, any other single value checked, and none or several values leave it indeterminate.
  /// Confirmation always starts cleared.
  /// </summary>
- public void Present(PdfFormListing source)=>Replace(source.Fields.Select(field=>new Row{Name=field.Name,Type=field.Type,Supported=field.ReadOnly is false&&(field.Type is "Text"or"CheckBox")&&field.ValueState is "Present"or"Unset"&&!(field.Values?.Count>1),Text=field.Type=="Text"?field.Values?.FirstOrDefault()??"":null,Checked=field.Type=="CheckBox"&&field.Values?.SingleOrDefault() is string v?v!="Off":null}).ToArray(),source.SourceSha256,false);
+ public void Present(PdfFormListing source)=>Replace(source.Fields.Select(field=>new Row{Name=field.Name,Type=field.Type,Supported=field.ReadOnly is false&&(field.Type is "Text"or"CheckBox")&&field.ValueState is "Present"or"Unset"&&!(field.Values?.Count>1),Text=field.Type=="Text"?field.Values?.FirstOrDefault()??"":null,Checked=field.Type=="CheckBox"&&field.Values?.Count==1&&field.Values.First() is string v?v!="Off":null}).ToArray(),source.SourceSha256,false);
  /// <summary>
  /// Rebuilds rows from a saved plan: a null Text marks a checkbox, every row counts as selected and
  /// supported, and a null plan gives an empty grid with no source hash.
