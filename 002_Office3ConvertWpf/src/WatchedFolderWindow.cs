@@ -379,7 +379,7 @@ public sealed class WatchedFolderWindow : Window
             _runner = null; _stop?.Dispose(); _stop = null;
             _settings.IsEnabled = true;
             ((Button)FindName("WatchStartButton")).IsEnabled = true;
-            if (_closeRequested) Close();
+            if (_closeRequested) Dispatcher.BeginInvoke(new Action(Close));
         }
     }
     static string Label(string status) => status switch
