@@ -334,7 +334,7 @@ internal static partial class Program
     {
         string resolvedTools = string.IsNullOrWhiteSpace(toolsDirectory) ? LegacyProjectLocator.DefaultToolsDirectory : toolsDirectory;
         CapabilityReport report = new CapabilityDetector().Detect(
-            @"C:\Users\Administrator\OneDrive\code\Office3 Convert",
+            AppContext.BaseDirectory,
             resolvedTools);
         ProductEditionStatus edition = new ProductPermissionService().GetEditionStatus();
         object[] data = BuildOperationPermissionPayload(edition, report);
@@ -354,7 +354,7 @@ internal static partial class Program
 
     private static void WriteCapabilities(bool jsonOutput, string? toolsDirectory)
     {
-        string resolvedAssets = @"C:\Users\Administrator\OneDrive\code\Office3 Convert";
+        string resolvedAssets = AppContext.BaseDirectory;
         string resolvedTools = string.IsNullOrWhiteSpace(toolsDirectory)
             ? LegacyProjectLocator.DefaultToolsDirectory
             : toolsDirectory!;
