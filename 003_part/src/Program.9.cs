@@ -374,8 +374,25 @@ internal static partial class Program
                 OcrQualityPolicy = OcrQualityPolicy,
                 OcrMinimumMeanConfidence = OcrMinimumMeanConfidence,
                 Recursive = Recursive,
-                PreserveDirectoryStructure = PreserveDirectoryStructure
+                OutputDirectory = OutputDirectory,
+                JpegQuality = JpegQuality,
+                PdfImageDpi = PdfImageDpi,
+                ImageGrayscale = ImageGrayscale,
+                ImageFileNamePattern = ImageFileNamePattern,
+                OcrLanguage = OcrLanguage,
+                PreserveDirectoryStructure = PreserveDirectoryStructure,
+                Operation = Operation,
+                PresetName = PresetName,
+                InputFolder = InputFolder,
+                OutputFileName = OutputFileName,
+                PageRange = PageRange,
+                InputPassword = InputPassword,
+                OwnerPassword = OwnerPassword,
+                UserPassword = UserPassword,
+                PdfRotationDegrees = PdfRotationDegrees,
+                WatermarkText = WatermarkText
             };
+            clone._inputFiles.AddRange(_inputFiles);
 
             // The set of names the user typed is copied too. Without it, a later
             // ApplyDefaultConfig on the clone would treat every flag as unset and let config

@@ -159,6 +159,9 @@ public sealed class CliTests : IDisposable
         Assert.Equal(1, run.Code);
         Assert.Contains("\"completedCount\": 2", run.Text);
         Assert.Contains("\"type\": \"cliError\"", run.Text);
+        // A task without its own output folder takes the one typed on the command line.
+        Write("bare.jsonl", task.Replace(",\"outputDirectory\":\"out\"", ""));
+        Assert.Contains(Path.Combine(P("typed"), "a.txt"), Cli(null, "--batch-json", P("bare.jsonl"), "--output", P("typed"), "--plan").Text);
     }
 
     [Fact]
