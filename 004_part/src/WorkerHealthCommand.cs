@@ -91,7 +91,7 @@ internal static class WorkerHealthCommand
             }
             else if (parameters.Length == 2 && parameters.All(parameter => parameter.ParameterType == typeof(string)))
             {
-                arguments = [@"C:\Users\Administrator\OneDrive\code\Office3 Convert", toolsDirectory];
+                arguments = [AppContext.BaseDirectory, toolsDirectory];
             }
             else
             {
