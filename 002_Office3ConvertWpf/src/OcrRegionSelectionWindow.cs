@@ -114,7 +114,7 @@ public sealed class OcrRegionSelectionWindow : Window
         try
         {
             var token=_cancel.Token;
-            if(!new CapabilityDetector().Detect("C:\\Users\\Administrator\\OneDrive\\code\\Office3 Convert",_tools).IsAvailable("PDFtoImage")) throw new NotSupportedException(UiText.T("区域预览需要Modern图像引擎；Win7路径未解禁。"));
+            if(!new CapabilityDetector().Detect(AppContext.BaseDirectory,_tools).IsAvailable("PDFtoImage")) throw new NotSupportedException(UiText.T("区域预览需要Modern图像引擎；Win7路径未解禁。"));
             using var source=new FileStream(_input,FileMode.Open,FileAccess.Read,FileShare.Read);
             if(source.Length>256L*1024*1024) throw new NotSupportedException(UiText.T("区域OCR源PDF安全上限256MiB。"));
             _source=ConversionInputFingerprint.Capture(_input);
