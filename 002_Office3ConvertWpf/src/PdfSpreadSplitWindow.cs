@@ -70,7 +70,7 @@ public sealed class PdfSpreadSplitWindow : Window
         // Only one source page is rendered, the first one that is actually split (not "Whole").
         // First throws if the range produces no split page. 72 DPI keeps one pixel per PDF point,
         // so the preview size follows the page geometry.
-        var first=plan.Pages.First(page=>page.Side!="Whole");var request=new ConversionRequest{Operation=ConversionOperation.PdfToPng,InputFiles=new[]{_input},OutputDirectory=_scratch.GetPath("source"),ToolsDirectory=_tools,InputPassword=_password,PageRange=first.SourcePage.ToString(CultureInfo.InvariantCulture),PdfImageDpi=72,WorkerTimeoutSeconds=30,OutputPolicy=OutputPathPolicy.Reject};
+        var first=plan.Pages.First(page=>page.Side!="Whole");var request=new ConversionRequest{Operation=ConversionOperation.PdfToPng,InputFiles=new[]{_input},OutputDirectory=_scratch.GetPath("source-"+Guid.NewGuid().ToString("N")),ToolsDirectory=_tools,InputPassword=_password,PageRange=first.SourcePage.ToString(CultureInfo.InvariantCulture),PdfImageDpi=72,WorkerTimeoutSeconds=30,OutputPolicy=OutputPathPolicy.Reject};
         // The image preview is optional. Without render permission the plan and grid are still
         // shown. The geometry budget is checked before the worker renders, using the summed width
         // of both halves of that source page. The split line sits at width × fraction, e.g. 1190
