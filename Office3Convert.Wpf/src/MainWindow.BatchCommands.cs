@@ -293,7 +293,7 @@ public partial class MainWindow
                 var replacement = FinalizePasswordRetryResult(result, retryBatch.Items[retryInput], outputDirectory, Path.GetFileName(original), original);
                 // The replaced entry gets renumbered image outputs and a frame count based on the
                 // PDF page count of the original input.
-                ApplyBatchItemResult(((IList<BatchConversionItemResult>)batch.Items)[originalPosition] = ReportedPdfImageFrameCount(INeededToRepairThisPageOperations.RenumberImageOutputs(replacement), request.Operation, ImagePdfPageCount(request.InputFiles[originalPosition], request.OutputDirectory, request.Operation)));
+                ApplyBatchItemResult(((IList<BatchConversionItemResult>)batch.Items)[originalPosition] = ReportedPdfImageFrameCount(RetriedItemRepair.RenumberImageOutputs(replacement), request.Operation, ImagePdfPageCount(request.InputFiles[originalPosition], request.OutputDirectory, request.Operation)));
             }
         }
     }
@@ -328,7 +328,7 @@ public partial class MainWindow
             File.Move(path, target);
             return target;
         }).ToArray();
-        return INeededToRepairThisPageOperations.With(retry, original, [inputFile], inputName, outputDirectory, outputs,
+        return RetriedItemRepair.With(retry, original, [inputFile], inputName, outputDirectory, outputs,
             retry.OutputValidationResults.Select(result => result with { Path = Final(result.Path) }).ToArray());
     }
     /// <summary>
@@ -336,7 +336,7 @@ public partial class MainWindow
     /// frame count; a count of 0 leaves the item as it is.
     /// </summary>
     private static BatchConversionItemResult ReportedPdfImageFrameCount(BatchConversionItemResult item, ConversionOperation operation, int pageCount) =>
-        operation != ConversionOperation.PdfToTiff || pageCount <= 0 ? item : INeededToRepairThisPageOperations.With(item,
+        operation != ConversionOperation.PdfToTiff || pageCount <= 0 ? item : RetriedItemRepair.With(item,
             validations: item.OutputValidationResults.Select(result => result.Kind == "Image" && result.Count is null ? result with { Count = pageCount } : result).ToArray());
     /// <summary>
     /// The page count of a PDF input rendered into one multi-frame image (PdfToTiff); 0 for other

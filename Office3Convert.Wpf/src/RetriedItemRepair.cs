@@ -10,7 +10,7 @@ namespace Office3Convert.Wpf;
 /// <summary>
 /// Repairs the page-image outputs of an item whose result was replaced after a password retry.
 /// </summary>
-internal static class INeededToRepairThisPageOperations
+internal static class RetriedItemRepair
 {
     static readonly HashSet<string> ImageExtensions = new(StringComparer.OrdinalIgnoreCase) { ".png", ".jpg", ".jpeg", ".tif", ".tiff", ".bmp", ".gif", ".webp" };
 
