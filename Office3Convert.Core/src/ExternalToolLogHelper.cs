@@ -44,7 +44,6 @@ namespace Office3Convert.Core
             // string, and duplicates are removed so each value is replaced once.
             return new[] { request.InputPassword, request.OwnerPassword, request.UserPassword }
                 .Where(secret => !string.IsNullOrEmpty(secret))
-                .Select(secret => secret)
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();
         }
