@@ -45,7 +45,7 @@ public static class DeliveryManifestStore
             throw new InvalidDataException(UiText.T("清单文件相对路径无效。"));
         string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(deliveryRoot));
         string full = Path.GetFullPath(Path.Combine(root, relativePath.Replace('/', Path.DirectorySeparatorChar)));
-        if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(UiText.T("清单文件不在交付根目录内。"));
+        if (!full.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(UiText.T("清单文件不在交付根目录内。"));
         return full;
     }
 

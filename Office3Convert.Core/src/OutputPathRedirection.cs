@@ -29,9 +29,12 @@ public static class OutputPathRedirection
         if (string.Equals(full, state.OutputDirectory, StringComparison.OrdinalIgnoreCase)) return state.StagingDirectory;
         // A folder already in staging (staging lies below the output) stays where it is.
         if ((full + Path.DirectorySeparatorChar).StartsWith(state.StagingDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return directory;
-        // A subfolder of the output keeps its place below staging.
-        return full.StartsWith(state.OutputDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
-            ? Path.Combine(state.StagingDirectory, full.Substring(state.OutputDirectory.Length + 1))
+        // A subfolder of the output keeps its place below staging. A drive root already ends in
+        // its separator, so none is appended to it.
+        var outputPrefix = state.OutputDirectory.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
+            ? state.OutputDirectory : state.OutputDirectory + Path.DirectorySeparatorChar;
+        return full.StartsWith(outputPrefix, StringComparison.OrdinalIgnoreCase)
+            ? Path.Combine(state.StagingDirectory, full.Substring(outputPrefix.Length))
             : directory;
     }
 
