@@ -9,7 +9,7 @@ namespace Office3Convert.Core;
 /// The program's own event log: one JSON object per line in "&lt;source&gt;-yyyyMMdd[-NNN].jsonl"
 /// under the logs folder. A file is continued until it reaches the size limit; files older than
 /// the retention days, and beyond the file count, are deleted at start. Text longer than the
-/// field limit is cut. Secrets of the current run are replaced by "&lt;redacted&gt;". Logging never
+/// field limit is cut. Secrets of the current run are replaced by "&lt;redacted&gt;", longest first. Logging never
 /// throws: a failed write sets <see cref="LastError"/> and raises <see cref="WriteFailed"/>.
 /// </summary>
 public sealed class AppJsonlLogger : IDisposable
@@ -136,7 +136,7 @@ public sealed class AppJsonlLogger : IDisposable
             case JsonArray array:
                 return new JsonArray(array.Select(item => Clean(item?.DeepClone(), secrets)).ToArray());
             case JsonValue value when value.TryGetValue(out string? text):
-                foreach (var secret in secrets) text = text.Replace(secret, "<redacted>", StringComparison.Ordinal);
+                foreach (var secret in secrets.OrderByDescending(secret => secret.Length)) text = text.Replace(secret, "<redacted>", StringComparison.Ordinal);
                 return text.Length > _maximumFieldLength ? text.Substring(0, _maximumFieldLength) + "…" : text;
             default:
                 return node;
