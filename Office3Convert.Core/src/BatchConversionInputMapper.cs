@@ -175,9 +175,6 @@ public static class BatchConversionInputMapper
     /// </summary>
     private static bool IsContained(string root, string candidate) =>
         string.Equals(root, candidate, StringComparison.OrdinalIgnoreCase)
-        || candidate.StartsWith(
-            root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
-                ? root
-                : root + Path.DirectorySeparatorChar,
+        || candidate.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar,
             StringComparison.OrdinalIgnoreCase);
 }

@@ -31,7 +31,7 @@ public static class OutputPathRedirection
         if ((full + Path.DirectorySeparatorChar).StartsWith(state.StagingDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return directory;
         // A subfolder of the output keeps its place below staging. A drive root already ends in
         // its separator, so none is appended to it.
-        var outputPrefix = state.OutputDirectory.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
+        var outputPrefix = Path.EndsInDirectorySeparator(state.OutputDirectory)
             ? state.OutputDirectory : state.OutputDirectory + Path.DirectorySeparatorChar;
         return full.StartsWith(outputPrefix, StringComparison.OrdinalIgnoreCase)
             ? Path.Combine(state.StagingDirectory, full.Substring(outputPrefix.Length))
