@@ -61,10 +61,12 @@ internal static class LogDataSanitizer
         // Caller-supplied exact secrets go first, before the patterns can reshape the text around
         // them.
         var result = ExternalToolLogHelper.RedactSecrets(text, secrets ?? Array.Empty<string>());
+        // A bearer token goes before the key patterns, which would take only the word "Bearer" of
+        // "Authorization: Bearer abc" and leave the token itself.
+        result = BearerPattern.Replace(result, "Bearer <redacted>");
         // Group 1 keeps the key and separator, so "token=abc" becomes "token=<redacted>"; quoted
         // values are replaced whole.
         result = SecretPattern.Replace(result, "$1<redacted>");
-        result = BearerPattern.Replace(result, "Bearer <redacted>");
         // Paths run last so the drive or UNC text produced by earlier steps is fingerprinted too.
         return PathPattern.Replace(result, match => RedactPath(match.Value));
     }
